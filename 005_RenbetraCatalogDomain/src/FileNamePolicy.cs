@@ -1,0 +1,13 @@
+using System.Text.Json.Serialization;
+
+namespace Renbetra.Catalog.Domain;
+
+/// <summary>
+/// Serialized by name, so renaming a member changes the wire format.
+/// </summary>
+[JsonConverter(typeof(JsonStringEnumConverter<FileNamePolicy>))]
+public enum FileNamePolicy
+{
+    Keep,
+    Rename
+}

@@ -1,0 +1,4 @@
+namespace ZentaNex.Blazor.Components.Profiles;
+
+/// <summary>The presentation around a profile editor form.</summary>
+public enum ProfileEditorLayout { Rail, Tabs }

@@ -1,0 +1,90 @@
+using Renbetra.Data.CommandContracts.Options;
+
+namespace ZentaNex.Blazor.Interaction
+{
+    public static class ExportFormatNames
+    {
+        /// <summary>
+        /// Every target not matched above, OutputWorkbook included, falls through to the Excel
+        /// label, so a new target added without its own arm will show as an Excel workbook.
+        /// </summary>
+        public static string Label(DatasetExportTarget target) => target switch
+        {
+            DatasetExportTarget.SasDataset => "SAS dataset",
+            DatasetExportTarget.SasTransportV5 => "SAS transport V5",
+            DatasetExportTarget.SasTransportV8 => "SAS transport V8",
+            DatasetExportTarget.SpssSav => "SPSS",
+            DatasetExportTarget.SpssZsav => "SPSS compressed",
+            DatasetExportTarget.StataV15 => "Stata",
+            DatasetExportTarget.StataV16 => "Stata, release 119",
+            DatasetExportTarget.Csv => "CSV",
+            DatasetExportTarget.Feather => "Feather (Arrow IPC)",
+            _ => "Excel workbook",
+        };
+
+        /// <summary>
+        /// The heading used to group targets; like Label, any unmatched target is counted as Excel.
+        /// </summary>
+        public static string Family(DatasetExportTarget target) => target switch
+        {
+            DatasetExportTarget.SasDataset or DatasetExportTarget.SasTransportV5 or DatasetExportTarget.SasTransportV8 => "SAS",
+            DatasetExportTarget.SpssSav or DatasetExportTarget.SpssZsav => "SPSS",
+            DatasetExportTarget.StataV15 or DatasetExportTarget.StataV16 => "Stata",
+            DatasetExportTarget.Csv => "CSV",
+            DatasetExportTarget.Feather => "Feather",
+            _ => "Excel",
+        };
+
+        /// <summary>
+        /// Feather is left out of these groups; DesktopGroups adds it, so menus built from this
+        /// list never offer it. Within SAS, V8 is listed before V5.
+        /// </summary>
+        public static IReadOnlyList<(string Heading, IReadOnlyList<(DatasetExportTarget Target, string Label)> Targets)> Groups { get; } =
+        [
+            ("SAS", new (DatasetExportTarget, string)[]
+            {
+                (DatasetExportTarget.SasDataset, "SAS dataset (.sas7bdat)"),
+                (DatasetExportTarget.SasTransportV8, "SAS transport V8 (.xpt)"),
+                (DatasetExportTarget.SasTransportV5, "SAS transport V5 (.xpt)"),
+            }),
+            ("SPSS", new (DatasetExportTarget, string)[]
+            {
+                (DatasetExportTarget.SpssSav, "SPSS (.sav)"),
+                (DatasetExportTarget.SpssZsav, "SPSS compressed (.zsav)"),
+            }),
+            ("Stata", new (DatasetExportTarget, string)[]
+            {
+                (DatasetExportTarget.StataV15, "Stata release 118 (.dta)"),
+                (DatasetExportTarget.StataV16, "Stata release 119, over 32,767 variables (.dta)"),
+            }),
+            ("Text and spreadsheets", new (DatasetExportTarget, string)[]
+            {
+                (DatasetExportTarget.Csv, "Delimited text (.csv)"),
+                (DatasetExportTarget.OutputWorkbook, "Excel workbook (.xlsx)"),
+            }),
+        ];
+
+        /// <summary>
+        /// Each entry pairs a filter name with its glob patterns for a save dialog; Feather accepts
+        /// two extensions, and unmatched targets get the xlsx filter.
+        /// </summary>
+        public static (string Name, string[] Extensions)[] FileFilters(DatasetExportTarget target) => target switch
+        {
+            DatasetExportTarget.SasDataset => [("SAS Datasets", ["*.sas7bdat"])],
+            DatasetExportTarget.SasTransportV5 or DatasetExportTarget.SasTransportV8 => [("SAS Transport Files", ["*.xpt"])],
+            DatasetExportTarget.SpssSav => [("SPSS Files", ["*.sav"])],
+            DatasetExportTarget.SpssZsav => [("SPSS Compressed Files", ["*.zsav"])],
+            DatasetExportTarget.StataV15 or DatasetExportTarget.StataV16 => [("Stata Files", ["*.dta"])],
+            DatasetExportTarget.Csv => [("CSV Files", ["*.csv"])],
+            DatasetExportTarget.Feather => [("Feather (Arrow IPC)", ["*.feather", "*.arrow"])],
+            _ => [("Excel Files", ["*.xlsx"])],
+        };
+
+        /// <summary>
+        /// Built once from Groups, adding an "Apache Arrow" heading last whose only entry is
+        /// Feather under its Label text, so this list holds every group in Groups plus that one.
+        /// </summary>
+        public static IReadOnlyList<(string Heading, IReadOnlyList<(DatasetExportTarget Target, string Label)> Targets)> DesktopGroups { get; } =
+            Groups.Concat(new[] { ("Apache Arrow", (IReadOnlyList<(DatasetExportTarget, string)>)new[] { (DatasetExportTarget.Feather, Label(DatasetExportTarget.Feather)) }) }).ToArray();
+    }
+}

@@ -1,0 +1,60 @@
+#pragma warning disable 1591
+
+namespace __Blazor.ZentaNex.Blazor.Components.Controls.CollectionEditor
+{
+    #line hidden
+    using global::System;
+    using global::System.Collections.Generic;
+    using global::System.Linq;
+    using global::System.Text.Json;
+    using global::System.Threading.Tasks;
+    using global::Microsoft.AspNetCore.Components;
+    using global::Microsoft.AspNetCore.Components.Forms;
+    using global::Microsoft.AspNetCore.Components.Routing;
+    using global::Microsoft.FluentUI.AspNetCore.Components;
+    using global::Microsoft.FluentUI.AspNetCore.Components.Icons.Filled;
+    using global::Microsoft.FluentUI.AspNetCore.Components.Icons.Regular;
+    using global::Microsoft.AspNetCore.Components.Web;
+    using ZentaNex.Blazor;
+    using System.Text.Json.Serialization;
+    /// <summary>
+    /// Icon helpers for the collection editor; the icon type is inferred from the value.
+    /// </summary>
+    internal static class TypeInference
+    {
+        /// <summary>
+        /// Sets only Value and Color; null Color is still passed as a parameter.
+        /// </summary>
+        public static void CreateFluentIcon_0<Icon>(global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder, int seq, int __seq0, Icon __arg0, int __seq1, global::System.Nullable<global::Microsoft.FluentUI.AspNetCore.Components.Color> __arg1) where Icon: global::Microsoft.FluentUI.AspNetCore.Components.Icon, new()
+        {
+            // Must be closed by the CloseComponent below.
+            __builder.OpenComponent<global::Microsoft.FluentUI.AspNetCore.Components.FluentIcon<Icon>>(seq);
+            __builder.AddComponentParameter(__seq0, "Value", __arg0);
+            __builder.AddComponentParameter(__seq1, "Color", __arg1);
+            __builder.CloseComponent();
+        }
+        /// <summary>
+        /// Adds an inline Style; the string is passed through unchanged.
+        /// </summary>
+        public static void CreateFluentIcon_1<Icon>(global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder, int seq, int __seq0, Icon __arg0, int __seq1, global::System.Nullable<global::Microsoft.FluentUI.AspNetCore.Components.Color> __arg1, int __seq2, global::System.String __arg2) where Icon: global::Microsoft.FluentUI.AspNetCore.Components.Icon, new()
+        {
+            __builder.OpenComponent<global::Microsoft.FluentUI.AspNetCore.Components.FluentIcon<Icon>>(seq);
+            __builder.AddComponentParameter(__seq0, "Value", __arg0);
+            __builder.AddComponentParameter(__seq1, "Color", __arg1);
+            __builder.AddComponentParameter(__seq2, "Style", __arg2);
+            __builder.CloseComponent();
+        }
+        /// <summary>
+        /// Same shape as the helper above, kept separate for another icon.
+        /// </summary>
+        public static void CreateFluentIcon_2<Icon>(global::Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder, int seq, int __seq0, Icon __arg0, int __seq1, global::System.Nullable<global::Microsoft.FluentUI.AspNetCore.Components.Color> __arg1, int __seq2, global::System.String __arg2) where Icon: global::Microsoft.FluentUI.AspNetCore.Components.Icon, new()
+        {
+            __builder.OpenComponent<global::Microsoft.FluentUI.AspNetCore.Components.FluentIcon<Icon>>(seq);
+            __builder.AddComponentParameter(__seq0, "Value", __arg0);
+            __builder.AddComponentParameter(__seq1, "Color", __arg1);
+            __builder.AddComponentParameter(__seq2, "Style", __arg2);
+            __builder.CloseComponent();
+        }
+    }
+}
+#pragma warning restore 1591

@@ -1,0 +1,9 @@
+namespace Ixvoria.Renbetra.Model.Ddi
+{
+  public enum QuestionGridType
+  {
+    ChoiceGrid,
+    QuestionGrid,
+    Other,
+  }
+}

@@ -1,0 +1,13 @@
+namespace Ixvoria.Renbetra.Model.Ddi
+{
+    /// <summary>
+    /// Unknown is last, so it is not the default value zero.
+    /// </summary>
+    public enum RecordRelationshipType
+    {
+        Parent,
+        Child,
+        Sibling,
+        Unknown
+    }
+}

@@ -1,0 +1,11 @@
+namespace Ixvoria.Renbetra.Model.Ddi
+{
+    public enum RelationshipType
+    {
+        Nominal,
+        Ordinal,
+        Interval,
+        Ratio,
+        Continuous
+    }
+}

@@ -1,0 +1,21 @@
+namespace Ixvoria.Renbetra.Model.Ddi
+{
+    public enum RepresentationType
+    {
+        /// <summary>
+        /// Unknown is zero, so an unset value reads as Unknown.
+        /// </summary>
+        Unknown,
+        Mixed,
+        Category,
+        Code,
+        DateTime,
+        Geography,
+        Numeric,
+        Text,
+        Scale,
+        Nominal,
+        Ranking,
+        Distribution
+    }
+}

@@ -1,0 +1,8 @@
+namespace Ixvoria.Renbetra.Model.Ddi
+{
+  public enum RosterDisplayStyle
+  {
+    Table,
+    Linear,
+  }
+}

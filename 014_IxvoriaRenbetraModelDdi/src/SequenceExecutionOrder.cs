@@ -1,0 +1,10 @@
+namespace Ixvoria.Renbetra.Model.Ddi
+{
+    public enum SequenceExecutionOrder
+    {
+        InOrderOfAppearance,
+        Random,
+        Rotate,
+        Other
+    }
+}

@@ -1,0 +1,9 @@
+namespace Ixvoria.Renbetra.Model.Ddi.Serialization
+{
+    public enum DdiSeparatedIdentificationType
+    {
+        Identifiable,
+        Versionable,
+        Maintainable
+    }
+}

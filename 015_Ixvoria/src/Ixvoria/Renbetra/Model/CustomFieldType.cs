@@ -1,0 +1,30 @@
+using Ixvoria.Renbetra.Model.Ddi;
+using Ixvoria.Renbetra.Model.Utility;
+using Newtonsoft.Json;
+using System;
+using System.Xml.Serialization;
+
+namespace Ixvoria.Renbetra.Model {
+    /// <summary>
+    /// The numeric values are explicit and presumably persisted, so existing numbers must not be
+    /// renumbered.
+    /// </summary>
+    public enum CustomFieldType
+    {
+        String = 0,
+        MultilingualString = 1,
+        Uri = 2,
+        ControlledVocabulary = 3,
+        Relationship = 4,
+        MultipleRelationship = 5,
+        Date = 6,
+        Number = 7,
+        Boolean = 8,
+        DateRange = 9,
+        DateSpecification = 10,
+        MultipleDateSpecification = 11,
+        DescribedRelationship = 12,
+        MultipleDescribedRelationship = 13,
+        MultiSelectControlledVocabulary = 14
+    }
+}

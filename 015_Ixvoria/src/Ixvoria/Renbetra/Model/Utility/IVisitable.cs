@@ -1,0 +1,10 @@
+namespace Ixvoria.Renbetra.Model.Utility
+{
+    /// <summary>
+    /// Entry point for a visitor to walk this item.
+    /// </summary>
+    public interface IVisitable
+    {
+        void Accept(IVersionableVisitor visitor);
+    }
+}
