@@ -63,7 +63,7 @@ public sealed class CloseGuardConnector : ComponentBase, IDisposable
 		exiting = true;
 		try
 		{
-			await InvokeAsync(() => Coordinator.ExecuteAsync(new MenuCommand(MenuCommandId.Exit)));
+			await InvokeAsync(() => Coordinator.ExecuteAsync(new MenuCommand(MenuCommandId.AppExit)));
 		}
 		finally
 		{

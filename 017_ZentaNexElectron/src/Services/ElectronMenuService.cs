@@ -175,7 +175,7 @@ namespace ZentaNex.Electron.Services
             {
                 // No workspace circuit is attached. Only Quit is meaningful then — everything
                 // else needs a circuit to act on.
-                if (command.Id == MenuCommandId.Quit)
+                if (command.Id == MenuCommandId.AppExit)
                 {
                     // Quit is handled here so the app can still be closed from the menu with no
                     // circuit attached.
@@ -271,9 +271,9 @@ namespace ZentaNex.Electron.Services
             Role = MenuRole.appmenu,
             Submenu = new[]
             {
-                new MenuItem { Label = "About ZentaNex", Click = () => Dispatch(new MenuCommand(MenuCommandId.About)) },
+                new MenuItem { Label = "About ZentaNex", Click = () => Dispatch(new MenuCommand(MenuCommandId.HelpAbout)) },
                 new MenuItem { Type = MenuType.separator },
-                new MenuItem { Label = "Settings...", Accelerator = "Cmd+,", Click = () => Dispatch(new MenuCommand(MenuCommandId.Settings)) },
+                new MenuItem { Label = "Settings...", Accelerator = "Cmd+,", Click = () => Dispatch(new MenuCommand(MenuCommandId.AppSettings)) },
                 new MenuItem { Type = MenuType.separator },
                 new MenuItem { Role = MenuRole.services },
                 new MenuItem { Type = MenuType.separator },
@@ -299,14 +299,14 @@ namespace ZentaNex.Electron.Services
                     Label = "Open...",
                     Accelerator = "CmdOrCtrl+O",
                     Enabled = canInteract,
-                    Click = () => Dispatch(new MenuCommand(MenuCommandId.OpenFile))
+                    Click = () => Dispatch(new MenuCommand(MenuCommandId.FileOpen))
                 },
                 BuildOpenRecentMenu(startPage, canInteract),
                 new()
                 {
                     Label = state.IsOpenFilePinned ? "Unpin File" : "Pin File",
                     Enabled = canOpen,
-                    Click = () => Dispatch(new MenuCommand(MenuCommandId.TogglePin))
+                    Click = () => Dispatch(new MenuCommand(MenuCommandId.FilePinToggle))
                 },
                 new() { Type = MenuType.separator },
                 new()
@@ -314,7 +314,7 @@ namespace ZentaNex.Electron.Services
                     Label = "Save",
                     Accelerator = "CmdOrCtrl+S",
                     Enabled = canOpen && !state.IsBusy,
-                    Click = () => Dispatch(new MenuCommand(MenuCommandId.Save))
+                    Click = () => Dispatch(new MenuCommand(MenuCommandId.FileSave))
                 },
                 new() { Label = "Save As...", Enabled = false },
                 new()
@@ -322,7 +322,7 @@ namespace ZentaNex.Electron.Services
                     Label = "Close File",
                     Accelerator = "CmdOrCtrl+W",
                     Enabled = canOpen && !state.IsBusy,
-                    Click = () => Dispatch(new MenuCommand(MenuCommandId.CloseFile))
+                    Click = () => Dispatch(new MenuCommand(MenuCommandId.FileClose))
                 }
             };
 
@@ -333,7 +333,7 @@ namespace ZentaNex.Electron.Services
                 {
                     Label = "Exit",
                     Accelerator = "Alt+F4",
-                    Click = () => Dispatch(new MenuCommand(MenuCommandId.Quit))
+                    Click = () => Dispatch(new MenuCommand(MenuCommandId.AppExit))
                 };
                 // Alt+F4 is shown next to Exit, but on Windows and Linux it is not registered as a
                 // menu shortcut.
@@ -390,7 +390,7 @@ namespace ZentaNex.Electron.Services
                 {
                     Label = MenuLabel(entry),
                     Enabled = canOpen,
-                    Click = () => Dispatch(new MenuCommand(MenuCommandId.OpenRecentFile, path))
+                    Click = () => Dispatch(new MenuCommand(MenuCommandId.FileOpenPath, path))
                 };
             }
 
@@ -480,7 +480,7 @@ namespace ZentaNex.Electron.Services
                     {
                         Label = "Create Package...",
                         Enabled = canExport,
-                        Click = () => Dispatch(new MenuCommand(MenuCommandId.ExportData, "package"))
+                        Click = () => Dispatch(new MenuCommand(MenuCommandId.ExportOpen, "package"))
                     }
                 }
             };
@@ -491,7 +491,7 @@ namespace ZentaNex.Electron.Services
         /// display text only.
         /// </summary>
         private MenuItem ExportItem(string label, string exportToken)
-            => new() { Label = label, Click = () => Dispatch(new MenuCommand(MenuCommandId.ExportData, exportToken)) };
+            => new() { Label = label, Click = () => Dispatch(new MenuCommand(MenuCommandId.ExportOpen, exportToken)) };
 
         /// <summary>
         /// On macOS the accelerator is still registered. Only Windows and Linux get the
@@ -549,7 +549,7 @@ namespace ZentaNex.Electron.Services
                     new MenuItem { Type = MenuType.separator },
                     DisabledEditItem("Find...", "CmdOrCtrl+F"),
                     new MenuItem { Type = MenuType.separator },
-                    new MenuItem { Label = "Settings...", Click = () => Dispatch(new MenuCommand(MenuCommandId.Settings)) }
+                    new MenuItem { Label = "Settings...", Click = () => Dispatch(new MenuCommand(MenuCommandId.AppSettings)) }
                 }
             };
         }
@@ -579,7 +579,7 @@ namespace ZentaNex.Electron.Services
                     Accelerator = $"CmdOrCtrl+{i + 1}",
                     Enabled = state.HasOpenFile,
                     Checked = state.HasOpenFile && state.ActiveView == token,
-                    Click = () => Dispatch(new MenuCommand(MenuCommandId.ActivateView, token))
+                    Click = () => Dispatch(new MenuCommand(MenuCommandId.ViewSelect, token))
                 });
             }
 
@@ -603,7 +603,7 @@ namespace ZentaNex.Electron.Services
             Label = label,
             Type = MenuType.checkbox,
             Checked = isChecked,
-            Click = () => Dispatch(new MenuCommand(MenuCommandId.SetTheme, themeToken))
+            Click = () => Dispatch(new MenuCommand(MenuCommandId.ThemeSet, themeToken))
         };
 
         private MenuItem BuildLibraryMenu() => new()
@@ -620,7 +620,7 @@ namespace ZentaNex.Electron.Services
         };
 
         private MenuItem LibraryItem(string label, string sectionToken)
-            => new() { Label = label, Click = () => Dispatch(new MenuCommand(MenuCommandId.OpenLibrary, sectionToken)) };
+            => new() { Label = label, Click = () => Dispatch(new MenuCommand(MenuCommandId.LibraryOpen, sectionToken)) };
 
         private MenuItem BuildHelpMenu() => new()
         {
@@ -637,7 +637,7 @@ namespace ZentaNex.Electron.Services
                 },
                 BuildUpdateItem(),
                 new MenuItem { Type = MenuType.separator },
-                new MenuItem { Label = "About ZentaNex", Click = () => Dispatch(new MenuCommand(MenuCommandId.About)) }
+                new MenuItem { Label = "About ZentaNex", Click = () => Dispatch(new MenuCommand(MenuCommandId.HelpAbout)) }
             }
         };
 

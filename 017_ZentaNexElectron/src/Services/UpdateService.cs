@@ -326,7 +326,7 @@ $"The Store issued a license that could not be saved. Restarting now will discar
 
 		return result.Response switch
 		{
-			0 => PendingLicenseRestartChoice.Retry,
+			0 => PendingLicenseRestartChoice.RetrySave,
 			1 => PendingLicenseRestartChoice.RestartAnyway,
 			_ => PendingLicenseRestartChoice.Cancel
 		};
