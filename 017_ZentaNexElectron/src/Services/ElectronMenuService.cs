@@ -14,6 +14,7 @@ using Serilog;
 
 namespace ZentaNex.Electron.Services
 {
+    using Electron = ElectronNET.API.Electron;
     /// <summary>
     /// Builds and installs the application's native Electron menu. The menu reflects the attached
     /// circuit's state, and menu clicks are forwarded to that circuit's dispatcher. Rebuilds are

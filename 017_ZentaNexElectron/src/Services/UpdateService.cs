@@ -9,6 +9,8 @@ using Microsoft.Extensions.Configuration;
 
 namespace ZentaNex.Electron.Services;
 
+using Electron = ElectronNET.API.Electron;
+
 /// <summary>
 /// A snapshot of the update lifecycle: status, offered version, download progress and the
 /// last error.
