@@ -124,6 +124,28 @@ public sealed class DistributionResult
     public bool Weighted { get; set; }
 }
 
+public sealed class DistributionGroup
+{
+    public string Label { get; set; } = "";
+    public long N { get; set; }
+    public double Mean { get; set; }
+    public double Sd { get; set; }
+    public double Min { get; set; }
+    public double Q1 { get; set; }
+    public double Median { get; set; }
+    public double Q3 { get; set; }
+    public double Max { get; set; }
+    public double WhiskerLo { get; set; }
+    public double WhiskerHi { get; set; }
+    public List<double> Outliers { get; set; } = new();
+    /// <summary>Bin edges, one more than <see cref="Counts"/>.</summary>
+    public List<double> BinEdges { get; set; } = new();
+    public List<long> Counts { get; set; } = new();
+    /// <summary>Kernel density curve: grid points and their densities.</summary>
+    public List<double> KdeX { get; set; } = new();
+    public List<double> KdeY { get; set; } = new();
+}
+
 public sealed class ScatterResult
 {
     public List<ScatterPoint> Points { get; set; } = new();
@@ -270,6 +292,24 @@ public sealed class SummaryResult
     public bool Weighted { get; set; }
 }
 
+public sealed class SummaryGroup
+{
+    public string Label { get; set; } = "";
+    public long N { get; set; }
+    public double Mean { get; set; }
+    public double Sd { get; set; }
+    public double Median { get; set; }
+    public double Q1 { get; set; }
+    public double Q3 { get; set; }
+    public double Min { get; set; }
+    public double Max { get; set; }
+    /// <summary>95% confidence interval of the mean.</summary>
+    public double CiLo { get; set; }
+    public double CiHi { get; set; }
+    /// <summary>Kish effective sample size of a weighted group; NaN when unweighted.</summary>
+    public double EffectiveN { get; set; }
+}
+
 public sealed class FreqResult
 {
     public List<FreqCategory> Categories { get; set; } = new();
@@ -294,6 +334,31 @@ public sealed class FreqCategory
     /// Count of original categories folded into this row, with zero for a plain category.
     /// </summary>
     public int MergedCategories { get; set; }
+}
+
+/// <summary>Series of a measure across ordered time points.</summary>
+public sealed class TrendResult
+{
+    public string ValueLabel { get; set; } = "Value";
+    public string TimeLabel { get; set; } = "";
+    public List<string> TimeLabels { get; set; } = new();
+    public List<TrendSeries> Series { get; set; } = new();
+    public int TruncatedSeries { get; set; }
+}
+
+/// <summary>
+/// One series, each list aligned to TrendResult.TimeLabels; NaN marks a missing time point.
+/// </summary>
+public sealed class TrendSeries
+{
+    public string Label { get; set; } = "";
+    public List<double> Values { get; set; } = new();
+    public List<double> Indexed { get; set; } = new();
+    public List<double> MovingAverage { get; set; } = new();
+    /// <summary>Rank among the series at each time point, 1 for the largest, 0 when missing.</summary>
+    public List<int> Rank { get; set; } = new();
+    public double Change { get; set; }
+    public double Cagr { get; set; }
 }
 
 /// <summary>Per-category start/end comparison.</summary>

@@ -45,6 +45,23 @@ public sealed class FigureDefinition
 }
 
 /// <summary>
+/// The columns placed on each role shelf of the figure builder, in chip order.
+/// </summary>
+public sealed class FigureRoleSelections
+{
+    public List<string> Dims { get; set; } = new();
+    public List<string> Vars { get; set; } = new();
+    public List<string> Cvars { get; set; } = new();
+    public List<string> Grp { get; set; } = new();
+    public List<string> Nodes { get; set; } = new();
+    public List<string> Lat { get; set; } = new();
+    public List<string> Lon { get; set; } = new();
+    public List<string> Feature { get; set; } = new();
+    public List<FigureMeasure> Measures { get; set; } = new();
+    public List<FigureMeasure> Weights { get; set; } = new();
+}
+
+/// <summary>
 /// Figure-level render defaults.
 /// </summary>
 public sealed class FigureOptions

@@ -315,7 +315,7 @@ public sealed class FigureComputeService
             RowDims = rowDims,
             ColDims = colDims,
             MeasureLabel = measure.Label,
-            Agg = measure.Agg ?? FigureAggregation.Mean,
+            Agg = measure.Agg ?? FigureAggregation.Avg,
             GrandTotal = grand.TryGetValue(GroupKey(Array.Empty<string>()), out var gt) ? gt : empty
         };
 
@@ -1155,7 +1155,7 @@ public sealed class FigureComputeService
             Weighted = weight is not null,
             OverallGini = weight is not null ? FigureMath.WeightedGini(values, weights) : FigureMath.Gini(values),
             Curve = (weight is not null ? FigureMath.WeightedLorenzPoints(values, weights) : FigureMath.LorenzPoints(values))
-                .Select(p => new LorenzPoint { Pop = p.Pop, Val = p.Val }).ToList()
+                .Select(p => new LorenzPoint { Pop = p.CumulativeShareOfUnits, Val = p.CumulativeShareOfValue }).ToList()
         };
         if (group != null)
         {
@@ -1250,9 +1250,9 @@ public sealed class FigureComputeService
     private static double EmptyCell(FigureRequestColumn measure)
     {
         if (measure.IsRowCount) return 0;
-        return (measure.Agg ?? FigureAggregation.Mean) switch
+        return (measure.Agg ?? FigureAggregation.Avg) switch
         {
-            FigureAggregation.Count or FigureAggregation.Sum or FigureAggregation.CountDistinct => 0,
+            FigureAggregation.Count or FigureAggregation.Sum or FigureAggregation.Distinct => 0,
             _ => double.NaN
         };
     }
@@ -1294,17 +1294,17 @@ public sealed class FigureComputeService
         if (value.IsRowCount)
             return CountExpression(weight);
         var c = QuoteId(value.Name);
-        var agg = value.Agg ?? FigureAggregation.Mean;
+        var agg = value.Agg ?? FigureAggregation.Avg;
         if (string.IsNullOrWhiteSpace(weight))
         {
             return agg switch
             {
                 FigureAggregation.Count => "COUNT(" + c + ")",
                 FigureAggregation.Sum => "SUM(" + c + ")",
-                FigureAggregation.Mean => "AVG(" + c + ")",
+                FigureAggregation.Avg => "AVG(" + c + ")",
                 FigureAggregation.Min => "MIN(" + c + ")",
                 FigureAggregation.Max => "MAX(" + c + ")",
-                FigureAggregation.CountDistinct => "COUNT(DISTINCT " + c + ")",
+                FigureAggregation.Distinct => "COUNT(DISTINCT " + c + ")",
                 _ => "AVG(" + c + ")"
             };
         }
@@ -1316,10 +1316,10 @@ public sealed class FigureComputeService
         {
             FigureAggregation.Count => den,
             FigureAggregation.Sum => "SUM(" + c + " * " + w + ")",
-            FigureAggregation.Mean => "SUM(" + c + " * " + w + ") / NULLIF(" + den + ", 0)",
+            FigureAggregation.Avg => "SUM(" + c + " * " + w + ") / NULLIF(" + den + ", 0)",
             FigureAggregation.Min => "MIN(" + c + ")",  // weights do not affect order
             FigureAggregation.Max => "MAX(" + c + ")",
-            FigureAggregation.CountDistinct => "COUNT(DISTINCT " + c + ")",
+            FigureAggregation.Distinct => "COUNT(DISTINCT " + c + ")",
             _ => "SUM(" + c + " * " + w + ") / NULLIF(" + den + ", 0)"
         };
     }

@@ -46,6 +46,21 @@ public sealed class AnovaResult
     public double P { get; set; }
 }
 
+/// <summary>
+/// Descriptive statistics of one sample: its size, mean, standard deviation and five numbers.
+/// </summary>
+public sealed class Describe
+{
+    public int N { get; set; }
+    public double Mean { get; set; }
+    public double Sd { get; set; }
+    public double Min { get; set; }
+    public double Q1 { get; set; }
+    public double Median { get; set; }
+    public double Q3 { get; set; }
+    public double Max { get; set; }
+}
+
 public sealed class BoxStats
 {
     public double Q1 { get; set; }

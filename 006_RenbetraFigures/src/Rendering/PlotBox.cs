@@ -7,4 +7,7 @@ namespace Renbetra.Figures.Rendering;
 /// <param name="Y1">The top of the plot (scales run from <paramref name="Y0"/> down to here).</param>
 /// <param name="W">The plot's width.</param>
 /// <param name="H">The plot's height.</param>
-public readonly record struct PlotBox(double X0, double Y0, double X1, double Y1, double W, double H);
+public record struct PlotBox(double X0, double Y0, double X1, double Y1, double W, double H);
+
+/// <summary>The room around a plot box: the left margin for row labels, and how far marks, axes and legends reach above and below.</summary>
+public readonly record struct PlotMargins(double Left, double Top, double Bottom);

@@ -17,6 +17,10 @@ public static class Svg
     public const string Undefined = "–";
     public const string UndefinedFill = "#e5e9ee";
     public const string ClipEnd = "</g>";
+    /// <summary>Fill of every other table row, the corner radius of a table and the fill of a statistic card.</summary>
+    public const string RowAlt = "#e2e8f0";
+    public const double Radius = 4;
+    public const string BandFill2 = "#f7f9fb";
 
     /// <summary>Open a group clipped to a rounded rectangle: emits a <c>clipPath</c> whose id is built from the geometry,
     /// then a <c>g</c> that uses it. Close the group with <see cref="ClipEnd"/>.</summary>
