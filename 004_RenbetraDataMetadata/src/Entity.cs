@@ -1,7 +1,7 @@
 using System.Text.Json.Serialization;
 using Renbetra.Catalog.Domain.Entities;
 
-namespace Renbetra.Data.Metadata;
+namespace Renbetra.Data.Metadata.Model;
 
 /// <summary>
 /// Base for catalog metadata entities: built-in properties come from the subclass, extension

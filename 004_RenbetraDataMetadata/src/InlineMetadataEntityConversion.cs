@@ -1,4 +1,5 @@
 using Renbetra.Catalog.Domain.Entities;
+using Renbetra.Data.Metadata.Model;
 
 namespace Renbetra.Data.Metadata;
 
@@ -8,7 +9,7 @@ public static class InlineMetadataEntityConversion
     /// Throws unless the entity is marked IInlineMetadataEntity. Property values are cloned so
     /// later edits to the entity do not reach the returned inline entity.
     /// </summary>
-    public static InlineEntity ToInlineEntity(Entity entity)
+    public static InlineEntity ToInlineEntity(this Entity entity)
     {
         ArgumentNullException.ThrowIfNull(entity);
 
@@ -44,7 +45,7 @@ public static class InlineMetadataEntityConversion
         };
     }
 
-    public static Entity FromInlineEntity(InlineEntity inlineEntity)
+    public static Entity FromInlineEntity(this InlineEntity inlineEntity)
     {
         ArgumentNullException.ThrowIfNull(inlineEntity);
 
@@ -69,7 +70,7 @@ public static class InlineMetadataEntityConversion
     /// <summary>
     /// Throws when the shape URI maps to a different entity type than TEntity.
     /// </summary>
-    public static TEntity FromInlineEntity<TEntity>(InlineEntity inlineEntity)
+    public static TEntity FromInlineEntity<TEntity>(this InlineEntity inlineEntity)
         where TEntity : Entity, IInlineMetadataEntity
     {
         var entity = FromInlineEntity(inlineEntity);

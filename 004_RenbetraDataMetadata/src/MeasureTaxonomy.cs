@@ -18,15 +18,15 @@ public static class MeasureTaxonomy
         int? valueLabelCount,
         VariableRole? role)
     {
-        if (role == VariableRole.MeasureIdentifier)
+        if (role == VariableRole.Identifier)
         {
-            return Measure.Identifier;
+            return Measure.Id;
         }
 
-        // Boolean counts as Date here. A temporal physical type only decides when the logical type
+        // Time counts as Date here. A temporal physical type only decides when the logical type
         // is missing or Unknown.
-        if (logical is LogicalType.Boolean or LogicalType.Date or LogicalType.DateTime ||
-            (logical is null or LogicalType.Unknown && IsTemporalDataType(dataType)))
+        if (logical is LogicalType.Time or LogicalType.Date or LogicalType.DateTime ||
+            (logical is null or LogicalType.None && IsTemporalDataType(dataType)))
         {
             return Measure.Date;
         }
@@ -102,19 +102,19 @@ public static class MeasureTaxonomy
         Measure.Binary => "Binary",
         Measure.Date => "Date",
         Measure.Text => "Text",
-        Measure.Identifier => "Identifier",
+        Measure.Id => "Identifier",
         _ => "Unknown"
     };
 
     /// <summary>
-    /// Identifier is grouped as Quantitative, even though IsNumeric is false for it.
+    /// Id (identifier) is grouped as Numeric, even though IsNumeric is false for it.
     /// </summary>
     public static MeasureGroup Group(Measure measure) => measure switch
     {
-        Measure.Continuous or Measure.Discrete or Measure.Identifier => MeasureGroup.Quantitative,
+        Measure.Continuous or Measure.Discrete or Measure.Id => MeasureGroup.Numeric,
         Measure.Categorical or Measure.Ordinal or Measure.Binary => MeasureGroup.Categorical,
-        Measure.Date => MeasureGroup.Temporal,
-        _ => MeasureGroup.Qualitative
+        Measure.Date => MeasureGroup.Date,
+        _ => MeasureGroup.Text
     };
 
     public static bool IsNumeric(Measure measure) =>
@@ -125,8 +125,8 @@ public static class MeasureTaxonomy
 
     private static bool IsIntegerDataType(DataType dataType) => dataType switch
     {
-        DataType.SByte or DataType.Int16 or DataType.Int32 or DataType.Int64 => true,
-        DataType.Byte or DataType.UInt16 or DataType.UInt32 or DataType.UInt64 => true,
+        DataType.Int8 or DataType.Int16 or DataType.Int32 or DataType.Int64 => true,
+        DataType.UInt8 or DataType.UInt16 or DataType.UInt32 or DataType.UInt64 => true,
         _ => false
     };
 
@@ -138,8 +138,8 @@ public static class MeasureTaxonomy
 
     private static bool IsTemporalDataType(DataType dataType) => dataType switch
     {
-        DataType.Date or DataType.DateTime or DataType.DateTimeOffset or DataType.Time => true,
-        DataType.PartialDate or DataType.PartialTime => true,
+        DataType.DateOnly or DataType.DateTime or DataType.DateTime64 or DataType.DateTime96 => true,
+        DataType.TimeSpan or DataType.TimeSpan64 => true,
         _ => false
     };
 

@@ -93,7 +93,7 @@ public sealed record RecordPresenceLocation
     }
 
     /// <summary>
-    /// Whether this location, on the <see cref="RecordPresenceArea.Page"/> area,
+    /// Whether this location, on the <see cref="RecordPresenceArea.Record"/> area,
     /// shows the metadata form for <paramref name="entityId"/>: the metadata
     /// item's edit view (<see cref="ItemId"/> naming the entity with
     /// <see cref="ItemEditing"/>), or, when no item is open, the entity's form
@@ -101,7 +101,7 @@ public sealed record RecordPresenceLocation
     /// </summary>
     public bool HoldsMetadataOf(Guid entityId)
     {
-        if (Area != RecordPresenceArea.Page)
+        if (Area != RecordPresenceArea.Record)
         {
             return false;
         }

@@ -34,7 +34,7 @@ public sealed class VocabularyRegistry
     /// All known vocabularias, bundled first.
     /// </summary>
     public IReadOnlyList<ConceptScheme> Schemes =>
-        schemes.Values.OrderBy(scheme => scheme.IsBundled ? 0 : 1).ThenBy(scheme => scheme.DisplayTitle(), StringComparer.OrdinalIgnoreCase).ToList();
+        schemes.Values.OrderBy(scheme => scheme.IsBundled ? 0 : 1).ThenBy(scheme => scheme.DisplayTitle("en"), StringComparer.OrdinalIgnoreCase).ToList();
 
     /// <summary>
     /// The administrator-imported vocabularias.

@@ -1,4 +1,5 @@
 using System.Text.Json.Serialization;
+using Renbetra.Catalog.Domain.Serialization;
 
 namespace Renbetra.Catalog.Domain.Entities
 {

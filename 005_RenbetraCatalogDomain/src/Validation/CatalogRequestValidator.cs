@@ -31,19 +31,17 @@ public sealed class CatalogRequestValidator(
         var context = new ValidateContext
         {
             ValidationOptions = _options.Value,
-            ServiceProvider = _services
+            ValidationContext = new System.ComponentModel.DataAnnotations.ValidationContext(model, _services, null)
         };
 
-        typeInfo.Validate(model, context);
+        typeInfo.ValidateAsync(model, context, CancellationToken.None).GetAwaiter().GetResult();
 
         // ValidationErrors stays null when nothing failed, so null maps to an empty dictionary,
         // which callers read as acceptance.
         return context.ValidationErrors?
             .ToDictionary(
                 pair => pair.Key,
-                pair => pair.Value
-                    .Select(error => error.ErrorMessage)
-                    .ToArray())
+                pair => pair.Value)
             ?? new Dictionary<string, string[]>();
     }
 }

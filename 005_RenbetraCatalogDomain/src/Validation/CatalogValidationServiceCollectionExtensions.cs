@@ -9,14 +9,9 @@ public static class CatalogValidationServiceCollectionExtensions
 {
     public static IServiceCollection AddCatalogDomainValidation(this IServiceCollection services)
     {
-        services.AddLocalization();
-        services.AddValidation(options =>
-        {
-            // Every validation message is looked up through the RequestValidationMessages
-            // localizer, whatever type is being validated.
-            options.LocalizerProvider = static (_, factory) =>
-                factory.Create(typeof(RequestValidationMessages));
-        });
+        // Microsoft.Extensions.Validation 10.0 has no localizer hook, so each message is the
+        // validation attribute's own.
+        services.AddValidation();
         // TryAdd keeps any validator already registered, so calling this twice is harmless.
         services.TryAddScoped<CatalogRequestValidator>();
         return services;
