@@ -1,4 +1,3 @@
-using CompareNetObjects;
 using Ixvoria.Renbetra.Model.Repository;
 using Ixvoria.Renbetra.Model.Utility;
 using Newtonsoft.Json;

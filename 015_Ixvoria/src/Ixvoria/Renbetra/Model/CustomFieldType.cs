@@ -25,6 +25,35 @@ namespace Ixvoria.Renbetra.Model {
         MultipleDateSpecification = 11,
         DescribedRelationship = 12,
         MultipleDescribedRelationship = 13,
-        MultiSelectControlledVocabulary = 14
+        MultiSelectControlledVocabulary = 14,
+        XhtmlString = 15,
+        Identifier = 16,
+
+        // Other names that callers use for the members above.
+        Multilingual = MultilingualString,
+        MultilingualText = MultilingualString,
+        MultiString = MultilingualString,
+        GeneralText = MultilingualString,
+        URI = Uri,
+        DateTime = Date,
+        Decimal = Number,
+        Integer = Number,
+        ControlledVocabularyValue = ControlledVocabulary,
+        MultipleControlledVocabulary = MultiSelectControlledVocabulary,
+        MultipleControlledVocabularyValues = MultiSelectControlledVocabulary,
+        MultiCodeValue = MultiSelectControlledVocabulary,
+        Item = Relationship,
+        ItemReference = Relationship,
+        RelatedItemId = Relationship,
+        StructuredReferenceValue = Relationship,
+        MultipleItemReference = MultipleRelationship,
+        MultipleRelatedItemIds = MultipleRelationship,
+        EmbeddedMultilingualStringWithReference = DescribedRelationship,
+        RelatedItemIdMultiString = DescribedRelationship,
+        Tagged = MultipleDescribedRelationship,
+        MultipleRelatedItemIdsMultiString = MultipleDescribedRelationship,
+        FormatDate = DateSpecification,
+        FormatTemporalCoverage = MultipleDateSpecification,
+        MultipleDateSpecifications = MultipleDateSpecification
     }
 }

@@ -346,6 +346,39 @@ namespace Ixvoria.Renbetra.Model
         }
         
         /// <summary>
+        /// Replaces the item returned by the getter with the given child, through the setter, when the item's identifier matches.
+        /// </summary>
+        /// <typeparam name="T"></typeparam>
+        /// <param name="getter">Function that gets the value to check. This should be a method or function that gets either the current value or the ref/out parameter in a TryGet type method.</param>
+        /// <param name="setter">Delegate that sets the property, e.g. () => foo.PropertyName = bar.</param>
+        /// <param name="toReplace">The identifier triple of the item to replace.</param>
+        /// <param name="child">The replacement item.</param>
+        /// <returns>The count of changes.</returns>
+        public static int TryReplaceChild<T>(Func<T> getter, Action<T> setter, IdentifierTriple toReplace, IVersionable child)
+            where T : class, IVersionable
+        {
+            // Returns 1 only when the current value's composite id equals toReplace and child is a
+            // T. A null current value, a different id or a child of another type leaves the
+            // property untouched and returns 0. Example: TryReplaceChild(() => Foo, v => Foo = v,
+            // id, child).
+            T itemValue = getter();
+            if (itemValue == null)
+            {
+                return 0;
+            }
+            if (itemValue.CompositeId == toReplace)
+            {
+                T tchild = child as T;
+                if (tchild != null)
+                {
+                    setter(tchild);
+                    return 1;
+                }
+            }
+            return 0;
+        }
+
+        /// <summary>
         /// A helper function to remove children.
         /// </summary>
         /// <param name="itemToRemove"></param>

@@ -1,5 +1,4 @@
 using Ixvoria.Renbetra.Model.Utility;
-using Ixvoria.Renbetra.Model.Validators;
 using Newtonsoft.Json;
 using System.Xml.Serialization;
 

@@ -3,6 +3,7 @@ using System.Collections.Specialized;
 using System.Linq;
 using Newtonsoft.Json;
 using System.ComponentModel.DataAnnotations;
+using System.Runtime.CompilerServices;
 
 namespace Ixvoria.Renbetra.Model
 {
@@ -26,15 +27,31 @@ namespace Ixvoria.Renbetra.Model
         public event PropertyChangedEventHandler PropertyChanged;
 
         /// <summary>
+        /// Gets or sets a value indicating whether [disable change tracking].
+        /// </summary>
+        /// <value>
+        /// <c>true</c> if [disable change tracking]; otherwise, <c>false</c>.
+        /// </value>
+        /// <remarks>
+        /// Change tracking constantly checks child items to see if they are dirty and marks the parent dirty if so. Although useful for tracking during editing, this is overkill for operations like loading a file when the change tracking is useless.
+        /// </remarks>
+        public static bool DisableChangeTracking
+        {
+            // Static, so it applies to every object created or watched while it is set.
+            get;
+            set;
+        }
+
+        /// <summary>
         /// Raises a property change event.
         /// </summary>
         /// <param name="propertyName"></param>
-        protected virtual void RaisePropertyChanged(string propertyName)
+        protected virtual void RaisePropertyChanged([CallerMemberName] string propertyName = null)
         {
             if (PropertyEventsSuspended) return;
             // The global switch silences every notification object at once, regardless of its own
             // suspend count.
-            if (VersionableBase.DisableChangeTracking) return;
+            if (DisableChangeTracking) return;
             
             PropertyChangedEventHandler handler = PropertyChanged;
             if (handler != null)
@@ -157,8 +174,9 @@ namespace Ixvoria.Renbetra.Model
         /// </summary>
         /// <param name="property"></param>
         /// <param name="name"></param>
-        protected virtual void WatchProperty(INotifyPropertyChanged property, string name)
+        protected virtual void WatchProperty(INotifyPropertyChanged property, [CallerArgumentExpression(nameof(property))] string name = null)
         {
+            name = PropertyName(name);
             if (property == null || VersionableBase.DisableChangeTracking) return;
             property.PropertyChanged += (s, e) =>
                                             {
@@ -171,8 +189,9 @@ namespace Ixvoria.Renbetra.Model
         /// </summary>
         /// <param name="property"></param>
         /// <param name="name"></param>
-        protected virtual void WatchCollection(INotifyCollectionChanged property, string name)
+        protected virtual void WatchCollection(INotifyCollectionChanged property, [CallerArgumentExpression(nameof(property))] string name = null)
         {
+            name = PropertyName(name);
             if (property == null) return;
             if(VersionableBase.DisableChangeTracking) return;
             property.CollectionChanged += (s, e) =>
@@ -180,6 +199,15 @@ namespace Ixvoria.Renbetra.Model
                     
                     this.OnPropertyChanged(name);
                 };
+        }
+
+        /// <summary>
+        /// The property named by a watch call given only the property, e.g. "Summary" for
+        /// WatchProperty(this.Summary).
+        /// </summary>
+        private static string PropertyName(string expression)
+        {
+            return expression?.Substring(expression.LastIndexOf('.') + 1);
         }
     }
 }

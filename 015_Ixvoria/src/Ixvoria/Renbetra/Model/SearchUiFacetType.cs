@@ -9,6 +9,7 @@ namespace Ixvoria.Renbetra.Model
         CombinedTextQuery,
         IndependentTextQuery,
         Enumerated,
-        Date
+        Date,
+        Keyword
     }
 }

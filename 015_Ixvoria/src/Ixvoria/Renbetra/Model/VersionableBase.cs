@@ -460,23 +460,6 @@ namespace Ixvoria.Renbetra.Model
         }
 
         /// <summary>
-        /// Gets or sets a value indicating whether [disable change tracking].
-        /// </summary>
-        /// <value>
-        /// <c>true</c> if [disable change tracking]; otherwise, <c>false</c>.
-        /// </value>
-        /// <remarks>
-        /// Change tracking constantly checks child items to see if they are dirty and marks the parent dirty if so. Although useful for tracking during editing, this is overkill for operations like loading a file when the change tracking is useless.
-        /// </remarks>
-        public static bool DisableChangeTracking
-        {
-            // Static, so it applies to every item created or watched while it is set.
-            get;
-            set;
-        }
-
-
-        /// <summary>
         /// Removes a child item from all of its possible child collections.
         /// </summary>
         /// <param name="itemToRemove">The item to remove.</param>
@@ -491,6 +474,26 @@ namespace Ixvoria.Renbetra.Model
             }
 
             return RemoveChildHelper(itemToRemove.CompositeId, lists) > 0;
+        }
+
+
+        /// <summary>
+        /// Adds a child item. The base accepts other materials; a derived type adds the children it
+        /// holds and leaves the rest to this method, which rejects them.
+        /// </summary>
+        /// <param name="child">The child.</param>
+        public virtual void AddChild(IVersionable child)
+        {
+            if (child == null)
+            {
+                throw new ArgumentNullException("child");
+            }
+            var material = child as OtherMaterial;
+            if (material == null)
+            {
+                throw new InvalidOperationException("Unsupported child type " + child.ItemType);
+            }
+            this.OtherMaterials.Add(material);
         }
 
 
@@ -547,40 +550,6 @@ namespace Ixvoria.Renbetra.Model
             // Returns a new empty collection on every read, so adding to it changes nothing. It
             // lists accepted types only when a derived type overrides it.
             get { return new Collection<Guid>(); }
-        }
-
-
-        /// <summary>
-        /// Replaces the item returned by the getter with the given child, through the setter, when the item's identifier matches.
-        /// </summary>
-        /// <typeparam name="T"></typeparam>
-        /// <param name="getter">Function that gets the value to check. This should be a method or function that gets either the current value or the ref/out parameter in a TryGet type method.</param>
-        /// <param name="setter">Delegate that sets the property, e.g. () => foo.PropertyName = bar.</param>
-        /// <param name="toReplace">The identifier triple of the item to replace.</param>
-        /// <param name="child">The replacement item.</param>
-        /// <returns>The count of changes.</returns>
-        public static int TryReplaceChild<T>(Func<T> getter, Action<T> setter, IdentifierTriple toReplace, IVersionable child)
-            where T : class, IVersionable
-        {
-            // Returns 1 only when the current value's composite id equals toReplace and child is a
-            // T. A null current value, a different id or a child of another type leaves the
-            // property untouched and returns 0. Example: TryReplaceChild(() => Foo, v => Foo = v,
-            // id, child).
-            T itemValue = getter();
-            if (itemValue == null)
-            {
-                return 0;
-            }
-            if (itemValue.CompositeId == toReplace)
-            {
-                T tchild = child as T;
-                if (tchild != null)
-                {
-                    setter(tchild);
-                    return 1;
-                }
-            }
-            return 0;
         }
 
 

@@ -12,7 +12,9 @@ namespace Ixvoria.Renbetra.Model.Ddi
         DateTime,
         Date,
         YearMonth,
-        Year
+        Year,
+
+        DateAndTime = DateTime
     }
 #pragma warning restore CA1008
 }

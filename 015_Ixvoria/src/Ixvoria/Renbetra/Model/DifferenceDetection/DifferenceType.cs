@@ -9,7 +9,8 @@ namespace Ixvoria.Renbetra.Model.DifferenceDetection
         Same = 0,
         Changed = 1,
         Added = 2,
-        Removed = 3
+        Removed = 3,
+        Updated = Changed
     }
 #pragma warning restore CA1008
 }

@@ -29,6 +29,15 @@ namespace Ixvoria.Renbetra.Model.Repository
         /// <summary>
         /// Child references should be populated with the latest version of the child item.
         /// </summary>
-        PopulateLatest
+        PopulateLatest,
+
+        // Other names that callers use for the members above.
+        ReturnChildItems = Instantiate,
+        ReturnLimitedChildItems = Instantiate,
+        DirectlyReferenced = Instantiate,
+        LoadAssociatedChildVersions = Instantiate,
+        LoadLatestChildVersions = InstantiateLatest,
+        PopulateChildReferences = Populate,
+        Full = Populate
     }
 }

@@ -6,6 +6,7 @@ namespace Ixvoria.Renbetra.Model.Repository
     public enum ClientType
     {
         Local,
-        Remote
+        Remote,
+        InMemoryV1 = Remote
     }
 }

@@ -50,7 +50,17 @@ namespace Ixvoria.Renbetra.Model.Repository
         UserId = 30,
 
         [EnumMember]
-        CustomFieldText = 31
+        CustomFieldText = 31,
+
+        [EnumMember]
+        Invariant = 32,
+
+        // Other names that callers use for the members above.
+        ItemName = Name,
+        Abstract = SummaryText,
+        Keyword = Keywords,
+        Subject = Subjects,
+        CustomFieldValue = CustomFieldText
 
     }
 }

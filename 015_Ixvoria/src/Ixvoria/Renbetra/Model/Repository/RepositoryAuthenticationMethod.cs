@@ -13,6 +13,12 @@ namespace Ixvoria.Renbetra.Model.Repository
         
         OpenIDConnectPKCE,
 
-        Manual
+        Manual,
+
+        // Other names that callers use for the members above.
+        Jwt = UserName,
+        Azure = AzureActiveDirectory,
+        OpenIDConnect = OpenIDConnectPKCE,
+        StoredToken = Manual
     }
 }

@@ -21,6 +21,8 @@ namespace Ixvoria.Renbetra.Model.Repository
         MetadataRank,
 
         [EnumMember]
-        VersionDate
+        VersionDate,
+
+        Label = Alphabetical
     }
 }

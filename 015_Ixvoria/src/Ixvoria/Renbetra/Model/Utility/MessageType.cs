@@ -7,6 +7,7 @@ namespace Ixvoria.Renbetra.Model.Utility
     { 
         Error,
         Warning,
-        Message
+        Message,
+        Info = Message
     }
 }

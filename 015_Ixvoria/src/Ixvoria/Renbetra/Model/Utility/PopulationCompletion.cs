@@ -6,6 +6,7 @@ namespace Ixvoria.Renbetra.Model.Utility
     public enum PopulationCompletion
     {
         Complete,
-        Partial
+        Partial,
+        IncompleteLocalDatabaseMissingChildren = Partial
     }
 }
