@@ -19,8 +19,8 @@ namespace Ixvoria.Renbetra.Model.Ddi
         public AddinManifest()
         {
             this.Name = "Renbetra DDI Support";
-            this.Version = Utility.RevisionInfo.FullVersionString;
-            this.Date = Utility.RevisionInfo.Date;
+            this.Version = Ixvoria.Renbetra.Model.Utility.RevisionInfo.FullVersionString;
+            this.Date = Ixvoria.Renbetra.Model.Utility.RevisionInfo.Date;
             this.Publisher = "Renbetra";
         }
     }

@@ -1,9 +1,7 @@
 using System.Collections.ObjectModel;
 using System.Xml.Serialization;
 using Ixvoria.Renbetra.Model;
-using Ixvoria.Renbetra.Model.Filtering;
 using Ixvoria.Renbetra.Model.Ddi;
-using Ixvoria.Renbetra.Model.Ddi.Extensions;
 using Ixvoria.Renbetra.Model.Utility;
 using Newtonsoft.Json;
 using System;

@@ -1,7 +1,6 @@
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Xml.Serialization;
-using Ixvoria.Renbetra.Model.Ddi.Extensions;
 using Ixvoria.Renbetra.Model.Utility;
 using NotNullAttribute = Ixvoria.Renbetra.Model.Utility.NotNullAttribute;
 using Newtonsoft.Json;

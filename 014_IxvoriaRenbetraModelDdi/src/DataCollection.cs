@@ -1,3 +1,6 @@
+using Ixvoria.Renbetra.Model.Utility;
+using System.Collections.ObjectModel;
+using System.ComponentModel.DataAnnotations;
 namespace Ixvoria.Renbetra.Model.Ddi;
 
 /// <summary>
@@ -5,7 +8,7 @@ namespace Ixvoria.Renbetra.Model.Ddi;
 /// that describe how data was collected, and keeps child lookup, replacement and removal consistent
 /// across all of them.
 /// </summary>
-public class DataCollection : DescribableBase, Utility.IVisitable, IHasCoverage
+public class DataCollection : DescribableBase, Ixvoria.Renbetra.Model.Utility.IVisitable, IHasCoverage
 {
     #region Constructor
     public DataCollection()
@@ -209,7 +212,7 @@ public class DataCollection : DescribableBase, Utility.IVisitable, IHasCoverage
     /// </returns>
     /// <param name="toReplace">The item to replace.</param>
     /// <param name="child">The new item to use in substitution.</param>
-    public override int ReplaceChild(Utility.IdentifierTriple toReplace, IVersionable child)
+    public override int ReplaceChild(Ixvoria.Renbetra.Model.Utility.IdentifierTriple toReplace, IVersionable child)
     {
         if (child is null)
         {
@@ -303,7 +306,7 @@ public class DataCollection : DescribableBase, Utility.IVisitable, IHasCoverage
     /// The number of removed references (can be any integer greater than 0).
     /// </returns>
     /// <exception cref="ArgumentNullException"><paramref name="child"/> is null.</exception>
-    public override int RemoveChild(Utility.IdentifierTriple child)
+    public override int RemoveChild(Ixvoria.Renbetra.Model.Utility.IdentifierTriple child)
     {
         if (child == null)
         {

@@ -1,3 +1,6 @@
+using Ixvoria.Renbetra.Model.Utility;
+using System.Collections.ObjectModel;
+using System.ComponentModel;
 namespace Ixvoria.Renbetra.Model.Ddi;
 
 /// <summary>
@@ -123,7 +126,7 @@ public class DataCollectionMethodology : DescribableBase
     /// Only quality statements and weighting methodologies are searched, matching the items that
     /// GetChildren reports; the counts from base and both collections are summed.
     /// </summary>
-    public override int ReplaceChild(Utility.IdentifierTriple toReplace, IVersionable child)
+    public override int ReplaceChild(Ixvoria.Renbetra.Model.Utility.IdentifierTriple toReplace, IVersionable child)
     {
         return base.ReplaceChild(toReplace, child) + QualityStatements.ReplaceChild(toReplace, child) + WeightingMethodologies.ReplaceChild(toReplace, child);
     }
@@ -158,7 +161,7 @@ public class DataCollectionMethodology : DescribableBase
     /// The number of removed references (can be any integer greater than 0).
     /// </returns>
     /// <exception cref="ArgumentNullException"><paramref name="child"/> is null.</exception>
-    public override int RemoveChild(Utility.IdentifierTriple child)
+    public override int RemoveChild(Ixvoria.Renbetra.Model.Utility.IdentifierTriple child)
     {
         if (child == null)
         {

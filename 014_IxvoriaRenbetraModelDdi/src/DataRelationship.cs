@@ -1,7 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Linq;
-using Ixvoria.Renbetra.Model.Ddi.BuilderHelp;
 using Ixvoria.Renbetra.Model.Utility;
 using Ixvoria.Renbetra.Model.Ddi;
 

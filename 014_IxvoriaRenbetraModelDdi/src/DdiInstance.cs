@@ -1,5 +1,4 @@
 using System;
-using Ixvoria.Renbetra.Model.Ddi.BuilderHelp;
 using Ixvoria.Renbetra.Model.Utility;
 using Ixvoria.Renbetra.Model.Ddi;
 using Ixvoria.Renbetra.Model;

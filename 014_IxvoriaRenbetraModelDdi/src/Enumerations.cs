@@ -128,7 +128,22 @@ public enum CategoryRelation : int
     /// <summary>
     /// It may be represented by a number line with no breaking points in the line. This would include any set of real numbers. For ordinal and nominal levels of measurement, an uncategorized range is necessarily left out when defining the level of measurement. This includes real numbers, decimal numbers, and continuous scales.
     /// </summary>
-    Continuous
+    Continuous,
+
+    /// <summary>
+    /// The level is not given or not known.
+    /// </summary>
+    UnspecifiedOrUnknown = Unspecified,
+
+    /// <summary>
+    /// No level applies.
+    /// </summary>
+    NotApplicable = Unspecified,
+
+    /// <summary>
+    /// No relation between the categories is given.
+    /// </summary>
+    NoRelation = Unspecified,
 }
 
 /// <summary>
@@ -233,7 +248,12 @@ public enum DataSetGroupRelationship : int
     /// <summary>
     /// Multiple data files from different data collections
     /// </summary>
-    MultipleDataFilesFromDifferentDataCollections
+    MultipleDataFilesFromDifferentDataCollections,
+
+    /// <summary>
+    /// No relationship is given; written as no attribute.
+    /// </summary>
+    None = NoSpecifiedRelationship,
 }
 
 /// <summary>
@@ -413,7 +433,12 @@ public enum GeographyGroupRelationship : int
     /// <summary>
     /// Different collection geographies are surveyed over time; however, the aggregation of the geography is the same.  Some examples are different samples or primary sampling units being surveyed for national labor force survey; comparative surveys of different nations. An example is the demographic and health surveys.
     /// </summary>
-    DifferentGeographyEachSurvey
+    DifferentGeographyEachSurvey,
+
+    /// <summary>
+    /// No relationship is given; written as no attribute.
+    /// </summary>
+    None = NoSpecifiedRelationship,
 }
 
 /// <summary>
@@ -436,7 +461,12 @@ public enum InstrumentGroupRelationship : int
     /// <summary>
     /// A Multiple base instrument where there is a base scheme that has a set of common questions along with other variations that focus on different items.  An example would be a survey about interaction with police that has a set of common items and subsequent schemes that ask more details about each of those interactions.
     /// </summary>
-    MultipleBaseWithTopicalChanges
+    MultipleBaseWithTopicalChanges,
+
+    /// <summary>
+    /// No relationship is given; written as no attribute.
+    /// </summary>
+    None = NoSpecifiedRelationship,
 }
 
 /// <summary>
@@ -509,7 +539,12 @@ public enum LanguageGroupRelationship : int
     /// <summary>
     /// If some of the items from the original language are in the translation, which is based on a source that is not included in the group, language mapping is one to one.
     /// </summary>
-    TranslationsFromExternalOriginalPartialRelationships
+    TranslationsFromExternalOriginalPartialRelationships,
+
+    /// <summary>
+    /// No relationship is given; written as no attribute.
+    /// </summary>
+    None = NoFormalRelationship,
 }
 
 /// <summary>
@@ -574,7 +609,22 @@ public enum MultipleResponseDomainType : int
     /// <summary>
     /// Content value of subject: Type of Multiple Response domain that captures whether or not the respondent answer to all alternatives.  Used to support CASES (Computer Assisted Self-administered Education Systems).
     /// </summary>
-    All
+    All,
+
+    /// <summary>
+    /// One choice among the alternatives.
+    /// </summary>
+    Any = One,
+
+    /// <summary>
+    /// One choice among the alternatives.
+    /// </summary>
+    MultipleResponse = One,
+
+    /// <summary>
+    /// One choice among the alternatives.
+    /// </summary>
+    Simple = One,
 }
 
 /// <summary>

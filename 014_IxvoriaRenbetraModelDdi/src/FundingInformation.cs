@@ -1,5 +1,4 @@
 using System;
-using Ixvoria.Renbetra.Model.Ddi.BuilderHelp;
 using System.Collections.ObjectModel;
 using Ixvoria.Renbetra.Model.Ddi;
 using Ixvoria.Renbetra.Model.Utility;

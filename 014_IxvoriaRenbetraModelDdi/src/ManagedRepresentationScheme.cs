@@ -49,7 +49,7 @@ namespace Ixvoria.Renbetra.Model.Ddi
         /// Get a list of children
         /// </summary>
         /// <returns></returns>
-        public override Utility.ChildItemCollection GetChildren()
+        public override Ixvoria.Renbetra.Model.Utility.ChildItemCollection GetChildren()
         {
             var list = base.GetChildren();
 
@@ -69,7 +69,7 @@ namespace Ixvoria.Renbetra.Model.Ddi
         /// <param name="toReplace"></param>
         /// <param name="child"></param>
         /// <returns></returns>
-        public override int ReplaceChild(Utility.IdentifierTriple toReplace, IVersionable child)
+        public override int ReplaceChild(Ixvoria.Renbetra.Model.Utility.IdentifierTriple toReplace, IVersionable child)
         {
             if (child == null)
                 throw new ArgumentNullException("child");
@@ -127,7 +127,7 @@ namespace Ixvoria.Renbetra.Model.Ddi
         /// </summary>
         /// <param name="child"></param>
         /// <returns></returns>
-        public override int RemoveChild(Utility.IdentifierTriple child)
+        public override int RemoveChild(Ixvoria.Renbetra.Model.Utility.IdentifierTriple child)
         {
             if (child == null)
                 throw new ArgumentNullException("child");

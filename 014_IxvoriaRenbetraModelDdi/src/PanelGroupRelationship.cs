@@ -29,5 +29,10 @@ namespace Ixvoria.Renbetra.Model.Ddi
         /// Designates that a different panel of respondents is surveyed each survey cycle.
         /// </summary>
         DifferentPanelEachSurvey,
+
+        /// <summary>
+        /// No relationship is given; written as no attribute.
+        /// </summary>
+        None = NoSpecifiedRelationship,
     }
 }

@@ -1,8 +1,6 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
-using Ixvoria.Renbetra.Model.Extensions;
 using Ixvoria.Renbetra.Model.Ddi.Serialization;
-using Ixvoria.Renbetra.Model.Events;
 using Ixvoria.Renbetra.Model.Repository;
 using Ixvoria.Renbetra.Model.Utility;
 using Serilog;

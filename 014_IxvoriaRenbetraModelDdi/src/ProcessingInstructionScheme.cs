@@ -2,7 +2,6 @@ using System;
 using System.Collections.ObjectModel;
 using System.Diagnostics.CodeAnalysis;
 using System.Linq;
-using Ixvoria.Renbetra.Model.Extensions;
 using Ixvoria.Renbetra.Model.Ddi.Serialization;
 using Ixvoria.Renbetra.Model.Utility;
 

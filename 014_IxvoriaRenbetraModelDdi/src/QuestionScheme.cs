@@ -3,7 +3,7 @@ namespace Ixvoria.Renbetra.Model.Ddi
     using System;
     using System.Collections.ObjectModel;
     using Newtonsoft.Json;
-    using Utility;
+    using Ixvoria.Renbetra.Model.Utility;
 
     /// <summary>
     /// Scheme that holds questions, grids, blocks and groups in four separate observable

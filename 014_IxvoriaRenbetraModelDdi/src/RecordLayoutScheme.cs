@@ -2,7 +2,7 @@ namespace Ixvoria.Renbetra.Model.Ddi
 {
     using System;
     using System.Collections.ObjectModel;
-    using Utility;
+    using Ixvoria.Renbetra.Model.Utility;
 
     public class RecordLayoutScheme : DescribableBase, IVisitable
     {

@@ -3,7 +3,7 @@ namespace Ixvoria.Renbetra.Model.Ddi
     using System;
     using System.ComponentModel;
     using Newtonsoft.Json;
-    using Utility;
+    using Ixvoria.Renbetra.Model.Utility;
 
     /// <summary>
     /// Links a source record to a target record through a variable on each side; only the variables

@@ -5,6 +5,11 @@ namespace Ixvoria.Renbetra.Model.Ddi
         InOrderOfAppearance,
         Random,
         Rotate,
-        Other
+        Other,
+
+        /// <summary>
+        /// The default order, which is the order of appearance.
+        /// </summary>
+        Default = InOrderOfAppearance,
     }
 }

@@ -1,6 +1,8 @@
 using System.ComponentModel.DataAnnotations;
 using System.Diagnostics;
 
+using Ixvoria.Renbetra.Model.Utility;
+
 namespace Ixvoria.Renbetra.Model.Ddi
 {
 

@@ -1,3 +1,5 @@
+using Ixvoria.Renbetra.Model.Utility;
+
 namespace Ixvoria.Renbetra.Model.Ddi
 {
     /// <summary>

@@ -33,5 +33,10 @@ namespace Ixvoria.Renbetra.Model.Ddi
         /// An irregularly occurring series of events that it is anticipated will occur for a limited period of time.
         /// </summary>
         MultipleOccurrenceIrregularLimited,
+
+        /// <summary>
+        /// No relationship is given; written as no attribute.
+        /// </summary>
+        None = NoSpecifiedRelationship,
     }
 }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
 using Ixvoria.Renbetra.Model.Ddi.Serialization;
-using Ixvoria.Renbetra.Model.Utility.Serialization;
 using Ixvoria.Renbetra.Model.Utility;
 using System.Diagnostics;
 

@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using Ixvoria.Renbetra.Model.Ddi.Serialization;
-using Ixvoria.Renbetra.Model.Utility.Serialization;
 using Ixvoria.Renbetra.Model.Utility;
 using System.Diagnostics.CodeAnalysis;
 

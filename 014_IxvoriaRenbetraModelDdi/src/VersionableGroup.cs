@@ -1,5 +1,3 @@
-using Ixvoria.Renbetra.Model.Collections;
-using Ixvoria.Renbetra.Model.DcElements;
 using Ixvoria.Renbetra.Model.Utility;
 using System;
 using Serilog;

@@ -773,6 +773,13 @@ public class Ddi31RecordRelationship : RecordRelationship, IVisitable, IVersiona
     /// </summary>
     public virtual Collection<Guid> ChildTypesAccepted => [];
 
+    /// <summary>
+    /// No child type is accepted, so nothing is added.
+    /// </summary>
+    public virtual void AddChild(IVersionable child)
+    {
+    }
+
     #region IVisitable Interface
 
     /// <summary>

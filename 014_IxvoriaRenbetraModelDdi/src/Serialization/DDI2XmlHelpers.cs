@@ -42,7 +42,7 @@ internal static class Ddi2XmlHelpers
     /// A missing element gives the empty string, not null. Callers' null checks alone therefore
     /// never filter a missing element, and the IsNullOrWhiteSpace checks do that work.
     /// </summary>
-    internal static string GetString(XElement element)
+    internal static string GetString(this XElement element)
     {
         if (element == null)
         {
@@ -1253,7 +1253,7 @@ internal static class Ddi2XmlHelpers
     /// inferIndividualFromAffiliation set, a present affiliation also gives an Individual unless
     /// agentType says "organization". Everything else becomes an Organization.
     /// </summary>
-    internal static Agent CreateAgent(AgentTextValue value, bool inferIndividualFromAffiliation)
+    internal static Agent CreateAgent(AgentTextValue value, bool inferIndividualFromAffiliation = false)
     {
         Agent agent;
         if (string.Equals(value.AgentType, "individual", StringComparison.OrdinalIgnoreCase)

@@ -84,5 +84,13 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
         public static string NamespaceXhtml => "http://www.w3.org/1999/xhtml";
 
         public string NamespaceRenbetra => "renbetra:3_1";
+
+        public string PREFIX_REUSABLE => "r";
+
+        public string PREFIX_DATACOLLECTION => "d";
+
+        public string PREFIX_LOGICAL => "l";
+
+        public string PREFIX_CONCEPT => "c";
     }
 }

@@ -8,6 +8,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
     using Ixvoria.Renbetra.Model.Ddi.Compat;
     using Ixvoria.Renbetra.Model.Ddi.Utility;
     using Ixvoria.Renbetra.Model.Utility;
+    using Extensions = Ixvoria.Renbetra.Model.Utility.Extensions;
 
     public partial class DDIWorkflowDeserializer
     {
@@ -779,7 +780,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
                 // anything else is stored as trimmed plain text.
                 if (element.HasChildNodes && element.FirstChild.NamespaceURI == DDIWorkflowBase.NamespaceXhtml)
                 {
-                    this.PopulateCultureAndAudiences(element, item.Description, key);
+                    PopulateCultureAndAudiences(element, item.Description, key);
                 }
                 else
                 {
@@ -788,7 +789,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
 
                 if (i == 0)
                 {
-                    item.Identifier = this.GetIdAttribute(nodes[i]);
+                    item.Identifier = this.GetIdAttribute(nodes[i], item);
                 }
             }
         }
@@ -827,7 +828,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
                     Logger.Instance.Log.Warn("Multiple identical languages found:" + element.Name);
                 }
 
-                this.PopulateCultureAndAudiences(element, s, key);
+                PopulateCultureAndAudiences(element, s, key);
             }
 
             return identifier;
@@ -955,7 +956,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
                     foreach (XmlNode dynamicNode in no.SelectNodes("./d:ConditionalText/r:Expression/r:Code | ./d:LiteralText/d:Text", this.NsManager))
                     {
                         MultilingualString ms = new MultilingualString();
-                        this.PopulateCultureAndAudiences(dynamicNode, ms, key);
+                        PopulateCultureAndAudiences(dynamicNode, ms, key);
                         s.Merge(ms, true);
                     }
                 }
@@ -977,7 +978,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
                     }
                     else
                     {
-                        this.PopulateCultureAndAudiences(no, s, key);
+                        PopulateCultureAndAudiences(no, s, key);
                     }
                 }
             }

@@ -166,7 +166,7 @@ public partial class Ddi32Deserializer
         // Only a reference typed as a sequence becomes ChildSequence; a reference to any other
         // construct is not kept here.
         var seqTriple = this.GetTypedReference(typedRef);
-        if (seqTriple.ItemType == Ddi.Utility.DdiItemType.Sequence)
+        if (seqTriple.ItemType == DdiItemType.Sequence)
         {
             item.ChildSequence = this.GetSequence(seqTriple.CompositeId);
         }

@@ -1,9 +1,6 @@
 using System.Globalization;
 using System.Xml.Linq;
 
-using Ixvoria.Renbetra.Model.Ddi.Data;
-using Ixvoria.Renbetra.Model.Ddi.PhysicalDataProduct;
-using Ixvoria.Renbetra.Model.Ddi.PhysicalInstance;
 using Ixvoria.Renbetra.Model.Utility;
 
 namespace Ixvoria.Renbetra.Model.Ddi.Serialization;

@@ -216,6 +216,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
         /// Adds the referenced item only when the element's name matches and the identifier
         /// resolves to a non-null item. The return value tells whether anything was added.
         /// </summary>
+        [System.Runtime.CompilerServices.OverloadResolutionPriority(1)]
         internal bool AddReference<T>(ICollection<T> items, XElement element, XName reference, Func<IdentifierTriple, T> getById)
             where T : class, IVersionable
         {

@@ -2,15 +2,6 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization;
 
 using System.Xml.Linq;
 using Ixvoria.Renbetra.Model;
-using Ixvoria.Renbetra.Model.Ddi.Model.CodeLists;
-using Ixvoria.Renbetra.Model.Ddi.Model.CodeLists.v3_2;
-using Ixvoria.Renbetra.Model.Ddi.Model.Concepts;
-using Ixvoria.Renbetra.Model.Ddi.Model.Conceptualization;
-using Ixvoria.Renbetra.Model.Ddi.Model.DataCollection;
-using Ixvoria.Renbetra.Model.Ddi.Model.Quality;
-using Ixvoria.Renbetra.Model.Ddi.Model.Universe;
-using Ixvoria.Renbetra.Model.Ddi.Model.Utility;
-using Ixvoria.Renbetra.Model.Ddi.Model.Variable;
 using Ixvoria.Renbetra.Model.Ddi.Utility;
 using Newtonsoft.Json;
 

@@ -54,7 +54,7 @@ public partial class Ddi32Serializer
         // ConstructSequence is always added, even when it is empty. If ExecutionOrder matches none
         // of the four handled values, the element has no ItemSequenceType child.
         var sequenceElement = new XElement(NamespaceDataCollection + "ConstructSequence");
-        if (item.ExecutionOrder == SequenceExecutionOrder.InOrder)
+        if (item.ExecutionOrder == SequenceExecutionOrder.InOrderOfAppearance)
         {
             sequenceElement.Add(new XElement(NamespaceDataCollection + "ItemSequenceType", "InOrderOfAppearance"));
         }

@@ -2,7 +2,6 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization;
 
 using System.Xml.Linq;
 using Ixvoria.Renbetra.Model.Utility;
-using Model.DataCollection;
 
 public partial class Ddi32Serializer
 {

@@ -25,6 +25,11 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
             Set33Namespaces();
         }
 
+        private bool TryGetItem<T>(IdentifierTriple triple, out T item) where T : class, IVersionable, new()
+        {
+            return ItemCache.TryGetItem(triple, out item);
+        }
+
         /// <summary>
         /// Creates a new CodeValue and applies 3.3-specific attribute handling.
         /// </summary>

@@ -1,4 +1,3 @@
-using Ixvoria.Renbetra.Model.Ddi.Constants;
 using Ixvoria.Renbetra.Model.Repository;
 using Ixvoria.Renbetra.Model.Utility;
 using System.Xml.Linq;
@@ -12,7 +11,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization;
 /// </summary>
 internal static class DdiModelHelpers
 {
-    internal static DataCollection EnsureAndGetDataCollection(StudyUnit studyUnit)
+    internal static DataCollection EnsureAndGetDataCollection(this StudyUnit studyUnit)
     {
         // Only the first data collection is used. A study holding several will always resolve to
         // the one at index 0.
@@ -30,7 +29,7 @@ internal static class DdiModelHelpers
         return retVal;
     }
 
-    internal static ProcessingEvent EnsureAndGetProcessingEvent(DataCollection datacollection)
+    internal static ProcessingEvent EnsureAndGetProcessingEvent(this DataCollection datacollection)
     {
         // Creates an empty processing event when the collection has none. The caller must fill it
         // in.
@@ -45,7 +44,7 @@ internal static class DdiModelHelpers
         return retVal;
     }
     
-    internal static CollectionEvent EnsureAndGetCollectionEvent(DataCollection dc)
+    internal static CollectionEvent EnsureAndGetCollectionEvent(this DataCollection dc)
     {
         var collectionEvent = dc.CollectionEvents.FirstOrDefault();
 
@@ -58,7 +57,7 @@ internal static class DdiModelHelpers
         return collectionEvent;
     }
 
-    internal static GrossFileStructure EnsureAndGetGrossFileStructure(PhysicalInstance physicalInstance)
+    internal static GrossFileStructure EnsureAndGetGrossFileStructure(this PhysicalInstance physicalInstance)
     {
         // A physical instance holds a single file structure rather than a list, so null is the
         // only case where one is created.
@@ -73,7 +72,7 @@ internal static class DdiModelHelpers
         return retVal;
     }
 
-    internal static Archive EnsureAndGetArchive(StudyUnit studyUnit)
+    internal static Archive EnsureAndGetArchive(this StudyUnit studyUnit)
     {
         var retVal = studyUnit.Archives.FirstOrDefault();
 
@@ -88,7 +87,7 @@ internal static class DdiModelHelpers
         return retVal;
     }
 
-    internal static HoldingInformation EnsureAndGetHoldingInformation(Archive archive)
+    internal static HoldingInformation EnsureAndGetHoldingInformation(this Archive archive)
     {
         var retVal = archive.ArchiveSpecifics.FirstOrDefault();
 
@@ -101,7 +100,7 @@ internal static class DdiModelHelpers
         return retVal;
     }
 
-    internal static Access EnsureAndGetAccess(HoldingInformation holdingInformation)
+    internal static Access EnsureAndGetAccess(this HoldingInformation holdingInformation)
     {
         var retVal = holdingInformation.DefaultAccess.FirstOrDefault();
 
@@ -119,7 +118,7 @@ internal static class DdiModelHelpers
     /// Calling it twice leaves two default access entries. The archive and holding information are
     /// still reused or created as needed.
     /// </summary>
-    internal static Access CreateAccess(StudyUnit studyUnit)
+    internal static Access CreateAccess(this StudyUnit studyUnit)
     {
         var holdingInformation = EnsureAndGetHoldingInformation(EnsureAndGetArchive(studyUnit));
         var retVal = new Access();
@@ -132,14 +131,14 @@ internal static class DdiModelHelpers
     /// Walks study to archive to holding information to access, creating each missing level. One
     /// call on an empty study adds one of each.
     /// </summary>
-    internal static Access EnsureAndGetAccess(StudyUnit studyUnit)
+    internal static Access EnsureAndGetAccess(this StudyUnit studyUnit)
     {
         return EnsureAndGetAccess(
             EnsureAndGetHoldingInformation(
                 EnsureAndGetArchive(studyUnit)));
     }
 
-    internal static void AssignCustomFieldIfPresent(IVersionable item, XElement? element, string title)
+    internal static void AssignCustomFieldIfPresent(this IVersionable item, XElement? element, string title)
     {
         if (element == null)
         {
@@ -157,7 +156,7 @@ internal static class DdiModelHelpers
         item.SetCustomField(title, value);
     }
 
-    internal static void AssignMultilingualCustomFieldIfPresent(IVersionable item, MultilingualString value, string title)
+    internal static void AssignMultilingualCustomFieldIfPresent(this IVersionable item, MultilingualString value, string title)
     {
         // Skips values without content. Otherwise the field is appended without checking for an
         // existing field of the same title, so repeated calls add duplicates.

@@ -1,4 +1,3 @@
-using Ixvoria.Renbetra.Model.Ddi.Extensions;
 using Ixvoria.Renbetra.Model.Utility;
 
 namespace Ixvoria.Renbetra.Model.Ddi.Utility

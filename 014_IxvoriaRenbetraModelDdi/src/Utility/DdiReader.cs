@@ -70,7 +70,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Utility
         /// validation; the DDI 2 import path also turns exceptions into messages. Format detection
         /// itself can still throw on a file that is not XML or not DDI.
         /// </summary>
-        public bool Read(out Utility.FragmentInstance fragmentInstance, out Collection<ResultMessage> messages)
+        public bool Read(out Ixvoria.Renbetra.Model.Utility.FragmentInstance fragmentInstance, out Collection<ResultMessage> messages)
         {
             fragmentInstance = null;
             messages = new Collection<ResultMessage>();
@@ -140,7 +140,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Utility
                     var ddiInstance = deserializer.GetDdiInstance(XmlDocument.Root);
                     var itemGatherer = new ItemGathererVisitor() { RequirePopulation = true };
                     ddiInstance.Accept(itemGatherer);
-                    fragmentInstance = new Utility.FragmentInstance();
+                    fragmentInstance = new Ixvoria.Renbetra.Model.Utility.FragmentInstance();
                     // Items just read from a file are marked clean, so only later edits count as
                     // changes.
                     foreach (var item in itemGatherer.FoundItems)
@@ -175,7 +175,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Utility
                 var instance = deserializer.GetDdiInstance(document.DocumentElement);
                 var itemGatherer = new ItemGathererVisitor() { RequirePopulation = true };
                 instance.Accept(itemGatherer);
-                fragmentInstance = new Utility.FragmentInstance();
+                fragmentInstance = new Ixvoria.Renbetra.Model.Utility.FragmentInstance();
                 foreach (var item in itemGatherer.FoundItems)
                 {
                     item.IsDirty = false;
@@ -207,7 +207,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Utility
                     this.XmlDocument = deserializer.Document;
                     var itemGatherer = new ItemGathererVisitor() { RequirePopulation = true };
                     instance.Accept(itemGatherer);
-                    fragmentInstance = new Utility.FragmentInstance();
+                    fragmentInstance = new Ixvoria.Renbetra.Model.Utility.FragmentInstance();
                     foreach (var item in itemGatherer.FoundItems)
                     {
                         item.IsDirty = false;
@@ -240,7 +240,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Utility
         /// </summary>
         public bool Import(RepositoryClientBase client, out Collection<TypedIdTriple> topLevelItems, out Collection<ResultMessage> messages)
         {
-            Utility.FragmentInstance fragmentInstance = null;
+            Ixvoria.Renbetra.Model.Utility.FragmentInstance fragmentInstance = null;
             topLevelItems = null;
             if (!this.Read(out fragmentInstance, out messages))
             {
@@ -404,13 +404,13 @@ namespace Ixvoria.Renbetra.Model.Ddi.Utility
             throw new InvalidOperationException("The xml file was empty.");
         }
 
-        bool ReadFragments(out Utility.FragmentInstance fragmentInstance, Collection<ResultMessage> messages)
+        bool ReadFragments(out Ixvoria.Renbetra.Model.Utility.FragmentInstance fragmentInstance, Collection<ResultMessage> messages)
         {
             try
             {
                 var streamReader = new StreamingFragmentReader(this.FileName);
 
-                fragmentInstance = new Utility.FragmentInstance();
+                fragmentInstance = new Ixvoria.Renbetra.Model.Utility.FragmentInstance();
 
                 foreach (var item in streamReader.GetItemStream())
                 {

@@ -1,5 +1,4 @@
 using Ixvoria.Renbetra.Model.Ddi;
-using Ixvoria.Renbetra.Model.Adapters.Data;
 using Ixvoria.Renbetra.Model.Utility;
 
 namespace Ixvoria.Renbetra.Model.Ddi.Utility

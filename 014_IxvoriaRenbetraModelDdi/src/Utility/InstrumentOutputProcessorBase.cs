@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Ixvoria.Renbetra.Model.Adapters.Data;
 using Ixvoria.Renbetra.Model.Utility;
 
 namespace Ixvoria.Renbetra.Model.Ddi.Utility

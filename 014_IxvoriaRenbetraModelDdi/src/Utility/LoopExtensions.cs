@@ -1,6 +1,8 @@
 using System;
 using System.Linq;
 
+using Ixvoria.Renbetra.Model.Utility;
+
 namespace Ixvoria.Renbetra.Model.Ddi.Utility
 {
     public static class LoopExtensions

@@ -77,9 +77,9 @@ namespace Ixvoria.Renbetra.Commands.DifferenceDetection
 
                 if (oldCode != null && newCode != null)
                 {
-                    // The code Value is passed as the path so category diffs can be told apart
+                    // The code Value is passed as the item name so category diffs can be told apart
                     // between codes, for example "3" for the code with Value 3.
-                    var catDiff = new GenericDifferenceDetector().DetectDifferences(oldCode.Category, newCode.Category, path: sameValue);
+                    var catDiff = new GenericDifferenceDetector().DetectDifferences(oldCode.Category, newCode.Category, itemName: sameValue);
                     foreach (var dCat in catDiff.Diffs) result.Diffs.Add(dCat);
 
                     // Recurses only when either side has children, so a code that gains its first

@@ -48,7 +48,7 @@ namespace Ixvoria.Renbetra.Model.Utility
         /// describable label or name, otherwise an organization name, falling back to the
         /// unnamed-item string when blank.
         /// </summary>
-        public static string GetHeader(this IVersionable item, bool noNameWithLabel = false)
+        public static string GetHeader(this IVersionable item, bool shortVersion = false)
         {
             string unnamed = Ddi.DdiItemStrings.UnnamedItem;
             string nameWithLabel = null;
@@ -60,9 +60,9 @@ namespace Ixvoria.Renbetra.Model.Utility
             else if (item is IDescribable describable)
             {
                 // For specific types, we want to force the label, not the name.
-                if (noNameWithLabel)
+                if (shortVersion)
                 {
-                    // With noNameWithLabel, the label is preferred, then the name; only if both
+                    // With shortVersion, the label is preferred, then the name; only if both
                     // are empty does it use the display label.
                     if (describable.Label.HasValue)
                     {
