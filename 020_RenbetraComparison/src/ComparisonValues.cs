@@ -188,7 +188,7 @@ namespace Renbetra.Comparison
         }
 
         public static FieldChange AddFieldChange(List<FieldChange> results, string fieldName, FieldChangeKind kind,
-            FieldChangeStyle style, string oldValue, string newValue, string language = null)
+            FieldChangeStyle style, string oldValue = null, string newValue = null, string language = null)
         {
             FieldChange fieldChange = new FieldChange()
             {
@@ -524,9 +524,9 @@ namespace Renbetra.Comparison
             {
                 case MultipleChoiceType.SelectOne:
                     return "Select one";
-                case MultipleChoiceType.SelectAny:
+                case MultipleChoiceType.SelectAllThatApply:
                     return "Select all that apply";
-                case MultipleChoiceType.SelectUpTo:
+                case MultipleChoiceType.SelectUpToN:
                     if (domain.SelectUpTo != null)
                     {
                         return $"Select up to {domain.SelectUpTo.Value}";
