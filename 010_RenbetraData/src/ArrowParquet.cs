@@ -35,7 +35,7 @@ internal static class ArrowParquet
         var fields = new List<Field>(frame.Columns.Count);
         foreach (var column in frame.Columns)
         {
-            if (column.DataType == DataType.Unknown)
+            if (column.DataType == DataType.None)
             {
                 throw new InvalidOperationException($"Column '{column.Name}' has no storage type.");
             }
@@ -123,11 +123,11 @@ internal static class ArrowParquet
         try
         {
             IEnumerable<ParquetMetadataEntry> updates = dataDoc is null
-                ? Array.Empty<ParquetMetadataEntry>()
+                ? System.Array.Empty<ParquetMetadataEntry>()
                 : [new ParquetMetadataEntry("datadoc", dataDoc)];
             // A null doc means "remove", never "leave as is". Updates and removals are mutually
             // exclusive, so exactly one of them is non-empty.
-            IEnumerable<string> removals = dataDoc is null ? ["datadoc"] : Array.Empty<string>();
+            IEnumerable<string> removals = dataDoc is null ? ["datadoc"] : System.Array.Empty<string>();
             await ParquetMetadata.UpdateAsync(
                 fileName,
                 updates,
@@ -167,17 +167,17 @@ internal static class ArrowParquet
             DataType.UInt16 => UInt16Type.Default,
             DataType.UInt32 => UInt32Type.Default,
             DataType.UInt64 => UInt64Type.Default,
-            DataType.HalfFloat => HalfFloatType.Default,
-            DataType.Single => FloatType.Default,
+            DataType.Half => HalfFloatType.Default,
+            DataType.Float => FloatType.Default,
             DataType.String => StringType.Default,
-            DataType.Guid => new GuidType(),
-            DataType.DateTime => new TimestampType(TimeUnit.Microsecond),
-            DataType.Timestamp or DataType.TimestampNanosecond => new TimestampType(TimeUnit.Nanosecond),
-            DataType.TimeSpanTicks => DurationType.Microsecond,
-            DataType.TimeSpanNanoseconds => DurationType.Nanosecond,
-            DataType.Date => Date32Type.Default,
+            DataType.Uuid => new GuidType(),
+            DataType.DateTime => new TimestampType(TimeUnit.Microsecond, (string?)null),
+            DataType.DateTime64 or DataType.DateTime96 => new TimestampType(TimeUnit.Nanosecond, (string?)null),
+            DataType.TimeSpan => DurationType.Microsecond,
+            DataType.TimeSpan64 => DurationType.Nanosecond,
+            DataType.DateOnly => Date32Type.Default,
             DataType.Boolean => BooleanType.Default,
-            DataType.Binary => BinaryType.Default,
+            DataType.ByteArray => BinaryType.Default,
             _ => throw new NotSupportedException($"Arrow mapping is not available for {dataType}.")
         };
     }
@@ -313,17 +313,17 @@ internal static class ArrowParquet
             DataType.UInt32 => type is UInt32Type,
             DataType.UInt64 => type is UInt64Type,
             DataType.Decimal => IsMatchingDecimalType(type, column),
-            DataType.HalfFloat => type is HalfFloatType,
-            DataType.Single => type is FloatType,
+            DataType.Half => type is HalfFloatType,
+            DataType.Float => type is FloatType,
             DataType.String => type is StringType,
-            DataType.Guid => type is GuidType || type is FixedSizeBinaryType { ByteWidth: 16 },
+            DataType.Uuid => type is GuidType || type is FixedSizeBinaryType { ByteWidth: 16 },
             DataType.DateTime => IsTimestampType(type, TimeUnit.Second, TimeUnit.Millisecond, TimeUnit.Microsecond),
-            DataType.Timestamp or DataType.TimestampNanosecond => IsTimestampType(type, TimeUnit.Nanosecond),
-            DataType.TimeSpanTicks => IsTimeType(type, TimeUnit.Second, TimeUnit.Millisecond, TimeUnit.Microsecond),
-            DataType.TimeSpanNanoseconds => IsTimeType(type, TimeUnit.Nanosecond),
-            DataType.Date => type is Date32Type,
+            DataType.DateTime64 or DataType.DateTime96 => IsTimestampType(type, TimeUnit.Nanosecond),
+            DataType.TimeSpan => IsTimeType(type, TimeUnit.Second, TimeUnit.Millisecond, TimeUnit.Microsecond),
+            DataType.TimeSpan64 => IsTimeType(type, TimeUnit.Nanosecond),
+            DataType.DateOnly => type is Date32Type,
             DataType.Boolean => type is BooleanType,
-            DataType.Binary => type is BinaryType,
+            DataType.ByteArray => type is BinaryType,
             _ => false
         };
         if (!compatible)
@@ -397,16 +397,16 @@ internal static class ArrowParquet
             DataType.UInt32 => ((UInt32Array)array).GetValue(rowIndex),
             DataType.UInt64 => ((UInt64Array)array).GetValue(rowIndex),
             DataType.Decimal => ((Decimal128Array)array).GetValue(rowIndex),
-            DataType.HalfFloat => ((HalfFloatArray)array).GetValue(rowIndex),
-            DataType.Single => ((FloatArray)array).GetValue(rowIndex),
+            DataType.Half => ((HalfFloatArray)array).GetValue(rowIndex),
+            DataType.Float => ((FloatArray)array).GetValue(rowIndex),
             DataType.String => ((StringArray)array).GetString(rowIndex),
-            DataType.Guid => GetGuidValue(array, rowIndex),
+            DataType.Uuid => GetGuidValue(array, rowIndex),
             DataType.DateTime => GetDateTime((TimestampArray)array, rowIndex),
-            DataType.Timestamp or DataType.TimestampNanosecond => GetDateTime((TimestampArray)array, rowIndex),
-            DataType.TimeSpanTicks or DataType.TimeSpanNanoseconds => GetTimeSpan(array, rowIndex),
-            DataType.Date => ((Date32Array)array).GetDateOnly(rowIndex),
+            DataType.DateTime64 or DataType.DateTime96 => GetDateTime((TimestampArray)array, rowIndex),
+            DataType.TimeSpan or DataType.TimeSpan64 => GetTimeSpan(array, rowIndex),
+            DataType.DateOnly => ((Date32Array)array).GetDateOnly(rowIndex),
             DataType.Boolean => ((BooleanArray)array).GetValue(rowIndex),
-            DataType.Binary => ((BinaryArray)array).GetBytes(rowIndex).ToArray(),
+            DataType.ByteArray => ((BinaryArray)array).GetBytes(rowIndex).ToArray(),
             _ => throw new NotSupportedException($"Arrow value reading is not available for {dataType}.")
         };
     }

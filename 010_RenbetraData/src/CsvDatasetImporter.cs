@@ -179,7 +179,7 @@ public class CsvDatasetImporter
                     rowsCompleted++;
 
                     progressReporter.Report(
-                        Renbetra.Data.CommandContracts.Progress.DatasetProgressPhase.Importing,
+                        Renbetra.Data.CommandContracts.Progress.DatasetProgressPhase.Reading,
                         $"Importing data row {rowsCompleted} of {frame.RecordCount}",
                         rowsCompleted,
                         frame.RecordCount);
@@ -210,11 +210,11 @@ public class CsvDatasetImporter
             }
 
             progressReporter.Report(
-                Renbetra.Data.CommandContracts.Progress.DatasetProgressPhase.Finishing,
+                Renbetra.Data.CommandContracts.Progress.DatasetProgressPhase.Finalizing,
                 "Finalizing Parquet output",
                 0,
                 0,
-                forceReport: true);
+                force: true);
 
             // The dataset description is fetched only at this point, after every row has been
             // written. It can be null when embedding is skipped.
@@ -223,11 +223,11 @@ public class CsvDatasetImporter
                 cancellationToken);
 
             progressReporter.Report(
-                Renbetra.Data.CommandContracts.Progress.DatasetProgressPhase.Complete,
+                Renbetra.Data.CommandContracts.Progress.DatasetProgressPhase.Completed,
                 "Import complete",
                 frame.RecordCount,
                 frame.RecordCount,
-                forceReport: true);
+                force: true);
 
             return Dataset;
         }

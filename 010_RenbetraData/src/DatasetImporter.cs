@@ -98,7 +98,7 @@ public abstract class DatasetImporter : IDatasetImportSession, IDisposable
             "Inspecting source dataset",
             0,
             0,
-            forceReport: true);
+            force: true);
 
         DatasetEntity dataset = await InspectSourceAsync(progress, cancellationToken);
 
@@ -211,9 +211,9 @@ public abstract class DatasetImporter : IDatasetImportSession, IDisposable
             DataType d when d == DataType.Int64 ||
                             d == DataType.UInt64 ||
                             d == DataType.Double ||
-                            d == DataType.Date => 5,
+                            d == DataType.DateOnly => 5,
             DataType d when d == DataType.Decimal || d == DataType.String => 17,
-            DataType d when d == DataType.DateTime || d == DataType.Time => 9,
+            DataType d when d == DataType.DateTime || d == DataType.TimeSpan => 9,
             _ => 9
         });
 

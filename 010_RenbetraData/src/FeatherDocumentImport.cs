@@ -113,6 +113,81 @@ internal sealed class FeatherDocumentImport
         return [.. ordered];
     }
 
+    /// <summary>
+    /// The file's columns as the import offers them: every field, supported when it is a flat type
+    /// the document can describe or a dictionary of text.
+    /// </summary>
+    internal DatasetSourceColumn[] SelectableColumns()
+    {
+        var columns = new DatasetSourceColumn[schema.FieldsList.Count];
+        for (int index = 0; index < columns.Length; index++)
+        {
+            Field field = schema.GetFieldByIndex(index);
+            bool supported = field.DataType switch
+            {
+                Apache.Arrow.Types.DictionaryType dictionary =>
+                    dictionary.ValueType is Apache.Arrow.Types.StringType or Apache.Arrow.Types.LargeStringType &&
+                    SasquatchDatasetImporter.GetDataType(dictionary.IndexType) != DataType.None,
+                Apache.Arrow.Types.NullType => true,
+                _ => DocumentType(field) != DataType.None
+            };
+            columns[index] = new DatasetSourceColumn(index, field.Name, field.DataType.Name, supported,
+                supported ? null : $"Feather columns of type {field.DataType.Name} cannot be imported.");
+        }
+        return columns;
+    }
+
+    /// <summary>
+    /// Brings a read batch to the output schema MapFields built: dictionary columns become their
+    /// index codes, all-null columns empty text, and zoned timestamps UTC timestamps.
+    /// </summary>
+    internal static ArrowRecordBatchLease NormalizeBatch(RecordBatch batch, Schema output)
+    {
+        List<IArrowArray> arrays = new(batch.ColumnCount);
+        List<IArrowArray> created = [];
+        try
+        {
+            for (int index = 0; index < batch.ColumnCount; index++)
+            {
+                IArrowArray array = batch.Column(index);
+                Apache.Arrow.Types.IArrowType type = output.GetFieldByIndex(index).DataType;
+                if (array is DictionaryArray dictionary)
+                {
+                    array = dictionary.Indices;
+                }
+                else if (array is NullArray)
+                {
+                    StringArray.Builder strings = new();
+                    strings.Reserve(batch.Length);
+                    for (int row = 0; row < batch.Length; row++) strings.AppendNull();
+                    array = strings.Build();
+                    created.Add(array);
+                }
+                else if (array is TimestampArray && !ReferenceEquals(array.Data.DataType, type) &&
+                    array.Data.DataType is Apache.Arrow.Types.TimestampType source &&
+                    type is Apache.Arrow.Types.TimestampType target && source.Timezone != target.Timezone)
+                {
+                    // Zoned Arrow timestamps already count from the UTC epoch, so only the type
+                    // changes.
+                    ArrayData data = array.Data;
+                    array = new TimestampArray(new ArrayData(target, data.Length, data.NullCount, data.Offset, data.Buffers));
+                }
+                arrays.Add(array);
+            }
+            return new ArrowRecordBatchLease(new RecordBatch(output, arrays, batch.Length), () =>
+            {
+                foreach (IArrowArray array in created) array.Dispose();
+                batch.Dispose();
+            });
+        }
+        catch
+        {
+            foreach (IArrowArray array in created) array.Dispose();
+            batch.Dispose();
+            throw;
+        }
+    }
+
     private FeatherReadOptions ReadOptions(int[] columns, int batchSize) => new()
     {
         Selection = ColumnSelection.ByIndices(columns),
@@ -159,7 +234,7 @@ internal sealed class FeatherDocumentImport
         {
             ByteWidth: 16
         } && field.Metadata?.GetValueOrDefault("ARROW:extension:name") == "arrow.uuid"
-            ? DataType.Guid
+            ? DataType.Uuid
             : SasquatchDatasetImporter.GetDataType(field.DataType);
     }
 

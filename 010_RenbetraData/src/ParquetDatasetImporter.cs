@@ -47,7 +47,7 @@ public class ParquetDatasetImporter : DatasetImporter
         using var stagedOutput = new StagedOutputFile(TargetFileName, OverwriteTarget);
 
         // Copy raw bytes so nested Parquet, native Arrow metadata, and row groups remain untouched.
-        progressReporter.Report(DatasetProgressPhase.WritingColumns, "Copying Parquet data",
+        progressReporter.Report(DatasetProgressPhase.Writing, "Copying Parquet data",
             0, 0, true);
         // FileMode.CreateNew makes the copy fail if the working file already exists rather than
         // appending to or truncating it.
@@ -59,7 +59,7 @@ public class ParquetDatasetImporter : DatasetImporter
             await source.CopyToAsync(target, cancellationToken);
         }
 
-        progressReporter.Report(DatasetProgressPhase.CreatingMetadata, "Updating Parquet metadata",
+        progressReporter.Report(DatasetProgressPhase.Finalizing, "Updating Parquet metadata",
             0, 0, true);
         // The embedded description is rewritten only after the byte copy, so the data pages stay
         // byte-identical and only the footer metadata changes.
@@ -68,7 +68,7 @@ public class ParquetDatasetImporter : DatasetImporter
             cancellationToken);
 
         stagedOutput.Commit();
-        progressReporter.Report(DatasetProgressPhase.Complete, "Import complete",
+        progressReporter.Report(DatasetProgressPhase.Completed, "Import complete",
             frame.RecordCount, frame.RecordCount, true);
 
         return Dataset;
@@ -117,7 +117,7 @@ public class ParquetDatasetImporter : DatasetImporter
                 field.Metadata?.TryGetValue("ARROW:extension:name", out var extensionName) == true &&
                 extensionName == "arrow.uuid")
             {
-                dataType = DataType.GUID;
+                dataType = DataType.Uuid;
             }
             else if (field.DataType is Decimal128Type)
             {
@@ -129,7 +129,7 @@ public class ParquetDatasetImporter : DatasetImporter
             }
             // Any column that maps to no supported type fails the whole import, naming both its
             // position and its name.
-            if (dataType == DataType.Unknown)
+            if (dataType == DataType.None)
                 throw new InvalidDataFileException(
                     $"Parquet column {sourceIndex} ('{field.Name}') uses unsupported type '{field.DataType}'.");
             // Index and OriginalIndex both take the field's position in the file, so columns keep
@@ -138,7 +138,7 @@ public class ParquetDatasetImporter : DatasetImporter
             {
                 Index = sourceIndex,
                 OriginalIndex = sourceIndex,
-                ImportSource = Metadata.ImportSource.ParquetColumn,
+                ImportSource = Metadata.ImportSource.Parquet,
                 DataType = dataType,
                 Nullable = field.IsNullable
             });
@@ -146,7 +146,7 @@ public class ParquetDatasetImporter : DatasetImporter
 
         // For a fresh import missing decimal metadata is created from the Arrow schema, unlike the
         // roundtrip path.
-        ArrowParquet.PopulateOrValidateDecimalMetadata(inspection.ArrowSchema, frame, createMissingMetadata: true);
+        ArrowParquet.PopulateOrValidateDecimalMetadata(inspection.ArrowSchema, frame, populate: true);
         ArrowParquet.ValidateReadSchema(inspection.ArrowSchema, frame);
 
         Dataset = WrapInDataset(frame);
@@ -157,7 +157,7 @@ public class ParquetDatasetImporter : DatasetImporter
     {
         // Single throws unless the stored dataset holds exactly one data frame.
         var frame = dataset.DataFrames.Single();
-        ArrowParquet.PopulateOrValidateDecimalMetadata(inspection.ArrowSchema, frame, createMissingMetadata: false);
+        ArrowParquet.PopulateOrValidateDecimalMetadata(inspection.ArrowSchema, frame, populate: false);
         ArrowParquet.ValidateReadSchema(inspection.ArrowSchema, frame);
         if (inspection.RowCount != frame.RecordCount)
             throw new InvalidDataFileException($"Parquet contains {inspection.RowCount} rows, " +

@@ -105,7 +105,7 @@ public sealed class SasquatchDatasetImporter : DatasetImporter
                 // Unreadable frames get an empty schema, so mapping still produces a frame entity
                 // with no columns.
                 source.Schema = source.CanRead ? source.GetSchema(source.Selected, settings.BatchSize)
-                    : new Schema(Array.Empty<Field>(), null);
+                    : new Schema(System.Array.Empty<Field>(), null);
                 // R and Lotus evidence is captured before MapFrame, because AddProvenance
                 // serializes it.
                 await CaptureRMetadataAsync(source, cancellationToken).ConfigureAwait(false);
@@ -188,7 +188,7 @@ public sealed class SasquatchDatasetImporter : DatasetImporter
                 }
                 break;
             }
-            case DatasetSourceFormat.SasExport:
+            case DatasetSourceFormat.Xport:
             {
                 SasXportReader xportReader = await SasXportReader.OpenAsync(SourceFileName,
                     new SasXportReaderOptions
@@ -228,7 +228,7 @@ public sealed class SasquatchDatasetImporter : DatasetImporter
                 // password-required error instead of a reader format failure.
                 bool encrypted = await IsEncryptedSpssAsync(SourceFileName, token).ConfigureAwait(false);
                 if (encrypted && settings.Password is null)
-                    throw new DatasetPasswordException(DatasetPasswordFailure.PasswordRequired,
+                    throw new DatasetPasswordException(DatasetPasswordFailure.Required,
                         "This SPSS file is encrypted. Enter its password to read it.");
                 using SpssPassword? password = CreateSpssPassword(specifiedEncoding);
                 SpssReader reader;
@@ -260,7 +260,7 @@ public sealed class SasquatchDatasetImporter : DatasetImporter
                 break;
             }
             case DatasetSourceFormat.Stata:
-            case DatasetSourceFormat.StataFrames:
+            case DatasetSourceFormat.StataFrameset:
             {
                 // The calendar key is the file name without its extension, so two calendar files
                 // with the same base name make Add throw.
@@ -387,7 +387,7 @@ public sealed class SasquatchDatasetImporter : DatasetImporter
                 catch (NotSupportedException exception) when (settings.Password is null &&
                     exception.Message.Contains("ncrypted", StringComparison.Ordinal))
                 {
-                    throw new DatasetPasswordException(DatasetPasswordFailure.PasswordRequired,
+                    throw new DatasetPasswordException(DatasetPasswordFailure.Required,
                         "This Lotus file is encrypted. Enter its password to read it.", exception);
                 }
                 catch (InvalidDataException exception) when (settings.Password is not null &&
@@ -409,7 +409,7 @@ public sealed class SasquatchDatasetImporter : DatasetImporter
         // After the readers are open, the password is no longer kept in this importer's settings
         // copy.
         settings.Password = null;
-        progress?.Report(new() { Phase = DatasetProgressPhase.Indexing, Label = "Source metadata indexed",
+        progress?.Report(new() { Phase = DatasetProgressPhase.Inspecting, Label = "Source metadata indexed",
                 Completed = 1, Total = 1 });
     }
 
@@ -492,7 +492,7 @@ public sealed class SasquatchDatasetImporter : DatasetImporter
                 {
                     1 => LevelOfMeasurement.Nominal,
                     2 => LevelOfMeasurement.Ordinal,
-                    3 => LevelOfMeasurement.Scale,
+                    3 => LevelOfMeasurement.Interval,
                     _ => null
                 };
                 if (originalColumn.R?.Classes.Contains("ordered") == true) column.LevelOfMeasurement = LevelOfMeasurement.Ordinal;
@@ -521,13 +521,13 @@ public sealed class SasquatchDatasetImporter : DatasetImporter
         using BoundedProvenanceStream stream = new(settings.MaximumMetadataBytes);
         JsonSerializer.Serialize(stream, new
         {
-            Profile = 1, Source = source.Description.SourceFormat.ToString(),
-            FeatherSchemaJson = source.Feather?.EncodeSchema(settings.MaximumMetadataBytes),
-            TableName = source.Description.Name, Ordinal = ordinal, SourceIdentity = source.Identity,
-            SasquatchVersion = typeof(Sas7bdatReader).Assembly.GetName().Version?.ToString(),
+            Version = 1, Format = source.Description.SourceFormat.ToString(),
+            FeatherSchema = source.Feather?.EncodeSchema(settings.MaximumMetadataBytes),
+            DatasetName = source.Description.Name, Ordinal = ordinal, SourceIdentity = source.Identity,
+            ReaderVersion = typeof(Sas7bdatReader).Assembly.GetName().Version?.ToString(),
             Options = remarkable,
             PhysicalRows = source.Description.PhysicalRowCount, DeletedRows = source.Description.DeletedRowCount,
-            RAttributes = source.RAttributes, source.CatalogResolution,
+            RawRAttributes = source.RAttributes, source.CatalogResolution,
             Sas = source.Description.Sas is { } sas ? new
             {
                 sas.Encoding, Compression = sas.Compression.ToString(), ByteOrder = sas.ByteOrder.ToString(),
@@ -577,7 +577,7 @@ public sealed class SasquatchDatasetImporter : DatasetImporter
                     Variable = item.Variable.Value, Name = item.Name.Value, Contents = item.Contents.Value,
                     RawVariable = item.Variable.Bytes.ToArray(), RawName = item.Name.Bytes.ToArray(), RawContents = item.Contents.Bytes.ToArray()
                 }).ToArray(),
-                ExpansionRecords = stata.ExpansionRecords.Select(item => new { Type = item.Type, RawData = item.Bytes.ToArray() }).ToArray(),
+                Expansions = stata.ExpansionRecords.Select(item => new { Type = item.Type, RawData = item.Bytes.ToArray() }).ToArray(),
                 ValueLabels = stata.ValueLabels.Select(item => new { Name = item.Name.Value, RawData = item.RawBytes.ToArray() }).ToArray()
             } : null,
             Spss = source.Description.Spss is { } spss ? new
@@ -616,15 +616,15 @@ public sealed class SasquatchDatasetImporter : DatasetImporter
                     SourceFormatWidth = metadata.InformatWidth,
                     SourceFormatDecimals = metadata.InformatDecimals
                 } : null,
-                Spss = column.Spss is { } spssColumn ? new
+                SpssFormats = column.Spss is { } spssColumn ? new
                 {
-                    PrintFormat = new { spssColumn.PrintFormat.Type, spssColumn.PrintFormat.Width, spssColumn.PrintFormat.Decimals },
-                    WriteFormat = new { spssColumn.WriteFormat.Type, spssColumn.WriteFormat.Width, spssColumn.WriteFormat.Decimals }
+                    Print = new { spssColumn.PrintFormat.Type, spssColumn.PrintFormat.Width, spssColumn.PrintFormat.Decimals },
+                    Write = new { spssColumn.WriteFormat.Type, spssColumn.WriteFormat.Width, spssColumn.WriteFormat.Decimals }
                 } : null,
-                MissingValues = column.Spss is { } spssMissing ? new
+                SpssMissing = column.Spss is { } spssMissing ? new
                 {
                     RawCode = spssMissing.MissingValues.RawCode,
-                    DiscreteValues = spssMissing.MissingValues.DiscreteValues.Select(MissingEvidence),
+                    Values = spssMissing.MissingValues.DiscreteValues.Select(MissingEvidence),
                     Lower = MissingEvidence(spssMissing.MissingValues.Lower),
                     Upper = MissingEvidence(spssMissing.MissingValues.Upper),
                     spssMissing.MissingValues.LowerUnbounded, spssMissing.MissingValues.UpperUnbounded
@@ -643,8 +643,8 @@ public sealed class SasquatchDatasetImporter : DatasetImporter
     }
 
     private static object? MissingEvidence(SpssValue? value) => value is null ? null :
-        new { Number = value.Number is double number ? BitConverter.DoubleToUInt64Bits(number).ToString("X16", CultureInfo.InvariantCulture) : null,
-            Text = value.Text, RawData = Convert.ToBase64String(value.RawData.Span), value.IsSystemMissing };
+        new { NumberBits = value.Number is double number ? BitConverter.DoubleToUInt64Bits(number).ToString("X16", CultureInfo.InvariantCulture) : null,
+            Text = value.Text, Raw = Convert.ToBase64String(value.RawData.Span), value.IsSystemMissing };
 
     private async Task CaptureRMetadataAsync(Source source, CancellationToken token)
     {
@@ -709,7 +709,7 @@ public sealed class SasquatchDatasetImporter : DatasetImporter
         // SPSS datetime columns label values as strings. Every other column starts out numeric.
         // The notation type is reset to the column's type once the labels are collected.
         ValueLabels valueLabels = new(source.Spss?.StorageKind == SpssStorageKind.Datetime ?
-            DataType.String : DataType.Number) { Name = source.Name };
+            DataType.String : DataType.Double) { Name = source.Name };
 
         if (source.Sas?.ValueLabels is { Status: SasValueLabelResolutionStatus.Resolved } sasLabels)
         {
@@ -806,7 +806,7 @@ public sealed class SasquatchDatasetImporter : DatasetImporter
                             ((int)bits).ToString(invariant)),
                         StataStorageType.Float => (MissingValueCode.FromFloat32Bits((uint)bits), DataType.Float,
                             BitConverter.UInt32BitsToSingle((uint)bits).ToString("R", invariant)),
-                        _ => (MissingValueCode.FromFloat64Bits(bits), DataType.Number,
+                        _ => (MissingValueCode.FromFloat64Bits(bits), DataType.Double,
                             BitConverter.UInt64BitsToDouble(bits).ToString("R", invariant))
                     };
                     value.NotationType = notationType;
@@ -964,8 +964,8 @@ public sealed class SasquatchDatasetImporter : DatasetImporter
         {
             Value = JsonSerializer.Serialize(new
             {
-                DataKind = code.Kind.ToString(), NativeBitsHex = code.Bits.ToString("X16", CultureInfo.InvariantCulture),
-                Text = code.Text, RawData = Convert.ToBase64String(code.Bytes.Span), label.Notation
+                Kind = code.Kind.ToString(), Bits = code.Bits.ToString("X16", CultureInfo.InvariantCulture),
+                Text = code.Text, Raw = Convert.ToBase64String(code.Bytes.Span), OriginalNotation = label.Notation
             })
         });
     }
@@ -975,7 +975,7 @@ public sealed class SasquatchDatasetImporter : DatasetImporter
         // Leap-second values cannot be expressed through TimeSpan or DateTime ticks, so they are
         // refused rather than shifted.
         if (value.IsLeapSecond) throw new NotSupportedException("Leap-second labels require a native numeric view.");
-        label.NotationType = value.IsDuration ? DataType.Duration : value.IsDate ? DataType.Date : DataType.DateOrTime;
+        label.NotationType = value.IsDuration ? DataType.TimeSpan : value.IsDate ? DataType.DateOnly : DataType.DateTime;
         // Microseconds are multiplied by 10 to get .NET ticks (100 ns). checked makes out-of-range
         // values throw OverflowException, which CreateSasValueLabel treats as an unrepresentable
         // label. Dates are written as yyyy-MM-dd, other times as round-trip "O" with unspecified
@@ -1010,7 +1010,7 @@ public sealed class SasquatchDatasetImporter : DatasetImporter
             ArrowRecordBatchLease batch = source.Feather is null ? NormalizeBatch(read, source) :
                 FeatherDocumentImport.NormalizeBatch(read, source.OutputSchema!);
             await output.WriteAsync(batch, cancellationToken).ConfigureAwait(false);
-            reporter.Report(DatasetProgressPhase.Importing, "Importing data", rows,
+            reporter.Report(DatasetProgressPhase.Reading, "Importing data", rows,
                 source.Description.LogicalRowCount);
         }
         // The record count is replaced with the number of rows actually read, which can differ
@@ -1018,7 +1018,7 @@ public sealed class SasquatchDatasetImporter : DatasetImporter
         frame.RecordCount = rows;
         reporter.Report(DatasetProgressPhase.Finalizing, "Finalizing Parquet", 0, 0, true);
         await output.CompleteAsync(GetDataDocForEmbedding, cancellationToken,
-            () => reporter.Report(DatasetProgressPhase.Complete, "Import complete", rows, rows, true)).ConfigureAwait(false);
+            () => reporter.Report(DatasetProgressPhase.Completed, "Import complete", rows, rows, true)).ConfigureAwait(false);
         return Dataset;
     }
 
@@ -1100,13 +1100,13 @@ public sealed class SasquatchDatasetImporter : DatasetImporter
     private static bool CanImport(DataFrameColumnDescription column) =>
         column.R?.ReadIssue is null && column.Lotus?.TableReadIssue is null &&
         ((column.ArrowType is DictionaryType dictionary && dictionary.IndexType is Int32Type &&
-          (dictionary.ValueType is StringType or BinaryType)) || GetDataType(column.ArrowType) != DataType.Unknown);
+          (dictionary.ValueType is StringType or BinaryType)) || GetDataType(column.ArrowType) != DataType.None);
 
     internal static DataType GetDataType(IArrowType type) => type switch
     {
-        DoubleType => DataType.Number,
+        DoubleType => DataType.Double,
         FloatType => DataType.Float,
-        HalfFloatType => DataType.HalfFloat,
+        HalfFloatType => DataType.Half,
         Int8Type => DataType.Int8,
         Int16Type => DataType.Int16,
         Int32Type => DataType.Int32,
@@ -1116,15 +1116,15 @@ public sealed class SasquatchDatasetImporter : DatasetImporter
         UInt32Type => DataType.UInt32,
         UInt64Type => DataType.UInt64,
         StringType or NullType => DataType.String,
-        BinaryType => DataType.Binary,
+        BinaryType => DataType.ByteArray,
         BooleanType => DataType.Boolean,
-        Date32Type => DataType.Date,
-        TimestampType { Unit: TimeUnit.Nanosecond } => DataType.DateTime,
-        TimestampType => DataType.DateOrTime,
-        DurationType { Unit: TimeUnit.Nanosecond } or Time64Type { Unit: TimeUnit.Nanosecond } => DataType.Time,
-        DurationType or Time64Type or Time32Type => DataType.Duration,
+        Date32Type => DataType.DateOnly,
+        TimestampType { Unit: TimeUnit.Nanosecond } => DataType.DateTime96,
+        TimestampType => DataType.DateTime,
+        DurationType { Unit: TimeUnit.Nanosecond } or Time64Type { Unit: TimeUnit.Nanosecond } => DataType.TimeSpan64,
+        DurationType or Time64Type or Time32Type => DataType.TimeSpan,
         Decimal128Type { Precision: <= 29, Scale: >= 0 and <= 28, } => DataType.Decimal,
-        _ => DataType.Unknown
+        _ => DataType.None
     };
 
     private void ReportEncodingScope(Encoding encoding)
@@ -1136,7 +1136,7 @@ public sealed class SasquatchDatasetImporter : DatasetImporter
         string? scope = settings.Format switch
         {
             DatasetSourceFormat.Sas => prefix + " A SAS data set declares its encoding in its header.",
-            DatasetSourceFormat.Stata or DatasetSourceFormat.StataFrames
+            DatasetSourceFormat.Stata or DatasetSourceFormat.StataFrameset
                 when description?.Stata is { Release: >= 118 } stata => prefix +
                 $" Stata release {stata.Release} files are UTF-8 by definition; " +
                 "the option is for files written before Stata 14.",

@@ -12,7 +12,7 @@ internal sealed class TimestampColumnBuilder : SequentialColumnBuilder<DateTime>
     internal TimestampColumnBuilder(int capacity, bool defaultNull, TimeUnit unit)
     {
         this.unit = unit;
-        var type = new TimestampType(unit);
+        var type = new TimestampType(unit, (string?)null);
         this.inner = new FixedWidthColumnBuilder<long>(capacity, defaultNull,
             (values, validity, length, nullCount) =>
                 new TimestampArray(type, values, validity, length, nullCount, 0));

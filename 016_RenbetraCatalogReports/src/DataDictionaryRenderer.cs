@@ -447,7 +447,7 @@ public static class DataDictionaryRenderer
             {
                 registry.Append(
                     $"[#box(fill: white, stroke: 0.5pt + {t.RuleColor}, radius: 6pt, inset: (x: 22pt, y: 16pt))" +
-                    $"[#align(center)[{TypstWriter.Mono(t, value, 26, color: t.InkColor, weight: 500)} #v(4pt) #text(size: 10pt, fill: {t.MutedColor})[#upper[{TypstWriter.Escape(label)}]]]]], ");
+                    $"[#align(center)[{TypstWriter.Mono(t, value, 26, fill: t.InkColor, weight: 500)} #v(4pt) #text(size: 10pt, fill: {t.MutedColor})[#upper[{TypstWriter.Escape(label)}]]]]], ");
             }
 
             return $"#grid(columns: ({columns}), column-gutter: 14pt, {registry})";
@@ -457,7 +457,7 @@ public static class DataDictionaryRenderer
         foreach (var (value, label) in tiles)
         {
             report.Append(
-                $"[#align(center)[{TypstWriter.Mono(t, value, 30, color: t.InkColor)} #v(4pt) #text(font: \"{t.MonoFont}\", size: 10pt, fill: {t.MutedColor})[#upper[{TypstWriter.Escape(label)}]]]], ");
+                $"[#align(center)[{TypstWriter.Mono(t, value, 30, fill: t.InkColor)} #v(4pt) #text(font: \"{t.MonoFont}\", size: 10pt, fill: {t.MutedColor})[#upper[{TypstWriter.Escape(label)}]]]], ");
         }
 
         return $"#grid(columns: ({columns}), column-gutter: 56pt, {report})";

@@ -1,6 +1,7 @@
 using System.Linq;
 using System.Threading.Tasks;
 using Apache.Arrow;
+using Array = System.Array;
 using Apache.Arrow.Compression;
 using Apache.Arrow.Ipc;
 using Renbetra.Sasquatch.Internal;

@@ -97,3 +97,30 @@ public sealed class LotusWorksheetDescription
     /// </summary>
     public LotusWorksheetMetadata Lotus => DataFrame.Lotus!;
 }
+/// <summary>Everything a Lotus reader found: its streams, worksheets, records, metadata and diagnostics.</summary>
+public sealed class LotusWorkbookDescription
+{
+    internal LotusWorkbookDescription(IEnumerable<LotusStreamDescription> streams, IEnumerable<LotusWorksheetDescription> worksheets,
+        LotusRecordDescription[] records, IEnumerable<LotusMetadataItem> items, IEnumerable<LotusDiagnostic> diagnostics,
+        bool encrypted, string encodingPolicy, IEnumerable<LotusObjectDescription> objects)
+    {
+        Streams = Array.AsReadOnly(streams.ToArray());
+        Worksheets = Array.AsReadOnly(worksheets.ToArray());
+        Records = Array.AsReadOnly(records);
+        Items = Array.AsReadOnly(items.ToArray());
+        Diagnostics = Array.AsReadOnly(diagnostics.ToArray());
+        IsEncrypted = encrypted;
+        EncodingPolicy = encodingPolicy;
+        Objects = Array.AsReadOnly(objects.ToArray());
+    }
+    public IReadOnlyList<LotusStreamDescription> Streams { get; }
+    public IReadOnlyList<LotusWorksheetDescription> Worksheets { get; }
+    public IReadOnlyList<LotusRecordDescription> Records { get; }
+    public IReadOnlyList<LotusMetadataItem> Items { get; }
+    public IReadOnlyList<LotusDiagnostic> Diagnostics { get; }
+    /// <summary>Whether any stream was decrypted with a password.</summary>
+    public bool IsEncrypted { get; }
+    /// <summary>How text was decoded.</summary>
+    public string EncodingPolicy { get; }
+    public IReadOnlyList<LotusObjectDescription> Objects { get; }
+}

@@ -18,11 +18,6 @@ public record InterchangeWriterLimits
 {
     public WriterResourceOptions? Resources { get; init; }
 
-    /// <summary>
-    /// Returns a copy via with, leaving this instance unchanged.
-    /// </summary>
-    internal InterchangeWriterLimits WithResources(WriterResourceOptions resources)
-        => this with { Resources = resources };
 
     /// <summary>
     /// Falls back to WriterResourceOptions.Default whenever Resources is null, so readers never see
@@ -35,6 +30,15 @@ public record InterchangeWriterLimits
     /// needed because the value exceeds int range.
     /// </summary>
     public long MaximumOutputBytes { get; init; } = 64L * 1024 * 1024 * 1024;
+}
+
+internal static class InterchangeWriterLimitsExtensions
+{
+    /// <summary>
+    /// Returns a copy via with, leaving the options unchanged; the copy keeps the options' own type.
+    /// </summary>
+    internal static T WithResources<T>(this T limits, WriterResourceOptions resources) where T : InterchangeWriterLimits
+        => (T)((InterchangeWriterLimits)limits with { Resources = resources });
 }
 
 public sealed record CsvWriterOptions : InterchangeWriterLimits

@@ -113,7 +113,7 @@ public sealed class SpssColumnMetadata
     internal SpssColumnMetadata(Renbetra.Sasquatch.Internal.SpssColumn column, SpssNumericTypeEvidence evidence)
     {
         // Width 0 marks numeric storage, and any positive width marks a string.
-        StorageKind = column.Width == 0 ? SpssStorageKind.Number : SpssStorageKind.String;
+        StorageKind = column.Width == 0 ? SpssStorageKind.Numeric : SpssStorageKind.String;
         ShortName = column.ShortName;
         StorageWidth = column.Width;
         DictionarySlot = column.Slot;

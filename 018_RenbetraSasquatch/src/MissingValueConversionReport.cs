@@ -9,7 +9,7 @@ namespace Renbetra.Sasquatch;
 public sealed record MissingValueConversionIssue(
     string Code,
     string Message,
-    int PrimaryFieldIndex);
+    int PrimaryFieldIndex = -1);
 
 public sealed class MissingValueColumnReport
 {

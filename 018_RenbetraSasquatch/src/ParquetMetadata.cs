@@ -1,6 +1,7 @@
 using System.IO;
 
 using Renbetra.Sasquatch.Internal;
+using ParquetWire = Renbetra.Sasquatch.Internal.ParquetWire;
 
 namespace Renbetra.Sasquatch;
 

@@ -5,6 +5,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Apache.Arrow;
 using Renbetra.Sasquatch.Internal;
+using ParquetWire = Renbetra.Sasquatch.Internal.ParquetWire;
 using ParquetSharp.Arrow;
 
 namespace Renbetra.Sasquatch;
@@ -64,7 +65,7 @@ public static class ParquetInspector
         ParquetMetadataOptions? options = null,
         CancellationToken cancellationToken = default)
     {
-        ParquetFooter.ValidateStream(source, requireWrite: false);
+        ParquetFooter.ValidateStream(source, requireWritable: false);
         options ??= new ParquetMetadataOptions();
         int limit = options.Validate();
         // The caller's position is put back in finally, even on failure, so the same stream can be

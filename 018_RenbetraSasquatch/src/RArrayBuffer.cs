@@ -472,7 +472,7 @@ internal sealed class RArrayBuffer
                 using var values = _integers!.Build(allocator);
                 // Retain shares the value and null buffers with the new typed array, so disposing
                 // the temporary Int32 array leaves them alive.
-                return new Date32Array(values.ValueBuffer.Retain(), values.NullBitmapBuffer.Retain(), values.Length, values.NullCount);
+                return new Date32Array(values.ValueBuffer.Retain(), values.NullBitmapBuffer.Retain(), values.Length, values.NullCount, 0);
             }
             case ArrowTypeId.Timestamp:
             case ArrowTypeId.Duration:
@@ -480,10 +480,10 @@ internal sealed class RArrayBuffer
                 using var values = _longs!.Build(allocator);
                 if (_type is TimestampType timestamp)
                     return new TimestampArray(timestamp, values.ValueBuffer.Retain(), values.NullBitmapBuffer.Retain(),
-                        values.Length, values.NullCount);
+                        values.Length, values.NullCount, 0);
                 var duration = (DurationType)_type;
                 return new DurationArray(duration, values.ValueBuffer.Retain(), values.NullBitmapBuffer.Retain(),
-                    values.Length, values.NullCount);
+                    values.Length, values.NullCount, 0);
             }
             case ArrowTypeId.Dictionary:
             {

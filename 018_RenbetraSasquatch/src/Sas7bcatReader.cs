@@ -5,13 +5,13 @@ namespace Renbetra.Sasquatch;
 /// <summary>Describes the complete established phase of a SAS7BCAT metadata scan.</summary>
 public readonly record struct Sas7bcatProgress(
     Sas7bcatProgressPhase Phase,
-    int PassNumber,
-    int PassCount,
-    long PagesProcessed,
+    int ProgressStage,
+    int ProgressStageCount,
+    long PagesRead,
     long TotalPages,
-    long EntriesProcessed,
-    long TotalEntries,
-    long BytesProcessed,
+    long ItemsRead,
+    long TotalItems,
+    long BytesRead,
     long TotalBytes);
 
 /// <summary>Opens SAS7BCAT files and exposes their one-pass metadata model without materializing values.</summary>

@@ -276,12 +276,12 @@ internal sealed class Sas7bdatArrowStream : IArrowArrayStream
             Sas7bdatProgressPhase.ReadingRecordBatches,
             1,
             1,
-            completedPages: 0,
-            totalPages: _dataset.Header.PageCount,
-            completedRows: 0,
-            totalRows: TotalRows,
-            completedBytes: 0,
-            totalBytes: _dataset.Header.FileLength));
+            0,
+            _dataset.Header.PageCount,
+            0,
+            TotalRows,
+            0,
+            _dataset.Header.FileLength));
     }
 
     private void MaybeReportIntermediate(SasRowCursor cursor)
@@ -330,12 +330,12 @@ internal sealed class Sas7bdatArrowStream : IArrowArrayStream
                 Sas7bdatProgressPhase.ReadingRecordBatches,
                 1,
                 1,
-                completedPages: _dataset.Header.PageCount,
-                totalPages: _dataset.Header.PageCount,
-                completedRows: TotalRows,
-                totalRows: TotalRows,
-                completedBytes: _dataset.Header.FileLength,
-                totalBytes: _dataset.Header.FileLength));
+                _dataset.Header.PageCount,
+                _dataset.Header.PageCount,
+                TotalRows,
+                TotalRows,
+                _dataset.Header.FileLength,
+                _dataset.Header.FileLength));
             ThrowIfDisposed();
         }
 

@@ -7,13 +7,13 @@ namespace Renbetra.Sasquatch;
 /// <param name="Message">A message for human inspection. This may include the <paramref name="Code"/>.</param>
 /// <param name="Offset">An optional byte offset.</param>
 /// <param name="PageNumber">An optional zero-based logical catalog page number.</param>
-/// <param name="Position">An optional zero-based page position at which the diagnostic occurred.</param>
+/// <param name="BlockPosition">An optional zero-based page position at which the diagnostic occurred.</param>
 public sealed record Sas7bcatDiagnostic(
     string Code,
     string Message,
     long? Offset = null,
     long? PageNumber = null,
-    int? Position = null);
+    int? BlockPosition = null);
 
 /// <summary>A source-level description of a complete sas7bcat catalog.</summary>
 public sealed class Sas7bcatDescription

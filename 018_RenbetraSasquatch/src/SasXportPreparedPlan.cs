@@ -1,4 +1,5 @@
 using Apache.Arrow;
+using Array = System.Array;
 using Renbetra.Sasquatch.Internal;
 
 namespace Renbetra.Sasquatch;

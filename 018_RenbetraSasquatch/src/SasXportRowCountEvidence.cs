@@ -102,7 +102,7 @@ public sealed class SasXportRowCountEvidence {
     /// as exact, even when several candidates exist.
     /// </summary>
     public bool IsExact {
-        get => Source != SasXportRowCountSource.AmbiguousPolicy;
+        get => Source != SasXportRowCountSource.AmbiguousByPolicy;
     }
 
     public bool IsAmbiguous {

@@ -1,5 +1,6 @@
 using System.Buffers;
 using Apache.Arrow;
+using Array = System.Array;
 using Apache.Arrow.Ipc;
 using Renbetra.Sasquatch.Internal;
 using System.Diagnostics;
@@ -328,7 +329,7 @@ public static class SpssWriter
         PreparedWriterInput input, SpssWriterOptions options = null, IProgress<WriterPreparationProgress> progress = null,
         CancellationToken cancellationToken = default)
     => WriterPlanPreparation.PrepareAsync(
-        input, WriterMissingTarget.Spss, options ?? new(), progress, cancellationToken, allowTransforms: true);
+        input, WriterMissingTarget.Spss, options ?? new(), progress, cancellationToken, validateTarget: true);
 
     /// <summary>Writes a path from a prepared input and its complete plan.</summary>
     public static async ValueTask<SpssWriteResult> WriteAsync(
@@ -381,7 +382,7 @@ public static class SpssWriter
             return path is not null ? await PathAsync(path,metadata,single,batches,options,progress,token).ConfigureAwait(false)
                 : await StreamAsync(destination,metadata,single,batches,options,progress,token).ConfigureAwait(false);
         if(destination is not null && !destination.CanWrite) throw new ArgumentException("The destination must be writable.",nameof(destination));
-        var (preparationProgress,writingProgress)=WriterPreparationProgressAdapters.ForSpss(progress,batches:batches is not null,writes:false);
+        var (preparationProgress,writingProgress)=WriterPreparationProgressAdapters.ForSpss(progress,capture:batches is not null,validate:false);
         // A single batch is already in memory, so discovery can scan it directly without preparing
         // a replayable input.
         if(single is not null)
@@ -402,7 +403,7 @@ public static class SpssWriter
             metadata,batches,options.Limits,preparationProgress,token).ConfigureAwait(false);
         PreparedWriterPlan preparedPlan=await WriterPlanPreparation.PrepareAsync(
             preparedInput,WriterMissingTarget.Spss,options,preparationProgress,token,
-            allowTransforms:false).ConfigureAwait(false);
+            validateTarget:false).ConfigureAwait(false);
         return path is not null ? await WriteAsync(path,preparedInput,preparedPlan,writingProgress,token).ConfigureAwait(false)
             : await WriteAsync(destination,preparedInput,preparedPlan,writingProgress,token).ConfigureAwait(false);
     }
@@ -441,7 +442,7 @@ public static class SpssWriter
     }
 
     static SpssWriterOptions WithMissingColumns(SpssWriterOptions source, IReadOnlyDictionary<int,int> pairs) => new()
-    { OutputFormat=source.OutputFormat, CompressionLevel=source.CompressionLevel,
+    { Format=source.Format, Compression=source.Compression, CompressionLevel=source.CompressionLevel,
         PorUnsupportedCharacters=source.PorUnsupportedCharacters, TextEncoding=source.TextEncoding,
         Definition=source.Definition, NativeMissingCodes=source.NativeMissingCodes, ConversionPlan=source.ConversionPlan,
         SharedBudget=source.SharedBudget, UnsupportedMetadata=source.UnsupportedMetadata,

@@ -65,7 +65,7 @@ internal sealed class StataArrowStream : IArrowArrayStream
       // A system-missing cell from an alias has no stored bits, so it gets the canonical bit
       // pattern for its release and storage type.
       if(system) bits=StataMissingValue.SystemBits(release,storage);
-      if(_plan.Options.Mode==StataMissingValueMode.Raw){primary.AppendBits(bits);return;}
+      if(_plan.Options.Mode==StataValueMode.Raw){primary.AppendBits(bits);return;}
       var decoded=StataMissingValue.Classify(release,storage,bits);
       if(decoded.Kind!=StataMissingKind.None)
       {
@@ -93,7 +93,7 @@ internal sealed class StataArrowStream : IArrowArrayStream
     {
       // Empty or system-missing text becomes null unless Raw mode is on. Each value adds 5 bytes
       // of overhead to the budget estimate.
-      if(_plan.Options.Mode!=StataMissingValueMode.Raw&&(system||bytes.Length==0)){buffer.AppendNull();return 5;}
+      if(_plan.Options.Mode!=StataValueMode.Raw&&(system||bytes.Length==0)){buffer.AppendNull();return 5;}
       if(type.TypeId==ArrowTypeId.Binary){buffer.AppendBytes(bytes);return checked(bytes.Length+5);}
       // UTF-8 text is only validated, then its bytes are copied unchanged. Other encodings are
       // decoded and re-encoded as UTF-8.

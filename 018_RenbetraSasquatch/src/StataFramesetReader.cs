@@ -10,6 +10,7 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using Apache.Arrow;
+using Array = System.Array;
 using Apache.Arrow.Ipc;
 using Renbetra.Sasquatch.Internal;
 using ICSharpCode.SharpZipLib.Checksum;

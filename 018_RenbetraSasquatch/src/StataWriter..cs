@@ -1,6 +1,7 @@
 using System.Buffers;
 using System.Buffers.Binary;
 using Apache.Arrow;
+using Array = System.Array;
 using Apache.Arrow.Ipc;
 using Apache.Arrow.Types;
 using Renbetra.Sasquatch.Internal;
@@ -350,10 +351,8 @@ public static class StataWriter
         for (int c = 0; c < batch.ColumnCount; c++)
         {
             Field expected = plan.Schema.GetFieldByIndex(c), actual = batch.Schema.GetFieldByIndex(c);
-            // Large-offset Utf8/Binary fields may differ only in offset width
-            // from the planned Utf8/Binary fields; every other type and
-            // nullability contract must match exactly.
-            if (!WriterSchemaValidation.SameField(expected, actual, allowLargeOffsetTypes: true))
+            // Every type and nullability contract must match exactly.
+            if (!WriterSchemaValidation.SameField(expected, actual))
                 throw new ArgumentException("Arrow batch fields change within the input stream.");
         }
     }
@@ -369,7 +368,7 @@ public static class StataWriter
     /// <summary>Builds a reusable disposition before opening a path destination.</summary>
     public static ValueTask<PreparedWriterPlan> PrepareAsync(PreparedWriterInput input, StataWriterOptions? options = null, IProgress<WriterPreparationProgress>? progress = null, CancellationToken cancellationToken = default)
     {
-        return WriterPlanPreparation.PrepareAsync(input, WriterMissingTarget.Stata, options ?? new StataWriterOptions(), progress, cancellationToken, strictExplicitFilter: true);
+        return WriterPlanPreparation.PrepareAsync(input, WriterMissingTarget.Stata, options ?? new StataWriterOptions(), progress, cancellationToken, validateTarget: true);
     }
     /// <summary>Replays rows already captured by <see cref="PrepareAsync"/>.</summary>
     public static async ValueTask<StataWriteResult> WriteAsync(string path, PreparedWriterInput input, PreparedWriterPlan plan, IProgress<StataProgress>? progress = null, CancellationToken cancellationToken = default)
@@ -452,7 +451,7 @@ public static class StataWriter
                 .DiscoverAsync(metadata, inputSchema, single, null,
                     WriterMissingTarget.Stata, options, automaticBudget,
                     preparation, options.Limits.MaximumRowBytes, token,
-                    strictExplicitFilter: false, observeNumericRange: numericRanges)
+                    collectRepresentationIssues: false, numericRanges: numericRanges)
                 .ConfigureAwait(false);
             // Discovery found missing values that cannot be represented, so the call stops before
             // any output is created.
@@ -474,13 +473,13 @@ public static class StataWriter
             preparation, token).ConfigureAwait(false);
         PreparedWriterPlan plan = await WriterPlanPreparation.PrepareAsync(input,
             WriterMissingTarget.Stata, options,
-            preparation, token, strictExplicitFilter: false).ConfigureAwait(false);
+            preparation, token, validateTarget: false).ConfigureAwait(false);
         return path != null
             ? await WriteAsync(path, input, plan, progress, token).ConfigureAwait(false)
             : await WriteAsync(destination!, input, plan, progress, token).ConfigureAwait(false);
     }
     private static StataWriterOptions WithMissingColumns(StataWriterOptions source, IReadOnlyDictionary<int, int> pairs) =>
-        new()
+        new StataWriterOptions()
         {
             InputMode = source.InputMode,
             Release = source.Release,

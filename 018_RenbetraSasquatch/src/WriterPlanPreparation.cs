@@ -4,6 +4,7 @@ using System.Buffers;
 using System.Runtime.CompilerServices;
 using System.Text;
 using Apache.Arrow;
+using Array = System.Array;
 using Apache.Arrow.Types;
 using Renbetra.Sasquatch.Internal;
 
@@ -70,7 +71,7 @@ internal static class WriterPlanPreparation
             };
             WriterMissingBinding[] bindings = WriterMissingBindings.Resolve(
                 input.Metadata, input.Schema, Options(options), pairs);
-            var columns = new WriterMissingColumnPlan[bindings.Length];
+            var failedColumns = new WriterMissingColumnPlan[bindings.Length];
             for (int index = 0; index < bindings.Length; index++)
             {
                 WriterMissingBinding binding = bindings[index];
@@ -82,14 +83,14 @@ internal static class WriterPlanPreparation
                     true,
                     false,
                     Array.Empty<MissingValueMapping>());
-                columns[index] = new WriterMissingColumnPlan(binding, report, null, false, false);
+                failedColumns[index] = new WriterMissingColumnPlan(binding, report, null, false, false);
             }
 
             plan = new WriterMissingPlan(
-                columns,
+                failedColumns,
                 new MissingValueConversionReport(
                     target,
-                    columns.Select(static column => column.Report).ToArray(),
+                    failedColumns.Select(static column => column.Report).ToArray(),
                     [
                         new MissingValueConversionIssue(
                             "TargetRepresentation",
@@ -284,7 +285,8 @@ internal static class WriterPlanPreparation
             new MissingValueConversionReport(
                 plan.Report.Target,
                 [.. plan.Report.Columns],
-                issues));
+                issues,
+                false));
     }
 
     /// <summary>

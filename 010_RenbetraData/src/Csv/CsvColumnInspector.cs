@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO.Hashing;
 using System.Runtime.InteropServices;
 
@@ -270,7 +271,7 @@ public sealed partial class CsvColumnInspector
     /// <returns>A conservative per-column storage plan.</returns>
     public CsvColumnPlan Finish()
     {
-        return CsvColumnPlan.Create(GetEvidence(), CsvColumnKind.String, options);
+        return CsvColumnPlan.Create(GetEvidence(), CsvColumnKind.Auto, options);
     }
 
     private void TrackDistinct(string value)
@@ -371,6 +372,61 @@ public sealed partial class CsvColumnInspector
         private bool strictlyIncreasing = true;
         private int maximumIntegerDigits;
         private int maximumScale;
+
+        /// <summary>
+        /// Folds one value into the evidence of this decimal style; false when the value is not a
+        /// number in this style.
+        /// </summary>
+        public bool Update(string value, out CsvNumberShape shape)
+        {
+            shape = default;
+            if (value.Length > CsvNumberParser.MaximumLength)
+            {
+                return false;
+            }
+
+            Span<char> buffer = stackalloc char[value.Length + 1];
+            if (!CsvNumberParser.TryNormalize(value.AsSpan(), decimalStyle, buffer, out ReadOnlySpan<char> invariant, out shape))
+            {
+                return false;
+            }
+
+            numberParsed++;
+            hasLeadingZero |= shape.HasLeadingZero;
+            groupSeparatorSeen |= shape.HasGroupSeparator;
+            maximumIntegerDigits = Math.Max(maximumIntegerDigits, shape.IntegerDigits);
+            maximumScale = Math.Max(maximumScale, shape.Scale);
+            // System.Decimal holds 28 to 29 significant digits and no exponent notation.
+            if (shape.HasExponent || shape.Scale > 28 || shape.IntegerDigits + shape.Scale > 29)
+            {
+                decimalShapeValid = false;
+            }
+
+            if (double.TryParse(invariant, NumberStyles.Float, CultureInfo.InvariantCulture, out double number) &&
+                double.IsFinite(number))
+            {
+                doubleParsed++;
+            }
+
+            if (shape.IsInteger &&
+                Int128.TryParse(invariant, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out Int128 integer))
+            {
+                minimum = integerParsed == 0 ? integer : Int128.Min(minimum, integer);
+                maximum = integerParsed == 0 ? integer : Int128.Max(maximum, integer);
+                integerParsed++;
+                if (previous is { } last && integer <= last)
+                {
+                    strictlyIncreasing = false;
+                }
+                previous = integer;
+            }
+            else
+            {
+                strictlyIncreasing = false;
+            }
+
+            return true;
+        }
 
         public CsvNumericEvidence ToEvidence() => new(
             decimalStyle,

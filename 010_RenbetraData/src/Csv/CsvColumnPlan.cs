@@ -1,5 +1,4 @@
 using Renbetra.Catalog.Domain;
-using Renbetra.Data.Io;
 using Renbetra.Data.Metadata;
 using Renbetra.Data.Metadata.Model;
 
@@ -87,7 +86,7 @@ public sealed class CsvColumnPlan
 
     /// <summary>
     /// Creates the plan for one column. <paramref name="requested"/> is
-    /// <see cref="CsvColumnKind.Unknown"/> for automatic detection; any other
+    /// <see cref="CsvColumnKind.Auto"/> for automatic detection; any other
     /// kind is accepted when the evidence supports it and rejected with an
     /// explanation when it does not.
     /// </summary>
@@ -99,7 +98,7 @@ public sealed class CsvColumnPlan
         var plan = new CsvColumnPlan(evidence, options);
         switch (requested)
         {
-            case CsvColumnKind.Unknown:
+            case CsvColumnKind.Auto:
                 plan.Detect(options);
                 break;
             case CsvColumnKind.Text:
@@ -111,10 +110,10 @@ public sealed class CsvColumnPlan
             case CsvColumnKind.Number:
                 plan.BecomeNumber(options, explicitChoice: true);
                 break;
-            case CsvColumnKind.DateTime:
+            case CsvColumnKind.Date:
                 plan.BecomeDate();
                 break;
-            case CsvColumnKind.BooleanCodes:
+            case CsvColumnKind.Boolean:
                 plan.BecomeBoolean();
                 break;
             case CsvColumnKind.Categorical:
@@ -138,7 +137,7 @@ public sealed class CsvColumnPlan
     {
         ArgumentNullException.ThrowIfNull(evidence);
 
-        List<CsvColumnKind> kinds = [CsvColumnKind.Unknown, CsvColumnKind.Text];
+        List<CsvColumnKind> kinds = [CsvColumnKind.Auto, CsvColumnKind.Text];
         if (evidence.Point.IntegerParsedCount > 0 || evidence.Comma.IntegerParsedCount > 0)
         {
             kinds.Add(CsvColumnKind.Integer);
@@ -151,12 +150,12 @@ public sealed class CsvColumnPlan
 
         if (evidence.DateSurvivors.Count > 0)
         {
-            kinds.Add(CsvColumnKind.DateTime);
+            kinds.Add(CsvColumnKind.Date);
         }
 
         if (evidence.BooleanAlive)
         {
-            kinds.Add(CsvColumnKind.BooleanCodes);
+            kinds.Add(CsvColumnKind.Boolean);
         }
 
         if (!evidence.DistinctCapped && evidence.DistinctCount > 0)
@@ -182,8 +181,8 @@ public sealed class CsvColumnPlan
             CsvColumnKind.Text => dataType == DataType.String,
             CsvColumnKind.Integer => IsIntegerType(dataType),
             CsvColumnKind.Number => dataType is DataType.Double or (>= DataType.Decimal and < DataType.String),
-            CsvColumnKind.DateTime => dataType is >= DataType.DateTime and <= DataType.Date,
-            CsvColumnKind.BooleanCodes or CsvColumnKind.Categorical => dataType == DataType.Integer,
+            CsvColumnKind.Date => dataType is >= DataType.DateTime and <= DataType.DateOnly,
+            CsvColumnKind.Boolean or CsvColumnKind.Categorical => dataType == DataType.Int32,
             CsvColumnKind.Identifier => dataType == StorageType || (IsIntegerType(StorageType) && IsIntegerType(dataType)),
             _ => false,
         };
@@ -257,12 +256,12 @@ public sealed class CsvColumnPlan
 
         if (Categories is not null && CategoryLabels is not null && CategoryCodes is not null)
         {
-            ValueLabels set = new(DataType.Integer) { Name = column.Name };
+            ValueLabels set = new(DataType.Int32) { Name = column.Name };
             for (int index = 0; index < Categories.Count; index++)
             {
                 // The code comes from CategoryCodes, not from the position, because coded integers
                 // keep their own numbers instead of running from 1.
-                ValueLabel label = new(DataType.Integer) { IntValue = CategoryCodes[Categories[index]] };
+                ValueLabel label = new(DataType.Int32) { IntValue = CategoryCodes[Categories[index]] };
                 label.Label ??= [];
                 label.Label[language] = CategoryLabels[index];
                 set.Values.Add(label);
@@ -320,13 +319,13 @@ public sealed class CsvColumnPlan
                 ? (FormatDescription?.StartsWith("Currency", StringComparison.Ordinal) == true ? "Currency amounts" : "Numbers")
                   + $", stored as exact decimals with {DecimalScale} decimal places."
                 : "Numbers, stored as doubles.",
-            CsvColumnKind.DateTime => TemporalKind switch
+            CsvColumnKind.Date => TemporalKind switch
             {
                 CsvTemporalKind.DateTime => $"Dates and times, read with the format {DateFormat}.",
                 CsvTemporalKind.Time => $"Times of day, read with the format {DateFormat}.",
                 _ => $"Dates, read with the format {DateFormat}.",
             },
-            CsvColumnKind.BooleanCodes => $"Coded 0 = {CategoryLabels?[0]} and 1 = {CategoryLabels?[1]}, with a value label for each.",
+            CsvColumnKind.Boolean => $"Coded 0 = {CategoryLabels?[0]} and 1 = {CategoryLabels?[1]}, with a value label for each.",
             CsvColumnKind.Categorical => Categories is null
                 ? "Integer codes, marked nominal, without value labels."
                 : FormatDescription?.EndsWith("the numbers as codes", StringComparison.Ordinal) == true
@@ -397,13 +396,13 @@ public sealed class CsvColumnPlan
 
         // The pattern is parsed as (Categories is not null && Kind is BooleanCodes) or Kind is
         // Categorical, because `or` binds tighter than &&.
-        if (Categories is not null && Kind is CsvColumnKind.BooleanCodes or CsvColumnKind.Categorical)
+        if (Categories is not null && Kind is CsvColumnKind.Boolean or CsvColumnKind.Categorical)
         {
             previewNotes.Add("Exports of the data write the codes; the original text stays in the value labels.");
         }
 
         return new CsvKindPreview(
-            detected ? CsvColumnKind.Unknown : Kind,
+            detected ? CsvColumnKind.Auto : Kind,
             detected ? "As detected" : KindTitle(Kind),
             Summary(),
             StorageType,
@@ -421,7 +420,7 @@ public sealed class CsvColumnPlan
         List<CsvKindPreview> list = [ToPreview(detected: true)];
         foreach (CsvColumnKind kind in AvailableKinds(Evidence))
         {
-            if (kind == CsvColumnKind.Unknown)
+            if (kind == CsvColumnKind.Auto)
             {
                 continue;
             }
@@ -464,8 +463,8 @@ public sealed class CsvColumnPlan
             CsvColumnKind.Text => "Text",
             CsvColumnKind.Integer => "Integer",
             CsvColumnKind.Number => "Number",
-            CsvColumnKind.DateTime => "Date or time",
-            CsvColumnKind.BooleanCodes => "Yes/no codes",
+            CsvColumnKind.Date => "Date or time",
+            CsvColumnKind.Boolean => "Yes/no codes",
             CsvColumnKind.Categorical => "Categories with labels",
             CsvColumnKind.Identifier => "Identifier",
             _ => kind.ToString(),
@@ -753,11 +752,11 @@ public sealed class CsvColumnPlan
 
         Kind = CsvColumnKind.Integer;
         DecimalStyle = style.Style;
-        Logical = LogicalType.Quantity;
+        Logical = LogicalType.Number;
         // The smallest width that holds both the minimum and the maximum is used.
         if (style.Minimum >= int.MinValue && style.Maximum <= int.MaxValue)
         {
-            StorageType = DataType.Integer;
+            StorageType = DataType.Int32;
         }
         else if (style.Minimum >= long.MinValue && style.Maximum <= long.MaxValue)
         {
@@ -768,7 +767,7 @@ public sealed class CsvColumnPlan
             throw new InvalidDataFileException($"Column '{Name}' has integers beyond the 64-bit range.");
         }
 
-        FormatDescription = StorageType == DataType.Integer ? "Integer" : "Integer (64-bit)";
+        FormatDescription = StorageType == DataType.Int32 ? "Integer" : "Integer (64-bit)";
         // Automatic detection only reaches here with every value parsed, so only an explicit
         // choice can leave unparsable values.
         if (explicitChoice && style.IntegerParsedCount < evidence.NonMissingCount)
@@ -823,7 +822,7 @@ public sealed class CsvColumnPlan
 
         Kind = CsvColumnKind.Number;
         DecimalStyle = style.Style;
-        Logical = LogicalType.Quantity;
+        Logical = LogicalType.Number;
 
         // Decimal storage also needs the values to fit the decimal shape; otherwise double storage
         // is tried next.
@@ -869,23 +868,23 @@ public sealed class CsvColumnPlan
             throw new InvalidDataFileException($"Column '{Name}' has no date format that matches every value{ExampleSuffix()}.");
         }
 
-        Kind = CsvColumnKind.DateTime;
+        Kind = CsvColumnKind.Date;
         DateFormat = format.Format;
         TemporalKind = format.Kind;
         switch (format.Kind)
         {
             case CsvTemporalKind.Date:
-                StorageType = DataType.Date;
+                StorageType = DataType.DateOnly;
                 Logical = LogicalType.DateTime;
                 FormatDescription = "Date " + format.Format;
                 break;
             case CsvTemporalKind.DateTime:
                 StorageType = DataType.DateTime;
-                Logical = LogicalType.DateTimeWithTimeZone;
+                Logical = LogicalType.DateTime;
                 FormatDescription = "Date and time " + format.Format;
                 break;
             default:
-                StorageType = DataType.Time;
+                StorageType = DataType.TimeSpan;
                 Logical = LogicalType.Time;
                 FormatDescription = "Time " + format.Format;
                 break;
@@ -914,10 +913,10 @@ public sealed class CsvColumnPlan
         string falseSpelling = evidence.BooleanFalseSpelling ?? "false";
         string trueSpelling = evidence.BooleanTrueSpelling ?? "true";
 
-        Kind = CsvColumnKind.BooleanCodes;
-        StorageType = DataType.Integer;
+        Kind = CsvColumnKind.Boolean;
+        StorageType = DataType.Int32;
         Level = LevelOfMeasurement.Nominal;
-        Logical = LogicalType.Categorical;
+        Logical = LogicalType.Enumerated;
         Categories = [falseSpelling, trueSpelling];
         CategoryLabels = [BooleanLabel(falseSpelling), BooleanLabel(trueSpelling)];
         Dictionary<string, int> accepted = new(StringComparer.OrdinalIgnoreCase);
@@ -986,9 +985,9 @@ public sealed class CsvColumnPlan
         }
 
         Kind = CsvColumnKind.Categorical;
-        StorageType = DataType.Integer;
+        StorageType = DataType.Int32;
         Level = order.IsOrdinal ? LevelOfMeasurement.Ordinal : LevelOfMeasurement.Nominal;
-        Logical = LogicalType.Categorical;
+        Logical = LogicalType.Enumerated;
         // Codes follow the order the labels naturally take, so class intervals
         // and questionnaire options keep their sense.
         Categories = order.Ordered;
@@ -1034,10 +1033,10 @@ public sealed class CsvColumnPlan
         }
 
         Kind = CsvColumnKind.Categorical;
-        StorageType = DataType.Integer;
+        StorageType = DataType.Int32;
         DecimalStyle = CsvDecimalStyle.Point;
         Level = LevelOfMeasurement.Nominal;
-        Logical = LogicalType.Categorical;
+        Logical = LogicalType.Enumerated;
         Categories = spellings.Values.ToArray();
         CategoryLabels = Categories;
         CategoryCodes = codes;
@@ -1068,8 +1067,8 @@ public sealed class CsvColumnPlan
             && style.Maximum <= long.MaxValue)
         {
             DecimalStyle = style.Style;
-            StorageType = style.Minimum >= int.MinValue && style.Maximum <= int.MaxValue ? DataType.Integer : DataType.Int64;
-            Logical = LogicalType.Quantity;
+            StorageType = style.Minimum >= int.MinValue && style.Maximum <= int.MaxValue ? DataType.Int32 : DataType.Int64;
+            Logical = LogicalType.Number;
             FormatDescription = "Identifier (integer)";
             return;
         }

@@ -50,11 +50,11 @@ internal abstract partial class CsvColumnWriter
             DataType.String => new Typed<string, StringParser>(plan, missing, builder.GetSourceWriter<string>(source), false),
             DataType.Int32 when plan.CategoryCodes is not null => new Typed<int, CategoryParser>(plan, missing, builder.GetSourceWriter<int>(source), true),
             DataType.Boolean => new Typed<bool, BooleanParser>(plan, missing, builder.GetSourceWriter<bool>(source), true),
-            DataType.SByte => new Typed<sbyte, Int8Parser>(plan, missing, builder.GetSourceWriter<sbyte>(source), true),
+            DataType.Int8 => new Typed<sbyte, Int8Parser>(plan, missing, builder.GetSourceWriter<sbyte>(source), true),
             DataType.Int16 => new Typed<short, Int16Parser>(plan, missing, builder.GetSourceWriter<short>(source), true),
             DataType.Int32 => new Typed<int, Int32Parser>(plan, missing, builder.GetSourceWriter<int>(source), true),
             DataType.Int64 => new Typed<long, Int64Parser>(plan, missing, builder.GetSourceWriter<long>(source), true),
-            DataType.Byte => new Typed<byte, UInt8Parser>(plan, missing, builder.GetSourceWriter<byte>(source), true),
+            DataType.UInt8 => new Typed<byte, UInt8Parser>(plan, missing, builder.GetSourceWriter<byte>(source), true),
             DataType.UInt16 => new Typed<ushort, UInt16Parser>(plan, missing, builder.GetSourceWriter<ushort>(source), true),
             DataType.UInt32 => new Typed<uint, UInt32Parser>(plan, missing, builder.GetSourceWriter<uint>(source), true),
             DataType.UInt64 => new Typed<ulong, UInt64Parser>(plan, missing, builder.GetSourceWriter<ulong>(source), true),
@@ -63,10 +63,10 @@ internal abstract partial class CsvColumnWriter
             DataType.Float => new Typed<float, FloatParser>(plan, missing, builder.GetSourceWriter<float>(source), true),
             DataType.Half => new Typed<Half, HalfParser>(plan, missing, builder.GetSourceWriter<Half>(source), true),
             DataType.DateOnly => new Typed<DateOnly, DateOnlyParser>(plan, missing, builder.GetSourceWriter<DateOnly>(source), true),
-            DataType.DateTimeOffset or DataType.TimeOnly => new Typed<TimeSpan, TimeSpanParser>(plan, missing, builder.GetSourceWriter<TimeSpan>(source), true),
-            DataType.DateTime or DataType.DateTimeCustom or DataType.DateTimeAnsi =>
+            DataType.TimeSpan or DataType.TimeSpan64 => new Typed<TimeSpan, TimeSpanParser>(plan, missing, builder.GetSourceWriter<TimeSpan>(source), true),
+            DataType.DateTime or DataType.DateTime64 or DataType.DateTime96 =>
                 new Typed<DateTime, DateTimeParser>(plan, missing, builder.GetSourceWriter<DateTime>(source), true),
-            DataType.Guid => new Typed<Guid, GuidParser>(plan, missing, builder.GetSourceWriter<Guid>(source), true),
+            DataType.Uuid => new Typed<Guid, GuidParser>(plan, missing, builder.GetSourceWriter<Guid>(source), true),
             _ => throw new NotSupportedException($"CSV import does not support {column.DataType} for column '{column.Name}'.")
         };
     }
@@ -85,6 +85,28 @@ internal abstract partial class CsvColumnWriter
         }
 
         protected override void AppendMissing() => _writer.AppendSystemMissing();
+
+        protected override void AppendValue(string value)
+        {
+            // Weak sentinels are missing in typed columns; a text column keeps them as text.
+            if (_weakIsMissing && Missing.IsWeakMissing(value))
+            {
+                _writer.AppendSystemMissing();
+            }
+            else if (TParser.TryParse(value, Plan, out T result))
+            {
+                _writer.Append(result);
+            }
+            else if (Plan.UnparsableBecomesMissing)
+            {
+                _writer.AppendSystemMissing();
+            }
+            else
+            {
+                throw new InvalidDataFileException(
+                    $"The value '{value}' in column '{Plan.Name}' cannot be read as {Plan.StorageType}.");
+            }
+        }
     }
 
     private readonly struct StringParser : ICsvValueParser<string>

@@ -58,8 +58,8 @@ public sealed class CsvImportPlan
         {
             CsvColumnPlan plan = Columns[i];
             DataColumn column = FindColumn( frame, plan );
-            CsvColumnKind requested = options.ColumnOverrides.TryGetValue( plan.SourceIndex, out CsvColumnKind kind ) ? kind : CsvColumnKind.Unspecified;
-            if( requested != CsvColumnKind.Unspecified )
+            CsvColumnKind requested = options.ColumnOverrides.TryGetValue( plan.SourceIndex, out CsvColumnKind kind ) ? kind : CsvColumnKind.Auto;
+            if( requested != CsvColumnKind.Auto )
             {
                 // A requested kind rebuilds the plan from the stored evidence when the kind
                 // differs or the frame's storage type has drifted.
@@ -76,7 +76,7 @@ public sealed class CsvImportPlan
                 // Without an override, the frame's current type picks the kind; Decimal, Float and
                 // Double map to Text.
                 CsvColumnKind replacementKind = ImplicitKind( column.DataType );
-                if( replacementKind == CsvColumnKind.Unspecified )
+                if( replacementKind == CsvColumnKind.Auto )
                     throw new InvalidDataFileException( $"Column '{plan.Name}' cannot be written as {column.DataType} from delimited text." );
                 CsvColumnPlan replacement = plan;
                 if( replacementKind != plan.Kind ) { replacement = CsvColumnPlan.Create( plan.Evidence, replacementKind, options ); Columns[i] = replacement; }
@@ -116,10 +116,9 @@ public sealed class CsvImportPlan
         DataType.Int8 or DataType.Int16 or DataType.Int32 or DataType.Int64 or
         DataType.UInt8 or DataType.UInt16 or DataType.UInt32 or DataType.UInt64 => CsvColumnKind.Integer,
         DataType.String or DataType.Decimal or DataType.Float or DataType.Double => CsvColumnKind.Text,
-        DataType.Date or DataType.DateTime or DataType.DateTimeWithZone or
-        DataType.Instant or DataType.Time or DataType.Duration => CsvColumnKind.Temporal,
-        DataType.Base64 => CsvColumnKind.Base64,
-        DataType.Guid => CsvColumnKind.Guid,
-        _ => CsvColumnKind.Unspecified,
+        DataType.DateOnly or DataType.DateTime or DataType.DateTime64 or
+        DataType.DateTime96 or DataType.TimeSpan or DataType.TimeSpan64 => CsvColumnKind.Date,
+        DataType.Uuid => CsvColumnKind.Identifier,
+        _ => CsvColumnKind.Auto,
     };
 }

@@ -172,6 +172,26 @@ public static class CsvNumberParser
         return TryParseInt128( value, style, out Int128 parsed ) && parsed >= 0 && parsed <= ulong.MaxValue && ( result = (ulong)parsed ) == parsed;
     }
 
+    public static bool TryParseDouble( string value, CsvDecimalStyle style, out double result )
+    {
+        result = 0;
+        if( value.Length > MaximumLength ) return false;
+        Span<char> buffer = stackalloc char[value.Length + 1];
+        // Overflow to infinity is a failure: a value that is not finite cannot be stored as read.
+        return TryNormalize( value.AsSpan(), style, buffer, out ReadOnlySpan<char> invariant, out _ ) &&
+            double.TryParse( invariant, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent, CultureInfo.InvariantCulture, out result ) &&
+            double.IsFinite( result );
+    }
+
+    public static bool TryParseDecimal( string value, CsvDecimalStyle style, out decimal result )
+    {
+        result = 0;
+        if( value.Length > MaximumLength ) return false;
+        Span<char> buffer = stackalloc char[value.Length + 1];
+        return TryNormalize( value.AsSpan(), style, buffer, out ReadOnlySpan<char> invariant, out _ ) &&
+            decimal.TryParse( invariant, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint | NumberStyles.AllowExponent, CultureInfo.InvariantCulture, out result );
+    }
+
     private static bool IsValidExponent( ReadOnlySpan<char> exponent )
     {
         if( !exponent.IsEmpty && ( exponent[0] == '+' || exponent[0] == '-' ) ) exponent = exponent[1..];

@@ -80,7 +80,7 @@ internal sealed class FeatherExportProjection : IDisposable
                         ? [] : new Dictionary<string, string>(originalField.Metadata);
                     // UUID columns become 16-byte fixed binary tagged with the arrow.uuid
                     // extension name.
-                    if (column.DataType == DataType.UUID)
+                    if (column.DataType == DataType.Uuid)
                     {
                         arrowType = new FixedSizeBinaryType(16);
                         fieldMetadata["ARROW:extension:name"] = "arrow.uuid";
@@ -343,8 +343,8 @@ internal sealed class FeatherExportProjection : IDisposable
 
         static string Cause(string writerMessage, DatasetExportTarget target, bool text)
         {
-            bool spss = target is DatasetExportTarget.SpssSav or DatasetExportTarget.SpssZsav;
-            bool stata = target is DatasetExportTarget.StataDta or DatasetExportTarget.StataDta118;
+            bool spss = target is DatasetExportTarget.Sav or DatasetExportTarget.Zsav;
+            bool stata = target is DatasetExportTarget.Stata118 or DatasetExportTarget.Stata119;
             string package = spss ? "SPSS" : stata ? "Stata" : "SAS";
             // Stata and SAS hold missing reasons only for numeric variables.
             if (text && !spss)

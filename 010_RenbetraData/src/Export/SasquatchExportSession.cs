@@ -54,6 +54,272 @@ public sealed class SasquatchExportSession : IDisposable
         this.companionPrimaries = companionPrimaries;
     }
     /// <summary>
+    /// Reads the Parquet document once into the writers' native-storage handoff, plans the
+    /// target's storage, and reports what would stop or change the export.
+    /// </summary>
+    public static async Task<SasquatchExportSession> PrepareAsync(
+        string parquetPath,
+        DataFrameEntity frame,
+        DatasetExportSettings settings,
+        IProgress<DatasetProgress>? progress = null,
+        CancellationToken cancellationToken = default)
+    {
+        ArgumentNullException.ThrowIfNull(frame);
+        ArgumentNullException.ThrowIfNull(settings);
+        var evidence = ReadProvenance(frame);
+        var columns = frame.Columns.OrderBy(column => column.Index).ToArray();
+        ApplyCompatibleFormats(settings, columns, evidence);
+        var diagnostics = new List<DatasetExportDiagnostic>();
+        var companionPrimaries = new Dictionary<int, int>();
+        foreach (var column in columns)
+            foreach (var companion in column.MissingValuesColumnIndexes ?? [])
+                companionPrimaries.TryAdd(companion, column.Index);
+        var primaryIndexes = columns.Where(column => !companionPrimaries.ContainsKey(column.Index))
+            .Select(column => column.Index).ToArray();
+        var resources = new WriterResourceOptions
+        {
+            MaximumMetadataBytes = settings.MaximumMetadataBytes,
+            MaximumWorkingBytes = settings.MaximumWorkingBytes,
+            MaximumRowBytes = settings.MaximumRowBytes,
+            MaximumTemporaryBytes = settings.MaximumTemporaryBytes
+        };
+        PreparedWriterInput input;
+        using (var stream = new ParquetExportArrowStream(parquetPath, frame, settings, evidence, cancellationToken))
+        {
+            diagnostics.AddRange(stream.FeatherDiagnostics);
+            var described = new List<DataFrameColumnDescription>(columns.Length);
+            foreach (var column in columns)
+            {
+                var field = stream.Schema.GetFieldByIndex(column.Index);
+                settings.Columns.TryGetValue(column.Index, out var hint);
+                if (hint is not null && IsIncompleteFormat(hint.SpssPrintType, hint.SpssPrintWidth) | IsIncompleteFormat(hint.SpssWriteType, hint.SpssWriteWidth))
+                    diagnostics.Add(new("SpssFormatIncomplete",
+                        $"The SPSS format of '{column.Name}' needs both a type and a width.", true, column.Index));
+                described.Add(DataFrameColumnDescription.Create(column.Index, field.Name, field.DataType,
+                    Label(column.Label, settings.Language), hint?.StringWidth, hint?.Format, hint?.FormatWidth,
+                    hint?.FormatDecimals, hint?.Informat));
+            }
+            var metadata = DataFrameDescription.Create(settings.DatasetName, Label(frame.Label, settings.Language),
+                stream.RowCount, described);
+            input = await WriterInputPreparation.PrepareAsync(metadata, stream, resources,
+                    new ProgressAdapter<WriterPreparationProgress>(progress,
+                        static value => (value.Phase.ToString(), value.CompletedRows, value.TotalRows)),
+                    cancellationToken)
+                .ConfigureAwait(false);
+        }
+        var session = new SasquatchExportSession(parquetPath, settings, input, primaryIndexes, companionPrimaries);
+        try
+        {
+            if (evidence is { } provenance && HasUnmappedMetadata(provenance))
+                diagnostics.Add(new("SourceMetadataNotExported",
+                    "Some metadata of the source file has no place in the target and is left out.",
+                    settings.StrictMetadata));
+            MissingValueConversionReport? conversion = null;
+            var planning = new ProgressAdapter<WriterPreparationProgress>(progress,
+                static value => (value.Phase.ToString(), value.CompletedRows, value.TotalRows));
+            switch (settings.Target)
+            {
+                case DatasetExportTarget.Sas7bdat:
+                    session.native = await Sas7bdatWriter.PrepareAsync(input, new SasWriterOptions
+                    {
+                        Resources = resources,
+                        Compression = settings.Compression switch
+                        {
+                            DatasetExportCompression.None => SasCompressionKind.None,
+                            DatasetExportCompression.Rdc => SasCompressionKind.Rdc,
+                            DatasetExportCompression.Default or DatasetExportCompression.Rle => SasCompressionKind.Rle,
+                            _ => throw new ArgumentException("Choose RLE, RDC or no compression for SAS.")
+                        },
+                        Encoding = TargetEncoding(settings.EncodingName),
+                        Definition = session.SasDefinition(frame, columns, settings),
+                        Overwrite = settings.Overwrite
+                    }, planning, cancellationToken).ConfigureAwait(false);
+                    conversion = session.native.Conversion;
+                    break;
+                case DatasetExportTarget.Sav:
+                case DatasetExportTarget.Zsav:
+                    session.native = await SpssWriter.PrepareAsync(input, new SpssWriterOptions
+                    {
+                        Resources = resources,
+                        Format = settings.Target == DatasetExportTarget.Zsav ? SpssFileFormat.Zsav : SpssFileFormat.Sav,
+                        Compression = settings.Target == DatasetExportTarget.Zsav ? SpssCompression.Zlib
+                            : settings.Compression == DatasetExportCompression.None ? SpssCompression.None
+                            : SpssCompression.Bytecode,
+                        TextEncoding = TargetEncoding(settings.EncodingName),
+                        Definition = session.SpssDefinition(frame, columns, settings, evidence)
+                    }, planning, cancellationToken).ConfigureAwait(false);
+                    conversion = session.native.Conversion;
+                    break;
+                case DatasetExportTarget.Stata118:
+                case DatasetExportTarget.Stata119:
+                    session.native = await StataWriter.PrepareAsync(input, new StataWriterOptions
+                    {
+                        Resources = resources,
+                        Release = settings.Target == DatasetExportTarget.Stata119
+                            ? StataWriteRelease.Release119
+                            : StataWriteRelease.Release118,
+                        Definition = session.StataDefinition(frame, columns, settings, evidence, diagnostics)
+                    }, planning, cancellationToken).ConfigureAwait(false);
+                    conversion = session.native.Conversion;
+                    break;
+                case DatasetExportTarget.Xport5:
+                case DatasetExportTarget.Xport8:
+                    session.xport = await SasXportWriter.PrepareAsync(input, new SasXportWriterOptions
+                    {
+                        Resources = resources,
+                        Version = settings.Target == DatasetExportTarget.Xport5
+                            ? SasXportVersion.Version5
+                            : SasXportVersion.Version8
+                    }, planning, cancellationToken).ConfigureAwait(false);
+                    diagnostics.AddRange(session.xport.Diagnostics.Select(session.Map));
+                    if (session.xport.ValidationError is { } error)
+                        diagnostics.Add(new("XportValidationFailed", error, true));
+                    conversion = session.xport.Conversion;
+                    break;
+                case DatasetExportTarget.Feather:
+                    session.FeatherOptions();
+                    break;
+            }
+            var assignments = new List<DatasetMissingCodeAssignment>();
+            if (conversion is not null)
+            {
+                foreach (var issue in conversion.Issues)
+                    diagnostics.Add(new(issue.Code, issue.Message, !conversion.CanWrite,
+                        issue.PrimaryFieldIndex >= 0 ? issue.PrimaryFieldIndex : null));
+                foreach (var column in conversion.Columns)
+                    foreach (var mapping in column.Mappings)
+                        assignments.Add(new(column.PrimaryFieldIndex,
+                            mapping.Source.Kind.ToString(), mapping.Source.ToString(),
+                            mapping.Destination.Kind.ToString(), mapping.Destination.ToString()));
+            }
+            session.Report = new DatasetExportReport(diagnostics.All(item => !item.Blocking),
+                diagnostics.Distinct().ToArray(), assignments);
+            return session;
+        }
+        catch (Exception error) when (error is InvalidDataException or NotSupportedException or ArgumentException
+                                          or MissingValueConversionException)
+        {
+            // A target that cannot hold this document is reported, not thrown: the session stays
+            // open so the caller can show why.
+            diagnostics.Add(new("TargetCannotWrite", error.Message, true));
+            session.Report = new DatasetExportReport(false, diagnostics.Distinct().ToArray(), []);
+            return session;
+        }
+        catch
+        {
+            session.Dispose();
+            throw;
+        }
+    }
+    /// <summary>The target's text encoding: strict UTF-8 unless the settings name another.</summary>
+    private static Encoding TargetEncoding(string? name) =>
+        name is null ? new UTF8Encoding(false, true) : CsvEncoding(name);
+    /// <summary>The labels and value labels of the primary columns, keyed by document column.</summary>
+    private SasWriteDefinition SasDefinition(DataFrameEntity frame, DataColumn[] columns, DatasetExportSettings settings)
+    {
+        var definitions = new Dictionary<int, SasWriteColumnDefinition>();
+        var byPrimary = companionPrimaries.ToDictionary(item => item.Value, item => item.Key);
+        for (var ordinal = 0; ordinal < primaryIndexes.Length; ordinal++)
+        {
+            var column = columns[primaryIndexes[ordinal]];
+            settings.Columns.TryGetValue(column.Index, out var hint);
+            var labels = ExportLabels(ExportedLabelSet(frame, column, byPrimary), null).ToArray();
+            var text = column.DataType == DataType.String;
+            definitions[column.Index] = new SasWriteColumnDefinition
+            {
+                Label = Label(column.Label, settings.Language),
+                StringWidth = hint?.StringWidth,
+                Format = hint?.Format,
+                FormatWidth = hint?.FormatWidth,
+                FormatDecimals = hint?.FormatDecimals,
+                Informat = hint?.Informat,
+                ValueLabels = labels.Length == 0 || !settings.IncludeSasCatalog ? null : new SasCatalogWriteFormat
+                {
+                    Name = (text ? "$" : "") + SasNames.Sanitize(column.Name, 31 - (text ? 1 : 0)) + "F",
+                    IsCharacter = text,
+                    Labels = [.. labels.Select(value => new SasCatalogWriteLabel(
+                        text ? SasCatalogWriteValue.Character(value.Notation ?? "")
+                             : SasCatalogWriteValue.Numeric(Number(value, settings.Target, hint?.Format)),
+                        Label(value.Label, settings.Language) ?? ""))]
+                }
+            };
+        }
+        return new SasWriteDefinition
+        {
+            Name = settings.DatasetName,
+            Label = Label(frame.Label, settings.Language),
+            Columns = definitions
+        };
+    }
+    private SpssWriteDefinition SpssDefinition(DataFrameEntity frame, DataColumn[] columns,
+        DatasetExportSettings settings, JsonElement? evidence)
+    {
+        var byPrimary = companionPrimaries.ToDictionary(item => item.Value, item => item.Key);
+        var definitions = new List<SpssWriteColumn>(primaryIndexes.Length);
+        foreach (var index in primaryIndexes)
+        {
+            var column = columns[index];
+            settings.Columns.TryGetValue(column.Index, out var hint);
+            var text = column.DataType == DataType.String;
+            definitions.Add(new SpssWriteColumn
+            {
+                StringWidth = hint?.StringWidth,
+                PrintFormat = SpssFormat(hint?.SpssPrintType, hint?.SpssPrintWidth, hint?.SpssPrintDecimals),
+                WriteFormat = SpssFormat(hint?.SpssWriteType, hint?.SpssWriteWidth, hint?.SpssWriteDecimals),
+                MissingValues = ReadSpssMissing(evidence, column.OriginalIndex),
+                ValueLabels = [.. ExportLabels(ExportedLabelSet(frame, column, byPrimary), null)
+                    .Select(value => new SpssValueLabel(
+                        text ? SpssValue.FromString(value.Notation ?? "")
+                             : SpssValue.FromNumber(Number(value, settings.Target, hint?.Format)),
+                        Label(value.Label, settings.Language) ?? "",
+                        ReadOnlyMemory<byte>.Empty))],
+                Measure = column.LevelOfMeasurement switch
+                {
+                    Renbetra.Catalog.Domain.LevelOfMeasurement.Nominal => 1,
+                    Renbetra.Catalog.Domain.LevelOfMeasurement.Ordinal => 2,
+                    null => null,
+                    _ => 3
+                }
+            });
+        }
+        return new SpssWriteDefinition { Columns = definitions };
+    }
+    private StataWriteDefinition StataDefinition(DataFrameEntity frame, DataColumn[] columns,
+        DatasetExportSettings settings, JsonElement? evidence, List<DatasetExportDiagnostic> diagnostics)
+    {
+        var byPrimary = companionPrimaries.ToDictionary(item => item.Value, item => item.Key);
+        var definitions = new List<StataWriteColumn>(primaryIndexes.Length);
+        var tables = new List<StataValueLabelTable>();
+        foreach (var index in primaryIndexes)
+        {
+            var column = columns[index];
+            settings.Columns.TryGetValue(column.Index, out var hint);
+            string? tableName = null;
+            var labels = column.DataType == DataType.String ? []
+                : ExportLabels(ExportedLabelSet(frame, column, byPrimary), null).ToArray();
+            if (labels.Length > 0)
+            {
+                tableName = column.Name;
+                tables.Add(StataValueLabelTable.Create(tableName, labels.Select(value => new StataValueLabel(
+                    checked((int)Number(value, settings.Target, hint?.Format)),
+                    Label(value.Label, settings.Language) ?? ""))));
+            }
+            definitions.Add(new StataWriteColumn
+            {
+                StorageType = ParseStataStorage(hint?.StataStorageType ?? "", column, diagnostics, true),
+                StringWidth = hint?.StringWidth,
+                Format = hint?.Format,
+                ValueLabelName = tableName
+            });
+        }
+        return new StataWriteDefinition
+        {
+            Columns = definitions,
+            ValueLabels = tables,
+            Timestamp = ReadStataTimestamp(evidence)
+        };
+    }
+    /// <summary>
     /// Writes the selected representation using the configured overwrite setting.
     /// </summary>
     public Task<DatasetExportResult> WriteAsync(
@@ -119,8 +385,8 @@ public sealed class SasquatchExportSession : IDisposable
             using var staged = new StagedOutputFile(path, overwriteSingleFile);
             switch (settings.Target)
             {
-                case DatasetExportTarget.SpssSav:
-                case DatasetExportTarget.SpssZsav:
+                case DatasetExportTarget.Sav:
+                case DatasetExportTarget.Zsav:
                     var spss = await SpssWriter.WriteAsync(
                             staged.WorkingFileName,
                             input,
@@ -134,8 +400,8 @@ public sealed class SasquatchExportSession : IDisposable
                         .ConfigureAwait(false);
                     diagnostics.AddRange(spss.Diagnostics.Select(Map));
                     break;
-                case DatasetExportTarget.StataDta:
-                case DatasetExportTarget.StataDtaXml:
+                case DatasetExportTarget.Stata118:
+                case DatasetExportTarget.Stata119:
                     var stata = await StataWriter.WriteAsync(
                             staged.WorkingFileName,
                             input,
@@ -149,8 +415,8 @@ public sealed class SasquatchExportSession : IDisposable
                         .ConfigureAwait(false);
                     diagnostics.AddRange(stata.Diagnostics.Select(Map));
                     break;
-                case DatasetExportTarget.XptV5:
-                case DatasetExportTarget.XptV8:
+                case DatasetExportTarget.Xport5:
+                case DatasetExportTarget.Xport8:
                     await SasXportWriter.WriteAsync(
                             staged.WorkingFileName,
                             input,
@@ -189,7 +455,7 @@ public sealed class SasquatchExportSession : IDisposable
                             cancellationToken)
                         .ConfigureAwait(false);
                     break;
-                case DatasetExportTarget.Xlsx:
+                case DatasetExportTarget.Excel:
                     await ExcelWriter.WriteAsync(
                             staged.WorkingFileName,
                             input,
@@ -286,7 +552,7 @@ public sealed class SasquatchExportSession : IDisposable
             {
                 DatasetExportCompression.Lz4Frame => FeatherCompression.Lz4Frame,
                 DatasetExportCompression.Zstandard => FeatherCompression.Zstandard,
-                DatasetExportCompression.Uncompressed => FeatherCompression.Uncompressed,
+                DatasetExportCompression.None => FeatherCompression.Uncompressed,
                 _ => throw new ArgumentException(
                     "Choose LZ4 Frame, Zstandard or Uncompressed for Feather.")
             }
@@ -325,11 +591,11 @@ public sealed class SasquatchExportSession : IDisposable
     }
     private DatasetExportDiagnostic Map(SasWriteDiagnostic diagnostic)
     {
-        return new DatasetExportDiagnostic(diagnostic.Code, diagnostic.Message, Occurrences: diagnostic.Occurrences);
+        return new DatasetExportDiagnostic(diagnostic.Code, diagnostic.Message, Count: diagnostic.Occurrences);
     }
     private DatasetExportDiagnostic Map(SpssDiagnostic diagnostic)
     {
-        return new DatasetExportDiagnostic(diagnostic.Code, diagnostic.Message, Occurrences: diagnostic.Occurrences);
+        return new DatasetExportDiagnostic(diagnostic.Code, diagnostic.Message, Count: diagnostic.Occurrences);
     }
     private DatasetExportDiagnostic Map(StataDiagnostic diagnostic)
     {
@@ -351,7 +617,7 @@ public sealed class SasquatchExportSession : IDisposable
             diagnostic.Code,
             diagnostic.Message,
             Column: diagnostic.ColumnIndex,
-            Occurrences: diagnostic.Count);
+            Count: diagnostic.Count);
     }
     private int? DocumentColumn(int? ordinal)
     {
@@ -570,13 +836,13 @@ public sealed class SasquatchExportSession : IDisposable
                 false,
                 false,
                 false),
-            DataType.Date => new TemporalMetadataValue(
+            DataType.DateOnly => new TemporalMetadataValue(
                 (DateOnly.Parse(notation, CultureInfo.InvariantCulture).DayNumber
                  - DateOnly.FromDateTime(DateTime.UnixEpoch).DayNumber) * 86400000000L,
                 false,
                 true,
                 false),
-            DataType.Time => new TemporalMetadataValue(
+            DataType.TimeSpan => new TemporalMetadataValue(
                 Microseconds(TimeSpan.Parse(notation, CultureInfo.InvariantCulture).Ticks),
                 true,
                 false,
@@ -589,9 +855,9 @@ public sealed class SasquatchExportSession : IDisposable
             ? target switch
             {
                 DatasetExportTarget.Sas7bdat => parsed.ToSas(format),
-                DatasetExportTarget.SpssSav or DatasetExportTarget.SpssZsav =>
+                DatasetExportTarget.Sav or DatasetExportTarget.Zsav =>
                     parsed.ToSpss(),
-                DatasetExportTarget.StataDta or DatasetExportTarget.StataDtaXml =>
+                DatasetExportTarget.Stata118 or DatasetExportTarget.Stata119 =>
                     parsed.ToStata(format),
                 _ => throw new NotSupportedException(
                     "The target does not store temporal label tables.")
@@ -657,11 +923,11 @@ public sealed class SasquatchExportSession : IDisposable
         // accepts evidence from any source.
         var expected = settings.Target switch
         {
-            DatasetExportTarget.Sas7bdat or DatasetExportTarget.XptV5 or DatasetExportTarget.XptV8 =>
+            DatasetExportTarget.Sas7bdat or DatasetExportTarget.Xport5 or DatasetExportTarget.Xport8 =>
                 format is "Sas7bdat" or "SasXport",
-            DatasetExportTarget.SpssSav or DatasetExportTarget.SpssZsav =>
+            DatasetExportTarget.Sav or DatasetExportTarget.Zsav =>
                 format is "SpssSav" or "SpssZsav" or "SpssPor",
-            DatasetExportTarget.StataDta or DatasetExportTarget.StataDtaXml => format == "StataDta",
+            DatasetExportTarget.Stata118 or DatasetExportTarget.Stata119 => format == "StataDta",
             DatasetExportTarget.Feather => true,
             _ => false
         };

@@ -20,16 +20,16 @@ public sealed record SourceEvidence(
     /// <summary>The format's people-word for the dataset note's sentence.</summary>
     public string FormatLabel => Format switch
     {
-        nameof(SourceFormat.Sas7bdat) => "SAS data set",
-        nameof(SourceFormat.SasXport) => "SAS transport file",
-        nameof(SourceFormat.SpssSav) => "SPSS system file",
-        nameof(SourceFormat.SpssZsav) => "compressed SPSS system file",
-        nameof(SourceFormat.SpssPor) => "SPSS portable file",
-        nameof(SourceFormat.StataDta) => "Stata data set",
-        nameof(SourceFormat.Lotus) => "Lotus 1-2-3 worksheet",
-        nameof(SourceFormat.FeatherV2) => "Feather V2 (Arrow IPC)",
-        nameof(SourceFormat.Rds) => "R serialized object (RDS)",
-        nameof(SourceFormat.RData) => "R workspace (RData)",
+        nameof(Renbetra.Sasquatch.DataFrameSourceFormat.Sas7bdat) => "SAS data set",
+        nameof(Renbetra.Sasquatch.DataFrameSourceFormat.SasXport) => "SAS transport file",
+        nameof(Renbetra.Sasquatch.DataFrameSourceFormat.SpssSav) => "SPSS system file",
+        nameof(Renbetra.Sasquatch.DataFrameSourceFormat.SpssZsav) => "compressed SPSS system file",
+        nameof(Renbetra.Sasquatch.DataFrameSourceFormat.SpssPor) => "SPSS portable file",
+        nameof(Renbetra.Sasquatch.DataFrameSourceFormat.StataDta) => "Stata data set",
+        nameof(Renbetra.Sasquatch.DataFrameSourceFormat.Lotus) => "Lotus 1-2-3 worksheet",
+        nameof(Renbetra.Sasquatch.DataFrameSourceFormat.FeatherV2) => "Feather V2 (Arrow IPC)",
+        nameof(Renbetra.Sasquatch.DataFrameSourceFormat.Rds) => "R serialized object (RDS)",
+        nameof(Renbetra.Sasquatch.DataFrameSourceFormat.RData) => "R workspace (RData)",
         _ => Format,
     };
 

@@ -336,12 +336,12 @@ public class TypstRunner
         info.StandardInputEncoding = new UTF8Encoding(false);
         info.UseShellExecute = false;
         info.CreateNoWindow = true;
-        // Only set where supported, so that child compilers die together with this process when it
-        // exits.
-        if (OperatingSystem.IsWindows() || OperatingSystem.IsLinux())
-            info.KillOnParentExit = true;
 
         info.ArgumentList.Add("compile");
+        // Source read from stdin has the working folder as its root, against which Typst resolves
+        // absolute paths such as the logo's; the file system root lets those name the real file.
+        info.ArgumentList.Add("--root");
+        info.ArgumentList.Add(Path.GetPathRoot(staging)!);
         if (!string.IsNullOrWhiteSpace(fontPath))
         {
             info.ArgumentList.Add("--font-path");

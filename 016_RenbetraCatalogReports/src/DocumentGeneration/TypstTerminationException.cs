@@ -7,17 +7,18 @@ namespace Renbetra.Catalog.Reports.DocumentGeneration;
 /// The original compiler failure remains primary; the termination failure and the ongoing
 /// termination task remain available for diagnosis.
 /// </summary>
-public sealed class TypstTerminationException : InvalidOperationException
+public sealed class TypstTerminationException(int processId, Exception failure, Exception terminationFailure, Task termination)
+    : InvalidOperationException(failure.Message, failure)
 {
     /// <summary>
     /// Captured before the Process was disposed, so it stays valid after recovery releases the
     /// process.
     /// </summary>
-    public int ProcessId { get; }
-    public Exception TerminationFailure { get; }
+    public int ProcessId { get; } = processId;
+    public Exception TerminationFailure { get; } = terminationFailure;
     /// <summary>
     /// Completes when recovery gives the compiler slot back. It faults if recovery itself fails,
     /// and then the slot stays reserved.
     /// </summary>
-    public Task Termination { get; }
+    public Task Termination { get; } = termination;
 }

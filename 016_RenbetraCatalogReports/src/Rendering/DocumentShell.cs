@@ -16,11 +16,11 @@ public static class DocumentShell
     /// <summary>The paper keyword Typst's <c>page</c> rule accepts.</summary>
     public static string PaperKeyword(PaperSize size) => size switch
     {
-        PaperSize.UsLetter => "us-letter",
-        PaperSize.UsLegal => "us-legal",
+        PaperSize.Letter => "us-letter",
+        PaperSize.Legal => "us-legal",
         PaperSize.A4 => "a4",
-        PaperSize.UsTabloid => "us-tabloid",
-        PaperSize.UsLedger => "us-ledger",
+        PaperSize.Tabloid => "us-tabloid",
+        PaperSize.Ledger => "us-ledger",
         PaperSize.A0 => "a0",
         PaperSize.A1 => "a1",
         PaperSize.A2 => "a2",

@@ -35,21 +35,21 @@ internal static class RenderFormat
     {
         // A coded variable is labelled Code whatever its storage type.
         if (isCoded) return "Code";
-        // Int is grouped with the decimal types here, while the sized integer types map to
+        // The floating and decimal types read as decimal, while the sized integer types map to
         // integer.
         return dataType switch
         {
-            DataType.Decimal or DataType.Double or DataType.Float or DataType.Int => "Numeric (decimal)",
-            DataType.Byte or DataType.Long or DataType.Int16 or DataType.Int32 or
+            DataType.Decimal or DataType.Double or DataType.Float or DataType.Half => "Numeric (decimal)",
+            DataType.Int8 or DataType.Int16 or DataType.Int32 or
                 DataType.Int64 or DataType.UInt16 or DataType.UInt32 or DataType.UInt64 =>
                     "Numeric (integer)",
             DataType.String => "Text",
-            DataType.Identifier => "Identifier",
-            DataType.Date or DataType.DateTime or DataType.SimpleDate or DataType.MonthDay =>
+            DataType.Uuid => "Identifier",
+            DataType.DateOnly or DataType.DateTime or DataType.DateTime64 or DataType.DateTime96 =>
                 "Date",
-            DataType.Time or DataType.Duration => "Time",
+            DataType.TimeSpan or DataType.TimeSpan64 => "Time",
             DataType.Boolean => "Boolean",
-            DataType.Binary => "Binary",
+            DataType.ByteArray => "Binary",
             _ => dataType.ToString(),
         };
     }

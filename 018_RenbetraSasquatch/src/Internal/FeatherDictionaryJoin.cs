@@ -8,6 +8,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
 using Apache.Arrow;
+using Array = System.Array;
 using Apache.Arrow.Memory;
 using Apache.Arrow.Types;
 

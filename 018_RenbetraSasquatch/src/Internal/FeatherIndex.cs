@@ -72,7 +72,7 @@ internal sealed class FeatherIndex {
         await source.ReadExactlyAsync(footerOffset, footerBytes, token).ConfigureAwait(false);
         FeatherFlatBuffer footer = new(footerBytes);
         int root = footer.Root;
-        short version = footer.Short(root, 0);
+        int version = footer.Short(root, 0);
         // The metadata version is zero-based, so 3 and 4 are V4 and V5. The message adds one so it
         // shows the version by that name.
         if (version is not (3 or 4)) {

@@ -997,12 +997,12 @@ internal static class InternalSasCatalogParser
             header.PageSize,
             header.PageCount,
             header.FileLength,
-            NonPageTrailingBytes: header.FileLength - checked(header.HeaderSize + ((long)header.PageCount * header.PageSize)),
-            ArchitectureMarker: header.ArchitectureMarker,
-            PaddingMarker: header.PaddingMarker,
-            EndiannessMarker: header.EndianMarker,
-            PlatformMarker: header.PlatformMarker,
-            PlatformName: header.PlatformMarker switch
+            header.FileLength - checked(header.HeaderSize + ((long)header.PageCount * header.PageSize)),
+            header.ArchitectureMarker,
+            header.PaddingMarker,
+            header.EndianMarker,
+            header.PlatformMarker,
+            header.PlatformMarker switch
             {
                 (byte)'1' => "Unix",
                 (byte)'2' => "Windows",

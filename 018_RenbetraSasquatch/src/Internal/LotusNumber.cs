@@ -5,5 +5,5 @@ namespace Renbetra.Sasquatch.Internal;
 /// </summary>
 internal readonly record struct LotusNumber(
     double Value,
-    LotusValueKind Kind,
+    LotusValueKind Kind = LotusValueKind.Number,
     bool Rounded = false);

@@ -190,7 +190,7 @@ namespace Renbetra.Sasquatch.Internal
             // Rounding up can give 2^53, which the double still represents exactly, so no
             // renormalisation is needed.
             double result = Math.ScaleB((double)(ulong)quotient, exponent - 52);
-            return new(negative ? -result : result, sticky: remainder != 0);
+            return new(negative ? -result : result, Rounded: remainder != 0);
         }
         /// <summary>
         /// Walks a formula byte stream by operand sizes that depend on mode. It returns the offset

@@ -2,9 +2,9 @@ using System.Buffers;
 using System.Buffers.Binary;
 using System.Text;
 using Apache.Arrow;
+using Array = System.Array;
 using Apache.Arrow.Memory;
 using Apache.Arrow.Types;
-using Renbetra.Sasquatch.Remote;
 
 namespace Renbetra.Sasquatch.Internal;
 
@@ -26,7 +26,7 @@ internal sealed class RAccessor : IDisposable
 		// The input cache gets one slot per 512 KiB of the working-memory limit, kept between 1
 		// and 16.
 		_input = new(data.Source, Math.Clamp(data.Options.MaximumWorkingBytes / (1 << 19), 1, 16))
-		{ Ascii = data.Parser.Representation == RRepresentation.Ascii, Little = data.Parser.Representation == RRepresentation.NativeLittleEndian };
+		{ Ascii = data.Parser.Representation == RRepresentation.Ascii, Little = data.Parser.Representation == RRepresentation.BinaryLittleEndian };
 		try { _bytes = ArrayPool<byte>.Shared.Rent(4096); _utf8 = ArrayPool<byte>.Shared.Rent(4096); _characters = ArrayPool<char>.Shared.Rent(4096); }
 		catch { Dispose(); throw; }
 	}

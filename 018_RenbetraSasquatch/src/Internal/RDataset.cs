@@ -2,6 +2,7 @@ using System.Buffers;
 using System.Globalization;
 using System.Text;
 using Apache.Arrow;
+using Array = System.Array;
 using Apache.Arrow.Types;
 
 namespace Renbetra.Sasquatch.Internal;
@@ -235,11 +236,11 @@ internal sealed class RDataset : IDisposable
           for ( var column = 0; column < columns.Length; column++ )
           {
             var value = columns[ column ];
-            RColumnMetadata metadata = new( value.Id, value.Attributes.Classes,
+            RColumnMetadata columnMetadata = new( value.Id, value.Attributes.Classes,
               value.Attributes.Descriptions, Payload( value.Id ), value.Issue, value.NameResolved );
             columnDescriptions[ column ] = new( column, value.Name, value.Type,
               Parser.Format is RFileFormat.RData ? DataFrameSourceFormat.RData : DataFrameSourceFormat.Rds,
-              metadata );
+              columnMetadata );
           }
           var groupDescriptions = frame.Groups.Select( group => new RGroupingDescription(
             group.Layout, group.Count, group.Base, group.Drop, group.Rowwise, group.Issue,

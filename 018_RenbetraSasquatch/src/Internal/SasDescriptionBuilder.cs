@@ -29,7 +29,7 @@ internal static class SasDescriptionBuilder
             var numericEvidence = source.StorageKind == SasColumnStorageKind.Numeric
                 ? new SasNumericTypeEvidence(resolved.Method, 0, null, null, false)
                 : null;
-            descriptions[i] = CreateColumnDescription(source, resolved.ArrowType, numericEvidence);
+            descriptions[i] = CreateColumnDescription(source, resolved.Type, numericEvidence);
             source.Description = descriptions[i];
         }
 

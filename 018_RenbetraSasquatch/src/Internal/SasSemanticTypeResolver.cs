@@ -7,7 +7,7 @@ namespace Renbetra.Sasquatch.Internal;
 /// </summary>
 internal static class SasSemanticTypeResolver
 {
-    private static readonly TimestampType TimestampMicroseconds = new(global::Apache.Arrow.Types.TimeUnit.Microsecond);
+    private static readonly TimestampType TimestampMicroseconds = new(global::Apache.Arrow.Types.TimeUnit.Microsecond, (string?)null);
     private static readonly DurationType DurationMicroseconds = DurationType.FromTimeUnit(global::Apache.Arrow.Types.TimeUnit.Microsecond);
     /// <summary>
     /// Entries are upper-case family names with no width or decimals, the form

@@ -12,10 +12,10 @@ internal static class SasValueConversion
     private const double Int64UpperExclusive = 9_223_372_036_854_775_808.0;
     private const double Int64LowerInclusive = -9_223_372_036_854_775_808.0;
 
-    public static sbyte ToInt8(double value) => checked((sbyte)value);
-    public static short ToInt16(double value) => checked((short)value);
-    public static int ToInt32(double value) => checked((int)value);
-    public static long ToInt64(double value) => checked((long)value);
+    public static sbyte ToInt8(this double value) => checked((sbyte)value);
+    public static short ToInt16(this double value) => checked((short)value);
+    public static int ToInt32(this double value) => checked((int)value);
+    public static long ToInt64(this double value) => checked((long)value);
     /// <summary>
     /// Returns false with result 0 for NaN, infinities, fractions and values outside [minimum,
     /// maximum].
@@ -40,10 +40,10 @@ internal static class SasValueConversion
     /// <summary>
     /// Date values count days and are scaled to seconds first. Other values are taken as seconds.
     /// </summary>
-    public static long ToTimestampMicroseconds(double sasValue, bool isDate)
+    public static long ToTimestampMicroseconds(this double sasValue, bool isDate)
         => ToRoundedInt64(((isDate ? sasValue * 86_400.0 : sasValue) * 1_000_000.0) + (SasEpochUnixSeconds * 1_000_000.0));
 
-    public static long ToMicroseconds(double seconds) => ToRoundedInt64(seconds * 1_000_000.0);
+    public static long ToMicroseconds(this double seconds) => ToRoundedInt64(seconds * 1_000_000.0);
 
     private static long ToRoundedInt64(double value)
     {

@@ -139,7 +139,7 @@ internal sealed class SasWriteMetadata
         Location(m, 560, rows == 0 ? 0 : lastDataPage, rows == 0 ? 3 : lastDataBlock);
     }
 
-    internal int Render(int pageIndex, Span<byte> destination, bool mixed)
+    internal int Render(int pageIndex, Span<byte> destination, bool mixed = false)
     {
         destination.Clear();
         Page page = _pages[pageIndex];

@@ -386,7 +386,7 @@ internal sealed class SasWritePlan
         return value;
     }
 
-    static byte ResolveEncodingCode(Encoding encoding)
+    internal static byte ResolveEncodingCode(Encoding encoding)
     {
         ReadOnlySpan<byte> representable = [20, 28, 29, 30, 31, 32, 33, 34, 35, 36, 37,
             38, 39, 40, 41, 42, 43, 44, 45, 46, 47, 48, 49, 50, 51, 55, 56, 57, 58, 59,

@@ -43,7 +43,7 @@ internal sealed class SasXportDataset : IDisposable, IAsyncDisposable
             {
                 // Only numeric columns still declared as Float64 are scanned; every other column
                 // keeps its declared type and evidence.
-                var declared = columns[column]; types[index][column] = declared.ArrowType; evidence[index][column] = declared.TypeDetermination; bool numeric = declared.StorageKind == SasXportStorageKind.Numeric && declared.TypeDetermination?.Method == SasNumericTypeDeterminationMethod.Float64; observed[index][column] = numeric; states[index][column].AllIntegralAndInRange = true;
+                var declared = columns[column]; types[index][column] = declared.ArrowType; evidence[index][column] = declared.TypeDetermination; bool numeric = declared.StorageKind == SasColumnStorageKind.Numeric && declared.TypeDetermination?.Method == SasNumericTypeDeterminationMethod.Float64; observed[index][column] = numeric; states[index][column].AllIntegralAndInRange = true;
             }
         }
         long rows = 0, reported = 0, timestamp = Stopwatch.GetTimestamp();

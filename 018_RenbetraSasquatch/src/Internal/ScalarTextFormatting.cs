@@ -7,6 +7,7 @@ using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
 using System.Text;
 using Apache.Arrow;
+using Array = System.Array;
 using Apache.Arrow.Ipc;
 using Apache.Arrow.Types;
 
@@ -113,6 +114,48 @@ internal sealed class ScalarTextFormatting : IDisposable {
             _lastReport=Stopwatch.GetTimestamp();
             _progress.Report(new InterchangeProgress(rows,total,completed));
             }
+        }
+
+    /// <summary>
+    /// Formats one non-null cell with the invariant culture: round-trip numbers, ISO dates, times
+    /// and instants, ISO durations, base64 binary and text as it is. The result may point into the
+    /// shared buffer and is valid until the next call.
+    /// </summary>
+    internal ReadOnlyMemory<char> Format(IArrowArray array,int row,int column){
+        string text=array switch{
+            BooleanArray a=>a.GetValue(row)==true?"true":"false",
+            Int8Array a=>a.GetValue(row)!.Value.ToString(Invariant),
+            UInt8Array a=>a.GetValue(row)!.Value.ToString(Invariant),
+            Int16Array a=>a.GetValue(row)!.Value.ToString(Invariant),
+            UInt16Array a=>a.GetValue(row)!.Value.ToString(Invariant),
+            Int32Array a=>a.GetValue(row)!.Value.ToString(Invariant),
+            UInt32Array a=>a.GetValue(row)!.Value.ToString(Invariant),
+            Int64Array a=>a.GetValue(row)!.Value.ToString(Invariant),
+            UInt64Array a=>a.GetValue(row)!.Value.ToString(Invariant),
+            HalfFloatArray a=>((double)a.GetValue(row)!.Value).ToString("R",Invariant),
+            FloatArray a=>a.GetValue(row)!.Value.ToString("R",Invariant),
+            DoubleArray a=>a.GetValue(row)!.Value.ToString("R",Invariant),
+            Decimal128Array a=>a.GetString(row),
+            StringArray a=>a.GetString(row),
+            BinaryArray a=>Convert.ToBase64String(a.GetBytes(row)),
+            Date32Array a=>DateOnly.FromDayNumber(DateOnly.FromDateTime(DateTime.UnixEpoch).DayNumber+a.GetValue(row)!.Value).ToString("yyyy-MM-dd",Invariant),
+            Date64Array a=>DateTime.UnixEpoch.AddMilliseconds(a.GetValue(row)!.Value).ToString("yyyy-MM-dd",Invariant),
+            TimestampArray a=>null!,
+            Time32Array a=>null!,
+            Time64Array a=>null!,
+            DurationArray a=>null!,
+            _=>throw new NotSupportedException($"Column {column} has an unsupported type.")
+            };
+        if(text is not null){
+            CheckValue(Utf8.GetByteCount(text));
+            return text.AsMemory();
+            }
+        return array switch{
+            TimestampArray a=>Timestamp(a.Values[row],((TimestampType)a.Data.DataType).Unit,((TimestampType)a.Data.DataType).Timezone),
+            Time32Array a=>Time(a.Values[row],((Time32Type)a.Data.DataType).Unit),
+            Time64Array a=>Time(a.Values[row],((Time64Type)a.Data.DataType).Unit),
+            _=>Duration(((DurationArray)array).Values[row],((DurationType)array.Data.DataType).Unit)
+            };
         }
 
     private static long UnitsPerSecond(TimeUnit unit)=>unit switch{

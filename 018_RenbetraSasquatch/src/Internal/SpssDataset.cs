@@ -1,7 +1,6 @@
 using System.Buffers.Binary;
 using System.Text;
 using Apache.Arrow.Types;
-using Renbetra.Sasquatch.Por;
 
 namespace Renbetra.Sasquatch.Internal;
 
@@ -34,7 +33,7 @@ internal sealed class SpssDataset(ISasDataSource source, SpssSettings settings, 
     public ulong? SystemMissingWord, LowestWord, HighestWord;
     public char? PorVersion;
     public int? PorPrecision;
-    public SpssPorBookmark? PorDataBookmark;
+    public SpssPorBookmark PorDataBookmark;
     public bool LittleEndian => ByteOrder is SpssByteOrder.LittleEndian;
     public readonly List<SpssColumn> Columns = [];
     public readonly List<SpssDictionaryRecord> Records = [];
@@ -80,7 +79,7 @@ internal sealed class SpssDataset(ISasDataSource source, SpssSettings settings, 
                     : !Settings.ConvertTemporalValues ? DoubleType.Default : type switch
                     {
                         20 or 22 or 23 or 24 or 28 or 29 or 30 or 38 or 39 or 41 =>
-                            new TimestampType(TimeUnit.Microsecond),
+                            new TimestampType(TimeUnit.Microsecond, (string?)null),
                         21 or 25 or 40 => DurationType.FromTimeUnit(TimeUnit.Microsecond),
                         _ => DoubleType.Default
                     };

@@ -36,6 +36,6 @@ internal sealed class SpssProgressReporter(
     /// Completion always reports, unthrottled, with the actual rows as the total since the row
     /// count may have been unknown.
     /// </summary>
-    public void Complete(long rows) => _reporter?.Report(new SpssProgress(
+    public void Complete(long rows = 0) => _reporter?.Report(new SpssProgress(
         phase, pass, passes, rows, rows, totalBytes, totalBytes, true));
 }

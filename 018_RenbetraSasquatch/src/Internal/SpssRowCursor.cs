@@ -64,7 +64,7 @@ internal sealed class SpssRowCursor : IDisposable
         // Precompiled numbers are used only for compressed files in the IBM hex or big-endian IEEE
         // formats; other compressed rows are rebuilt in _row and decoded there.
         if (data.Format != SpssFileFormat.Por && data.Compression != SpssCompression.None &&
-            _floating is SpssFloatingPointFormat.IbmHex or SpssFloatingPointFormat.IeeeBigEndian)
+            _floating is SpssFloatingPointFormat.Ibm370 or SpssFloatingPointFormat.IeeeBigEndian)
             _numericCommands = CompileNumericCommands();
         try {
             if (data.Format == SpssFileFormat.Por) {
@@ -255,7 +255,7 @@ internal sealed class SpssRowCursor : IDisposable
     }
     private void WriteSystemMissing(Span<byte> target) {
         if (_data.SystemMissingWord is { } word) BinaryPrimitives.WriteUInt64LittleEndian(target, word);
-        else if (_floating == SpssFloatingPointFormat.IbmHex) BinaryPrimitives.WriteUInt64LittleEndian(target, 0xFFEFFFFFFFFFFFFFUL);
+        else if (_floating == SpssFloatingPointFormat.Ibm370) BinaryPrimitives.WriteUInt64LittleEndian(target, 0xFFEFFFFFFFFFFFFFUL);
         else if (_floating == SpssFloatingPointFormat.IeeeBigEndian) BinaryPrimitives.WriteUInt64BigEndian(target, 0xFFEFFFFFFFFFFFFFUL);
         else target.Fill(255);
     }

@@ -224,6 +224,7 @@ internal static class SpssSavExtensions
     /// </summary>
     private ref struct Payload(SpssDataset data, ReadOnlySpan<byte> bytes)
     {
+        private ReadOnlySpan<byte> bytes = bytes;
         public readonly int Remaining => bytes.Length;
         public ReadOnlySpan<byte> Bytes(int length)
         {

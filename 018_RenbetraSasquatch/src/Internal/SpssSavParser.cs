@@ -28,7 +28,7 @@ internal static class SpssSavParser
         // rejected instead of guessed.
         if ((layoutLe is 2 or 3) == (layoutBe is 2 or 3))
             throw new InvalidDataException("Invalid or ambiguous SAV layout word.");
-        data.ByteOrder = layoutLe is 2 or 3 ? SpssByteOrder.Little : SpssByteOrder.Big;
+        data.ByteOrder = layoutLe is 2 or 3 ? SpssByteOrder.LittleEndian : SpssByteOrder.BigEndian;
         int compressionWord = data.Int32(header.AsSpan(72));
         // Only selectors 0..2 are accepted. Selector 2 must appear exactly when the signature's
         // last byte marks the compressed format, in either the ASCII or the EBCDIC signature.
@@ -310,7 +310,7 @@ internal static class SpssSavParser
         int requiredBias = data.FloatingPointFormat switch
         {
             SpssFloatingPointFormat.Ibm370 => 2,
-            SpssFloatingPointFormat.Vax or SpssFloatingPointFormat.VaxNative => 3,
+            SpssFloatingPointFormat.VaxD or SpssFloatingPointFormat.VaxG => 3,
             _ => 1,
         };
         if (legacyBias is { } bias && bias != requiredBias)

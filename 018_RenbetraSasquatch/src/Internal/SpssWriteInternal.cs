@@ -1,6 +1,7 @@
 using System.Buffers;
 using System.Text;
 using Apache.Arrow;
+using Array = System.Array;
 using Apache.Arrow.Types;
 using Renbetra.Sasquatch.Internal;
 

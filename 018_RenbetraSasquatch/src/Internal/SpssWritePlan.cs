@@ -5,6 +5,7 @@ using System.Linq;
 using System.Text;
 using System.Threading;
 using Apache.Arrow;
+using Array = System.Array;
 using Apache.Arrow.Types;
 
 namespace Renbetra.Sasquatch.Internal;

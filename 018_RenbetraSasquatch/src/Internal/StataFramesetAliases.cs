@@ -198,7 +198,7 @@ internal sealed class StataFramesetAliases : StataAliasResolver
         StataCell linkCell = await LocalCellAsync(binding.Link, row, token).ConfigureAwait(false);
         // A missing link value yields a system-missing cell typed as the resolved alias, with no
         // bytes read from the target.
-        if (StataMissingValue.Classify(linkCell.Release, linkCell.Storage, linkCell.Bits).Kind != StataMissingKind.Present)
+        if (StataMissingValue.Classify(linkCell.Release, linkCell.Storage, linkCell.Bits).Kind != StataMissingKind.None)
         {
             StataResolvedAlias resolved = _data.Columns[column].ResolvedAlias!;
             return new StataCell(resolved.StorageType, resolved.Release, 0, Array.Empty<byte>(), _data.Encoding, true);
@@ -286,7 +286,7 @@ internal sealed class StataFramesetAliases : StataAliasResolver
             StataMissingValue.Classify(left.Release, left.Storage, left.Bits);
         StataMissingValue rightMissing = right.SystemMissing ? new StataMissingValue(StataMissingKind.System, null) :
             StataMissingValue.Classify(right.Release, right.Storage, right.Bits);
-        if (leftMissing.Kind != StataMissingKind.Present || rightMissing.Kind != StataMissingKind.Present)
+        if (leftMissing.Kind != StataMissingKind.None || rightMissing.Kind != StataMissingKind.None)
         {
             // Missing values match only when both are the same missing kind; noncanonical missing
             // also needs identical storage type and bits.

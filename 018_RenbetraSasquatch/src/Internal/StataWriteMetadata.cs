@@ -259,7 +259,7 @@ internal static class StataWriteMetadata
             // Stored little-endian tables from format 118 or later are written back unchanged; 11
             // bytes is the smallest suffix holding padding, count and text length.
             if (plan.Metadata.Stata is { Release: >= 118,
-                                       ByteOrder: StataByteOrder.LittleEndian } preserved
+                                       ByteOrder: StataByteOrder.Lsf } preserved
                 && table.RawBytes.Count >= 11)
             {
                 Tag(stream, "<lbl>");
@@ -275,7 +275,7 @@ internal static class StataWriteMetadata
             byte[]? rawSuffix = table.RawBytes.Count > 0 ? [.. table.RawBytes] : null;
             if (rawSuffix is not null && plan.Metadata.Stata is { Release: >= 108 } suffixMetadata)
             {
-                bool littleEndian = suffixMetadata.ByteOrder == StataByteOrder.LittleEndian;
+                bool littleEndian = suffixMetadata.ByteOrder == StataByteOrder.Lsf;
                 // The suffix layout is three padding bytes, a four-byte count, a four-byte text
                 // length, then count offsets, count keys and the text.
                 long count = (long)StataBinary.Unsigned(rawSuffix.AsSpan(3, 4), littleEndian);

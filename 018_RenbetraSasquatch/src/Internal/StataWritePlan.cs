@@ -120,9 +120,9 @@ internal sealed class StataWritePlan
             RowWidth = checked(RowWidth + column.Width);
             if (RowWidth > options.Limits.MaximumRowBytes) throw new ArgumentException("Output row exceeds MaximumRowBytes.");
             output.Add(column);
-            if (sourceColumn.Stata?.StorageType == StataStorageType.Alias) Diagnostics.Add(new("AliasMaterialized", $"Alias '{sourceColumn.Name}' is materialized as an ordinary standalone variable.", SourceColumnIndex: sourceColumn.SourceIndex));
+            if (sourceColumn.Stata?.StorageType == StataStorageType.Alias) Diagnostics.Add(new("AliasMaterialized", $"Alias '{sourceColumn.Name}' is materialized as an ordinary standalone variable.", Column: sourceColumn.SourceIndex));
             if (sourceColumn.Stata?.StorageType == StataStorageType.StrL && field.DataType.TypeId == ArrowTypeId.Binary)
-                Diagnostics.Add(new("BinaryStrLNormalization", $"Binary output for '{sourceColumn.Name}' preserves contents and normalizes every payload to binary.", SourceColumnIndex: sourceColumn.SourceIndex));
+                Diagnostics.Add(new("BinaryStrLNormalization", $"Binary output for '{sourceColumn.Name}' preserves contents and normalizes every payload to binary.", Column: sourceColumn.SourceIndex));
         }
         IReadOnlyList<StataWriteColumn>? hinted = options.Definition?.Columns;
         if (hinted != null && hinted.Count != output.Count) throw new ArgumentException("Write definition column count must equal the number of primary fields.");

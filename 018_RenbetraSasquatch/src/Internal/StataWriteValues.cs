@@ -127,7 +127,7 @@ internal sealed class StataWriteValues
                 StataStorageType sourceStorage = NativeStorage(_type);
                 StataMissingValue missing = StataMissingValue.Classify(
                     _column.SourceRelease, sourceStorage, bits);
-                encoded = missing.Kind == StataMissingKind.Ordinary
+                encoded = missing.Kind == StataMissingKind.None
                     ? sourceStorage == _column.Storage ? bits
                     : Encode(StataBinary.Number(bits, sourceStorage))
                     : Missing(bits, sourceStorage, _column.SourceRelease);
@@ -158,7 +158,7 @@ internal sealed class StataWriteValues
                         if (sourceStorage == StataStorageType.Float && StataNumericRangeScan.BelowFiniteMinimum(value))
                             throw new InvalidDataException($"Ordinary value in '{_column.Field.Name}' is below the Stata Float32 range.");
                         encoded = NativeBits(_primary, row);
-                        if (StataMissingValue.Classify(118, _column.Storage, encoded).Kind != StataMissingKind.Ordinary)
+                        if (StataMissingValue.Classify(118, _column.Storage, encoded).Kind != StataMissingKind.None)
                             throw new InvalidDataException($"Ordinary value in '{_column.Field.Name}' collides with a Stata missing code.");
                     }
                     else if (sourceStorage == StataStorageType.Float && _column.Storage == StataStorageType.Double && double.IsNaN(value))
@@ -264,7 +264,7 @@ internal sealed class StataWriteValues
         }
         // This is the final guard. A converted ordinary value must never decode as a missing code
         // in the output storage.
-        if (StataMissingValue.Classify(118, _column.Storage, bits).Kind != StataMissingKind.Ordinary)
+        if (StataMissingValue.Classify(118, _column.Storage, bits).Kind != StataMissingKind.None)
             throw new InvalidDataException("An ordinary numeric value collides with reserved Stata missing storage.");
         return bits;
     }

@@ -21,7 +21,7 @@ internal static class WriterArrowBinding
     /// Looks through extension storage and all nested children, so a dictionary buried in a list,
     /// struct or map still counts.
     /// </summary>
-    internal static bool HasDictionary(IArrowType type) => type switch
+    internal static bool HasDictionary(this IArrowType type) => type switch
     {
         DictionaryType => true,
         ExtensionType extension when HasDictionary(extension.StorageType) => true,
@@ -53,7 +53,7 @@ internal static class WriterArrowBinding
     /// Callers must pass children in the order of type.Fields; list-like types use only the first,
     /// run-end encoded uses the first two.
     /// </summary>
-    internal static NestedType WithChildren(NestedType type, Field[] children) => type switch
+    internal static NestedType WithChildren(this NestedType type, Field[] children) => type switch
     {
         MapType map => new MapType(children[0], map.KeySorted),
         ListType => new ListType(children[0]),

@@ -26,7 +26,7 @@ internal sealed class WriterMissingBlockers : IDisposable
     /// Infinities and NaN are dropped, so only finite values can block a code; a full buffer is
     /// sorted and spilled to a temporary run file.
     /// </summary>
-    internal void Add(int column, double value, CancellationToken token) { if (!double.IsFinite(value)) return; _buffer[_count++] = new(column, value); if (_count == _capacity) Flush(token); }
+    internal void Add(int column, double value, CancellationToken token = default) { if (!double.IsFinite(value)) return; _buffer[_count++] = new(column, value); if (_count == _capacity) Flush(token); }
     /// <summary>
     /// With no spilled runs the buffer is sorted in place; otherwise the remainder is flushed and
     /// runs are merged sixteen at a time until one final k-way merge remains.

@@ -65,8 +65,8 @@ internal sealed class WriterMissingColumnPlan {
                 }
             }
             var kind = source is StringArray
-                ? MissingValueCodeKind.CharacterString
-                : MissingValueCodeKind.CharacterBytes;
+                ? MissingValueCodeKind.String
+                : MissingValueCodeKind.Binary;
             // Hash buckets only narrow the search. Different codes can share a hash, so each
             // candidate's kind and exact bytes are still checked.
             if (_characterMappings.TryGetValue(

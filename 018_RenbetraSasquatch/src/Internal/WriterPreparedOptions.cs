@@ -120,7 +120,8 @@ internal static class WriterPreparedOptions
         var sourceDefinition = source.Definition;
         return new SpssWriterOptions
         {
-            OutputFormat = source.OutputFormat,
+            Format = source.Format,
+            Compression = source.Compression,
             CompressionLevel = source.CompressionLevel,
             PorUnsupportedCharacters = source.PorUnsupportedCharacters,
             TextEncoding = StrictEncoding(source.TextEncoding),

@@ -38,7 +38,13 @@ public enum CurationFieldKind
     RepresentationDescription,
 
     /// <summary>Codelist description (one language).</summary>
-    CodelistDescription
+    CodelistDescription,
+
+    /// <summary>Variable name.</summary>
+    VariableName,
+
+    /// <summary>Value label set name.</summary>
+    ValueLabelSetName
 }
 
 /// <summary>

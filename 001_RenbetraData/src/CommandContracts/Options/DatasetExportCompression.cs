@@ -18,5 +18,7 @@ public enum DatasetExportCompression {
   /// <summary>Byte code compression.</summary>
   Bytecode,
   /// <summary>Zstandard compression.</summary>
-  Zstandard
+  Zstandard,
+  /// <summary>LZ4 frame compression (Feather).</summary>
+  Lz4Frame
 }

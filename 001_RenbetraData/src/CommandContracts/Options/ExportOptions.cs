@@ -1,69 +1,46 @@
-namespace Renbetra.Data.CommandContracts.Options;
+using Renbetra.Data.Metadata.Model;
 
-/// <summary>
-/// How a command's requested output format is to be written.
-/// </summary>
-public enum ExportFormatKind
+namespace Renbetra.Data.CommandContracts.Options
 {
-    /// <summary>Serialised output in the format's own form.</summary>
-    Raw,
+    public class ExcelDataExportOptions(
+        string sourceFileName,
+        string targetFileName,
+        DataFrameEntity dataset) : ExportOptions(sourceFileName, targetFileName, dataset)
+    {
+        public bool ShadeMissingValueCells { get; set; } = true;
 
-    /// <summary>The output a transformation produces.</summary>
-    Transform,
-}
+        /// <summary>
+        /// The colour is six hex digits with no leading '#'. It has an effect only when
+        /// ShadeMissingValueCells is true.
+        /// </summary>
+        public string MissingValueShadeColor { get; set; } = "D9D9D9";
 
-/// <summary>
-/// The structural level a command may write at.
-/// </summary>
-[Flags]
-public enum ExportLevels
-{
-    /// <summary>
-    /// No levels.
-    /// </summary>
-    None = 0,
+        public bool UseAptosFont { get; set; }
+    }
 
     /// <summary>
-    /// Each level is a distinct power of two so levels combine with bitwise OR; a new level needs
-    /// the next unused bit.
+    /// The constructor parameters only seed settable properties, so every value here can be
+    /// replaced after construction.
     /// </summary>
-    Collection = 1,
-    DatasetSeries = 2,
-    Dataset = 4,
-    Variable = 8,
-    VariableLevel = 16,
+    public class ExportOptions(string sourceFileName, string targetFileName, DataFrameEntity dataset)
+    {
+        public bool UseMissingValueFlagColumn { get; set; }
 
-    /// <summary>
-    /// A new level must also be OR-ed in here, or AllLevels will not include it.
-    /// </summary>
-    AllLevels = Collection | DatasetSeries | Dataset | Variable | VariableLevel,
-}
+        public string DefaultSourceLanguage { get; set; } = "en";
 
-/// <summary>
-/// What a command may be handed as input along with a dataset.
-/// </summary>
-[Flags]
-public enum ExportInputs
-{
-    /// <summary>
-    /// The values are distinct powers of two so a command can accept several inputs at once, for
-    /// example CollectionData | Mappings = 9.
-    /// </summary>
-    None = 0,
-    CollectionData = 1,
-    VariableDetails = 2,
-    VariableRelationshipData = 4,
-    Mappings = 8,
-}
+        public string SourceFileName { get; set; } = sourceFileName;
 
-/// <summary>
-/// How a command treats a dataset series.
-/// </summary>
-public enum ExportSeriesMode
-{
-    /// <summary>Each series is exported as one whole.</summary>
-    AsAWhole,
+        public string TargetFileName { get; set; } = targetFileName;
 
-    /// <summary>Each dataset in a series is exported on its own.</summary>
-    DatasetByDataset,
+        public DataFrameEntity Dataset { get; set; } = dataset;
+
+        public bool Overwrite { get; set; }
+
+        public bool ExcludeMissingValues { get; set; }
+
+        /// <summary>
+        /// Defaults to true.
+        /// </summary>
+        public bool TreatNonFiniteAsSystemMissing { get; set; } = true;
+    }
 }

@@ -1,4 +1,3 @@
-using Renbetra.Data.Model.Databases;
 
 namespace Renbetra.Data.CommandContracts.Options;
 

@@ -10,7 +10,7 @@ public sealed class PackagePartBlockedException : System.InvalidOperationExcepti
     /// <param name="report">Its report, with the issues that stopped it.</param>
     public PackagePartBlockedException(PackagePart part, DatasetExportReport report)
         : base("This part cannot be written: " +
-               string.Join("; ", report.Issues.Select(i => i.Message)))
+               string.Join("; ", report.Diagnostics.Select(i => i.Message)))
     {
         // The message is fixed at construction by joining the report's issue messages with "; ".
         // With no issues it ends right after the colon, so callers should read Report for the

@@ -1,4 +1,3 @@
-using Renbetra.Data.Model.Databases;
 
 namespace Renbetra.Data.CommandContracts.Options;
 
@@ -19,7 +18,7 @@ public static class SasNames
     /// Returns whether the target writes names that must follow the SAS
     /// rules.
     /// </summary>
-    public static bool AppliesTo(DatasetExportTarget target) => target is DatasetExportTarget.CsvWithSas or DatasetExportTarget.Xport5 or DatasetExportTarget.Xport8;
+    public static bool AppliesTo(DatasetExportTarget target) => target is DatasetExportTarget.Sas7bdat or DatasetExportTarget.Xport5 or DatasetExportTarget.Xport8;
 
     /// <summary>Returns whether a name is valid SAS within its limit.</summary>
     public static bool IsValid(string? name, int maxLength)

@@ -1,4 +1,3 @@
-using Qda.Codebooks.Codebooks.Providers;
 
 namespace Renbetra.Data.CommandContracts.Options;
 
