@@ -79,7 +79,8 @@ internal static class SpssWriteDictionary {
                         formats.Int(column.DisplayWidth);
                         formats.Int(column.Alignment);
                     }
-                    labels.Bytes(plan.Text(column.ShortName + "=" + column.Field.Name + "\t", int.MaxValue));
+                    // Pairs are separated, not terminated, by tabs; a trailing tab reads as an empty pair.
+                    labels.Bytes(plan.Text((labels.Length == 0 ? "" : "\t") + column.ShortName + "=" + column.Field.Name, int.MaxValue));
                     // Only columns wider than 255 need the subtype 14 entry giving their full
                     // width as five digits.
                     if (column.Width > 255) {
