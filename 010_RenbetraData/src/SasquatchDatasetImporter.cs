@@ -838,16 +838,18 @@ public sealed class SasquatchDatasetImporter : DatasetImporter
         };
         switch (value.Kind)
         {
-            case SasLogicalValueKind.Character:
+            case SasLogicalValueKind.Utf8:
                 label.Notation = value.Utf8Value!;
                 break;
             case SasLogicalValueKind.Float64:
                 label.Notation = value.Float64Value.ToString("R", CultureInfo.InvariantCulture);
                 break;
+            case SasLogicalValueKind.Int8:
+            case SasLogicalValueKind.UInt8:
+            case SasLogicalValueKind.Int16:
+            case SasLogicalValueKind.UInt16:
             case SasLogicalValueKind.Int32:
-            case SasLogicalValueKind.Int64:
             case SasLogicalValueKind.UInt32:
-            case SasLogicalValueKind.UInt64:
                 label.Notation = value.IntegerValue.ToString(CultureInfo.InvariantCulture);
                 break;
             case SasLogicalValueKind.Date32:

@@ -3,7 +3,6 @@ using System.IO;
 using System.Threading;
 using Renbetra.Data;
 using Renbetra.Data.CommandContracts;
-using Renbetra.Data.CommandContracts.Models;
 using Renbetra.Data.CommandContracts.Progress;
 
 namespace ZentaNex.Commands;

@@ -15,7 +15,7 @@ public class CrosstabComputer
     /// Returns null when either list is empty. Otherwise each cell holds dimension values in the
     /// order of dimensions and measure values in the order of measures.
     /// </summary>
-    public static async Task<List<CrosstabCell>?> ComputeAsync(string parquetFileName, List<Data.Metadata.Model.DataColumn> dimensions, List<Data.Metadata.Model.DataColumn> measures)
+    public static async Task<List<CrosstabCell>?> ComputeAsync(string parquetFileName, List<Renbetra.Data.Metadata.Model.DataColumn> dimensions, List<Renbetra.Data.Metadata.Model.DataColumn> measures)
     {
         if (!dimensions.Any() || !measures.Any())
         {
@@ -87,7 +87,7 @@ public class CrosstabComputer
     /// Reads a dimension as the CLR type matching its catalogue data type, a measure as double, and
     /// returns null for a database null.
     /// </summary>
-    private static async Task<object> GetValueForFieldAsync(System.Data.Common.DbDataReader reader, Data.Metadata.Model.DataColumn variable, int index, bool isMeasure = false)
+    private static async Task<object> GetValueForFieldAsync(System.Data.Common.DbDataReader reader, Renbetra.Data.Metadata.Model.DataColumn variable, int index, bool isMeasure = false)
     {
         if (await reader.IsDBNullAsync(index))
         {
@@ -110,19 +110,19 @@ public class CrosstabComputer
             Renbetra.Catalog.Domain.DataType.UInt32 => await reader.GetFieldValueAsync<uint>(index),
             Renbetra.Catalog.Domain.DataType.UInt64 => await reader.GetFieldValueAsync<ulong>(index),
             Renbetra.Catalog.Domain.DataType.Decimal => await reader.GetFieldValueAsync<decimal>(index),
-            Renbetra.Catalog.Domain.DataType.Float16 => await reader.GetFieldValueAsync<Half>(index),
-            Renbetra.Catalog.Domain.DataType.Float32 => await reader.GetFieldValueAsync<float>(index),
-            Renbetra.Catalog.Domain.DataType.Float64 => await reader.GetFieldValueAsync<double>(index),
+            Renbetra.Catalog.Domain.DataType.Half => await reader.GetFieldValueAsync<Half>(index),
+            Renbetra.Catalog.Domain.DataType.Float => await reader.GetFieldValueAsync<float>(index),
+            Renbetra.Catalog.Domain.DataType.Double => await reader.GetFieldValueAsync<double>(index),
             Renbetra.Catalog.Domain.DataType.String => await reader.GetFieldValueAsync<string>(index),
-            Renbetra.Catalog.Domain.DataType.UUID => await reader.GetFieldValueAsync<Guid>(index),
+            Renbetra.Catalog.Domain.DataType.Uuid => await reader.GetFieldValueAsync<Guid>(index),
             Renbetra.Catalog.Domain.DataType.DateTime => await reader.GetFieldValueAsync<DateTime>(index),
-            Renbetra.Catalog.Domain.DataType.DateTimeSeconds => await reader.GetFieldValueAsync<DateTime>(index),
-            Renbetra.Catalog.Domain.DataType.DateTimeDays => await reader.GetFieldValueAsync<DateTime>(index),
-            Renbetra.Catalog.Domain.DataType.Time => await reader.GetFieldValueAsync<TimeSpan>(index),
-            Renbetra.Catalog.Domain.DataType.TimeSeconds => await reader.GetFieldValueAsync<TimeSpan>(index),
-            Renbetra.Catalog.Domain.DataType.TimeDays => await reader.GetFieldValueAsync<DateOnly>(index),
+            Renbetra.Catalog.Domain.DataType.DateTime64 => await reader.GetFieldValueAsync<DateTime>(index),
+            Renbetra.Catalog.Domain.DataType.DateTime96 => await reader.GetFieldValueAsync<DateTime>(index),
+            Renbetra.Catalog.Domain.DataType.TimeSpan => await reader.GetFieldValueAsync<TimeSpan>(index),
+            Renbetra.Catalog.Domain.DataType.TimeSpan64 => await reader.GetFieldValueAsync<TimeSpan>(index),
+            Renbetra.Catalog.Domain.DataType.DateOnly => await reader.GetFieldValueAsync<DateOnly>(index),
             Renbetra.Catalog.Domain.DataType.Boolean => await reader.GetFieldValueAsync<bool>(index),
-            Renbetra.Catalog.Domain.DataType.Binary => await reader.GetFieldValueAsync<byte[]>(index),
+            Renbetra.Catalog.Domain.DataType.ByteArray => await reader.GetFieldValueAsync<byte[]>(index),
             _ => await reader.GetFieldValueAsync<object>(index)
         });
     }

@@ -115,7 +115,7 @@ public sealed class PackageSession : IDisposable
             if (PackageLayout.HasTarget(part))
             {
                 var session = await PrepareDataAsync(part, dataSettings, language, fingerprint, cancellationToken).ConfigureAwait(false);
-                return new PackagePartCheck(part, session.Report, Array.Empty<ExportIssue>());
+                return new PackagePartCheck(part, session.Report, Array.Empty<ExportIssue>(), null);
             }
 
             if (part == PackagePart.Csvw)
@@ -123,22 +123,22 @@ public sealed class PackageSession : IDisposable
                 // The CSV on the Web part prepares its data under the CSV part's own fingerprint.
                 // It therefore shares the cached CSV session with the CSV part instead of building
                 // a second one.
-                var fp = PackageFingerprints.For(PackagePart.Csv, options, language, dataSettings);
-                var csv = await PrepareDataAsync(PackagePart.Csv, dataSettings, language, fp, cancellationToken).ConfigureAwait(false);
+                var fp = PackageFingerprints.For(PackagePart.CsvData, options, language, dataSettings);
+                var csv = await PrepareDataAsync(PackagePart.CsvData, dataSettings, language, fp, cancellationToken).ConfigureAwait(false);
 
                 // Writing the metadata for a CSV that we then refuse to write would leave a
                 // folder pointing at a file that is not there.
                 if (!csv.Report.CanWrite)
                     return new PackagePartCheck(part, null, [
-                        new ExportIssue(ExportIssueLevel.Error, "The CSV file cannot be written as configured, so its metadata is not written either.")]);
+                        new ExportIssue(ExportIssueLevel.Required, "The CSV file cannot be written as configured, so its metadata is not written either.")], null);
 
-                return new PackagePartCheck(part, null, DescribeCsv(csv, language, fingerprint, cancellationToken).Issues);
+                return new PackagePartCheck(part, null, DescribeCsv(csv, language, fingerprint, cancellationToken).Issues, null);
             }
 
             if (PackageLayout.IsMetadata(part))
             {
                 var document = BuildDocument(part, options, language, fingerprint, cancellationToken);
-                return new PackagePartCheck(part, null, document.Issues);
+                return new PackagePartCheck(part, null, document.Issues, null);
             }
 
             if (part == PackagePart.RoCrate)
@@ -149,7 +149,7 @@ public sealed class PackageSession : IDisposable
                 // The crate is built with an empty file list only to collect its issues. Nothing
                 // is written here.
                 RoCrateMetadataWriter.Build(recordFirst, Array.Empty<PackagedFile>(), issues, objectId: null);
-                return new PackagePartCheck(part, null, issues.Items);
+                return new PackagePartCheck(part, null, issues.Items, null);
             }
 
             var format = PackageLayout.DictionaryFormat(part);
@@ -211,7 +211,7 @@ public sealed class PackageSession : IDisposable
 
             // The CSV on the Web describes the CSV file, so when the CSV is left out
             // its metadata is left out too.
-            if (leftOut.Contains(PackagePart.Csv) && plan.Files.Any(entry => entry.Part == PackagePart.Csvw))
+            if (leftOut.Contains(PackagePart.CsvData) && plan.Files.Any(entry => entry.Part == PackagePart.Csvw))
                 leftOut.Add(PackagePart.Csvw);
 
             var entries = Prune(plan.Entries, leftOut);
@@ -414,25 +414,25 @@ public sealed class PackageSession : IDisposable
         return part switch
         {
             PackagePart.DdiCodebook => MetadataExporters.Create(
-                build(new DdiExportOptions(string.Empty, options.DdiCodebookVersion == DdiVersion.V32 ? DdiVersion.V32 : DdiVersion.V31, options.DdiAgencyId)),
+                build(new DdiExportOptions(string.Empty, options.DdiCodebookVersion == DdiVersion.Ddi26 ? DdiVersion.Ddi26 : DdiVersion.Ddi25, options.DdiAgencyId)),
                 context, facts),
             PackagePart.DdiLifecycle => MetadataExporters.Create(
-                build(new DdiExportOptions(string.Empty, DdiVersion.Lifecycle33, options.DdiAgencyId)),
+                build(new DdiExportOptions(string.Empty, DdiVersion.Ddi33, options.DdiAgencyId)),
                 context, facts),
-            PackagePart.Jsonld => MetadataExporters.Create(
-                build(new JsonLdExportOptions(string.Empty) { IncludeVariables = options.IncludeVariables }),
+            PackagePart.SchemaOrg => MetadataExporters.Create(
+                build(new JsonLdExportOptions(string.Empty, JsonLdFlavor.SchemaOrg) { IncludeVariables = options.IncludeVariables }),
                 context, facts),
             PackagePart.DataCite => MetadataExporters.Create(
-                build(new DataCiteExportOptions(string.Empty)),
+                build(new DataCiteExportOptions(string.Empty, DataCiteFormat.Xml)),
                 context, facts),
-            PackagePart.Dcat => MetadataExporters.Create(
-                build(new DcatExportOptions(string.Empty)),
+            PackagePart.DcatAp => MetadataExporters.Create(
+                build(new DcatExportOptions(string.Empty, DcatProfile.DcatAp, RdfFormat.Turtle)),
                 context, facts),
             PackagePart.Frictionless => MetadataExporters.Create(
                 build(new FrictionlessExportOptions(string.Empty)
                 {
                     IncludeVariables = options.IncludeVariables,
-                    DataPath = options.Parts.Contains(PackagePart.Parquet)
+                    DataPath = options.Parts.Contains(PackagePart.ParquetData)
                         ? "data/" + Stem + ".parquet"
                         : Path.GetFileName(parquetPath),
                 }),
@@ -539,7 +539,7 @@ public sealed class PackageSession : IDisposable
         /// The total counts every planned file and write-into entry, plus one for the zip. The zip
         /// step reports through Report and Finished, not Written.
         /// </summary>
-        private readonly int total = entries.Count(entry => entry.Kind is PackageEntryKind.File or PackageEntryKind.WriteInto)
+        private readonly int total = entries.Count(entry => entry.Kind is PackageEntryKind.File or PackageEntryKind.BagTag)
             + (plan.ZipName is not null ? 1 : 0);
 
         private int done;
@@ -663,7 +663,7 @@ public sealed class PackageSession : IDisposable
             var first = Entries(part).First();
             var target = Absolute(first.RelativePath);
 
-            if (part == PackagePart.Parquet)
+            if (part == PackagePart.ParquetData)
             {
                 await CopyParquetAsync(first.RelativePath, target).ConfigureAwait(false);
                 Record(target, part);
@@ -739,7 +739,7 @@ public sealed class PackageSession : IDisposable
                 case DataDictionaryFormat.Excel:
                     // Only the Excel dictionary part writes Excel. Every other tabular dictionary
                     // part writes CSV.
-                    var tabular = part == PackagePart.DictionaryExcel ? TabularFormat.Excel : TabularFormat.Csv;
+                    var tabular = part == PackagePart.ExcelDictionary ? TabularFormat.Excel : TabularFormat.Csv;
 
                     // A CSV dictionary is written under the dictionary's own stem.
                     var underName = tabular == TabularFormat.Csv
@@ -764,7 +764,7 @@ public sealed class PackageSession : IDisposable
             cancellationToken.ThrowIfCancellationRequested();
             Report("Writing CSV on the Web metadata", entry.RelativePath, 0, 0);
 
-            dataSettings.TryGetValue(PackagePart.Csv, out var csv);
+            dataSettings.TryGetValue(PackagePart.CsvData, out var csv);
 
             // This fingerprint is built for the Csvw part from the CSV part's settings. The cached
             // document is reused only if the check built it from the same choices.
@@ -772,7 +772,7 @@ public sealed class PackageSession : IDisposable
 
             // The CSV session always exists here. The CSV on the Web part is left out whenever the
             // CSV part is, so it is never written without the CSV session.
-            var document = owner.DescribeCsv(sessions[PackagePart.Csv], language, csvFingerprint, cancellationToken);
+            var document = owner.DescribeCsv(sessions[PackagePart.CsvData], language, csvFingerprint, cancellationToken);
 
             foreach (var file in document.WriteTo(Absolute(entry.RelativePath)))
                 Written(Relative(file.FileName), file.Length, PackagePart.Csvw);
@@ -786,7 +786,7 @@ public sealed class PackageSession : IDisposable
             Report("Writing " + MetadataLabel(part) + " metadata", entry.RelativePath, 0, 0);
 
             // Metadata parts take no data settings, so their fingerprint is built with none.
-            var fingerprint = PackageFingerprints.For(part, options, language, settings: null);
+            var fingerprint = PackageFingerprints.For(part, options, language, dataSettings: null);
             var document = owner.BuildDocument(part, options, language, fingerprint, cancellationToken);
 
             foreach (var file in document.WriteTo(Absolute(entry.RelativePath)))
@@ -805,7 +805,7 @@ public sealed class PackageSession : IDisposable
 
             // The preservation records and the crate are written after the readme, so
             // they are listed from the plan.
-            foreach (var part in new[] { PackagePart.PremisXml, PackagePart.Premis, PackagePart.PremisMets, PackagePart.RoCrate })
+            foreach (var part in new[] { PackagePart.Premis, PackagePart.PremisRdf, PackagePart.Mets, PackagePart.RoCrate })
                 if (Entry(part) is { } file)
                     list.Add(new ReadmeFile(PayloadRelative(file.RelativePath), file.Description));
 
@@ -844,15 +844,15 @@ public sealed class PackageSession : IDisposable
                     Size = file.Length,
                     Sha256 = digests.GetValueOrDefault(PackageChecksum.Sha256),
                     Sha512 = digests.GetValueOrDefault(PackageChecksum.Sha512),
-                    Written = file.Part is not PackagePart.Parquet ? file.Finished : null,
-                    RowCount = file.Part is not PackagePart.Parquet
+                    Written = file.Part is not PackagePart.ParquetData ? file.Finished : null,
+                    RowCount = file.Part is not PackagePart.ParquetData
                         ? file.RowCount : record.Structural.RecordCount <= 0 ? null : record.Structural.RecordCount,
                 });
             }
 
             // When the source Parquet file is not in the package, the records name it and carry
             // its SHA-256 instead.
-            var sourceIsInPackage = written.Any(file => file.Part == PackagePart.Parquet);
+            var sourceIsInPackage = written.Any(file => file.Part == PackagePart.ParquetData);
             var shape = (options.Container == PackageContainer.BagIt ? "a BagIt bag" : "a folder")
                       + (plan.ZipName is not null ? ", zipped" : string.Empty);
 
@@ -877,7 +877,7 @@ public sealed class PackageSession : IDisposable
             var model = PremisModelBuilder.Build(record, preserved, context, new ExportIssueCollector());
 
             // Three forms of the same record: PREMIS XML, RDF and a METS profile.
-            foreach (var part in new[] { PackagePart.PremisXml, PackagePart.Premis, PackagePart.PremisMets })
+            foreach (var part in new[] { PackagePart.Premis, PackagePart.PremisRdf, PackagePart.Mets })
             {
                 var entry = Entry(part);
                 if (entry is null) continue;
@@ -887,8 +887,8 @@ public sealed class PackageSession : IDisposable
 
                 var text = part switch
                 {
-                    PackagePart.Premis => PremisRdfWriter.Build(model),
-                    PackagePart.PremisMets => ExportXml.Text(PremisMetsWriter.Build(model)),
+                    PackagePart.PremisRdf => PremisRdfWriter.Build(model),
+                    PackagePart.Mets => ExportXml.Text(PremisMetsWriter.Build(model)),
                     _ => ExportXml.Text(PremisXmlWriter.Build(model)),
                 };
 
@@ -1068,11 +1068,11 @@ public sealed class PackageSession : IDisposable
 
         private static string ExportFamily(PackagePart part) => part switch
         {
-            PackagePart.Csv => "CSV",
-            PackagePart.Spss => "SPSS",
-            PackagePart.Stata => "Stata",
-            PackagePart.Sas => "SAS",
-            PackagePart.Excel => "Excel",
+            PackagePart.CsvData => "CSV",
+            PackagePart.SpssData => "SPSS",
+            PackagePart.StataData => "Stata",
+            PackagePart.SasData => "SAS",
+            PackagePart.ExcelData => "Excel",
             _ => "Parquet",
         };
 
@@ -1080,9 +1080,9 @@ public sealed class PackageSession : IDisposable
         {
             PackagePart.DdiCodebook => "DDI Codebook",
             PackagePart.DdiLifecycle => "DDI Lifecycle",
-            PackagePart.Jsonld => "Schema.org",
+            PackagePart.SchemaOrg => "Schema.org",
             PackagePart.DataCite => "DataCite",
-            PackagePart.Dcat => "DCAT-AP",
+            PackagePart.DcatAp => "DCAT-AP",
             _ => "Frictionless",
         };
     }

@@ -4,7 +4,12 @@ namespace ZentaNex.Commands;
 /// Outcome of a statistics batch: failures alongside completed columns. The source length and
 /// modified time record the source file's state.
 /// </summary>
-public sealed record StatisticsComputationResult(IReadOnlyList<StatisticsBatchFailure> Failures)
+public sealed record StatisticsComputationResult(
+    int TotalColumnJobs,
+    int ProcessedColumnJobs,
+    int ValidColumnCount,
+    int InvalidColumnCount,
+    IReadOnlyList<StatisticsBatchFailure> Failures)
 {
     public string? SourcePath { get; init; }
     public long SourceLength { get; init; }

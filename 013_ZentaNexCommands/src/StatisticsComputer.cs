@@ -189,11 +189,11 @@ public class StatisticsComputer
         totalColumnJobs = totalNonTemporalValidStatisticJobs + totalTemporalValidStatisticJobs + totalNonTemporalInvalidStatisticJobs;
         var numericTypes = new[]
         {
-            DataType.Decimal, DataType.Float, DataType.Double, DataType.Int, DataType.Long
+            DataType.Decimal, DataType.Float, DataType.Double, DataType.Int32, DataType.Int64
         };
         var temporalTypes = new[]
         {
-            DataType.DateTime, DataType.Date, DataType.Time
+            DataType.DateTime, DataType.DateOnly, DataType.TimeSpan
         };
         // Count-only columns are left out of the valid set because they are counted in the counts
         // pass, not summarized.

@@ -92,7 +92,7 @@ public static class CodebookStudyDescriptionWriter
         root.SetAttributeValue(XNamespace.Xmlns + "xsi", Xsi.NamespaceName);
         // Any version other than 2.6 gets the 2.5 schema location.
         root.SetAttributeValue(Xsi + "schemaLocation",
-            options.DdiVersion == DdiVersion.Ddi2_6
+            options.DdiVersion == DdiVersion.Ddi26
                 ? "ddi:codebook:2_6 https://ddialliance.org/Specification/DDI-Codebook/2.6/XMLSchema/codebook.xsd"
                 : Codebook25SchemaLocation);
 
@@ -122,7 +122,7 @@ public static class CodebookStudyDescriptionWriter
     {
         var descriptive = record.Descriptive;
         var language = record.Language;
-        var ddi2 = options.DdiVersion == DdiVersion.Ddi2_6;
+        var ddi2 = options.DdiVersion == DdiVersion.Ddi26;
 
         var docDescription = root.Element(ns + "docDscr") ?? Insert(root, ns + "docDscr", CodebookOrder);
         // docDscr is rebuilt from scratch each run, so nothing from the skeleton's document
@@ -213,7 +213,7 @@ public static class CodebookStudyDescriptionWriter
     {
         var descriptive = record.Descriptive;
         var language = record.Language;
-        var ddi2 = options.DdiVersion == DdiVersion.Ddi2_6;
+        var ddi2 = options.DdiVersion == DdiVersion.Ddi26;
         var citation = studyDescription.Element(ns + "citation") ??
                        Insert(studyDescription, ns + "citation", StudyDescriptionOrder);
 
@@ -534,7 +534,7 @@ public static class CodebookStudyDescriptionWriter
     private static void SetAgentAttributes(XElement element, AgentRecord agent, DdiExportOptions options)
     {
         // Before DDI 2.6 these agent attributes do not exist, so nothing is set.
-        if (options.DdiVersion != DdiVersion.Ddi2_6)
+        if (options.DdiVersion != DdiVersion.Ddi26)
         {
             return;
         }
@@ -823,7 +823,7 @@ public static class CodebookStudyDescriptionWriter
         element.SetAttributeValue("vocabURI", VocabularyUri(term, language));
         // DDI 2.5 has only vocab and vocabURI. The instance, version and URN attributes are
         // written for 2.6 only.
-        if (options.DdiVersion != DdiVersion.Ddi2_6)
+        if (options.DdiVersion != DdiVersion.Ddi26)
         {
             return;
         }
@@ -970,7 +970,7 @@ public static class CodebookStudyDescriptionWriter
     {
         var descriptive = record.Descriptive;
         var language = record.Language;
-        var ddi2 = options.DdiVersion == DdiVersion.Ddi2_6;
+        var ddi2 = options.DdiVersion == DdiVersion.Ddi26;
         // dataAccs is rebuilt each run. An empty one is never inserted.
         studyDescription.Element(ns + "dataAccs")?.Remove();
 
@@ -1158,7 +1158,7 @@ public static class CodebookStudyDescriptionWriter
         {
             var identifierElement = new XElement(ns + "IDNo", doi);
             identifierElement.SetAttributeValue("agency", "DOI");
-            if (options.DdiVersion == DdiVersion.Ddi2_6)
+            if (options.DdiVersion == DdiVersion.Ddi26)
             {
                 identifierElement.SetAttributeValue("isPersistentIdentifier", "true");
             }
@@ -1252,7 +1252,7 @@ public static class CodebookStudyDescriptionWriter
 
             // DDI 2.6 makes the whole fileTxt carry @mimeType, so the file's media type lands there.
             if (ExportMediaTypes.FromFileName(fileName) is { } mediaType &&
-                options.DdiVersion == DdiVersion.Ddi2_6)
+                options.DdiVersion == DdiVersion.Ddi26)
             {
                 fileText.SetAttributeValue("mimeType", mediaType);
             }
@@ -1565,7 +1565,7 @@ public static class CodebookStudyDescriptionWriter
     // --- helpers -------------------------------------------------------------------------------
 
     private static void AddDateRange(XNamespace ns, XElement parent, string elementName,
-        Catalog.Domain.Entities.Iso8601TemporalExpression period)
+        Renbetra.Catalog.Domain.Entities.Iso8601TemporalExpression period)
     {
         var date = ExportFormatting.IsoStart(period);
         var end = ExportFormatting.IsoEnd(period);

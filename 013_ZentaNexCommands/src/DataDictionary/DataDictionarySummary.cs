@@ -1,5 +1,4 @@
 using Renbetra.Data.CommandContracts.Options;
-using Renbetra.Data.Metadata.Abstractions.Extensions;
 using Renbetra.Data.Metadata.EntityHelpers;
 
 namespace ZentaNex.Commands.DataDictionary;

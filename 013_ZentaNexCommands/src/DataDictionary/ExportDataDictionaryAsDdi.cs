@@ -11,6 +11,7 @@ using Renbetra.Catalog.Domain.Entities;
 using Renbetra.Data.CommandContracts.Options;
 using Renbetra.Data.Metadata.EntityHelpers;
 using ZentaNex.Commands.Export;
+using Group = Ixvoria.Renbetra.Model.Ddi.Group;
 
 namespace ZentaNex.Commands.DataDictionary;
 
@@ -149,7 +150,7 @@ public class ExportDataDictionaryAsDdi : IMetadataExporter
 
         // A series exported as Lifecycle takes a separate path that builds a group; Codebook
         // output of a series falls through and describes only the record's own data files.
-        if (options.DdiVersion == DdiVersion.Lifecycle33 && record.IsSeries)
+        if (options.DdiVersion == DdiVersion.Ddi33 && record.IsSeries)
         {
             return BuildLifecycleGroup(record, issues);
         }
@@ -178,7 +179,7 @@ public class ExportDataDictionaryAsDdi : IMetadataExporter
 
         if (string.IsNullOrWhiteSpace(options.AgencyId))
         {
-            if (options.DdiVersion == DdiVersion.Lifecycle33)
+            if (options.DdiVersion == DdiVersion.Ddi33)
             {
                 issues.Required("A DDI agency identifier is required.", option: nameof(DdiExportOptions.AgencyId));
             }
@@ -190,7 +191,7 @@ public class ExportDataDictionaryAsDdi : IMetadataExporter
             }
         }
 
-        if (options.DdiVersion == DdiVersion.Lifecycle33)
+        if (options.DdiVersion == DdiVersion.Ddi33)
         {
             // The SDK fragment lacks the schema location, file sizes, proprietary info, relations
             // and response rate value, so the fragment is completed by hand before it is wrapped
@@ -211,7 +212,7 @@ public class ExportDataDictionaryAsDdi : IMetadataExporter
 
         CodebookStudyDescriptionWriter.Apply(document, record, study, options, observedFacts, issues);
 
-        if (options.DdiVersion == DdiVersion.Codebook26)
+        if (options.DdiVersion == DdiVersion.Ddi26)
         {
             UpgradeCodebookTo26(document);
         }
@@ -457,7 +458,7 @@ public class ExportDataDictionaryAsDdi : IMetadataExporter
         Copy(studyUnit.StudyAbstract, descriptive.Description);
 
         // The Dublin Core description repeats the abstract only for the Codebook output.
-        if (options.DdiVersion != DdiVersion.Lifecycle33)
+        if (options.DdiVersion != DdiVersion.Ddi33)
         {
             Copy(studyUnit.DublinCoreMetadata.Description, descriptive.Description);
         }
@@ -500,7 +501,7 @@ public class ExportDataDictionaryAsDdi : IMetadataExporter
         // The issue date is a Dublin Core date only in the Lifecycle output, and only when it is not a range.
         var issued = ToDateTime(descriptive.Issued);
 
-        if (issued.HasValue && options.DdiVersion == DdiVersion.Lifecycle33 &&
+        if (issued.HasValue && options.DdiVersion == DdiVersion.Ddi33 &&
             descriptive.Issued?.IsRange != true)
         {
             studyUnit.DublinCoreMetadata.Date = issued;
@@ -536,12 +537,12 @@ public class ExportDataDictionaryAsDdi : IMetadataExporter
 
         // Relations and subject text are Dublin Core text only in the Codebook output; the Lifecycle citation
         // receives the relations as elements when it is completed.
-        if (options.DdiVersion != DdiVersion.Lifecycle33)
+        if (options.DdiVersion != DdiVersion.Ddi33)
         {
             Copy(studyUnit.DublinCoreMetadata.Relation, FromList(descriptive.RelatedResources, record.Language));
         }
 
-        if (options.DdiVersion != DdiVersion.Lifecycle33)
+        if (options.DdiVersion != DdiVersion.Ddi33)
         {
             Copy(studyUnit.DublinCoreMetadata.Subject, FromList(descriptive.SubjectText, record.Language));
         }
@@ -697,7 +698,7 @@ public class ExportDataDictionaryAsDdi : IMetadataExporter
         // dictionary.
         var situation = new Dictionary<string, string>(study.CollectionSituation);
 
-        if (study.ResponseRate.HasValue && options.DdiVersion != DdiVersion.Lifecycle33)
+        if (study.ResponseRate.HasValue && options.DdiVersion != DdiVersion.Ddi33)
         {
             // Outside the Lifecycle output the response rate is part of the collection situation.
             string responseRate = "Response rate: " + study.ResponseRate.Value.ToString("0.##", CultureInfo.InvariantCulture) + "%";
@@ -727,7 +728,7 @@ public class ExportDataDictionaryAsDdi : IMetadataExporter
         bool lifecycle = false;
 
         // In the Lifecycle output the response rate is described by a processing event.
-        if (study.ResponseRate.HasValue && options.DdiVersion == DdiVersion.Lifecycle33)
+        if (study.ResponseRate.HasValue && options.DdiVersion == DdiVersion.Ddi33)
         {
             var processingEvent = Track(new ProcessingEvent { Identifier = Guid.CreateVersion7(), Version = version });
 
@@ -824,7 +825,7 @@ public class ExportDataDictionaryAsDdi : IMetadataExporter
         string? surplusDoi = descriptive.Doi is null
             ? ExportIdentifiers.ToBareDoi(options.Doi) : null;
 
-        if (options.DdiVersion != DdiVersion.Lifecycle33)
+        if (options.DdiVersion != DdiVersion.Ddi33)
         {
             // Each identifier is a DOI, a URL, or a local identifier.
             foreach (string value in identifiers)
@@ -944,7 +945,7 @@ public class ExportDataDictionaryAsDdi : IMetadataExporter
 
         string? downloadUrl = ExportFormatting.NullIfEmpty(options.DownloadUrl);
 
-        if (options.DdiVersion != DdiVersion.Lifecycle33)
+        if (options.DdiVersion != DdiVersion.Ddi33)
         {
             if (file.FileName is not null)
             {
@@ -1005,7 +1006,7 @@ public class ExportDataDictionaryAsDdi : IMetadataExporter
             {
                 AlgorithmSpecification = "SHA-256",
                 FingerprintValue = file.Sha256,
-                ContentType = FingerprintContent.Full,
+                ContentType = FingerprintContent.DataFile,
             });
         }
 
@@ -1057,7 +1058,7 @@ public class ExportDataDictionaryAsDdi : IMetadataExporter
             variable.IsGeographic = variableRecord.GeographicRole is not null;
 
             variable.IsTemporal = variableRecord.DataType
-                is DataType.DateTime or DataType.Date or DataType.AlternativeDate;
+                is DataType.DateTime or DataType.DateTime64 or DataType.DateOnly;
 
             if (variableRecord.Role == VariableRole.Identifier)
             {
@@ -1135,7 +1136,7 @@ public class ExportDataDictionaryAsDdi : IMetadataExporter
 
                 variable.MissingValues.MissingRepresentations.Add(missingDomain);
             }
-            else if (options.DdiVersion == DdiVersion.Lifecycle33 && codes is not null)
+            else if (options.DdiVersion == DdiVersion.Ddi33 && codes is not null)
             {
                 // Invalid values that are also ordinary codes of the code list are reported.
                 var countedInvalid = variableRecord.Statistics?.InvalidCategoryStatistics;
@@ -1233,7 +1234,7 @@ public class ExportDataDictionaryAsDdi : IMetadataExporter
     /// <returns>The variable statistic.</returns>
     private VariableStatistic BuildStatistics(Variable variable, Renbetra.Catalog.Domain.Entities.SummaryStatistics statistics, long version)
     {
-        bool lifecycle = options.DdiVersion == DdiVersion.Lifecycle33;
+        bool lifecycle = options.DdiVersion == DdiVersion.Ddi33;
 
         var result = new VariableStatistic
         {
@@ -1282,7 +1283,7 @@ public class ExportDataDictionaryAsDdi : IMetadataExporter
         AddSummary("FirstQuartile", "FirstQuartile", statistics.FirstQuartile);
         AddSummary("ThirdQuartile", "ThirdQuartile", statistics.ThirdQuartile);
 
-        foreach (var category in statistics.ValidCategoryStatistics ?? new List<CategoryStatistic>())
+        foreach (var category in statistics.ValidCategoryStatistics ?? new List<Renbetra.Catalog.Domain.Entities.CategoryStatistic>())
         {
             result.UnfilteredCategoryStatistics.Add(new CategoryStatistics
             {
@@ -1291,7 +1292,7 @@ public class ExportDataDictionaryAsDdi : IMetadataExporter
             });
         }
 
-        foreach (var category in statistics.InvalidCategoryStatistics ?? new List<CategoryStatistic>())
+        foreach (var category in statistics.InvalidCategoryStatistics ?? new List<Renbetra.Catalog.Domain.Entities.CategoryStatistic>())
         {
             result.UnfilteredCategoryStatistics.Add(new CategoryStatistics
             {
@@ -1347,27 +1348,27 @@ public class ExportDataDictionaryAsDdi : IMetadataExporter
                 return domain;
             }
 
-            case DataType.Byte:
-            case DataType.Short:
-            case DataType.Int:
-            case DataType.Long:
-            case DataType.UByte:
-            case DataType.UShort:
-            case DataType.UInt:
-            case DataType.ULong:
+            case DataType.Int8:
+            case DataType.Int16:
+            case DataType.Int32:
+            case DataType.Int64:
+            case DataType.UInt8:
+            case DataType.UInt16:
+            case DataType.UInt32:
+            case DataType.UInt64:
             {
                 // The base numeric type is wide enough for the unsigned range, so an unsigned type
                 // maps to the next larger signed type; an unsigned long needs an unbounded
                 // Integer.
                 var (baseType, recommended) = record.DataType switch
                 {
-                    DataType.Byte => ("Short", "Byte"),
-                    DataType.Short => ("Short", "Short"),
-                    DataType.Int => ("Int", "Int"),
-                    DataType.Long => ("Long", "Long"),
-                    DataType.UByte => ("Int", "UnsignedByte"),
-                    DataType.UShort => ("Int", "UnsignedShort"),
-                    DataType.UInt => ("Long", "UnsignedInt"),
+                    DataType.Int8 => ("Short", "Byte"),
+                    DataType.Int16 => ("Short", "Short"),
+                    DataType.Int32 => ("Int", "Int"),
+                    DataType.Int64 => ("Long", "Long"),
+                    DataType.UInt8 => ("Int", "UnsignedByte"),
+                    DataType.UInt16 => ("Int", "UnsignedShort"),
+                    DataType.UInt32 => ("Long", "UnsignedInt"),
                     _ => ("Integer", "UnsignedLong"),
                 };
 
@@ -1386,9 +1387,9 @@ public class ExportDataDictionaryAsDdi : IMetadataExporter
                 return domain;
             }
 
-            case DataType.Date:
+            case DataType.DateTime64:
             case DataType.DateTime:
-            case DataType.Time:
+            case DataType.DateTime96:
             {
                 var domain = new DateTimeDomain { DateTimeType = DdiVocabularies.DateType("DateTime") };
                 domain.RecommendedDataType = DdiVocabularies.DataType("DateTime");
@@ -1396,7 +1397,7 @@ public class ExportDataDictionaryAsDdi : IMetadataExporter
                 return domain;
             }
 
-            case DataType.AlternativeDate:
+            case DataType.DateOnly:
             {
                 var domain = new DateTimeDomain { DateTimeType = DdiVocabularies.DateType("Date") };
                 domain.RecommendedDataType = DdiVocabularies.DataType("Date");
@@ -1404,8 +1405,8 @@ public class ExportDataDictionaryAsDdi : IMetadataExporter
                 return domain;
             }
 
-            case DataType.AlternativeDateTime:
-            case DataType.AlternativeDuration:
+            case DataType.TimeSpan:
+            case DataType.TimeSpan64:
             {
                 var domain = new DateTimeDomain { DateTimeType = DdiVocabularies.DateType("Duration") };
                 domain.RecommendedDataType = DdiVocabularies.DataType("Duration");
@@ -1424,7 +1425,6 @@ public class ExportDataDictionaryAsDdi : IMetadataExporter
             }
 
             case DataType.String:
-            case DataType.AlternativeString:
             {
                 var domain = new TextDomain();
                 domain.RecommendedDataType = DdiVocabularies.DataType("String");

@@ -81,9 +81,9 @@ public class ExportDataDictionaryAsTabular
         var byFile = byDataset || context.DescribesDataset || !context.HasDataFile ||
             context.AdditionalFrames.Count > 0;
         var files = context.DataFilesInTree.Select(item => (
-            file: item.File,
-            name: item.File.Distribution?.GetFileName(item.File.MetadataContext) ?? item.File.Frame.GetFirstLabel(item.File.MetadataContext, ""),
-            dataset: item.Dataset.DescriptiveEntity.GetFirstLabel(item.Dataset.MetadataContext, "")
+            file: item.Item2,
+            name: item.Item2.Distribution?.GetFileName(item.Item2.MetadataContext) ?? item.Item2.Frame.GetFirstLabel(item.Item2.MetadataContext, ""),
+            dataset: item.Item1.DescriptiveEntity.GetFirstLabel(item.Item1.MetadataContext, "")
         )).ToList();
 
         writer.AddTable(VariablesTableName);

@@ -904,7 +904,7 @@ public sealed class CdifMetadataExporter : IMetadataExporter
     {
         return role switch
         {
-            VariableRole.Identify => "UnitIdentifier",
+            VariableRole.Identifier => "UnitIdentifier",
             VariableRole.Measure => "Measure",
             VariableRole.Dimension => "Dimension",
             _ => null,
@@ -917,29 +917,29 @@ public sealed class CdifMetadataExporter : IMetadataExporter
     /// </summary>
     public static string XsdType(DataType dataType) => dataType switch
     {
-        DataType.SByte => "xsd:byte",
+        DataType.Int8 => "xsd:byte",
         DataType.Int16 => "xsd:short",
         DataType.Int32 => "xsd:int",
         DataType.Int64 => "xsd:long",
-        DataType.Byte => "xsd:unsignedByte",
+        DataType.UInt8 => "xsd:unsignedByte",
         DataType.UInt16 => "xsd:unsignedShort",
         DataType.UInt32 => "xsd:unsignedInt",
         DataType.UInt64 => "xsd:unsignedLong",
         DataType.Double => "xsd:double",
-        DataType.Single or DataType.Float => "xsd:float",
+        DataType.Half or DataType.Float => "xsd:float",
         DataType.Decimal => "xsd:decimal",
         DataType.Boolean => "xsd:boolean",
-        DataType.Date => "xsd:date",
-        DataType.Time or DataType.DateTime or DataType.Timestamp => "xsd:dateTime",
-        DataType.Binary => "xsd:hexBinary",
+        DataType.DateOnly => "xsd:date",
+        DataType.DateTime64 or DataType.DateTime or DataType.DateTime96 => "xsd:dateTime",
+        DataType.ByteArray => "xsd:hexBinary",
         _ => "xsd:string",
     };
 
     /// <summary>
     /// Boolean, date and time types are not numeric here, so they never receive min or max values.
     /// </summary>
-    private static bool IsNumeric(DataType dataType) => dataType is DataType.Double or DataType.SByte or DataType.Int16 or DataType.Int32 or DataType.Int64
-        or DataType.Byte or DataType.UInt16 or DataType.UInt32 or DataType.UInt64 or DataType.Decimal or DataType.Single or DataType.Float;
+    private static bool IsNumeric(DataType dataType) => dataType is DataType.Double or DataType.Int8 or DataType.Int16 or DataType.Int32 or DataType.Int64
+        or DataType.UInt8 or DataType.UInt16 or DataType.UInt32 or DataType.UInt64 or DataType.Decimal or DataType.Half or DataType.Float;
 
     private static JsonObject Agent(AgentRecord agent)
     {

@@ -14,20 +14,20 @@ public static class CsvwDatatypes
         column.Form switch
         {
             CsvTextForm.Boolean         => "boolean",
-            CsvTextForm.Byte            => "byte",
-            CsvTextForm.Short           => "short",
-            CsvTextForm.Int             => "int",
-            CsvTextForm.Long            => "long",
-            CsvTextForm.UnsignedByte    => "unsignedByte",
-            CsvTextForm.UnsignedShort   => "unsignedShort",
-            CsvTextForm.UnsignedInt     => "unsignedInt",
-            CsvTextForm.UnsignedLong    => "unsignedLong",
+            CsvTextForm.Int8            => "byte",
+            CsvTextForm.Int16           => "short",
+            CsvTextForm.Int32             => "int",
+            CsvTextForm.Int64            => "long",
+            CsvTextForm.UInt8    => "unsignedByte",
+            CsvTextForm.UInt16   => "unsignedShort",
+            CsvTextForm.UInt32     => "unsignedInt",
+            CsvTextForm.UInt64    => "unsignedLong",
             CsvTextForm.Float           => "float",
             CsvTextForm.Double          => "double",
             CsvTextForm.Decimal         => "decimal",
-            CsvTextForm.Base64Binary    => "base64Binary",
+            CsvTextForm.Base64    => "base64Binary",
             CsvTextForm.Date            => "date",
-            CsvTextForm.DateTime        => column.Zone == CsvTimeZoneForm.Offsetted ? "string" : "dateTime",
+            CsvTextForm.DateTime        => column.Zone == CsvTimeZoneForm.Named ? "string" : "dateTime",
             CsvTextForm.Time            => "time",
             CsvTextForm.Duration        => "duration",
             _                           => "string"
@@ -38,7 +38,7 @@ public static class CsvwDatatypes
     {
         // DateTime and Time data types both map to the duration datatype here rather than dateTime
         // or time, so values in this column are described as durations.
-        if ( dataType == DataType.DateTime || dataType == DataType.Time )
+        if ( dataType == DataType.DateTime || dataType == DataType.TimeSpan )
             return "duration";
         // XsdType is expected to return a name with the "xsd:" prefix; the prefix is cut off
         // because the w3c.json context resolves bare names. A result shorter than four characters

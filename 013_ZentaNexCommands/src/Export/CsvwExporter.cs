@@ -156,7 +156,7 @@ public sealed class CsvwExporter
         var tableSchema = new JsonObject { ["columns"] = columns };
         // Only identifying variables that were written as columns form the key, in variable order;
         // one key is written as a string and several as an array.
-        var identifying = s.Variables.Where(variable => variable.Role == VariableRole.Identifying
+        var identifying = s.Variables.Where(variable => variable.Role == VariableRole.Identifier
                 && names.ContainsKey(variable.Index)).Select(variable => names[variable.Index]).ToList();
 
         if (identifying.Count == 1)
@@ -323,10 +323,10 @@ public sealed class CsvwExporter
                 }
 
                 return moment.ToString("yyyy-MM-dd'T'HH:mm:ss", CultureInfo.InvariantCulture) + fraction
-                    + (column.Zone == CsvTimeZoneForm.Coordinated ? "Z" : string.Empty);
+                    + (column.Zone == CsvTimeZoneForm.Utc ? "Z" : string.Empty);
             }
 
-            case CsvTextForm.Time24:
+            case CsvTextForm.Time:
             {
                 // Only a time of day, from midnight up to but not including the next, is a time.
                 if (!TimeSpan.TryParse(text, CultureInfo.InvariantCulture, out TimeSpan time)
@@ -340,7 +340,7 @@ public sealed class CsvwExporter
                 return time.ToString(@"hh\:mm\:ss", CultureInfo.InvariantCulture) + part;
             }
 
-            case CsvTextForm.Duration24:
+            case CsvTextForm.Duration:
             {
                 if (!TimeSpan.TryParse(text, CultureInfo.InvariantCulture, out TimeSpan span)
                     || Fraction(Math.Abs(span.Ticks), column.FractionDigits) is not string part)
@@ -359,7 +359,7 @@ public sealed class CsvwExporter
             case CsvTextForm.Int16:
             case CsvTextForm.Int32:
             case CsvTextForm.Int64:
-            case CsvTextForm.Byte:
+            case CsvTextForm.UInt8:
             case CsvTextForm.UInt16:
             case CsvTextForm.UInt32:
             case CsvTextForm.UInt64:
@@ -380,7 +380,7 @@ public sealed class CsvwExporter
                 return decimal.Truncate(integer).ToString("0", CultureInfo.InvariantCulture);
             }
 
-            case CsvTextForm.Single:
+            case CsvTextForm.Float:
                 // The value is rounded to single precision before printing, so the text matches
                 // what a float column holds, not the longer double the cell may have spelled out.
                 return !double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out double single) ? null
@@ -436,7 +436,7 @@ public sealed class CsvwExporter
         CsvTextForm.Int16 => (short.MinValue, short.MaxValue),
         CsvTextForm.Int32 => (int.MinValue, int.MaxValue),
         CsvTextForm.Int64 => (long.MinValue, long.MaxValue),
-        CsvTextForm.Byte => (byte.MinValue, byte.MaxValue),
+        CsvTextForm.UInt8 => (byte.MinValue, byte.MaxValue),
         CsvTextForm.UInt16 => (ushort.MinValue, ushort.MaxValue),
         CsvTextForm.UInt32 => (uint.MinValue, uint.MaxValue),
         _ => (ulong.MinValue, ulong.MaxValue)
@@ -821,7 +821,7 @@ public sealed class CsvwExporter
         return result;
     }
 
-    private static JsonNode? Date(Catalog.Domain.Entities.Iso8601TemporalExpression? expression)
+    private static JsonNode? Date(Renbetra.Catalog.Domain.Entities.Iso8601TemporalExpression? expression)
     {
         string? iso = ExportFormatting.Iso(expression);
         if (iso == null)

@@ -3,7 +3,6 @@ using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using Renbetra.Catalog.Domain.Entities;
-using Renbetra.Catalog.Domain.Values;
 using Renbetra.Data.CommandContracts.Options;
 using Renbetra.Data.Metadata.EntityHelpers;
 using GeoJSON.Text.Feature;
@@ -345,10 +344,10 @@ public sealed class DataCiteExporter : IMetadataExporter
             else if (summary.Box is { } box)
             {
                 geoLocation.Add(new XElement(Ns + "geoLocationBox",
-                    new XElement(Ns + "westBoundLongitude", GeoSummary.Fmt(box.WestLongitude)),
-                    new XElement(Ns + "eastBoundLongitude", GeoSummary.Fmt(box.EastLongitude)),
-                    new XElement(Ns + "southBoundLatitude", GeoSummary.Fmt(box.SouthLatitude)),
-                    new XElement(Ns + "northBoundLatitude", GeoSummary.Fmt(box.NorthLatitude))));
+                    new XElement(Ns + "westBoundLongitude", GeoSummary.Fmt(box.West)),
+                    new XElement(Ns + "eastBoundLongitude", GeoSummary.Fmt(box.East)),
+                    new XElement(Ns + "southBoundLatitude", GeoSummary.Fmt(box.South)),
+                    new XElement(Ns + "northBoundLatitude", GeoSummary.Fmt(box.North))));
             }
             // Empty geoLocation elements are skipped because a feature without name, point or box
             // has nothing to say.
@@ -599,10 +598,10 @@ public sealed class DataCiteExporter : IMetadataExporter
             {
                 geoLocation["geoLocationBox"] = new JsonObject
                 {
-                    ["westBoundLongitude"] = box.WestLongitude,
-                    ["eastBoundLongitude"] = box.EastLongitude,
-                    ["southBoundLatitude"] = box.SouthLatitude,
-                    ["northBoundLatitude"] = box.NorthLatitude
+                    ["westBoundLongitude"] = box.West,
+                    ["eastBoundLongitude"] = box.East,
+                    ["southBoundLatitude"] = box.South,
+                    ["northBoundLatitude"] = box.North
                 };
             }
             if (geoLocation.Count > 0)

@@ -1,6 +1,7 @@
 using System.Globalization;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
+using Renbetra.Catalog.Domain.Entities;
 using Renbetra.Data.CommandContracts.Options;
 
 namespace ZentaNex.Commands.Export;

@@ -189,103 +189,103 @@ public sealed class DescriptiveRecord
     public List<TermRecord> Themes { get; init; } = new();
 
     /// <summary>The languages of the resource.</summary>
-    public List<string> Languages { get; init; } = new();
+    public List<string> Languages { get; set; } = new();
 
     /// <summary>
     /// The publisher; null when the dataset names none.
     /// </summary>
-    public AgentRecord? Publisher { get; init; }
+    public AgentRecord? Publisher { get; set; }
     /// <summary>
     /// The contact point; null when the dataset names none.
     /// </summary>
-    public AgentRecord? Contact { get; init; }
+    public AgentRecord? Contact { get; set; }
 
     /// <summary>The year the dataset was first published.</summary>
-    public int? PublicationYear { get; init; }
+    public int? PublicationYear { get; set; }
 
     /// <summary>
     /// When issued; its start year backs EffectivePublicationYear when PublicationYear is null.
     /// </summary>
-    public Iso8601TemporalExpression? Issued { get; init; }
+    public Iso8601TemporalExpression? Issued { get; set; }
     /// <summary>
     /// Last modification, as an ISO 8601 temporal expression.
     /// </summary>
-    public Iso8601TemporalExpression? Modified { get; init; }
+    public Iso8601TemporalExpression? Modified { get; set; }
     /// <summary>
     /// Creation, as an ISO 8601 temporal expression.
     /// </summary>
-    public Iso8601TemporalExpression? Created { get; init; }
+    public Iso8601TemporalExpression? Created { get; set; }
     /// <summary>
     /// Collection period, kept apart from the temporal coverage of the data.
     /// </summary>
-    public Iso8601TemporalExpression? CollectionPeriod { get; init; }
+    public Iso8601TemporalExpression? CollectionPeriod { get; set; }
 
     /// <summary>The resource's version.</summary>
-    public string? Version { get; init; }
+    public string? Version { get; set; }
 
     /// <summary><c>dcat:landingPage</c> — the URL of a resource about the dataset (how to get it, papers relating to it).</summary>
-    public string? LandingPage { get; init; }
+    public string? LandingPage { get; set; }
 
     /// <summary><c>dcterms:license</c> — a license document, where the dataset has one.</summary>
-    public string? License { get; init; }
+    public string? License { get; set; }
 
     /// <summary><c>dcterms:accessRights</c> — how the dataset is accessible, optionally pointing to the access-rights vocabulary.</summary>
-    public TermRecord? AccessRights { get; init; }
+    public TermRecord? AccessRights { get; set; }
 
     /// <summary>Whether clients may use and distribute the dataset for no fee.</summary>
-    public bool? IsAccessibleForFree { get; init; }
+    public bool? IsAccessibleForFree { get; set; }
 
     /// <summary><c>dcterms:accrualPeriodicity</c> — how often the dataset is updated.</summary>
-    public TermRecord? Frequency { get; init; }
+    public TermRecord? Frequency { get; set; }
 
     /// <summary>Temporal coverage. Multiple periods are allowed so irregular-sampling gaps survive the export.</summary>
-    public List<Iso8601TemporalExpression> TemporalCoverage { get; init; } = new();
+    public List<Iso8601TemporalExpression> TemporalCoverage { get; set; } = new();
 
     /// <summary>
     /// Geographic coverage by language-tag.
     /// </summary>
-    public Dictionary<string, string> GeographicCoverage { get; init; } = new();
+    public Dictionary<string, string> GeographicCoverage { get; set; } = new();
 
     /// <summary>The spatial extent of the resource, as GeoJSON features.</summary>
-    public List<Feature> SpatialExtent { get; init; } = new();
+    public List<Feature> SpatialExtent { get; set; } = new();
 
     /// <summary>Free-text description of the statistical universe.</summary>
-    public Dictionary<string, string> Universe { get; init; } = new();
+    public Dictionary<string, string> Universe { get; set; } = new();
 
     // Attribution.
-    public List<AgentRecord> Creators { get; init; } = new();
+    public List<AgentRecord> Creators { get; set; } = new();
     /// <summary>
     /// Contributors, kept apart from the creators.
     /// </summary>
-    public List<AgentRecord> Contributors { get; init; } = new();
+    public List<AgentRecord> Contributors { get; set; } = new();
 
     /// <summary>The funders.</summary>
-    public List<AgentRecord> Funders { get; init; } = new();
+    public List<AgentRecord> Funders { get; set; } = new();
 
     /// <summary>Grant numbers.</summary>
-    public List<string> GrantNumbers { get; init; } = new();
+    public List<string> GrantNumbers { get; set; } = new();
 
     /// <summary><c>dcterms:conformsTo</c> — the profiles or standards the record conforms to.</summary>
-    public List<string> ConformsTo { get; init; } = new();
+    public List<string> ConformsTo { get; set; } = new();
 
     // Identity and citation.
-    public List<string> Identifiers { get; init; } = new();
+    public List<string> Identifiers { get; set; } = new();
     /// <summary>
     /// Searched after Identifiers for a DOI, so a DOI in Identifiers always wins.
     /// </summary>
-    public List<string> AlternateIdentifiers { get; init; } = new();
+    public List<string> AlternateIdentifiers { get; set; } = new();
 
     /// <summary>Registered identifiers the dataset is the same thing as.</summary>
-    public List<string> SameAs { get; init; } = new();
+    public List<string> SameAs { get; set; } = new();
 
     /// <summary>
     /// Bibliographic citation by language-tag.
     /// </summary>
-    public Dictionary<string, string> BibliographicCitation { get; init; } = new();
+    public Dictionary<string, string> BibliographicCitation { get; set; } = new();
     /// <summary>
     /// Citation text by language-tag, kept apart from the bibliographic citation.
     /// </summary>
-    public Dictionary<string, string> Citation { get; init; } = new();
+    public Dictionary<string, string> Citation { get; set; } = new();
 
     /// <summary>The publication year, falling back to the year the dataset was issued.</summary>
     public int? EffectivePublicationYear => PublicationYear ?? Issued?.StartDate?.Year;
@@ -296,42 +296,42 @@ public sealed class DescriptiveRecord
     public string? DoiUrl => Doi is not null ? "https://doi.org/" + Doi : null;
 
     // Rights.
-    public List<AgentRecord> RightsHolders { get; init; } = new();
+    public List<AgentRecord> RightsHolders { get; set; } = new();
     /// <summary>
     /// Rights statement by language-tag.
     /// </summary>
-    public Dictionary<string, string> Rights { get; init; } = new();
+    public Dictionary<string, string> Rights { get; set; } = new();
     /// <summary>
     /// Conditions of access by language-tag, kept apart from the rights statement.
     /// </summary>
-    public Dictionary<string, string> ConditionsOfAccess { get; init; } = new();
+    public Dictionary<string, string> ConditionsOfAccess { get; set; } = new();
 
     /// <summary>Related resources, each as an IRI.</summary>
-    public List<string> RelatedResources { get; init; } = new();
+    public List<string> RelatedResources { get; set; } = new();
 
     /// <summary>Typed relations to other resources.</summary>
-    public List<TypedRelation> TypedRelations { get; init; } = new();
+    public List<TypedRelation> TypedRelations { get; set; } = new();
 
     /// <summary>
     /// Series the dataset belongs to; empty when it belongs to none.
     /// </summary>
-    public List<SeriesRecord> Series { get; init; } = new();
+    public List<SeriesRecord> Series { get; set; } = new();
 
     /// <summary>The formats the resource is distributed in.</summary>
-    public List<string> Formats { get; init; } = new();
+    public List<string> Formats { get; set; } = new();
 
     /// <summary>The extent of the resource, by language-tag.</summary>
-    public Dictionary<string, string> Extent { get; init; } = new();
+    public Dictionary<string, string> Extent { get; set; } = new();
 
     /// <summary>
     /// Measurement technique by language-tag.
     /// </summary>
-    public Dictionary<string, string> MeasurementTechnique { get; init; } = new();
+    public Dictionary<string, string> MeasurementTechnique { get; set; } = new();
     /// <summary>
     /// Provenance by language-tag.
     /// </summary>
-    public Dictionary<string, string> Provenance { get; init; } = new();
+    public Dictionary<string, string> Provenance { get; set; } = new();
 
     /// <summary>The health supplement.</summary>
-    public HealthRecord Health { get; init; } = new();
+    public HealthRecord Health { get; set; } = new();
 }

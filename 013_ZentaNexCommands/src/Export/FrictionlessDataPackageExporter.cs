@@ -326,7 +326,7 @@ public sealed class FrictionlessDataPackageExporter : IMetadataExporter
 
         // Every identifying-attribute variable joins the primary key in variable order; a
         // composite key results when there are several.
-        List<string> keys = dataFile.Variables.Where(static variable => variable.Role == VariableRole.IdentifiingAttribute).Select(static variable => variable.Name).ToList();
+        List<string> keys = dataFile.Variables.Where(static variable => variable.Role == VariableRole.Identifier).Select(static variable => variable.Name).ToList();
         JsonArray fields = new JsonArray();
         foreach (VariableRecord variable in dataFile.Variables)
         {
@@ -380,7 +380,7 @@ public sealed class FrictionlessDataPackageExporter : IMetadataExporter
 
         if (explicitPath is not null)
         {
-            issues.Note($"The data path '{options.DataPath}' is not a relative POSIX path or URL the profile allows, so the resource path is '{name}'.", parameter: nameof(options.DataPath));
+            issues.Note($"The data path '{options.DataPath}' is not a relative POSIX path or URL the profile allows, so the resource path is '{name}'.", option: nameof(options.DataPath));
         }
 
         return name;

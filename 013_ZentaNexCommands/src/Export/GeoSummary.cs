@@ -7,8 +7,8 @@ public sealed class GeoSummary
 {
     public string? Name { get; init; }
     public string? Iri { get; init; }
-    public (double Lat, double Lon)? Point { get; init; }
-    public (double Minlon, double Minlat, double Maxlon, double Maxlat)? Box { get; init; }
+    public (double Latitude, double Longitude)? Point { get; init; }
+    public (double West, double South, double East, double North)? Box { get; init; }
     public List<(double Lat, double Lon)> Polygon { get; init; } = [];
 
     public static GeoSummary From(Feature feature)

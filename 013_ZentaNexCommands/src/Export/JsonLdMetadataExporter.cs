@@ -869,8 +869,8 @@ public sealed class JsonLdMetadataExporter : IMetadataExporter
 
     private static bool IsNumeric(DataType dataType) => dataType is
         DataType.Int8 or DataType.Int16 or DataType.Int32 or DataType.Int64 or
-        DataType.Int128 or DataType.Int256 or DataType.UInt8 or DataType.UInt16 or
-        DataType.UInt32 or DataType.UInt64 or DataType.UInt128 or DataType.UInt256;
+        DataType.UInt8 or DataType.UInt16 or
+        DataType.UInt32 or DataType.UInt64;
 
     /// <summary>
     /// The codes as values, the labels as a second field, and one record set for

@@ -1,7 +1,6 @@
 using Renbetra.Data.CommandContracts.Options;
 using Renbetra.Data.Export;
 using Renbetra.Data.Metadata.EntityHelpers;
-using ZentaNex.Commands.Export.Manifest;
 
 namespace ZentaNex.Commands.Export.Premis;
 
@@ -64,7 +63,7 @@ public sealed class PremisExporter( PremisExportOptions options,
         return this.options.Serialization switch
         {
             PremisSerialization.Mets => new ExportDocument( ExportXml.Text( PremisMetsWriter.Build( model ) ), "xml", issues.Items ),
-            PremisSerialization.Rdf => new ExportDocument( PremisRdfWriter.Build( model ), "turtle", issues.Items ),
+            PremisSerialization.Turtle => new ExportDocument( PremisRdfWriter.Build( model ), "turtle", issues.Items ),
             _ => new ExportDocument( ExportXml.Text( PremisXmlWriter.Build( model ) ), "xml", issues.Items )
         };
     }
@@ -125,10 +124,10 @@ public sealed class PremisExporter( PremisExportOptions options,
             {
                 RelativePath = relativePath,
                 Role = PremisFileRole.Data,
-                Part = PackagePart.Data,
+                Part = PackagePart.ParquetData,
                 Format = PremisFormats.Describe(
                     fileName: original,
-                    part: PackagePart.Data,
+                    part: PackagePart.ParquetData,
                     localPath: null ),
                 Size = describedFile.Size,
                 Sha256 = describedFile.Sha256,

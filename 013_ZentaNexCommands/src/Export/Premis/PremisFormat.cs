@@ -68,7 +68,7 @@ public static class PremisFormats
             case ".csv":
                 // Only exported data uses the configured delimiter; any other .csv is taken to be
                 // comma-separated.
-                return Delimited( part == PackagePart.ExportedData ? settings?.CsvDelimiter ?? ',' : ',' );
+                return Delimited( part == PackagePart.CsvData ? settings?.CsvDelimiter ?? ',' : ',' );
             case ".tsv":
             case ".tab":
                 return Delimited( '\t' );
@@ -83,7 +83,7 @@ public static class PremisFormats
             case ".dta":
                 // Only version 118 is given a registry key; when the target is 119 no key is
                 // recorded.
-                return target is DatasetExportTarget.StataV119
+                return target is DatasetExportTarget.Stata119
                     ? new PremisFormat( "Stata Data (DTA) Format", "119" )
                     : new PremisFormat( "Stata Data (DTA) Format", "118", "fmt/1037" );
             case ".sas7bdat":
@@ -92,7 +92,7 @@ public static class PremisFormats
                 return new PremisFormat( "Statistical Analysis System Catalog" );
             case ".xpt":
                 // Any target other than XptV8 is recorded as version 5.
-                return new PremisFormat( "SAS Transport File", target is DatasetExportTarget.XptV8 ? "8" : "5" );
+                return new PremisFormat( "SAS Transport File", target is DatasetExportTarget.Xport8 ? "8" : "5" );
             case ".xlsx":
                 return new PremisFormat( "Microsoft Excel for Windows", "2007 onwards", "fmt/214" );
             case ".pdf":

@@ -75,12 +75,12 @@ public static class PremisMetsWriter
 
         mets.Add(new XAttribute("TYPE", "Dataset"));
         mets.Add(Header(model));
-        mets.Add(new XElement(Mets + "dmdSec", new XAttribute("ID", EntitySection), Wrap("PREMIS:OBJECT", PremisXmlWriter.Object(entity, metsWrap: true))));
+        mets.Add(new XElement(Mets + "dmdSec", new XAttribute("ID", EntitySection), Wrap("PREMIS:OBJECT", PremisXmlWriter.Object(entity, standalone: true))));
 
         var amd = new XElement(Mets + "amdSec", new XAttribute("ID", "amd-1"));
         foreach (var premisObject in components)
         {
-            amd.Add(new XElement(Mets + "techMD", new XAttribute("ID", techSection[premisObject.Identifier]), Wrap("PREMIS:OBJECT", PremisXmlWriter.Object(premisObject, metsWrap: true))));
+            amd.Add(new XElement(Mets + "techMD", new XAttribute("ID", techSection[premisObject.Identifier]), Wrap("PREMIS:OBJECT", PremisXmlWriter.Object(premisObject, standalone: true))));
         }
 
         if (model.Rights.Count > 0)
@@ -89,7 +89,7 @@ public static class PremisMetsWriter
             // Each agent a rights statement links to must be in model.Agents, or the dictionary
             // lookup throws KeyNotFoundException.
             AddReferences(rightsMd, "ADMID", model.Rights.SelectMany(statement => statement.Agents).Select(link => agentSection[link.Agent]));
-            rightsMd.Add(Wrap("PREMIS:RIGHTS", PremisXmlWriter.Rights(model.Rights, metsWrap: true)));
+            rightsMd.Add(Wrap("PREMIS:RIGHTS", PremisXmlWriter.Rights(model.Rights, standalone: true)));
             amd.Add(rightsMd);
         }
 
@@ -97,7 +97,7 @@ public static class PremisMetsWriter
         // that the rights section's ADMID can point at it.
         foreach (var agent in model.Agents.Where(agent => !eventAgents.Contains(agent.Identifier)))
         {
-            amd.Add(new XElement(Mets + "rightsMD", new XAttribute("ID", agentSection[agent.Identifier]), Wrap("PREMIS:AGENT", PremisXmlWriter.Agent(agent, metsWrap: true))));
+            amd.Add(new XElement(Mets + "rightsMD", new XAttribute("ID", agentSection[agent.Identifier]), Wrap("PREMIS:AGENT", PremisXmlWriter.Agent(agent, standalone: true))));
         }
 
         foreach (var premisEvent in model.Events)
@@ -106,13 +106,13 @@ public static class PremisMetsWriter
             // Every agent an event links to is in eventAgents and therefore already has an agent-
             // section ID, so this lookup only fails if the agent is missing from model.Agents.
             AddReferences(digiprov, "ADMID", premisEvent.Agents.Select(link => agentSection[link.Agent]));
-            digiprov.Add(Wrap("PREMIS:EVENT", PremisXmlWriter.Event(premisEvent, metsWrap: true)));
+            digiprov.Add(Wrap("PREMIS:EVENT", PremisXmlWriter.Event(premisEvent, standalone: true)));
             amd.Add(digiprov);
         }
 
         foreach (var agent in model.Agents.Where(agent => eventAgents.Contains(agent.Identifier)))
         {
-            amd.Add(new XElement(Mets + "digiprovMD", new XAttribute("ID", agentSection[agent.Identifier]), Wrap("PREMIS:AGENT", PremisXmlWriter.Agent(agent, metsWrap: true))));
+            amd.Add(new XElement(Mets + "digiprovMD", new XAttribute("ID", agentSection[agent.Identifier]), Wrap("PREMIS:AGENT", PremisXmlWriter.Agent(agent, standalone: true))));
         }
 
         mets.Add(amd);

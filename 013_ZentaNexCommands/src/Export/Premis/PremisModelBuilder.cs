@@ -66,7 +66,7 @@ public static class PremisModelBuilder
         var fileObjects = files.Select(FileObject).ToList();
         // Only the first Parquet file stands as the source of the import and of every conversion;
         // further Parquet files are still stored objects but are never linked as a source.
-        PremisObject? parquet = FileOf(files, fileObjects, PackagePart.Parquet).FirstOrDefault();
+        PremisObject? parquet = FileOf(files, fileObjects, PackagePart.ParquetData).FirstOrDefault();
 
         // Representations are added to the model before the file objects, so in the object list
         // the entity comes first, then representations, then files.
@@ -252,11 +252,11 @@ public static class PremisModelBuilder
     private static (string Slug, string Label) FormatFamily(PackagePart part) =>
         part switch
         {
-            PackagePart.Csv => ("csv", "CSV"),
-            PackagePart.Spss => ("spss", "SPSS"),
-            PackagePart.Stata => ("stata", "Stata"),
-            PackagePart.Sas => ("sas", "SAS"),
-            PackagePart.Excel => ("excel", "Excel"),
+            PackagePart.CsvData => ("csv", "CSV"),
+            PackagePart.SpssData => ("spss", "SPSS"),
+            PackagePart.StataData => ("stata", "Stata"),
+            PackagePart.SasData => ("sas", "SAS"),
+            PackagePart.ExcelData => ("excel", "Excel"),
             _ => ("parquet", "Parquet"),
         };
 
@@ -340,7 +340,7 @@ public static class PremisModelBuilder
         string datasetId)
     {
         // Parquet is excluded because it is the source of the conversions, not their outcome.
-        foreach (PackagePart part in DataParts(files).Where(part => part != PackagePart.Parquet))
+        foreach (PackagePart part in DataParts(files).Where(part => part != PackagePart.ParquetData))
         {
             // Files never written are left out, and a family with none written gets no event, so
             // Max below never sees an empty list.
