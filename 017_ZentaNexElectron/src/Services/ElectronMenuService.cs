@@ -350,14 +350,14 @@ namespace ZentaNex.Electron.Services
             // Reverse runs before the stable OrderByDescending, so entries with equal DateModified
             // end up in reverse of their stored order. Removing Reverse would flip the order of
             // those ties.
-            var recent = startPage.FileEntries
+            var recent = startPage.FileEntries.AsEnumerable()
                 .Reverse()
-                .Where(x => x.Type == StartPageFileEntryType.File)
+                .Where(x => x.Type == StartPageFileEntryType.Recent)
                 .OrderByDescending(x => x.DateModified)
                 .ToList();
-            var links = startPage.FileEntries
+            var links = startPage.FileEntries.AsEnumerable()
                 .Reverse()
-                .Where(x => x.Type == StartPageFileEntryType.Link)
+                .Where(x => x.Type == StartPageFileEntryType.Pinned)
                 .OrderByDescending(x => x.DateModified)
                 .ToList();
 
