@@ -26,9 +26,9 @@ public class CategoricalVariableDetection : IDataCurationCheck
     public int Id => 111;
     public string Name => "Categorical variable detection";
     public string Description => "Variables that look categorical but lack a label set";
-    public CurationCheckGroup Group => CurationCheckGroup.DetectionOfIssues;
-    public CurationCheckSeverity Severity => CurationCheckSeverity.Warning;
-    public CurationCheckScope Scope => CurationCheckScope.PerVariable;
+    public CurationCheckGroup Group => CurationCheckGroup.Data;
+    public CurationCheckSeverity Severity => CurationCheckSeverity.Issue;
+    public CurationCheckScope Scope => CurationCheckScope.DataFrame;
     public IReadOnlyList<string> TargetShapeUris => ["https://datadocumentation.org/ns/datadoc#DataColumn"];
     public IReadOnlyList<string> DependsOnPropertyUris =>
     [

@@ -29,10 +29,10 @@ public class DataPresence : IDataCurationCheck
     public string Description => "Every variable should contain at least one value";
 
     /// <inheritdoc />
-    public CurationCheckGroup Group => CurationCheckGroup.Types;
+    public CurationCheckGroup Group => CurationCheckGroup.Data;
 
     /// <inheritdoc />
-    public CurationCheckSeverity Severity => CurationCheckSeverity.Warning;
+    public CurationCheckSeverity Severity => CurationCheckSeverity.Issue;
 
     /// <inheritdoc />
     public CurationCheckScope Scope => CurationCheckScope.DataFrame;
@@ -159,6 +159,6 @@ public class DataPresence : IDataCurationCheck
         }
 
         return new CurationCheckOutcome(findings, itemsExamined,
-            OmittedItemsDescription: $"All {itemsExamined} variables contain data.");
+            PassNote: $"All {itemsExamined} variables contain data.");
     }
 }

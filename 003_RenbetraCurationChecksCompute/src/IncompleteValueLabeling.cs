@@ -39,11 +39,11 @@ public class IncompleteValueLabeling : IDataCurationCheck
 
     public string Description => "Values found in the data but absent from the label set";
 
-    public CurationCheckGroup Group => CurationCheckGroup.Plausibility;
+    public CurationCheckGroup Group => CurationCheckGroup.ValueLabels;
 
-    public CurationCheckSeverity Severity => CurationCheckSeverity.Information;
+    public CurationCheckSeverity Severity => CurationCheckSeverity.Suggestion;
 
-    public CurationCheckScope Scope => CurationCheckScope.Dataset;
+    public CurationCheckScope Scope => CurationCheckScope.DataFrame;
 
     public IReadOnlyList<string> TargetShapeUris =>
     [
@@ -182,8 +182,8 @@ public class IncompleteValueLabeling : IDataCurationCheck
 
         return new CurationCheckOutcome(
             findings,
-            VariablesExamined: candidates.Count(candidate => candidate.Examined),
-            CleanMessage: "Every value in the data is labeled.");
+            ItemsExamined: candidates.Count(candidate => candidate.Examined),
+            PassNote: "Every value in the data is labeled.");
     }
 
     /// <summary>

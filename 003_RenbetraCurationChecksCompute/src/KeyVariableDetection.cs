@@ -20,9 +20,9 @@ public class KeyVariableDetection : IDataCurationCheck
     public int Id => 110;
     public string Name => "Key/identifier variable detection";
     public string Description => "Complete, unique variables that look like identifiers";
-    public CurationCheckGroup Group => CurationCheckGroup.Consistency;
-    public CurationCheckSeverity Severity => CurationCheckSeverity.Warning;
-    public CurationCheckScope Scope => CurationCheckScope.File;
+    public CurationCheckGroup Group => CurationCheckGroup.Structure;
+    public CurationCheckSeverity Severity => CurationCheckSeverity.Issue;
+    public CurationCheckScope Scope => CurationCheckScope.DataFrame;
     public IReadOnlyList<string> TargetShapeUris => ["https://datadocumentation.org/ns/datadoc#DataColumn"];
     public IReadOnlyList<string> DependsOnPropertyUris => [
         "https://datadocumentation.org/ns/datadoc#name",

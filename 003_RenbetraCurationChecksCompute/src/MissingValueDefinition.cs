@@ -19,9 +19,9 @@ public class MissingValueDefinition : IDataCurationCheck
     public int Id => 106;
     public string Name => "Missing value definition";
     public string Description => "Variables with missing cases should define missing values";
-    public CurationCheckGroup Group => CurationCheckGroup.Usage;
-    public CurationCheckSeverity Severity => CurationCheckSeverity.Warning;
-    public CurationCheckScope Scope => CurationCheckScope.File;
+    public CurationCheckGroup Group => CurationCheckGroup.Data;
+    public CurationCheckSeverity Severity => CurationCheckSeverity.Issue;
+    public CurationCheckScope Scope => CurationCheckScope.DataFrame;
     public IReadOnlyList<string> TargetShapeUris => [
         "https://datadocumentation.org/ns/datadoc#DataColumn",
         "https://datadocumentation.org/ns/datadoc#ValueLabels"];

@@ -1,5 +1,6 @@
 using Renbetra.CurationChecks.Compute;
 using Renbetra.Data.CommandContracts.Curation;
+using Renbetra.Data.Metadata.EntityHelpers;
 using DuckDB.NET.Data;
 using Serilog;
 
@@ -14,9 +15,9 @@ public class NumericDataInTextVariables : IDataCurationCheck
     public int Id => 112;
     public string Name => "Numeric data in text variables";
     public string Description => "Text variables whose values are entirely numeric";
-    public CurationCheckGroup Group => CurationCheckGroup.DataAndVariables;
+    public CurationCheckGroup Group => CurationCheckGroup.Data;
     public CurationCheckSeverity Severity => CurationCheckSeverity.Suggestion;
-    public CurationCheckScope Scope => CurationCheckScope.Project;
+    public CurationCheckScope Scope => CurationCheckScope.DataFrame;
     public IReadOnlyList<string> TargetShapeUris => new[] { "https://datadocumentation.org/ns/datadoc#DataColumn" };
     public IReadOnlyList<string> DependsOnPropertyUris => new[]
     {
@@ -39,7 +40,7 @@ public class NumericDataInTextVariables : IDataCurationCheck
         // "N/A", and the like) are often numeric even though the underlying variable is text.
         var candidates = request.Context.Columns
             .Where(column => !column.GetIsFlaggedMissingValues(request.Context.MetadataContext))
-            .Where(column => column.GetDataType(request.Context.MetadataContext) == global::Renbetra.Catalog.Domain.DataType.Text)
+            .Where(column => column.GetDataType(request.Context.MetadataContext) == global::Renbetra.Catalog.Domain.DataType.String)
             .ToList();
 
         using var connection = await CurationCheckHelpers.OpenDataConnectionAsync(cancellationToken);

@@ -22,9 +22,9 @@ public class SpellingCheck : IEntityCurationCheck
     public int Id => 107;
     public string Name => "Spell check";
     public string Description => "Labels, value labels, and metadata, checked against the language dictionary plus the project dictionary";
-    public CurationCheckGroup Group => CurationCheckGroup.Fix;
+    public CurationCheckGroup Group => CurationCheckGroup.TextQuality;
     public CurationCheckSeverity Severity => CurationCheckSeverity.Suggestion;
-    public CurationCheckScope Scope => CurationCheckScope.DataFile;
+    public CurationCheckScope Scope => CurationCheckScope.DataFrame;
     public IReadOnlyList<string> TargetShapeUris => new[]
     {
         "http://www.w3.org/ns/dcat#Dataset",

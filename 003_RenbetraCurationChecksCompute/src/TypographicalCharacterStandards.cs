@@ -19,13 +19,13 @@ public class TypographicalCharacterStandards : IEntityCurationCheck
     public string Description => "Smart quotes, em dashes, ellipses, and other non-standard characters";
 
     /// <inheritdoc />
-    public CurationCheckGroup Group => CurationCheckGroup.Language;
+    public CurationCheckGroup Group => CurationCheckGroup.TextQuality;
 
     /// <inheritdoc />
-    public CurationCheckSeverity Severity => CurationCheckSeverity.Advice;
+    public CurationCheckSeverity Severity => CurationCheckSeverity.Suggestion;
 
     /// <inheritdoc />
-    public CurationCheckScope Scope => CurationCheckScope.Package;
+    public CurationCheckScope Scope => CurationCheckScope.DataFrame;
 
     /// <inheritdoc />
     public IReadOnlyList<string> TargetShapeUris =>

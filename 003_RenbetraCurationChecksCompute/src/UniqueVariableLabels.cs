@@ -19,13 +19,13 @@ public class UniqueVariableLabels : IEntityCurationCheck
     public string Description => "No two variables should share the same label";
 
     /// <inheritdoc />
-    public CurationCheckGroup Group => CurationCheckGroup.Variable;
+    public CurationCheckGroup Group => CurationCheckGroup.VariableLabels;
 
     /// <inheritdoc />
-    public CurationCheckSeverity Severity => CurationCheckSeverity.Advice;
+    public CurationCheckSeverity Severity => CurationCheckSeverity.Suggestion;
 
     /// <inheritdoc />
-    public CurationCheckScope Scope => CurationCheckScope.File;
+    public CurationCheckScope Scope => CurationCheckScope.DataFrame;
 
     /// <inheritdoc />
     public IReadOnlyList<string> TargetShapeUris => ["https://datadocumentation.org/ns/datadoc#DataColumn"];

@@ -20,13 +20,13 @@ public class ValueLabelPresence : IEntityCurationCheck
     public string Description => "Every entry in a value label set should have a label";
 
     /// <inheritdoc />
-    public CurationCheckGroup Group => CurationCheckGroup.ValueLabel;
+    public CurationCheckGroup Group => CurationCheckGroup.ValueLabels;
 
     /// <inheritdoc />
-    public CurationCheckSeverity Severity => CurationCheckSeverity.Advice;
+    public CurationCheckSeverity Severity => CurationCheckSeverity.Suggestion;
 
     /// <inheritdoc />
-    public CurationCheckScope Scope => CurationCheckScope.File;
+    public CurationCheckScope Scope => CurationCheckScope.DataFrame;
 
     /// <inheritdoc />
     public IReadOnlyList<string> TargetShapeUris =>

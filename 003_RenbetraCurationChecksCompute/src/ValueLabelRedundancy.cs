@@ -15,9 +15,9 @@ public class ValueLabelRedundancy : IEntityCurationCheck
     public int Id => 104;
     public string Name => "Value label redundancy";
     public string Description => "Labels should not repeat their value's notation";
-    public CurationCheckGroup Group => CurationCheckGroup.Metadata;
+    public CurationCheckGroup Group => CurationCheckGroup.ValueLabels;
     public CurationCheckSeverity Severity => CurationCheckSeverity.Suggestion;
-    public CurationCheckScope Scope => CurationCheckScope.ServerFull;
+    public CurationCheckScope Scope => CurationCheckScope.DataFrame;
     public IReadOnlyList<string> TargetShapeUris => ["https://datadocumentation.org/ns/datadoc#ValueLabels", "https://datadocumentation.org/ns/datadoc#ValueLabel"];
     public IReadOnlyList<string> DependsOnPropertyUris => ["https://datadocumentation.org/ns/datadoc#name", "https://datadocumentation.org/ns/datadoc#values"];
 

@@ -11,7 +11,7 @@ public class VariableLabelPresence : IEntityCurationCheck
     public string Description => "Every variable should carry a human-readable label";
     public CurationCheckGroup Group => CurationCheckGroup.Structure;
     public CurationCheckSeverity Severity => CurationCheckSeverity.Suggestion;
-    public CurationCheckScope Scope => CurationCheckScope.ServerFull;
+    public CurationCheckScope Scope => CurationCheckScope.DataFrame;
     public IReadOnlyList<string> TargetShapeUris => ["https://datadocumentation.org/ns/datadoc#DataColumn"];
     public IReadOnlyList<string> DependsOnPropertyUris => ["https://datadocumentation.org/ns/datadoc#label", "https://datadocumentation.org/ns/datadoc#name", "https://datadocumentation.org/ns/datadoc#isFlaggedMissingValues"];
 

@@ -19,7 +19,7 @@ public class VariableLabelRedundancy : IEntityCurationCheck
     public string Description => "Labels should not restate the variable name";
     public CurationCheckGroup Group => CurationCheckGroup.Structure;
     public CurationCheckSeverity Severity => CurationCheckSeverity.Suggestion;
-    public CurationCheckScope Scope => CurationCheckScope.ServerFull;
+    public CurationCheckScope Scope => CurationCheckScope.DataFrame;
     public IReadOnlyList<string> TargetShapeUris => ["https://datadocumentation.org/ns/datadoc#DataColumn"];
     public IReadOnlyList<string> DependsOnPropertyUris => ["https://datadocumentation.org/ns/datadoc#label", "https://datadocumentation.org/ns/datadoc#name", "https://datadocumentation.org/ns/datadoc#isFlaggedMissingValues"];
 

@@ -25,9 +25,9 @@ public class VariableSequenceOrder : IEntityCurationCheck
     public int Id => 109;
     public string Name => "Variable sequence order";
     public string Description => "Sequenced variable names should be in ascending or descending numeric order";
-    public CurationCheckGroup Group => CurationCheckGroup.CoherenceInOrder;
-    public CurationCheckSeverity Severity => CurationCheckSeverity.Error;
-    public CurationCheckScope Scope => CurationCheckScope.Item;
+    public CurationCheckGroup Group => CurationCheckGroup.Structure;
+    public CurationCheckSeverity Severity => CurationCheckSeverity.Issue;
+    public CurationCheckScope Scope => CurationCheckScope.DataFrame;
 
     public IReadOnlyList<string> TargetShapeUris =>
     [

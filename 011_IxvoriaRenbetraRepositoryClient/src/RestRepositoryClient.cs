@@ -56,7 +56,7 @@ namespace Ixvoria.Renbetra.Repository.Client
         {
             get
             {
-                return ClientType.InMemoryV1;
+                return ClientType.Remote;
             }
         }
 
@@ -96,14 +96,14 @@ namespace Ixvoria.Renbetra.Repository.Client
                 return;
             }
 
-            if (ConnectionInfo.AuthenticationMethod == RepositoryAuthenticationMethod.Jwt)
+            if (ConnectionInfo.AuthenticationMethod == RepositoryAuthenticationMethod.UserName)
             {
                 jwtToken = null;
                 tokenExpires = null;
                 return;
             }
 
-            if (ConnectionInfo.AuthenticationMethod == RepositoryAuthenticationMethod.Azure)
+            if (ConnectionInfo.AuthenticationMethod == RepositoryAuthenticationMethod.AzureActiveDirectory)
             {
                 // Find the cache file. Delete it.
 
@@ -135,13 +135,13 @@ namespace Ixvoria.Renbetra.Repository.Client
                 msalSecret = null;
             }
 
-            if (ConnectionInfo.AuthenticationMethod == RepositoryAuthenticationMethod.OpenIDConnect)
+            if (ConnectionInfo.AuthenticationMethod == RepositoryAuthenticationMethod.OpenIDConnectPKCE)
             {
                 Oauth2Expires = null;
                 Oauth2Token = null;
             }
 
-            if (ConnectionInfo.AuthenticationMethod == RepositoryAuthenticationMethod.StoredToken)
+            if (ConnectionInfo.AuthenticationMethod == RepositoryAuthenticationMethod.Manual)
             {
                 // This clears the stored token on the shared ConnectionInfo itself, not just local
                 // state, so every user of that connection info is affected.
@@ -166,7 +166,7 @@ namespace Ixvoria.Renbetra.Repository.Client
                 return;
             }
 
-            if (ConnectionInfo.AuthenticationMethod == RepositoryAuthenticationMethod.Jwt)
+            if (ConnectionInfo.AuthenticationMethod == RepositoryAuthenticationMethod.UserName)
             {
                 // Handing out tokens is easy.
                 if (url.IndexOf("CreateToken", StringComparison.InvariantCultureIgnoreCase) >= 0)
@@ -180,21 +180,21 @@ namespace Ixvoria.Renbetra.Repository.Client
                 // Add Authorization header.
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
             }
-            else if (ConnectionInfo.AuthenticationMethod == RepositoryAuthenticationMethod.Azure)
+            else if (ConnectionInfo.AuthenticationMethod == RepositoryAuthenticationMethod.AzureActiveDirectory)
             {
                 string token = await GetMsalToken();
 
                 // Add Authorization header.
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
             }
-            else if (ConnectionInfo.AuthenticationMethod == RepositoryAuthenticationMethod.OpenIDConnect)
+            else if (ConnectionInfo.AuthenticationMethod == RepositoryAuthenticationMethod.OpenIDConnectPKCE)
             {
                 string token = await GetOpenIDToken();
 
                 // Add Authorization header.
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
             }
-            else if (ConnectionInfo.AuthenticationMethod == RepositoryAuthenticationMethod.StoredToken)
+            else if (ConnectionInfo.AuthenticationMethod == RepositoryAuthenticationMethod.Manual)
             {
                 // Add Authorization header.
                 request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", ConnectionInfo.JWT);
@@ -699,7 +699,7 @@ namespace Ixvoria.Renbetra.Repository.Client
                 return null;
             }
 
-            if (ConnectionInfo.AuthenticationMethod == RepositoryAuthenticationMethod.Jwt)
+            if (ConnectionInfo.AuthenticationMethod == RepositoryAuthenticationMethod.UserName)
             {
                 // Return a cached token.
                 if (tokenExpires != null)

@@ -16,6 +16,11 @@ namespace Ixvoria.Renbetra.Model.Ddi
         Scale,
         Nominal,
         Ranking,
-        Distribution
+        Distribution,
+        /// <summary>
+        /// A yes/no flag for one choice of a select-many question (the survey specification's output
+        /// columns).
+        /// </summary>
+        MultipleChoice
     }
 }

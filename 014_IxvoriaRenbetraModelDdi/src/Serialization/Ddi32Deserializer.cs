@@ -4467,9 +4467,9 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
             foreach (Ixvoria.Renbetra.Model.UserAttribute userAttribute in GetItemUserAttributes(element, item))
                 item.UserAttributes.Add(userAttribute);
 
-            PopulateInternationalString(element, $"{NamespacePhysicalDataProduct}RecordLayoutSchemeName", item.ItemName);
-            PopulateStructuredString(element, $"{NamespaceReusable}Label", item.Label);
-            PopulateStructuredString(element, $"{NamespaceReusable}Description", item.Description);
+            PopulateInternationalString(element, NamespacePhysicalDataProduct + "RecordLayoutSchemeName", item.ItemName);
+            PopulateStructuredString(element, NamespaceReusable + "Label", item.Label);
+            PopulateStructuredString(element, NamespaceReusable + "Description", item.Description);
 
             // Records layouts, either inline or referenced.
             foreach (XElement e in element.Elements())
@@ -4480,16 +4480,16 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
                 // only add layouts written inline in the proprietary namespace.
                 if (AddReferenceOrInline(
                     item.RecordLayouts, e,
-                    $"{NamespaceReusable}RecordLayoutReference", id => GetRecordLayout(id),
-                    $"{NamespacePhysicalDataProduct}RecordLayout", x => GetRecordLayout(x)))
+                    NamespaceReusable + "RecordLayoutReference", id => GetRecordLayout(id),
+                    NamespacePhysicalDataProduct + "RecordLayout", x => GetRecordLayout(x)))
                     continue;
 
                 // Children that match neither name in either call are ignored, so unknown siblings
                 // such as the name, label and description elements do not reach RecordLayouts.
                 AddReferenceOrInline(
                     item.RecordLayouts, e,
-                    $"{NamespaceReusable}RecordLayoutReference", id => GetRecordLayout(id),
-                    $"{NamespacePhysicalDataProductProprietary}RecordLayout", x => GetRecordLayout(x));
+                    NamespaceReusable + "RecordLayoutReference", id => GetRecordLayout(id),
+                    NamespacePhysicalDataProductProprietary + "RecordLayout", x => GetRecordLayout(x));
             }
 
             // The scheme is marked populated only after all its layouts have been gathered.
@@ -4568,57 +4568,57 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
             }
 
             // name
-            PopulateInternationalString(element, $"{NamespaceLogical}RepresentedVariableName", item.ItemName);
+            PopulateInternationalString(element, NamespaceLogical + "RepresentedVariableName", item.ItemName);
 
             // Label
-            PopulateStructuredString(element, $"{NamespaceReusable}{"Label"}", item.Label);
+            PopulateStructuredString(element, NamespaceReusable + "Label", item.Label);
 
             // Description
-            PopulateStructuredString(element, $"{NamespaceReusable}{"Description"}", item.Description);
+            PopulateStructuredString(element, NamespaceReusable + "Description", item.Description);
 
             // ConceptualVariableReference
-            XElement referenceElement = element.Element($"{NamespaceReusable}ConceptualVariableReference");
+            XElement referenceElement = element.Element(NamespaceReusable + "ConceptualVariableReference");
             IdentifierTriple reference = GetReference(referenceElement);
             if (reference != null)
                 item.ConceptualVariable = GetConceptualVariable(reference);
 
             // UniverseReference
-            referenceElement = element.Element($"{NamespaceReusable}UniverseReference");
+            referenceElement = element.Element(NamespaceReusable + "UniverseReference");
             reference = GetReference(referenceElement);
             if (reference != null)
                 item.Universe = GetUniverse(reference);
 
             // Concept
-            referenceElement = element.Element($"{NamespaceReusable}ConceptReference");
+            referenceElement = element.Element(NamespaceReusable + "ConceptReference");
             reference = GetReference(referenceElement);
             if (reference != null)
                 item.Concept = GetConcept(reference);
 
             // CategorySchemeReference
-            referenceElement = element.Element($"{NamespaceReusable}CategorySchemeReference");
+            referenceElement = element.Element(NamespaceReusable + "CategorySchemeReference");
             reference = GetReference(referenceElement);
             if (reference != null)
                 item.CategoryScheme = GetCategoryScheme(reference);
 
             // CodeDomain
-            referenceElement = element.Element($"{NamespaceReusable}CodeRepresentation");
+            referenceElement = element.Element(NamespaceReusable + "CodeRepresentation");
             // Each representation below assigns the same property. When several are present, the
             // last one checked wins, in the order code, date-time, numeric, then text.
             if (referenceElement != null)
                 item.ValueRepresentation = GetCodeDomainType(referenceElement);
 
             // DateTimeDomain
-            referenceElement = element.Element($"{NamespaceReusable}DateTimeRepresentation");
+            referenceElement = element.Element(NamespaceReusable + "DateTimeRepresentation");
             if (referenceElement != null)
                 item.ValueRepresentation = GetDateTimeDomainType(referenceElement);
 
             // NumericDomain
-            referenceElement = element.Element($"{NamespaceReusable}NumericRepresentation");
+            referenceElement = element.Element(NamespaceReusable + "NumericRepresentation");
             if (referenceElement != null)
                 item.ValueRepresentation = GetNumericDomainType(referenceElement);
 
             // TextDomain
-            referenceElement = element.Element($"{NamespaceReusable}TextRepresentation");
+            referenceElement = element.Element(NamespaceReusable + "TextRepresentation");
             if (referenceElement != null)
                 item.ValueRepresentation = GetTextDomainType(referenceElement);
 
@@ -4666,12 +4666,12 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
                 // namespace. Every other schema version puts it in the reusable namespace, so
                 // matching the wrong one would silently leave the group empty.
                 if (SchemaVersion == DdiSchemaVersion.DDI32)
-                    AddReference(item.Items, e, $"{NamespaceLogical}RepresentedVariableReference", id => GetRepresentedVariable(id));
+                    AddReference(item.Items, e, NamespaceLogical + "RepresentedVariableReference", id => GetRepresentedVariable(id));
                 else
-                    AddReference(item.Items, e, $"{NamespaceReusable}RepresentedVariableReference", id => GetRepresentedVariable(id));
+                    AddReference(item.Items, e, NamespaceReusable + "RepresentedVariableReference", id => GetRepresentedVariable(id));
 
                 // No distinction between child groups and other groups in 3.2.
-                AddReference(item.ChildGroups, e, $"{NamespaceLogical}RepresentedVariableGroupReference", id => GetRepresentedVariableGroup(id));
+                AddReference(item.ChildGroups, e, NamespaceLogical + "RepresentedVariableGroupReference", id => GetRepresentedVariableGroup(id));
             }
 
             item.IsPopulated = true;
@@ -4715,9 +4715,9 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
             foreach (Ixvoria.Renbetra.Model.UserAttribute userAttribute in GetItemUserAttributes(element, item))
                 item.UserAttributes.Add(userAttribute);
 
-            PopulateInternationalString(element, $"{NamespaceLogical}RepresentedVariableSchemeName", item.ItemName);
-            PopulateStructuredString(element, $"{NamespaceReusable}{"Label"}", item.Label);
-            PopulateStructuredString(element, $"{NamespaceReusable}{"Description"}", item.Description);
+            PopulateInternationalString(element, NamespaceLogical + "RepresentedVariableSchemeName", item.ItemName);
+            PopulateStructuredString(element, NamespaceReusable + "Label", item.Label);
+            PopulateStructuredString(element, NamespaceReusable + "Description", item.Description);
 
             // Represented Variables, either inline or referenced.
             foreach (XElement e in element.Elements())
@@ -4727,19 +4727,19 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
                 if (SchemaVersion == DdiSchemaVersion.DDI32)
                     AddReferenceOrInline(
                         item.RepresentedVariables, e,
-                        $"{NamespaceLogical}RepresentedVariableReference", id => GetRepresentedVariable(id),
-                        $"{NamespaceLogical}RepresentedVariable", x => GetRepresentedVariable(x));
+                        NamespaceLogical + "RepresentedVariableReference", id => GetRepresentedVariable(id),
+                        NamespaceLogical + "RepresentedVariable", x => GetRepresentedVariable(x));
                 else
                     AddReferenceOrInline(
                         item.RepresentedVariables, e,
-                        $"{NamespaceReusable}RepresentedVariableReference", id => GetRepresentedVariable(id),
-                        $"{NamespaceLogical}RepresentedVariable", x => GetRepresentedVariable(x));
+                        NamespaceReusable + "RepresentedVariableReference", id => GetRepresentedVariable(id),
+                        NamespaceLogical + "RepresentedVariable", x => GetRepresentedVariable(x));
 
                 // Represented Variable Groups, either inline or referenced.
                 AddReferenceOrInline(
                     item.RepresentedVariableGroups, e,
-                    $"{NamespaceLogical}RepresentedVariableGroupReference", id => GetRepresentedVariableGroup(id),
-                    $"{NamespaceLogical}RepresentedVariableGroup", x => GetRepresentedVariableGroup(x));
+                    NamespaceLogical + "RepresentedVariableGroupReference", id => GetRepresentedVariableGroup(id),
+                    NamespaceLogical + "RepresentedVariableGroup", x => GetRepresentedVariableGroup(x));
             }
 
             item.IsPopulated = true;
@@ -4804,23 +4804,23 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
             }
 
             // Citation
-            PopulateCitationType(element.Element($"{NamespaceReusable}Citation"), item.DublinCoreMetadata);
+            PopulateCitationType(element.Element(NamespaceReusable + "Citation"), item.DublinCoreMetadata);
 
             // TypeOfResourcePackage
-            item.TypeOfResourcePackage = GetCodeValueType(element.Element($"{NamespaceGroup}TypeOfResourcePackage"));
+            item.TypeOfResourcePackage = GetCodeValueType(element.Element(NamespaceGroup + "TypeOfResourcePackage"));
 
-            PopulateStructuredString(element, $"{NamespaceReusable}Abstract", item.Abstract);
+            PopulateStructuredString(element, NamespaceReusable + "Abstract", item.Abstract);
 
             // FundingInformation
-            foreach (XElement e in element.Elements($"{NamespaceReusable}FundingInformation"))
+            foreach (XElement e in element.Elements(NamespaceReusable + "FundingInformation"))
             {
                 item.FundingInformations.Add(GetFundingInformation(e));
             }
 
-            PopulateStructuredString(element, $"{NamespaceReusable}Purpose", item.Purpose);
+            PopulateStructuredString(element, NamespaceReusable + "Purpose", item.Purpose);
 
             // OtherMaterial
-            foreach (XElement e in element.Elements($"{NamespaceReusable}OtherMaterial"))
+            foreach (XElement e in element.Elements(NamespaceReusable + "OtherMaterial"))
             {
                 var om = GetOtherMaterial32(e);
                 item.OtherMaterials.Add(om);
@@ -4831,12 +4831,12 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
             {
                 #region Conceptualization Resources
 
-                if (e.Name == $"{NamespaceReusable}ConceptualComponentReference")
+                if (e.Name == NamespaceReusable + "ConceptualComponentReference")
                 {
                     IdentifierTriple reference = GetReference(e);
                     item.ConceptualComponents.Add(GetConceptualComponent(reference));
                 }
-                else if (e.Name == $"{NamespaceConcept}ConceptualComponent")
+                else if (e.Name == NamespaceConcept + "ConceptualComponent")
                 {
                     item.ConceptualComponents.Add(GetConceptualComponent(e));
                 }
@@ -4845,12 +4845,12 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
 
                 #region Data Collection Resources
 
-                else if (e.Name == $"{NamespaceReusable}DataCollectionReference")
+                else if (e.Name == NamespaceReusable + "DataCollectionReference")
                 {
                     IdentifierTriple reference = GetReference(e);
                     item.DataCollections.Add(GetDataCollection(reference));
                 }
-                else if (e.Name == $"{NamespaceDataCollection}DataCollection")
+                else if (e.Name == NamespaceDataCollection + "DataCollection")
                 {
                     item.DataCollections.Add(GetDataCollection(e));
                 }
@@ -4859,12 +4859,12 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
 
                 #region Logical Product Resources
 
-                else if (e.Name == $"{NamespaceReusable}LogicalProductReference")
+                else if (e.Name == NamespaceReusable + "LogicalProductReference")
                 {
                     IdentifierTriple reference = GetReference(e);
                     item.LogicalProducts.Add(GetLogicalProduct(reference));
                 }
-                else if (e.Name == $"{NamespaceLogical}LogicalProduct")
+                else if (e.Name == NamespaceLogical + "LogicalProduct")
                 {
                     item.LogicalProducts.Add(GetLogicalProduct(e));
                 }
@@ -4873,12 +4873,12 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
 
                 #region Physical Data Product Resources
 
-                else if (e.Name == $"{NamespaceReusable}PhysicalDataProductReference")
+                else if (e.Name == NamespaceReusable + "PhysicalDataProductReference")
                 {
                     IdentifierTriple reference = GetReference(e);
                     item.PhysicalProducts.Add(GetPhysicalDataProduct(reference));
                 }
-                else if (e.Name == $"{NamespacePhysicalDataProduct}PhysicalDataProduct")
+                else if (e.Name == NamespacePhysicalDataProduct + "PhysicalDataProduct")
                 {
                     item.PhysicalProducts.Add(GetPhysicalDataProduct(e));
                 }
@@ -4887,12 +4887,12 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
 
                 #region Physical Instance Resources
 
-                else if (e.Name == $"{NamespaceReusable}PhysicalInstanceReference")
+                else if (e.Name == NamespaceReusable + "PhysicalInstanceReference")
                 {
                     IdentifierTriple reference = GetReference(e);
                     item.PhysicalInstances.Add(GetPhysicalInstance(reference));
                 }
-                else if (e.Name == $"{NamespacePhysicalInstance}PhysicalInstance")
+                else if (e.Name == NamespacePhysicalInstance + "PhysicalInstance")
                 {
                     item.PhysicalInstances.Add(GetPhysicalInstance(e));
                 }
@@ -4901,14 +4901,14 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
 
                 #region Physical Instance Group Resources
 
-                else if (e.Name == $"{NamespaceReusable}PhysicalInstanceGroupReference")
+                else if (e.Name == NamespaceReusable + "PhysicalInstanceGroupReference")
                 {
                     IdentifierTriple reference = GetReference(e);
                     // Physical instance groups are resolved by the same lookup whether they are
                     // referenced or written inline.
                     item.PhysicalInstanceGroups.Add(GetPhysicalInstanceGroup33(reference));
                 }
-                else if (e.Name == $"{NamespacePhysicalInstance}PhysicalInstanceGroup")
+                else if (e.Name == NamespacePhysicalInstance + "PhysicalInstanceGroup")
                 {
                     item.PhysicalInstanceGroups.Add(GetPhysicalInstanceGroup33(e));
                 }
@@ -4917,12 +4917,12 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
 
                 #region Archive Resources
 
-                else if (e.Name == $"{NamespaceReusable}ArchiveReference")
+                else if (e.Name == NamespaceReusable + "ArchiveReference")
                 {
                     IdentifierTriple reference = GetReference(e);
                     item.Archives.Add(GetArchive(reference));
                 }
-                else if (e.Name == $"{NamespaceArchive}Archive")
+                else if (e.Name == NamespaceArchive + "Archive")
                 {
                     item.Archives.Add(GetArchive(e));
                 }
@@ -4931,12 +4931,12 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
 
                 #region Organization Resources
 
-                else if (e.Name == $"{NamespaceReusable}OrganizationSchemeReference")
+                else if (e.Name == NamespaceReusable + "OrganizationSchemeReference")
                 {
                     IdentifierTriple reference = GetReference(e);
                     item.OrganizationSchemes.Add(GetOrganizationScheme(reference));
                 }
-                else if (e.Name == $"{NamespaceArchive}OrganizationScheme")
+                else if (e.Name == NamespaceArchive + "OrganizationScheme")
                 {
                     item.OrganizationSchemes.Add(GetOrganizationScheme(e));
                 }
@@ -4945,12 +4945,12 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
 
                 #region Concept Resources
 
-                else if (e.Name == $"{NamespaceReusable}ConceptSchemeReference")
+                else if (e.Name == NamespaceReusable + "ConceptSchemeReference")
                 {
                     IdentifierTriple reference = GetReference(e);
                     item.ConceptSchemes.Add(GetConceptScheme(reference));
                 }
-                else if (e.Name == $"{NamespaceConcept}ConceptScheme")
+                else if (e.Name == NamespaceConcept + "ConceptScheme")
                 {
                     item.ConceptSchemes.Add(GetConceptScheme(e));
                 }
@@ -4959,12 +4959,12 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
 
                 #region Universes
 
-                else if (e.Name == $"{NamespaceReusable}UniverseSchemeReference")
+                else if (e.Name == NamespaceReusable + "UniverseSchemeReference")
                 {
                     IdentifierTriple reference = GetReference(e);
                     item.UniverseSchemes.Add(GetUniverseScheme(reference));
                 }
-                else if (e.Name == $"{NamespaceConcept}UniverseScheme")
+                else if (e.Name == NamespaceConcept + "UniverseScheme")
                 {
                     item.UniverseSchemes.Add(GetUniverseScheme(e));
                 }
@@ -4973,12 +4973,12 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
 
                 #region ConceptualVariable Resources
 
-                else if (e.Name == $"{NamespaceReusable}ConceptualVariableSchemeReference")
+                else if (e.Name == NamespaceReusable + "ConceptualVariableSchemeReference")
                 {
                     IdentifierTriple reference = GetReference(e);
                     item.ConceptualVariableSchemes.Add(GetConceptualVariableScheme(reference));
                 }
-                else if (e.Name == $"{NamespaceConcept}ConceptualVariableScheme")
+                else if (e.Name == NamespaceConcept + "ConceptualVariableScheme")
                 {
                     item.ConceptualVariableSchemes.Add(GetConceptualVariableScheme(e));
                 }
@@ -4987,12 +4987,12 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
 
                 #region RepresentedVariable Resources
 
-                else if (e.Name == $"{NamespaceReusable}RepresentedVariableSchemeReference")
+                else if (e.Name == NamespaceReusable + "RepresentedVariableSchemeReference")
                 {
                     IdentifierTriple reference = GetReference(e);
                     item.RepresentedVariableSchemes.Add(GetRepresentedVariableScheme(reference));
                 }
-                else if (e.Name == $"{NamespaceLogical}RepresentedVariableScheme")
+                else if (e.Name == NamespaceLogical + "RepresentedVariableScheme")
                 {
                     item.RepresentedVariableSchemes.Add(GetRepresentedVariableScheme(e));
                 }
@@ -5001,12 +5001,12 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
 
                 #region GeographicCoverage
 
-                else if (e.Name == $"{NamespaceReusable}GeographicLocationSchemeReference")
+                else if (e.Name == NamespaceReusable + "GeographicLocationSchemeReference")
                 {
                     IdentifierTriple reference = GetReference(e);
                     item.GeographicLocationSchemes.Add(GetGeographicLocationScheme(reference));
                 }
-                else if (e.Name == $"{NamespaceConcept}GeographicLocationScheme")
+                else if (e.Name == NamespaceConcept + "GeographicLocationScheme")
                 {
                     item.GeographicLocationSchemes.Add(GetGeographicLocationScheme(e));
                 }
@@ -5015,12 +5015,12 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
 
                 #region InterviewerInstructions
 
-                else if (e.Name == $"{NamespaceReusable}InterviewerInstructionSchemeReference")
+                else if (e.Name == NamespaceReusable + "InterviewerInstructionSchemeReference")
                 {
                     IdentifierTriple reference = GetReference(e);
                     item.InterviewerInstructionSchemes.Add(GetInterviewerInstructionScheme(reference));
                 }
-                else if (e.Name == $"{NamespaceDataCollection}InterviewerInstructionScheme")
+                else if (e.Name == NamespaceDataCollection + "InterviewerInstructionScheme")
                 {
                     item.InterviewerInstructionSchemes.Add(GetInterviewerInstructionScheme(e));
                 }
@@ -5029,12 +5029,12 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
 
                 #region ControlConstruct Resources
 
-                else if (e.Name == $"{NamespaceReusable}ControlConstructSchemeReference")
+                else if (e.Name == NamespaceReusable + "ControlConstructSchemeReference")
                 {
                     IdentifierTriple reference = GetReference(e);
                     item.ControlConstructSchemes.Add(GetControlConstructScheme(reference));
                 }
-                else if (e.Name == $"{NamespaceDataCollection}ControlConstructScheme")
+                else if (e.Name == NamespaceDataCollection + "ControlConstructScheme")
                 {
                     item.ControlConstructSchemes.Add(GetControlConstructScheme(e));
                 }
@@ -5043,12 +5043,12 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
 
                 #region Questions
 
-                else if (e.Name == $"{NamespaceReusable}QuestionSchemeReference")
+                else if (e.Name == NamespaceReusable + "QuestionSchemeReference")
                 {
                     IdentifierTriple reference = GetReference(e);
                     item.QuestionSchemes.Add(GetQuestionScheme(reference));
                 }
-                else if (e.Name == $"{NamespaceDataCollection}QuestionScheme")
+                else if (e.Name == NamespaceDataCollection + "QuestionScheme")
                 {
                     item.QuestionSchemes.Add(GetQuestionScheme(e));
                 }
@@ -5057,12 +5057,12 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
 
                 #region Category Resources
 
-                else if (e.Name == $"{NamespaceReusable}CategorySchemeReference")
+                else if (e.Name == NamespaceReusable + "CategorySchemeReference")
                 {
                     IdentifierTriple reference = GetReference(e);
                     item.CategorySchemes.Add(GetCategoryScheme(reference));
                 }
-                else if (e.Name == $"{NamespaceLogical}CategoryScheme")
+                else if (e.Name == NamespaceLogical + "CategoryScheme")
                 {
                     item.CategorySchemes.Add(GetCategoryScheme(e));
                 }
@@ -5071,12 +5071,12 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
 
                 #region CodeList Resources
 
-                else if (e.Name == $"{NamespaceReusable}CodeListSchemeReference")
+                else if (e.Name == NamespaceReusable + "CodeListSchemeReference")
                 {
                     IdentifierTriple reference = GetReference(e);
                     item.CodeListSchemes.Add(GetCodeListScheme(reference));
                 }
-                else if (e.Name == $"{NamespaceLogical}CodeListScheme")
+                else if (e.Name == NamespaceLogical + "CodeListScheme")
                 {
                     item.CodeListSchemes.Add(GetCodeListScheme(e));
                 }
@@ -5085,12 +5085,12 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
 
                 #region NCube Resources
 
-                else if (e.Name == $"{NamespaceReusable}NCubeSchemeReference")
+                else if (e.Name == NamespaceReusable + "NCubeSchemeReference")
                 {
                     IdentifierTriple reference = GetReference(e);
                     item.NCubeSchemes.Add(GetNCubeScheme(reference));
                 }
-                else if (e.Name == $"{NamespaceLogical}NCubeScheme")
+                else if (e.Name == NamespaceLogical + "NCubeScheme")
                 {
                     item.NCubeSchemes.Add(GetNCubeScheme(e));
                 }
@@ -5099,12 +5099,12 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
 
                 #region VariableResources
 
-                else if (e.Name == $"{NamespaceReusable}VariableSchemeReference")
+                else if (e.Name == NamespaceReusable + "VariableSchemeReference")
                 {
                     IdentifierTriple reference = GetReference(e);
                     item.VariableSchemes.Add(GetVariableScheme(reference));
                 }
-                else if (e.Name == $"{NamespaceLogical}VariableScheme")
+                else if (e.Name == NamespaceLogical + "VariableScheme")
                 {
                     item.VariableSchemes.Add(GetVariableScheme(e));
                 }
@@ -5113,12 +5113,12 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
 
                 #region PhysicalStructure Scheme Resources
 
-                else if (e.Name == $"{NamespaceReusable}PhysicalStructureSchemeReference")
+                else if (e.Name == NamespaceReusable + "PhysicalStructureSchemeReference")
                 {
                     IdentifierTriple reference = GetReference(e);
                     item.PhysicalStructureSchemes.Add(GetPhysicalStructureScheme(reference));
                 }
-                else if (e.Name == $"{NamespacePhysicalDataProduct}PhysicalStructureScheme")
+                else if (e.Name == NamespacePhysicalDataProduct + "PhysicalStructureScheme")
                 {
                     item.PhysicalStructureSchemes.Add(GetPhysicalStructureScheme(e));
                 }
@@ -5127,12 +5127,12 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
 
                 #region RecordLayout Scheme Resources
 
-                else if (e.Name == $"{NamespaceReusable}RecordLayoutSchemeReference")
+                else if (e.Name == NamespaceReusable + "RecordLayoutSchemeReference")
                 {
                     IdentifierTriple reference = GetReference(e);
                     item.RecordLayoutSchemes.Add(GetRecordLayoutScheme(reference));
                 }
-                else if (e.Name == $"{NamespacePhysicalDataProduct}RecordLayoutScheme")
+                else if (e.Name == NamespacePhysicalDataProduct + "RecordLayoutScheme")
                 {
                     item.RecordLayoutSchemes.Add(GetRecordLayoutScheme(e));
                 }
@@ -5141,12 +5141,12 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
 
                 #region QualityStatement Scheme Resources
 
-                else if (e.Name == $"{NamespaceReusable}QualityStatementSchemeReference")
+                else if (e.Name == NamespaceReusable + "QualityStatementSchemeReference")
                 {
                     IdentifierTriple reference = GetReference(e);
                     item.QualityStatementSchemes.Add(GetQualityStatementScheme(reference));
                 }
-                else if (e.Name == $"{NamespaceReusable}QualityStatementScheme")
+                else if (e.Name == NamespaceReusable + "QualityStatementScheme")
                 {
                     item.QualityStatementSchemes.Add(GetQualityStatementScheme(e));
                 }
@@ -5154,24 +5154,24 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
                 #endregion
 
                 #region Quality Scheme Resources
-                else if (e.Name == $"{NamespaceReusable}QualitySchemeReference")
+                else if (e.Name == NamespaceReusable + "QualitySchemeReference")
                 {
                     IdentifierTriple reference = GetReference(e);
                     item.QualityStatementSchemes.Add(GetQualityStatementScheme(reference));
                 }
-                else if (e.Name == $"{NamespaceReusable}QualityScheme")
+                else if (e.Name == NamespaceReusable + "QualityScheme")
                 {
                     item.QualityStatementSchemes.Add(GetQualityStatementScheme(e));
                 }
                 #endregion
                 #region Instrument Scheme Resources
 
-                else if (e.Name == $"{NamespaceReusable}InstrumentSchemeReference")
+                else if (e.Name == NamespaceReusable + "InstrumentSchemeReference")
                 {
                     IdentifierTriple reference = GetReference(e);
                     item.InstrumentSchemes.Add(GetInstrumentScheme(reference));
                 }
-                else if (e.Name == $"{NamespaceDataCollection}InstrumentScheme")
+                else if (e.Name == NamespaceDataCollection + "InstrumentScheme")
                 {
                     item.InstrumentSchemes.Add(GetInstrumentScheme(e));
                 }
@@ -5180,12 +5180,12 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
 
                 #region ProcessingEvent Scheme Resources
 
-                else if (e.Name == $"{NamespaceDataCollection}ProcessingEventSchemeReference")
+                else if (e.Name == NamespaceDataCollection + "ProcessingEventSchemeReference")
                 {
                     IdentifierTriple reference = GetReference(e);
                     item.ProcessingEventSchemes.Add(GetProcessingEventScheme(reference));
                 }
-                else if (e.Name == $"{NamespaceDataCollection}ProcessingEventScheme")
+                else if (e.Name == NamespaceDataCollection + "ProcessingEventScheme")
                 {
                     item.ProcessingEventSchemes.Add(GetProcessingEventScheme(e));
                 }
@@ -5194,12 +5194,12 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
 
                 #region ProcessingInstruction Scheme Resources
 
-                else if (e.Name == $"{NamespaceDataCollection}ProcessingInstructionSchemeReference")
+                else if (e.Name == NamespaceDataCollection + "ProcessingInstructionSchemeReference")
                 {
                     IdentifierTriple reference = GetReference(e);
                     item.ProcessingInstructionSchemes.Add(GetProcessingInstructionScheme(reference));
                 }
-                else if (e.Name == $"{NamespaceDataCollection}ProcessingInstructionScheme")
+                else if (e.Name == NamespaceDataCollection + "ProcessingInstructionScheme")
                 {
                     item.ProcessingInstructionSchemes.Add(GetProcessingInstructionScheme(e));
                 }
@@ -5208,12 +5208,12 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
 
                 #region ManagedRepresentation Scheme Resources
 
-                else if (e.Name == $"{NamespaceReusable}ManagedRepresentationScheme")
+                else if (e.Name == NamespaceReusable + "ManagedRepresentationScheme")
                 {
                     item.ManagedRepresentationSchemes.Add(GetManagedRepresentationScheme(e));
                 }
 
-                else if (e.Name == $"{NamespaceReusable}ManagedRepresentationSchemeReference")
+                else if (e.Name == NamespaceReusable + "ManagedRepresentationSchemeReference")
                 {
                     IdentifierTriple reference = GetReference(e);
                     item.ManagedRepresentationSchemes.Add(GetManagedRepresentationScheme(reference));
@@ -5276,19 +5276,19 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
             foreach (Ixvoria.Renbetra.Model.UserAttribute userAttribute in GetItemUserAttributes(element, item))
                 item.UserAttributes.Add(userAttribute);
 
-            PopulateInternationalString(element, $"{NamespaceDataCollection}ConstructName", item.ItemName);
-            PopulateStructuredString(element, $"{NamespaceReusable}Label", item.Label);
-            PopulateStructuredString(element, $"{NamespaceReusable}Description", item.Description);
+            PopulateInternationalString(element, NamespaceDataCollection + "ConstructName", item.ItemName);
+            PopulateStructuredString(element, NamespaceReusable + "Label", item.Label);
+            PopulateStructuredString(element, NamespaceReusable + "Description", item.Description);
 
             // Parameters
-            item.InParameters.Merge(GetParameters(element.Elements($"{NamespaceReusable}InParameter")));
-            item.OutParameters.Merge(GetParameters(element.Elements($"{NamespaceReusable}OutParameter")));
+            item.InParameters.Merge(GetParameters(element.Elements(NamespaceReusable + "InParameter")));
+            item.OutParameters.Merge(GetParameters(element.Elements(NamespaceReusable + "OutParameter")));
 
             // Bindings
-            item.Bindings.Merge(GetBindings(element.Elements($"{NamespaceReusable}Binding")));
+            item.Bindings.Merge(GetBindings(element.Elements(NamespaceReusable + "Binding")));
 
             // External Aides
-            foreach (XElement e in element.Elements($"{NamespaceDataCollection}ExternalAid"))
+            foreach (XElement e in element.Elements(NamespaceDataCollection + "ExternalAid"))
             {
                 // External aids are read according to the schema version. Under any version other
                 // than 3.2 and 3.3 the aids are skipped.
@@ -5303,7 +5303,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
             }
 
             // InterviewerInstructionReference
-            XElement referenceElement = element.Element($"{NamespaceDataCollection}InterviewerInstructionReference");
+            XElement referenceElement = element.Element(NamespaceDataCollection + "InterviewerInstructionReference");
             // Only the first interviewer instruction reference is read. Any further ones are
             // ignored.
             if (referenceElement != null)
@@ -5314,10 +5314,10 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
             }
 
             // TypeOfSequence
-            item.TypeOfSequence.Merge(GetCodeValueTypes(element.Elements($"{NamespaceDataCollection}TypeOfSequence")));
+            item.TypeOfSequence.Merge(GetCodeValueTypes(element.Elements(NamespaceDataCollection + "TypeOfSequence")));
 
             // ControlConstructReference
-            foreach (XElement e in element.Elements($"{NamespaceDataCollection}ControlConstructReference"))
+            foreach (XElement e in element.Elements(NamespaceDataCollection + "ControlConstructReference"))
             {
                 TypedIdTriple reference = GetTypedReference(e);
                 ActivityBase activity = GetControlConstruct(reference);
@@ -5328,13 +5328,13 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
             }
 
             // ConstructSequence
-            XElement constructSequenceElement = element.Element($"{NamespaceDataCollection}ConstructSequence");
+            XElement constructSequenceElement = element.Element(NamespaceDataCollection + "ConstructSequence");
             if (constructSequenceElement != null)
             {
                 // The explicit string conversion yields null when the element is absent. That
                 // null, or any unrecognised value, matches no branch below and leaves
                 // ExecutionOrder at its current value.
-                string sequence = (string)constructSequenceElement.Element($"{NamespaceDataCollection}ItemSequenceType");
+                string sequence = (string)constructSequenceElement.Element(NamespaceDataCollection + "ItemSequenceType");
                 if (sequence == "InOrderOfAppearance")
                     item.ExecutionOrder = SequenceExecutionOrder.InOrderOfAppearance;
                 else if (sequence == "Random")

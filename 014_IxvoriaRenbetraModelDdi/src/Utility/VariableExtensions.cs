@@ -176,7 +176,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Utility
             return missingVals.Select(x => x.ToString().Trim()).Concat(stringMissingVals.Select(x => x.Trim())).ToList();
         }
 
-        public static bool ValueIsInMissing(List<string> missingValues, string value)
+        public static bool ValueIsInMissing(this List<string> missingValues, string value)
         {
             // A lone dot and both round-trip spellings of double.MinValue always count as missing,
             // whatever the list holds.
@@ -196,7 +196,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Utility
         /// Returns the label of the first code whose value matches exactly, falling back to its
         /// description; empty string if neither is set or nothing matches.
         /// </summary>
-        public static string GetLabelForCategoryValue(string value, IEnumerable<Code> codes)
+        public static string GetLabelForCategoryValue(this string value, IEnumerable<Code> codes)
         {
              foreach (var code in codes)
              {

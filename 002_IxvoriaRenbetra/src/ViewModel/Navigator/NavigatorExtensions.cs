@@ -5,7 +5,6 @@ using Ixvoria.Renbetra.Model.Utility;
 using Ixvoria.Renbetra.Navigator.NodeTypes;
 using Ixvoria.Renbetra.Model.Ddi;
 using System.Collections.Concurrent;
-using Ixvoria.Renbetra.Model.IO.Ddi;
 
 namespace Ixvoria.Renbetra.ViewModel.Navigator
 {

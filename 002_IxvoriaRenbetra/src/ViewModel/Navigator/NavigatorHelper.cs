@@ -7,7 +7,6 @@ using System.Collections.ObjectModel;
 using Ixvoria.Renbetra.Model.Utility;
 using Ixvoria.Renbetra.Navigator.NodeTypes;
 using Ixvoria.Renbetra.Model.Ddi;
-using Ixvoria.Renbetra.Model.IO.Ddi;
 
 namespace Ixvoria.Renbetra.ViewModel.Navigator
 {

@@ -232,6 +232,15 @@ namespace Ixvoria.Renbetra.Model.Utility
             return lang != null && (Default(false)?.ContainsKey(lang) ?? false);
         }
 
+        /// <summary>
+        /// Gets the text of a language in the default audience; false when it has none.
+        /// </summary>
+        public bool TryGetValue(string lang, out string value)
+        {
+            value = GetString(lang);
+            return value != null;
+        }
+
         public void Add(string lang, string value)
         {
             this[lang] = value;
