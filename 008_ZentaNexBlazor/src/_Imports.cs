@@ -6,12 +6,12 @@ global using Microsoft.AspNetCore.Components.Routing;
 global using Microsoft.FluentUI.AspNetCore.Components;
 global using Microsoft.FluentUI.AspNetCore.Components.Icons.Filled;
 global using Microsoft.FluentUI.AspNetCore.Components.Icons.Regular;
+global using Icons = Microsoft.FluentUI.AspNetCore.Components.Icons;
 global using Microsoft.JSInterop;
 global using System.Linq;
 global using Renbetra.Data.CommandContracts;
 global using System.Text.RegularExpressions;
 global using ZentaNex.Blazor.Components.Controls;
-global using ZentaNex.Blazor.Components.Controls.ControlController;
 namespace ZentaNex.Blazor;
 
 /// <summary>

@@ -471,11 +471,11 @@ public static class ComparisonReportTypstRenderer
     {
         switch (change.Style)
         {
-            case FieldChangeStyle.LineDiff:
+            case FieldChangeStyle.Code:
                 return LineDiff(theme, change.OldValue, change.NewValue);
-            case FieldChangeStyle.ValueChange:
+            case FieldChangeStyle.Value:
                 return ValueChange(theme, change.OldValue, change.NewValue);
-            case FieldChangeStyle.OptionDiff:
+            case FieldChangeStyle.Options:
                 return OptionChips(theme, change.OptionChanges);
             default:
                 return WordDiff(change.OldValue, change.NewValue);

@@ -247,7 +247,7 @@ public static class DataDictionaryTypstRenderer
         var titleSize = titleLength > 48 ? 26 : titleLength > 28 ? 34 : 42;
 
         output.WriteLine("#align(center)[");
-        output.WriteLine("  #block(width: 90%)[#align(center)[" + TypstWriter.Heading(1, $"#text(size: {titleSize}pt, weight: 700)[{TypstRichText.Inline(title, allowLinks: false, allowAnchors: true)}]") + "]]");
+        output.WriteLine("  #block(width: 90%)[#align(center)[" + TypstWriter.Heading(1, $"#text(size: {titleSize}pt, weight: 700)[{TypstRichText.Inline(title)}]") + "]]");
         output.WriteLine("  #v(16pt)");
         if (t.IsRegistry)
         {
@@ -370,7 +370,7 @@ public static class DataDictionaryTypstRenderer
           + $"  #h(14pt) {TypstWriter.Escape(ReportingStrings.Range)} {TypstWriter.Escape(v.Range)}";
 
         var viz = v.IsCoded
-          ? TypstWriter.FrequencyTable(t, v.Frequencies, withChart: true)
+          ? TypstWriter.FrequencyTable(t, v.Frequencies)
           : NumericViz(t, v);
 
         // Numeric variables append their missing-value table beneath the statistics grid. Coded
@@ -379,7 +379,7 @@ public static class DataDictionaryTypstRenderer
         {
             var missingLabel = $"#text(font: \"{t.MonoFont}\", size: 9.5pt, fill: {t.MutedColor})[#upper[{TypstWriter.Escape(ReportingStrings.MissingValues)}]]";
             viz = $"{viz} #block(above: 16pt, below: 0pt)[{missingLabel}] "
-              + $"#block(above: 3pt, width: 100%)[{TypstWriter.FrequencyTable(t, v.MissingFrequencies, withChart: true)}]";
+              + $"#block(above: 3pt, width: 100%)[{TypstWriter.FrequencyTable(t, v.MissingFrequencies)}]";
         }
 
         var note = string.IsNullOrWhiteSpace(v.Note)
@@ -661,7 +661,7 @@ public static class DataDictionaryTypstRenderer
         // Code labels are looked up only when the variable defines codes. Otherwise the formatted
         // value is shown, and an empty value is shown as "(blank)" so the label cell is never
         // empty.
-        var label = codes.Count > 0 ? variable.GetLabelForCategoryValue(bucket.CategoryValue, codes) : null;
+        var label = codes.Count > 0 ? bucket.CategoryValue.GetLabelForCategoryValue(codes) : null;
         if (string.IsNullOrEmpty(label))
             label = string.IsNullOrEmpty(code) ? "(blank)" : code;
 

@@ -4,6 +4,7 @@ using Ixvoria.Renbetra.Model;
 using Ixvoria.Renbetra.Model.Ddi;
 using Ixvoria.Renbetra.Model.Ddi.Utility;
 using Ixvoria.Renbetra.Model.Utility;
+using Renbetra.Reporting.Typst.DocumentGeneration;
 using Renbetra.Reporting.Typst.ItemRenderers;
 using Renbetra.Reporting.Typst.Localization;
 using Renbetra.Reporting.Typst.Rendering;
@@ -74,7 +75,7 @@ public static class DataDictionaryV7TypstRenderer
         var title = FirstNonEmpty(context.Best(physicalInstance.DublinCoreMetadata.Title), physicalInstance.DisplayLabel, ReportingStrings.DataDictionary);
 
         // The page header and footer are only set for the PDF target.
-        if (options.Target == TypstExportTarget.Pdf)
+        if (options.Target == TypstOutputFormat.Pdf)
         {
             // A repeating page header with the report title, and a footer.
             output.WriteLine("#set page(header: " + DocumentShell.V7Header(theme, title) + ",");

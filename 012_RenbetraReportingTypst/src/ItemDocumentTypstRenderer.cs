@@ -2,7 +2,6 @@ using System.Text;
 using Ixvoria.Renbetra.Model;
 using Ixvoria.Renbetra.Model.Ddi;
 using Ixvoria.Renbetra.Model.Utility;
-using Ixvoria.Renbetra.Model.Utility.Export.Markup;
 using Renbetra.Reporting.Typst.DocumentGeneration;
 using Renbetra.Reporting.Typst.Localization;
 using Renbetra.Reporting.Typst.Rendering;
@@ -89,18 +88,18 @@ public static class ItemDocumentTypstRenderer
         }
         else if (theme.IsV7)
         {
-            output.WriteLine(DocumentShell.Masthead(theme, options, typeLabel, image: null));
+            output.WriteLine(DocumentShell.Masthead(theme, options, typeLabel));
             output.WriteLine(TypstWriter.Bookmark(1, string.IsNullOrWhiteSpace(title) ? typeLabel : title!));
 
             output.WriteLine($"#block(below: 6pt)[#text(font: \"{theme.MonoFont}\", size: 9pt, fill: {theme.MutedColor}, tracking: 1.3pt)[#upper[{TypstWriter.Escape(typeLabel)}]]]");
 
             output.WriteLine(TypstWriter.Heading(1, TypstWriter.V7Banner(
-                theme, string.IsNullOrWhiteSpace(title) ? typeLabel : title!, captionSize: 20, captionBelowEm: 0)));
+                theme, string.IsNullOrWhiteSpace(title) ? typeLabel : title!, 20, 0)));
             output.WriteLine("#v(4pt)");
         }
         else
         {
-            output.WriteLine(DocumentShell.Masthead(theme, options, typeLabel, image: null));
+            output.WriteLine(DocumentShell.Masthead(theme, options, typeLabel));
             output.WriteLine(TypstWriter.Bookmark(1, string.IsNullOrWhiteSpace(title) ? typeLabel : title!));
 
             StringBuilder hero = new();

@@ -55,7 +55,7 @@ public static class MetadataValidationTypstRenderer
             output.WriteLine($"#page(header: {headerTypst}, footer: {footerTypst})[");
         }
 
-        output.WriteLine(DocumentShell.Masthead(theme, options, ReportingStrings.MetadataValidationReport, image: null));
+        output.WriteLine(DocumentShell.Masthead(theme, options, ReportingStrings.MetadataValidationReport));
 
         StringBuilder hero = new();
         hero.Append("#block(width: 100%)[#set par(justify: false, spacing: 0pt); #set text(hyphenate: false);");

@@ -225,13 +225,13 @@ public static class PaperFormTypstRenderer
         {
             // A fixed count applies only when a value is present. A count of exactly 1 uses the
             // singular sentence.
-            if (loop.IterationCountType == IterationCountType.FixedCount && loop.FixedIterationCount is { } fixedN)
+            if (loop.IterationCountType == IterationCountType.Fixed && loop.FixedIterationCount is { } fixedN)
             {
                 return fixedN == 1
                     ? ReportingStrings.AnswerGroupOnce
                     : string.Format(ReportingStrings.AnswerGroup0Times, RenderFormat.Count(fixedN));
             }
-            if (loop.IterationCountType == IterationCountType.CalculatedCount)
+            if (loop.IterationCountType == IterationCountType.Dynamic)
             {
                 var driver = loop.GetDynamicIterationCountParameter();
                 // A calculated count cites the driving question by its reference. If the driver
@@ -239,7 +239,7 @@ public static class PaperFormTypstRenderer
                 // used.
                 var source = driver != null ? form.Structure.ResolveSourceItem(driver.Identifier) : null;
                 var sourceText = source != null && source.Kind == SurveyItemKind.Question
-                    ? form.Structure.Cite(source)
+                    ? form.Structure.Cite(source, false)
                     : ReportingStrings.TheEarlierQuestion;
                 var base1 = string.Format(ReportingStrings.AnswerGroupOncePerAnswerTo0, sourceText);
                 // The maximum is added in brackets before the closing full stop.
@@ -303,7 +303,7 @@ public static class PaperFormTypstRenderer
 
         if (item.Grid is { } grid)
         {
-            area = grid.QuestionGridType == QuestionGridType.ChoiceQuestionGrid
+            area = grid.QuestionGridType == QuestionGridType.ChoiceGrid
                 ? ChoiceGridArea(form, item, grid)
                 : QuestionGridArea(form, item, grid);
         }
@@ -314,7 +314,7 @@ public static class PaperFormTypstRenderer
             {
                 case CodeDomain code:
                     area = ChoiceArea(form, item, code,
-                        code.MultipleChoiceType != MultipleChoiceType.SingleResponse,
+                        code.MultipleChoiceType != MultipleChoiceType.SelectOne,
                         allowDontKnow, allowRefused);
                     // Choice lists add their own "don't know" and "prefer not to answer" lines.
                     // This flag stops the block below from adding them a second time.
@@ -449,7 +449,7 @@ public static class PaperFormTypstRenderer
         if (rows.Count == 0 || columns.Count == 0) return TextArea(t, item.Question);
         // The grid is treated as single-response when it has no code domain or no choice type.
         var multi = grid.ResponseDomains.OfType<CodeDomain>().FirstOrDefault()?.MultipleChoiceType
-            is { } choiceType && choiceType != MultipleChoiceType.SingleResponse;
+            is { } choiceType && choiceType != MultipleChoiceType.SelectOne;
 
         // Headers drop to 7pt once there are more than 6 columns, so labels fit the narrower
         // cells.
@@ -611,7 +611,7 @@ public static class PaperFormTypstRenderer
             bool hasDescription = false;
             foreach (var condition in item.GatingConditions())
             {
-                var sentence = ConditionPresenter.Describe(Structure, condition, includeHandoff: false);
+                var sentence = ConditionPresenter.Describe(Structure, condition, false);
                 // Conditions that can only be shown as source code are left off the paper form. If
                 // all of them are dropped, no condition line is printed.
                 if (sentence == null || sentence.IsSourceCode) continue;

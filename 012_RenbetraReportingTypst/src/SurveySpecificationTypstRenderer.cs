@@ -252,7 +252,7 @@ public static class SurveySpecificationTypstRenderer
     {
         foreach (ConditionRef reference in item.GatingConditions())
         {
-            ConditionSentence? sentence = ConditionPresenter.Describe(spec.Structure, reference);
+            ConditionSentence? sentence = ConditionPresenter.Describe(spec.Structure, reference, true);
             if (sentence == null)
             {
                 continue;
@@ -287,7 +287,7 @@ public static class SurveySpecificationTypstRenderer
             // Grid rows are always listed. A multiple-response grid then lists its coded choices,
             // while other grids list each column's domain instead.
             AppendCodedTableHtml(output, spec, ReportingStrings.Rows, GridRows(item.Grid));
-            if (item.Grid.QuestionGridType == QuestionGridType.MultipleResponseGrid)
+            if (item.Grid.QuestionGridType == QuestionGridType.ChoiceGrid)
             {
                 AppendCodedTableHtml(output, spec, ReportingStrings.Columns, GridChoiceColumns(item.Grid));
             }
@@ -378,7 +378,7 @@ public static class SurveySpecificationTypstRenderer
     {
         // Every choice type other than select-only-one is treated as multi-select. The SelectUpTo
         // limit is shown only for multi-select domains.
-        bool multiple = codeDomain.MultipleChoiceType != MultipleChoiceType.SelectOnlyOne;
+        bool multiple = codeDomain.MultipleChoiceType != MultipleChoiceType.SelectOne;
         string caption = multiple ? ReportingStrings.ChoicesMultiSelect : ReportingStrings.ChoicesSingleSelect;
         if (multiple && codeDomain.SelectUpTo != null)
         {
@@ -487,7 +487,7 @@ public static class SurveySpecificationTypstRenderer
         }
         // The failure rule is described from the action's source code with no condition reference.
         // A null result means no rule line is written.
-        ConditionSentence? failure = ConditionPresenter.Describe(spec.Structure, action.ActionSourceCode, null);
+        ConditionSentence? failure = ConditionPresenter.Describe(spec.Structure, action.ActionSourceCode, null, true);
         if (failure != null)
         {
             string rule = failure.IsSourceCode ? "#raw(\"" + TW.EscapeLiteral(failure.Text) + "\")" : TW.Escape(failure.Text);
@@ -525,7 +525,7 @@ public static class SurveySpecificationTypstRenderer
         rows.Append(HtmlFragments.HeaderRow(new[] { ReportingStrings.Name, ReportingStrings.Source, ReportingStrings.Rule, ReportingStrings.Type, ReportingStrings.Roster }));
         foreach (SpecOutputRow output2 in spec.Outputs)
         {
-            string source = spec.Structure.Cite(output2.SourceItem)!;
+            string source = spec.Structure.Cite(output2.SourceItem, true)!;
             if (!string.IsNullOrWhiteSpace(output2.Detail))
             {
                 source = source + ", " + output2.Detail;
@@ -794,11 +794,11 @@ public static class SurveySpecificationTypstRenderer
             List<string> active = [];
             // A fixed count is stated only when the count type is fixed and a count is present. A
             // fixed type without a count falls to the generic wording.
-            if (loop.IterationCountType == IterationCountType.FixedNumber && loop.FixedIterationCount is int fixedCount)
+            if (loop.IterationCountType == IterationCountType.Fixed && loop.FixedIterationCount is int fixedCount)
             {
                 active.Add(fixedCount == 1 ? ReportingStrings.RepeatsOnce : string.Format(ReportingStrings.Repeats0Times, RenderFormat.Count(fixedCount)));
             }
-            else if (loop.IterationCountType == IterationCountType.FormulaDetermined)
+            else if (loop.IterationCountType == IterationCountType.Dynamic)
             {
                 var countParameter = loop.GetDynamicIterationCountParameter();
                 // A formula-determined count names the item whose answer drives it, when the
@@ -884,13 +884,13 @@ public static class SurveySpecificationTypstRenderer
         DocumentTheme theme = spec.Theme;
         if (item.Grid != null)
         {
-            if (item.Grid.QuestionGridType == QuestionGridType.MultipleResponseGrid)
+            if (item.Grid.QuestionGridType == QuestionGridType.ChoiceGrid)
             {
                 // Mark-all wording is used only when the first code domain exists and allows more
                 // than one choice. If there is no code domain, the pattern fails and the caption
                 // says one answer per row.
                 bool markAll = item.Grid.ResponseDomains.OfType<CodeDomain>().FirstOrDefault()?.MultipleChoiceType is MultipleChoiceType choiceType
-                    && choiceType != MultipleChoiceType.SelectOnlyOne;
+                    && choiceType != MultipleChoiceType.SelectOne;
                 string caption = markAll
                     ? ReportingStrings.GridMarkAllPerRow
                     : ReportingStrings.GridOneAnswerPerRow;
@@ -905,9 +905,9 @@ public static class SurveySpecificationTypstRenderer
         {
             case CodeDomain codeDomain:
             {
-                string caption = codeDomain.MultipleChoiceType == MultipleChoiceType.SelectOnlyOne
+                string caption = codeDomain.MultipleChoiceType == MultipleChoiceType.SelectOne
                     ? ReportingStrings.ChoicesSingleSelect : ReportingStrings.ChoicesMultiSelect;
-                if (codeDomain.MultipleChoiceType != MultipleChoiceType.SelectOnlyOne && codeDomain.SelectUpTo != null)
+                if (codeDomain.MultipleChoiceType != MultipleChoiceType.SelectOne && codeDomain.SelectUpTo != null)
                 {
                     caption += ", " + string.Format(ReportingStrings.UpTo0, RenderFormat.Count(codeDomain.SelectUpTo.Value));
                 }
@@ -1048,7 +1048,7 @@ public static class SurveySpecificationTypstRenderer
         List<Code> rows = GridRows(grid);
         string rowCode = CodedList(spec, ReportingStrings.Rows, rows);
         string colCode;
-        if (grid.QuestionGridType == QuestionGridType.MultipleResponseGrid)
+        if (grid.QuestionGridType == QuestionGridType.ChoiceGrid)
         {
             List<Code> columns = GridChoiceColumns(grid);
             colCode = CodedList(spec, ReportingStrings.Columns, columns);
@@ -1327,7 +1327,7 @@ public static class SurveySpecificationTypstRenderer
         {
             body.AppendLine($"{DomainCaption(theme, ReportingStrings.MessageShown)} #v(4pt) #text(size: 11pt, style: \"italic\")[“{spec.Block(prompt)}”]");
         }
-        ConditionSentence? failure = ConditionPresenter.Describe(structure, action.ActionSourceCode, null);
+        ConditionSentence? failure = ConditionPresenter.Describe(structure, action.ActionSourceCode, null, true);
         if (failure is not null)
         {
             body.AppendLine(failure.IsSourceCode
@@ -1400,7 +1400,7 @@ public static class SurveySpecificationTypstRenderer
         rows.Append($"table.header({headRow(ReportingStrings.Name)}, {headRow(ReportingStrings.Source)}, {headRow(ReportingStrings.Rule)}, {headRow(ReportingStrings.Type)}, {headRow(ReportingStrings.Roster)}),\n");
         foreach (SpecOutputRow row in spec.Outputs)
         {
-            string source = spec.Structure.Cite(row.SourceItem)!;
+            string source = spec.Structure.Cite(row.SourceItem, true)!;
             string sourceLine = $"#text(font: \"{theme.MonoFont}\", size: 9pt, fill: {theme.InkColor})[{TW.EscapeBreakable(source)}]";
             if (!string.IsNullOrWhiteSpace(row.Detail))
             {
@@ -1475,7 +1475,7 @@ public static class SurveySpecificationTypstRenderer
         List<string> blocks = [];
         foreach (ConditionRef reference in item.GatingConditions())
         {
-            ConditionSentence? sentence = ConditionPresenter.Describe(spec.Structure, reference);
+            ConditionSentence? sentence = ConditionPresenter.Describe(spec.Structure, reference, true);
             if (sentence is null)
             {
                 continue;
@@ -1617,13 +1617,13 @@ public static class SurveySpecificationTypstRenderer
     {
         if (item.Grid != null)
         {
-            return item.Grid.QuestionGridType == QuestionGridType.MultipleResponseGrid
+            return item.Grid.QuestionGridType == QuestionGridType.ChoiceGrid
                 ? ReportingStrings.ChoiceGrid : ReportingStrings.QuestionGrid;
         }
         ResponseDomain? domain = PrimaryDomain(item.Question);
         return domain switch
         {
-            CodeDomain code => code.MultipleChoiceType == MultipleChoiceType.SelectOnlyOne
+            CodeDomain code => code.MultipleChoiceType == MultipleChoiceType.SelectOne
                 ? ReportingStrings.MultipleChoice : ReportingStrings.MultipleChoiceMulti,
             NumericDomain => ReportingStrings.NumericEntry,
             DateTimeDomain => ReportingStrings.Date,

@@ -25,7 +25,7 @@ public class ElectronInteractionService : FileInteractionServiceBase
     /// selected path is returned.
     /// </summary>
     public override async Task<string?> PromptForOpenFile(
-        string? defaultPath, params (string Name, string[] Extensions)[] filters)
+        string? defaultPath, params (string Name, string[] Filter)[] filters)
     {
         var window = MainWindowProvider.MainWindow;
         if (window is null) return null;
@@ -47,7 +47,7 @@ public class ElectronInteractionService : FileInteractionServiceBase
     /// there is no window or nothing was chosen.
     /// </summary>
     public override async Task<IReadOnlyList<string>> PromptForOpenFiles(
-        string? defaultPath, params (string Name, string[] Extensions)[] filters)
+        string? defaultPath, params (string Name, string[] Filter)[] filters)
     {
         var window = MainWindowProvider.MainWindow;
         if (window is null) return Array.Empty<string>();
@@ -64,7 +64,7 @@ public class ElectronInteractionService : FileInteractionServiceBase
     }
 
     public override async Task<string?> PromptForSaveFile(
-        string? defaultPath, string extension, params (string Name, string[] Extensions)[] filters)
+        string? defaultPath, string extension, params (string Name, string[] Filter)[] filters)
     {
         var window = MainWindowProvider.MainWindow;
         if (window is null) return null;

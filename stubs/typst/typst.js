@@ -35,6 +35,7 @@ function compile(args) {
   const positional = [];
   let root = null;
   let format = null;
+  const pdfStandards = [];
   for (let i = 0; i < args.length; i++) {
     const [flag, inline] = args[i].startsWith('--') && args[i].includes('=') ? args[i].split(/=(.*)/s, 2) : [args[i], undefined];
     const value = () => (inline !== undefined ? inline : args[++i]);
@@ -43,6 +44,7 @@ function compile(args) {
       case '--root': root = value(); break;
       case '--features': features.push(...value().split(',')); break;
       case '--format': case '-f': format = value(); break;
+      case '--pdf-standard': pdfStandards.push(...value().split(',').filter(Boolean)); break;
       default:
         if (flag.startsWith('-') && flag !== '-') fail(`unsupported argument '${flag}'`);
         positional.push(flag);
@@ -73,7 +75,7 @@ function compile(args) {
     report(compiler, result.takeError() || result.takeDiagnostics(), 'error', input);
     process.exit(1);
   }
-  const bytes = format === 'html' ? Buffer.from(compiler.html(result.result), 'utf8') : compiler.pdf(result.result);
+  const bytes = format === 'html' ? Buffer.from(compiler.html(result.result), 'utf8') : compiler.pdf(result.result, pdfStandards.length ? { pdfStandard: pdfStandards[0] } : undefined);
   fs.writeFileSync(output, bytes);
 }
 

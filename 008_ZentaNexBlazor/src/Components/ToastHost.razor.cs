@@ -1,7 +1,7 @@
 using ZentaNex.Blazor.Services;
 using Microsoft.AspNetCore.Components;
 using Icon = Microsoft.FluentUI.AspNetCore.Components.Icon;
-using Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size20;
+using static Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size20;
 
 namespace ZentaNex.Blazor.Components;
 

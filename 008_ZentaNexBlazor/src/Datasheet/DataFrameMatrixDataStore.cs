@@ -333,25 +333,25 @@ namespace ZentaNex.Blazor.Datasheet
         {
             return storageType switch
             {
-                DataType.StringObject => typeof(string),
-                DataType.DoubleFloatingPoint => typeof(double),
-                DataType.Integer64Bit => typeof(long),
-                DataType.Integer32Bit => typeof(int),
-                DataType.Integer16Bit => typeof(short),
-                DataType.Integer8Bit => typeof(sbyte),
-                DataType.SingleFloatingPoint => typeof(float),
-                DataType.Time => typeof(TimeSpan),
+                DataType.String => typeof(string),
+                DataType.Double => typeof(double),
+                DataType.Int64 => typeof(long),
+                DataType.Int32 => typeof(int),
+                DataType.Int16 => typeof(short),
+                DataType.Int8 => typeof(sbyte),
+                DataType.Float => typeof(float),
+                DataType.TimeSpan => typeof(TimeSpan),
                 DataType.DateTime => typeof(DateTime),
-                DataType.UniqueIdentifier => typeof(Guid),
-                DataType.GenericDecimal => typeof(decimal),
-                DataType.Date => typeof(DateOnly),
+                DataType.Uuid => typeof(Guid),
+                DataType.Decimal => typeof(decimal),
+                DataType.DateOnly => typeof(DateOnly),
                 DataType.Boolean => typeof(bool),
-                DataType.UnsignedInteger8Bit => typeof(byte),
-                DataType.UnsignedInteger16Bit => typeof(ushort),
-                DataType.UnsignedInteger32Bit => typeof(uint),
-                DataType.UnsignedInteger64Bit => typeof(ulong),
-                DataType.HalfFloatingPoint => typeof(Half),
-                DataType.BinaryArray => typeof(byte[]),
+                DataType.UInt8 => typeof(byte),
+                DataType.UInt16 => typeof(ushort),
+                DataType.UInt32 => typeof(uint),
+                DataType.UInt64 => typeof(ulong),
+                DataType.Half => typeof(Half),
+                DataType.ByteArray => typeof(byte[]),
                 _ => throw new NotSupportedException($"Unsupported parquet column type {storageType}.")
             };
         }
@@ -360,9 +360,9 @@ namespace ZentaNex.Blazor.Datasheet
         {
             return storageType switch
             {
-                DataType.StringObject or DataType.UniqueIdentifier => CellValueType.Text,
-                DataType.DoubleFloatingPoint or DataType.Integer8Bit or DataType.Integer16Bit or DataType.Integer32Bit or DataType.Integer64Bit or DataType.GenericDecimal or DataType.SingleFloatingPoint => CellValueType.Number,
-                DataType.DateTime or DataType.Date => CellValueType.Date,
+                DataType.String or DataType.Uuid => CellValueType.Text,
+                DataType.Double or DataType.Int8 or DataType.Int16 or DataType.Int32 or DataType.Int64 or DataType.Decimal or DataType.Float => CellValueType.Number,
+                DataType.DateTime or DataType.DateOnly => CellValueType.Date,
                 _ => CellValueType.Unknown
             };
         }

@@ -234,7 +234,7 @@ public static class ExploreLenses
 
     private static void Distribution(FigureDefinition def, ExploreVariable value, ExploreVariable? group)
     {
-        def.Mode = AnalysisMode.Explore;
+        def.Mode = AnalysisMode.Tab;
         AddMeasure(def, value);
         def.Enc["value"] = Single(value);
         if (group != null)
@@ -253,7 +253,7 @@ public static class ExploreLenses
     private static ExploreLens Frequency(ExploreVariable cat)
         => Lens("freq", "Frequency", "freq", $"Frequency of {cat.Display}", def =>
         {
-            def.Mode = AnalysisMode.Explore;
+            def.Mode = AnalysisMode.Tab;
             AddDim(def, cat);
             def.Enc["cat"] = Single(cat);
         });
@@ -261,7 +261,7 @@ public static class ExploreLenses
     private static ExploreLens Donut(ExploreVariable cat)
         => Lens("donut", "Donut", "donut", $"Share of {cat.Display}", def =>
         {
-            def.Mode = AnalysisMode.Explore;
+            def.Mode = AnalysisMode.Tab;
             AddDim(def, cat);
             def.Enc["cat"] = Single(cat);
         });
@@ -269,7 +269,7 @@ public static class ExploreLenses
     private static ExploreLens CountsOverTime(ExploreVariable date)
         => Lens("counts-over-time", "Counts over time", "columns", $"Rows by {date.Display}", def =>
         {
-            def.Mode = AnalysisMode.Explore;
+            def.Mode = AnalysisMode.Tab;
             AddDim(def, date);
             def.Enc["cat"] = Single(date);
             def.Enc["series"] = new FigureChannelOverride { Cleared = true };
@@ -279,7 +279,7 @@ public static class ExploreLenses
         => Lens("composition", "Composition over time", "columns-stacked",
             $"{cat.Display} by {date.Display}", def =>
             {
-                def.Mode = AnalysisMode.Explore;
+                def.Mode = AnalysisMode.Tab;
                 AddDim(def, date);
                 AddDim(def, cat);
                 def.Enc["cat"] = Single(date);
@@ -293,7 +293,7 @@ public static class ExploreLenses
                 : $"Mean {value.Display} by {date.Display} and {series.Display}",
             def =>
             {
-                def.Mode = AnalysisMode.Describe;
+                def.Mode = AnalysisMode.Trend;
                 AddDim(def, date);
                 AddMeasure(def, value);
                 def.Enc["time"] = Single(date);
@@ -313,7 +313,7 @@ public static class ExploreLenses
     private static ExploreLens Scatter(ExploreVariable x, ExploreVariable y, ExploreVariable? colour)
         => Lens("scatter", "Scatter", "scatter", $"{y.Display} by {x.Display}", def =>
         {
-            def.Mode = AnalysisMode.Relate;
+            def.Mode = AnalysisMode.Rel;
             AddTo(def.Roles.Vars, def, x);
             AddTo(def.Roles.Vars, def, y);
             def.Enc["x"] = Single(x);
@@ -325,7 +325,7 @@ public static class ExploreLenses
         ExploreVariable x, ExploreVariable y, ExploreVariable size, ExploreVariable? colour)
         => Lens("bubble", "Bubble", "bubble", $"{y.Display} by {x.Display}, sized by {size.Display}", def =>
         {
-            def.Mode = AnalysisMode.Relate;
+            def.Mode = AnalysisMode.Rel;
             AddTo(def.Roles.Vars, def, x);
             AddTo(def.Roles.Vars, def, y);
             AddTo(def.Roles.Vars, def, size);
@@ -357,7 +357,7 @@ public static class ExploreLenses
 
     private static void Multi(FigureDefinition def, List<ExploreVariable> nums)
     {
-        def.Mode = AnalysisMode.Relate;
+        def.Mode = AnalysisMode.Rel;
         foreach (var v in nums) AddTo(def.Roles.Vars, def, v);
         // VariableIds keeps the selection order.
         def.Enc["vars"] = new FigureChannelOverride { VariableIds = nums.Select(v => v.Name).ToList() };
@@ -367,7 +367,7 @@ public static class ExploreLenses
         => Lens("regression", "Regression", "regression",
             $"{nums[0].Display} regressed on {Join(nums.Skip(1).ToList())}", def =>
             {
-                def.Mode = AnalysisMode.Relate;
+                def.Mode = AnalysisMode.Rel;
                 foreach (var v in nums) AddTo(def.Roles.Vars, def, v);
                 def.Enc["dep"] = Single(nums[0]);
                 def.Enc["pred"] = new FigureChannelOverride { VariableIds = nums.Skip(1).Select(v => v.Name).ToList() };
@@ -376,7 +376,7 @@ public static class ExploreLenses
     private static ExploreLens Pca(List<ExploreVariable> nums, ExploreVariable? colour)
         => Lens("pca", "PCA", "pca-biplot", $"Principal components of {Join(nums)}", def =>
         {
-            def.Mode = AnalysisMode.Reduce;
+            def.Mode = AnalysisMode.Multi;
             foreach (var v in nums) AddTo(def.Roles.Vars, def, v);
             def.Enc["vars"] = new FigureChannelOverride { VariableIds = nums.Select(v => v.Name).ToList() };
             if (colour != null)
@@ -414,7 +414,7 @@ public static class ExploreLenses
 
     private static void Grouped(FigureDefinition def, ExploreVariable value, ExploreVariable group)
     {
-        def.Mode = AnalysisMode.Explore;
+        def.Mode = AnalysisMode.Tab;
         AddDim(def, group);
         AddMeasure(def, value);
         def.Enc["cat"] = Single(group);
@@ -425,7 +425,7 @@ public static class ExploreLenses
         => Lens("grouped-columns", "Grouped columns", "columns-grouped",
             $"Mean {value.Display} by {cat.Display} and {series.Display}", def =>
             {
-                def.Mode = AnalysisMode.Explore;
+                def.Mode = AnalysisMode.Tab;
                 AddDim(def, cat);
                 AddDim(def, series);
                 AddMeasure(def, value);
@@ -438,7 +438,7 @@ public static class ExploreLenses
         => Lens("stacked-columns", "Stacked columns", "columns-stacked",
             $"{series.Display} by {cat.Display}", def =>
             {
-                def.Mode = AnalysisMode.Explore;
+                def.Mode = AnalysisMode.Tab;
                 AddDim(def, cat);
                 AddDim(def, series);
                 def.Enc["cat"] = Single(cat);
@@ -450,7 +450,7 @@ public static class ExploreLenses
             value == null ? $"{series.Display} by {cat.Display}" : $"Mean {value.Display} by {cat.Display} and {series.Display}",
             def =>
             {
-                def.Mode = AnalysisMode.Explore;
+                def.Mode = AnalysisMode.Tab;
                 AddDim(def, cat);
                 AddDim(def, series);
                 def.Enc["cat"] = Single(cat);
@@ -469,7 +469,7 @@ public static class ExploreLenses
                 : $"Mean {value.Display} by {Join(dims)}",
             def =>
             {
-                def.Mode = AnalysisMode.Explore;
+                def.Mode = AnalysisMode.Tab;
                 for (int d = 0; d < dims.Count; d++)
                 {
                     AddDim(def, dims[d]);
@@ -485,7 +485,7 @@ public static class ExploreLenses
     private static ExploreLens ChiSquare(ExploreVariable row, ExploreVariable col)
         => Lens("chi-square", "Chi-square", "chi-square", $"{col.Display} by {row.Display}", def =>
         {
-            def.Mode = AnalysisMode.Relate;
+            def.Mode = AnalysisMode.Rel;
             AddTo(def.Roles.Cvars, def, row);
             AddTo(def.Roles.Cvars, def, col);
             def.Enc["row"] = Single(row);
@@ -504,7 +504,7 @@ public static class ExploreLenses
 
     private static void Flow(FigureDefinition def, ExploreVariable from, ExploreVariable to)
     {
-        def.Mode = AnalysisMode.Flow;
+        def.Mode = AnalysisMode.Net;
         AddTo(def.Roles.Nodes, def, from);
         AddTo(def.Roles.Nodes, def, to);
         def.Enc["from"] = Single(from);
@@ -544,7 +544,7 @@ public static class ExploreLenses
         // ignored.
         if (def.Roles.Measures.All(m => m.Column != v.Name))
         {
-            def.Roles.Measures.Add(new FigureMeasure { Column = v.Name, Agg = FigureAggregation.Mean });
+            def.Roles.Measures.Add(new FigureMeasure { Column = v.Name, Agg = FigureAggregation.Avg });
         }
         def.ColumnLabels[v.Name] = v.Display;
     }

@@ -14,13 +14,12 @@ namespace ZentaNex.Blazor.Helpers
             // anything unlisted, Identifier included, falls to the hint colour.
             return measure switch
             {
-                Measure.Quantitative => "var(--status-info)",
-                Measure.Temporal => "var(--status-info)",
+                Measure.Continuous or Measure.Discrete => "var(--status-info)",
+                Measure.Date => "var(--status-info)",
                 Measure.Categorical => "var(--status-success)",
                 Measure.Ordinal => "var(--status-warning)",
-                Measure.Boolean => "var(--status-success)",
-                Measure.Pending => "var(--accent-fill-rest)",
-                Measure.Textual => "var(--neutral-foreground-rest)",
+                Measure.Binary => "var(--status-success)",
+                Measure.Text => "var(--neutral-foreground-rest)",
                 _ => "var(--neutral-foreground-hint)",
             };
         }
@@ -34,14 +33,13 @@ namespace ZentaNex.Blazor.Helpers
             // Unlisted measures fall back to the same document icon as Textual.
             return measure switch
             {
-                Measure.Quantitative => new Icons.Regular.Size20.DataHistogram(),
-                Measure.Temporal => new Icons.Regular.Size20.DataScatter(),
+                Measure.Continuous or Measure.Discrete => new Icons.Regular.Size20.DataHistogram(),
+                Measure.Date => new Icons.Regular.Size20.DataScatter(),
                 Measure.Categorical => new Icons.Regular.Size20.Column(),
                 Measure.Ordinal => new Icons.Regular.Size20.ArrowSort(),
-                Measure.Boolean => new Icons.Regular.Size20.Options(),
-                Measure.Pending => new Icons.Regular.Size20.Clock(),
-                Measure.Textual => new Icons.Regular.Size20.DocumentText(),
-                Measure.Identifier => new Icons.Regular.Size20.Fingerprint(),
+                Measure.Binary => new Icons.Regular.Size20.Options(),
+                Measure.Text => new Icons.Regular.Size20.DocumentText(),
+                Measure.Id => new Icons.Regular.Size20.Fingerprint(),
                 _ => new Icons.Regular.Size20.DocumentText(),
             };
         }

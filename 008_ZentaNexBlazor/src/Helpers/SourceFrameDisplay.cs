@@ -24,14 +24,14 @@ namespace ZentaNex.Blazor.Helpers
                 // readable label.
                 return sasquatch.Format switch
                 {
-                    DatasetSourceFormat.SasData => "SAS",
-                    DatasetSourceFormat.SasTransport => "SAS transport",
-                    DatasetSourceFormat.SpssData => "SPSS",
-                    DatasetSourceFormat.StataData => "Stata",
+                    DatasetSourceFormat.Sas => "SAS",
+                    DatasetSourceFormat.Xport => "SAS transport",
+                    DatasetSourceFormat.Spss => "SPSS",
+                    DatasetSourceFormat.Stata => "Stata",
                     DatasetSourceFormat.StataFrameset => "Stata frameset",
-                    DatasetSourceFormat.RData => "R",
+                    DatasetSourceFormat.R => "R",
                     DatasetSourceFormat.Lotus => "Lotus 1-2-3",
-                    DatasetSourceFormat.ArrowIpc => "Feather (Arrow IPC)",
+                    DatasetSourceFormat.Feather => "Feather (Arrow IPC)",
                     _ => sasquatch.Format.ToString(),
                 };
             }

@@ -42,7 +42,7 @@ public sealed class VariableRowModel
     /// A summary-only row: no column, stats or labels yet, so counts fall back to the summary
     /// values until ApplyFullColumn runs.
     /// </summary>
-    public static VariableRowModel FromSummary(Catalog.Domain.Entities.DataColumnSummary summary)
+    public static VariableRowModel FromSummary(Renbetra.Catalog.Domain.Entities.DataColumnSummary summary)
     {
         return new VariableRowModel
         {
@@ -275,7 +275,7 @@ public sealed class VariableRowModel
 
             // Dates / times: the covered span. Fall back to a record count if
             // explicit date statistics are not present.
-            if (Group == MeasureGroup.DateTime)
+            if (Group == MeasureGroup.Date)
             {
                 // Temporal bounds come from SummaryStatistics, which has no DateTime
                 // accessors, so parse the TemporalMinimum/Maximum strings.

@@ -117,7 +117,7 @@ public sealed class DataExportContent : ExportContent
     /// is enabled, and the target is Parquet.
     /// </summary>
     public bool WritesCsvw
-        => Csvw is { Enabled: true } && Settings.Target == DatasetExportTarget.Parquet;
+        => Csvw is { Enabled: true } && Settings.Target == DatasetExportTarget.Feather;
 
     /// <summary>
     /// Gets the chosen target format's file extension, without the dot.

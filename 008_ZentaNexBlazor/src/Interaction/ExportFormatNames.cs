@@ -10,13 +10,13 @@ namespace ZentaNex.Blazor.Interaction
         /// </summary>
         public static string Label(DatasetExportTarget target) => target switch
         {
-            DatasetExportTarget.SasDataset => "SAS dataset",
-            DatasetExportTarget.SasTransportV5 => "SAS transport V5",
-            DatasetExportTarget.SasTransportV8 => "SAS transport V8",
-            DatasetExportTarget.SpssSav => "SPSS",
-            DatasetExportTarget.SpssZsav => "SPSS compressed",
-            DatasetExportTarget.StataV15 => "Stata",
-            DatasetExportTarget.StataV16 => "Stata, release 119",
+            DatasetExportTarget.Sas7bdat => "SAS dataset",
+            DatasetExportTarget.Xport5 => "SAS transport V5",
+            DatasetExportTarget.Xport8 => "SAS transport V8",
+            DatasetExportTarget.Sav => "SPSS",
+            DatasetExportTarget.Zsav => "SPSS compressed",
+            DatasetExportTarget.Stata118 => "Stata",
+            DatasetExportTarget.Stata119 => "Stata, release 119",
             DatasetExportTarget.Csv => "CSV",
             DatasetExportTarget.Feather => "Feather (Arrow IPC)",
             _ => "Excel workbook",
@@ -27,9 +27,9 @@ namespace ZentaNex.Blazor.Interaction
         /// </summary>
         public static string Family(DatasetExportTarget target) => target switch
         {
-            DatasetExportTarget.SasDataset or DatasetExportTarget.SasTransportV5 or DatasetExportTarget.SasTransportV8 => "SAS",
-            DatasetExportTarget.SpssSav or DatasetExportTarget.SpssZsav => "SPSS",
-            DatasetExportTarget.StataV15 or DatasetExportTarget.StataV16 => "Stata",
+            DatasetExportTarget.Sas7bdat or DatasetExportTarget.Xport5 or DatasetExportTarget.Xport8 => "SAS",
+            DatasetExportTarget.Sav or DatasetExportTarget.Zsav => "SPSS",
+            DatasetExportTarget.Stata118 or DatasetExportTarget.Stata119 => "Stata",
             DatasetExportTarget.Csv => "CSV",
             DatasetExportTarget.Feather => "Feather",
             _ => "Excel",
@@ -43,24 +43,24 @@ namespace ZentaNex.Blazor.Interaction
         [
             ("SAS", new (DatasetExportTarget, string)[]
             {
-                (DatasetExportTarget.SasDataset, "SAS dataset (.sas7bdat)"),
-                (DatasetExportTarget.SasTransportV8, "SAS transport V8 (.xpt)"),
-                (DatasetExportTarget.SasTransportV5, "SAS transport V5 (.xpt)"),
+                (DatasetExportTarget.Sas7bdat, "SAS dataset (.sas7bdat)"),
+                (DatasetExportTarget.Xport8, "SAS transport V8 (.xpt)"),
+                (DatasetExportTarget.Xport5, "SAS transport V5 (.xpt)"),
             }),
             ("SPSS", new (DatasetExportTarget, string)[]
             {
-                (DatasetExportTarget.SpssSav, "SPSS (.sav)"),
-                (DatasetExportTarget.SpssZsav, "SPSS compressed (.zsav)"),
+                (DatasetExportTarget.Sav, "SPSS (.sav)"),
+                (DatasetExportTarget.Zsav, "SPSS compressed (.zsav)"),
             }),
             ("Stata", new (DatasetExportTarget, string)[]
             {
-                (DatasetExportTarget.StataV15, "Stata release 118 (.dta)"),
-                (DatasetExportTarget.StataV16, "Stata release 119, over 32,767 variables (.dta)"),
+                (DatasetExportTarget.Stata118, "Stata release 118 (.dta)"),
+                (DatasetExportTarget.Stata119, "Stata release 119, over 32,767 variables (.dta)"),
             }),
             ("Text and spreadsheets", new (DatasetExportTarget, string)[]
             {
                 (DatasetExportTarget.Csv, "Delimited text (.csv)"),
-                (DatasetExportTarget.OutputWorkbook, "Excel workbook (.xlsx)"),
+                (DatasetExportTarget.Excel, "Excel workbook (.xlsx)"),
             }),
         ];
 
@@ -70,11 +70,11 @@ namespace ZentaNex.Blazor.Interaction
         /// </summary>
         public static (string Name, string[] Extensions)[] FileFilters(DatasetExportTarget target) => target switch
         {
-            DatasetExportTarget.SasDataset => [("SAS Datasets", ["*.sas7bdat"])],
-            DatasetExportTarget.SasTransportV5 or DatasetExportTarget.SasTransportV8 => [("SAS Transport Files", ["*.xpt"])],
-            DatasetExportTarget.SpssSav => [("SPSS Files", ["*.sav"])],
-            DatasetExportTarget.SpssZsav => [("SPSS Compressed Files", ["*.zsav"])],
-            DatasetExportTarget.StataV15 or DatasetExportTarget.StataV16 => [("Stata Files", ["*.dta"])],
+            DatasetExportTarget.Sas7bdat => [("SAS Datasets", ["*.sas7bdat"])],
+            DatasetExportTarget.Xport5 or DatasetExportTarget.Xport8 => [("SAS Transport Files", ["*.xpt"])],
+            DatasetExportTarget.Sav => [("SPSS Files", ["*.sav"])],
+            DatasetExportTarget.Zsav => [("SPSS Compressed Files", ["*.zsav"])],
+            DatasetExportTarget.Stata118 or DatasetExportTarget.Stata119 => [("Stata Files", ["*.dta"])],
             DatasetExportTarget.Csv => [("CSV Files", ["*.csv"])],
             DatasetExportTarget.Feather => [("Feather (Arrow IPC)", ["*.feather", "*.arrow"])],
             _ => [("Excel Files", ["*.xlsx"])],

@@ -47,3 +47,12 @@ export function scrollToSection(sectionId) {
     const section = document.getElementById(sectionId);
     if (section) section.scrollIntoView({ behavior: "smooth", block: "start" });
 }
+
+// Scrolls the list so the row at `index` (rows are `itemSize` px high) is at the top, for the virtualiser
+// to load the rows around it.
+export function scrollToIndex(list, index, itemSize) {
+    if (!list) return;
+    const container = scroller(list);
+    const listTop = list.getBoundingClientRect().top - container.getBoundingClientRect().top + container.scrollTop;
+    container.scrollTop = listTop + index * itemSize;
+}

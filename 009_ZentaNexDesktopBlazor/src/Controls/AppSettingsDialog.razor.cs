@@ -4,6 +4,8 @@ using ZentaNex.DesktopBlazor.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.FluentUI.AspNetCore.Components;
 
+using ThemeMode = Renbetra.Data.CommandContracts.Options.ThemeMode;
+
 namespace ZentaNex.DesktopBlazor.Controls
 {
     /// <summary>

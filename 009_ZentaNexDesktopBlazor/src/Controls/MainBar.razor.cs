@@ -6,6 +6,8 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.FluentUI.AspNetCore.Components;
 using System.Threading.Tasks;
 
+using Icons = Microsoft.FluentUI.AspNetCore.Components.Icons;
+
 namespace ZentaNex.DesktopBlazor.Controls;
 
 /// <summary>

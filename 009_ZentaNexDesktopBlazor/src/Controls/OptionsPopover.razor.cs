@@ -8,6 +8,10 @@ using Microsoft.FluentUI.AspNetCore.Components;
 using System;
 using System.Threading.Tasks;
 
+using ThemeMode = Renbetra.Data.CommandContracts.Options.ThemeMode;
+
+using Icons = Microsoft.FluentUI.AspNetCore.Components.Icons;
+
 namespace ZentaNex.DesktopBlazor.Controls;
 
 /// <summary>

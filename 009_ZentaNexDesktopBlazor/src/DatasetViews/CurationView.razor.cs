@@ -279,7 +279,7 @@ public partial class CurationView : ComponentBase, IAsyncDisposable
 
     private static string FindingCountText(CurationRunActivity entry)
     {
-        string noun = entry.Severity == CurationCheckSeverity.Fail ? "issue" : "suggestion";
+        string noun = entry.Severity == CurationCheckSeverity.Issue ? "issue" : "suggestion";
         return entry.FindingCount == 1 ? $"1 {noun}" : $"{entry.FindingCount:N0} {noun}s";
     }
 
@@ -326,7 +326,7 @@ public partial class CurationView : ComponentBase, IAsyncDisposable
             return "issue";
         }
 
-        return test.Check.Severity == CurationCheckSeverity.Fail ? "issue" : "suggestion";
+        return test.Check.Severity == CurationCheckSeverity.Issue ? "issue" : "suggestion";
     }
 
     // Segment class for one test during the run.
@@ -336,7 +336,7 @@ public partial class CurationView : ComponentBase, IAsyncDisposable
         {
             if (test.RunState == CurationTestRunState.Failed) return "failed";
             if (test.ActiveFindings.Count == 0) return "passed";
-            return test.Check.Severity == CurationCheckSeverity.Fail ? "issue" : "suggestion";
+            return test.Check.Severity == CurationCheckSeverity.Issue ? "issue" : "suggestion";
         }
 
         return test.Check.Id == Curation.RunningCheckId
@@ -550,7 +550,7 @@ public partial class CurationView : ComponentBase, IAsyncDisposable
                     await Shell.OpenLibraryAsync("valueLabelSets", target.EntityId);
                 }
                 break;
-            case CurationNavigationKind.MetadataTopic:
+            case CurationNavigationKind.DatasetMetadata:
                 ViewNavigation.RequestMetadataTopic(target.DisplayName);
                 break;
         }
@@ -695,7 +695,7 @@ public partial class CurationView : ComponentBase, IAsyncDisposable
 
         if (test.ActiveFindings.Count > 0)
         {
-            return test.Check.Severity == CurationCheckSeverity.Fail ? "issue" : "suggestion";
+            return test.Check.Severity == CurationCheckSeverity.Issue ? "issue" : "suggestion";
         }
 
         return "passed";

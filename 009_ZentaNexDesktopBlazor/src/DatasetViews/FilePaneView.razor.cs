@@ -9,7 +9,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.FluentUI.AspNetCore.Components;
-using Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size16;
+using Copy = Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size16.Copy;
 using Microsoft.JSInterop;
 using Serilog;
 using System.Security.Cryptography;

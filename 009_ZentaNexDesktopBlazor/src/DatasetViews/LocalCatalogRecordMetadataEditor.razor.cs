@@ -116,7 +116,7 @@ namespace ZentaNex.DesktopBlazor.DatasetViews
                 }
 
                 var topics = MetadataFormNavigator.GetTopicProgress(
-                    root: DataFileService.CatalogRecord.RootEntity,
+                    entity: DataFileService.CatalogRecord.RootEntity,
                     metadataContext: MetadataContext);
 
                 //The file view has nothing to count, so it is taken as failing
@@ -144,7 +144,7 @@ namespace ZentaNex.DesktopBlazor.DatasetViews
             // Entries with a null topic are skipped; with no named topic the result is null and
             // the main pane shows nothing.
             return MetadataFormNavigator.GetTopicProgress(
-                root: DataFileService.CatalogRecord.RootEntity,
+                entity: DataFileService.CatalogRecord.RootEntity,
                 metadataContext: MetadataContext).FirstOrDefault(topic => topic.Topic is not null)?.Topic;
         }
 

@@ -8,8 +8,6 @@ using Microsoft.FluentUI.AspNetCore.Components;
 using Renbetra.Catalog.Domain.Entities;
 using Renbetra.Data.CommandContracts.Options;
 using Renbetra.Data.CommandContracts.Services;
-using Renbetra.Data.CommandContracts.Commands;
-using Renbetra.Data.CommandContracts.Responses;
 using Renbetra.Data.Metadata;
 using ZentaNex.Blazor.Components.DatasetViews;
 using ZentaNex.Blazor.Components.Variables;

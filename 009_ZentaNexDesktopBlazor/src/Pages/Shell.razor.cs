@@ -430,7 +430,7 @@ namespace ZentaNex.DesktopBlazor.Pages
             {
                 "dark" => Renbetra.Data.CommandContracts.Options.ThemeMode.Dark,
                 "light" => Renbetra.Data.CommandContracts.Options.ThemeMode.Light,
-                _ => Renbetra.Data.CommandContracts.Options.ThemeMode.Auto
+                _ => Renbetra.Data.CommandContracts.Options.ThemeMode.System
             };
             await themeApplication.SetThemeAsync(mode);
         }
@@ -768,6 +768,102 @@ namespace ZentaNex.DesktopBlazor.Pages
         }
 
         /// <summary>
+        /// Opens <paramref name="fileName"/>: a Parquet file that carries a datadoc document opens as
+        /// it is; any other source is inspected, reviewed in the import dialog and written to Parquet.
+        /// </summary>
+        public async Task OpenFile(string fileName)
+        {
+            if (!await PrepareFileOpening(fileName))
+            {
+                return;
+            }
+
+            FileToOpen = fileName;
+            openingCancellation = new CancellationTokenSource();
+            openingCompletion = new TaskCompletionSource();
+            openingGeneration++;
+            _isOpening = true;
+            var token = OpeningToken;
+            ImportSessionHolder? session = null;
+            try
+            {
+                SetOpeningPhase(FileOpeningPhase.ReadingMetadata);
+                var importer = ConvertDatasetCommand.CreateDesktopImportSession(fileName, "en");
+                if (importer is null)
+                {
+                    await AbandonFileOpening("This kind of file cannot be opened.");
+                    return;
+                }
+
+                session = new ImportSessionHolder(importer);
+                var isDocument = importer.Options is ParquetImportOptions
+                    && await Task.Run(() => RenbetraParquetMetadata.ReadValueAsync(fileName, "datadoc", token), token) is not null;
+                Exception? inspectionFailure = null;
+                try
+                {
+                    session.Inspection = await Task.Run(() => importer.InspectAsync(CreateOpeningProgress(), token), token);
+                }
+                catch (Exception ex) when (ex is not OperationCanceledException && !isDocument)
+                {
+                    inspectionFailure = ex;
+                }
+
+                var parquetFileName = fileName;
+                var dataset = isDocument ? session.Dataset : null!;
+                if (!isDocument)
+                {
+                    SetOpeningPhase(FileOpeningPhase.AwaitingImportChoices);
+                    var choice = await PromptUserWithImportDialog(session,
+                        new ParquetOutputOptions(Path.ChangeExtension(fileName, ".parquet")), inspectionFailure);
+                    if (choice is null)
+                    {
+                        await AbandonFileOpening(null);
+                        return;
+                    }
+
+                    SetOpeningPhase(FileOpeningPhase.ConvertingData);
+                    parquetFileName = choice.Output.TargetFileName!;
+                    dataset = await Task.Run(() => session.Importer.WriteParquetAsync(
+                        session.Inspection.Frames[choice.Index], choice.Frame, choice.Output, CreateOpeningProgress(), token), token);
+                }
+
+                SetOpeningPhase(FileOpeningPhase.PreparingVariables);
+                await FileSettingsStore.LoadAsync(parquetFileName);
+                await AnalysisStateStore.LoadAsync(parquetFileName);
+                var (context, record, responses) = DataFrameEntityConverter.Convert(
+                    dataset, FileSettingsStore.EffectiveActiveMetadataProfiles, MetadataContext);
+                token.ThrowIfCancellationRequested();
+                await DataFileService.OpenDataFile(record, context, responses, dataset, fileName, parquetFileName,
+                    action => InvokeAsync(action));
+
+                var notes = ImportNotes.Collect(session.Dataset, session.Inspection.Sources,
+                    session.Inspection.Diagnostics, session.Inspection.SourceProfile);
+                LastImportNotice = new ImportNotice(Path.GetFileName(fileName), notes);
+                IsImportNoticeBannerVisible = notes.Count > 0;
+                OpeningStatus = null;
+                SetOpenDocument(parquetFileName);
+                StateHasChanged();
+            }
+            catch (OperationCanceledException)
+            {
+                await AbandonFileOpening(null);
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex, "Could not open {FileName}", fileName);
+                await AbandonFileOpening(ex.Message);
+            }
+            finally
+            {
+                _isOpening = false;
+                session?.Dispose();
+                openingCancellation.Dispose();
+                openingCancellation = null;
+                openingCompletion.TrySetResult();
+            }
+        }
+
+        /// <summary>
         /// A single import review, held from inspection until, and only until, its import
         /// completes.
         /// </summary>
@@ -855,7 +951,7 @@ namespace ZentaNex.DesktopBlazor.Pages
             {
                 // A null start page model skips the recent list but the title and pin state still
                 // update.
-                localSettingsService.StartPageModel.AddFileEntry(new StartPageFileEntry(parquetFileName));
+                localSettingsService.StartPageModel.AddFileEntry(new StartPageFileEntry(parquetFileName, StartPageFileEntryType.Recent));
                 InteractionService.SaveStartPage(localSettingsService.StartPageModel);
                 menuCoordinator?.NotifyRecentFilesChanged();
             }

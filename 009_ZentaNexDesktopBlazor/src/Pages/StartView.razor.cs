@@ -8,6 +8,8 @@ using Microsoft.AspNetCore.Components.Web;
 using Microsoft.FluentUI.AspNetCore.Components;
 using System.IO;
 
+using Icons = Microsoft.FluentUI.AspNetCore.Components.Icons;
+
 namespace ZentaNex.DesktopBlazor.Pages;
 
 public class StartView : ComponentBase
@@ -36,7 +38,7 @@ public class StartView : ComponentBase
         // Reversing before the stable OrderByDescending means entries with equal dates, or with no
         // date, keep reverse stored order, so later-stored entries come first. Null dates sort
         // after all dated entries.
-        var entries = this.App.StartPageModel.FileEntries.Reverse().ToList();
+        var entries = this.App.StartPageModel.FileEntries.AsEnumerable().Reverse().ToList();
         foreach (var entry in entries
             .Where(x => x.Type == StartPageFileEntryType.Pinned)
             .OrderByDescending(x => x.DateModified))

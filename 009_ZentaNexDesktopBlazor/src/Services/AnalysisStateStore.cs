@@ -150,10 +150,10 @@ public sealed class AnalysisStateStore
         // and silently discard the new item.
         EnsureWritable();
 
-        var entity = CreateEntity("https://datadoc.example/ns/datadoc#Figure", label);
+        var entity = CreateEntity("https://datadocumentation.org/ns/datadoc#Figure", label);
         if (definition is not null)
         {
-            var prop = new PropertyFigureDefinition("https://datadoc.example/ns/datadoc#definition") { Value = definition };
+            var prop = new PropertyFigureDefinition("https://datadocumentation.org/ns/datadoc#definition") { Value = definition };
             entity.Properties.Add(new EntityProperty { Etag = string.Empty, UserEditable = true, Value = prop });
         }
 
@@ -174,8 +174,8 @@ public sealed class AnalysisStateStore
     {
         EnsureWritable();
 
-        var entity = CreateEntity("https://datadoc.example/ns/datadoc#Workbook", "Untitled workbook");
-        var prop = new PropertyWorkbookDefinition("https://datadoc.example/ns/datadoc#definition")
+        var entity = CreateEntity("https://datadocumentation.org/ns/datadoc#Workbook", "Untitled workbook");
+        var prop = new PropertyWorkbookDefinition("https://datadocumentation.org/ns/datadoc#definition")
         {
             Value = WorkbookDefinition.CreateSeed("Untitled workbook"),
         };
@@ -241,7 +241,7 @@ public sealed class AnalysisStateStore
     private static EntityResponse CreateEntity(string shapeUri, string label)
     {
         var now = DateTime.UtcNow;
-        var labelProp = new PropertyLangStringCollection("https://datadoc.example/ns/datadoc#label")
+        var labelProp = new PropertyLangStringCollection("https://datadocumentation.org/ns/datadoc#label")
         {
             Values = new Dictionary<string, string> { ["en"] = label },
         };

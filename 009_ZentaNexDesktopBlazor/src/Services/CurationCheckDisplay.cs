@@ -1,7 +1,6 @@
 using Renbetra.Catalog.Domain.Entities;
 using Renbetra.Data.Metadata;
 using Renbetra.Data.Metadata.EntityHelpers;
-using Renbetra.Data.Metadata.Extensions;
 
 namespace ZentaNex.DesktopBlazor.Services;
 

@@ -34,7 +34,7 @@ public sealed class CurationFixApplier(
         // accesses are made.
         if (dataFileService.DataFrameContext is null)
         {
-            return Failed(CurationFixOutcome.NotFound, "No file is open.");
+            return Failed(CurationFixOutcome.TargetNotFound, "No file is open.");
         }
 
         return fix switch
@@ -45,7 +45,7 @@ public sealed class CurationFixApplier(
             ReplaceWordFix fixReplaceWord => ApplyReplaceWord(finding, fixReplaceWord, userInput),
             MarkIdentifierVariableFix fixIdentifier => ApplyMarkIdentifier(fixIdentifier),
             MarkValueAsMissingFix fixMissing => ApplyMarkValueAsMissing(fixMissing, userInput),
-            _ => Failed(CurationFixOutcome.Unable, "Unsupported fix type " + fix.GetType().Name + ".")
+            _ => Failed(CurationFixOutcome.InvalidInput, "Unsupported fix type " + fix.GetType().Name + ".")
         };
     }
 
@@ -61,7 +61,7 @@ public sealed class CurationFixApplier(
         EntityResponse? column = FindColumn(fix.ColumnId);
         if (column is null)
         {
-            return Failed(CurationFixOutcome.NotFound, "The variable no longer exists.");
+            return Failed(CurationFixOutcome.TargetNotFound, "The variable no longer exists.");
         }
 
         // A label proposed by the check takes precedence over what the user typed. User input is
@@ -69,7 +69,7 @@ public sealed class CurationFixApplier(
         string? label = (fix.ProposedLabel ?? userInput)?.Trim();
         if (string.IsNullOrEmpty(label))
         {
-            return Failed(CurationFixOutcome.Unable, "Enter a label first.");
+            return Failed(CurationFixOutcome.InvalidInput, "Enter a label first.");
         }
 
         PropertyLangStringCollection property = GetOrCreateLangStringProperty(column, LabelUri);
@@ -83,7 +83,7 @@ public sealed class CurationFixApplier(
         // The name is read after the edit, so the message reflects the document as it now is.
         string name = column.GetName(dataFileService.MetadataContext);
         CurationUndoChange undo = LanguageUndo(column, property, fix.Language, before, label);
-        return new CurationFixApplication(new CurationFixResult(CurationFixOutcome.Applied), $"Labeled {name} \"{label}\"", undo);
+        return new CurationFixApplication(new CurationFixResult(CurationFixOutcome.Applied, null), $"Labeled {name} \"{label}\"", undo);
     }
 
     private CurationFixApplication ApplyAddValueLabel(AddValueLabelFix fix, string userInput)
@@ -91,13 +91,13 @@ public sealed class CurationFixApplier(
         EntityResponse? set = FindValueLabelSet(fix.ValueLabelSetId);
         if (set is null)
         {
-            return Failed(CurationFixOutcome.NotFound, "The value label set no longer exists.");
+            return Failed(CurationFixOutcome.TargetNotFound, "The value label set no longer exists.");
         }
 
         string? label = userInput?.Trim();
         if (string.IsNullOrEmpty(label))
         {
-            return Failed(CurationFixOutcome.Unable, "Enter a label first.");
+            return Failed(CurationFixOutcome.InvalidInput, "Enter a label first.");
         }
 
         EntityResponse? frame = dataFileService.DataFrameContext!.Frame;
@@ -111,14 +111,14 @@ public sealed class CurationFixApplier(
             if (!string.IsNullOrWhiteSpace(existing))
             {
                 // Already labeled elsewhere; the check is stale.
-                return Failed(CurationFixOutcome.Stale, "Value " + fix.Notation + " is already labeled.");
+                return Failed(CurationFixOutcome.StaleValue, "Value " + fix.Notation + " is already labeled.");
             }
 
             SetItemLabel(item, fix.Language, label);
             // The undo for an existing item restores only the label language and leaves the item
             // in place. The "before" value may be null or whitespace.
             CurationUndoChange undo = LanguageUndo(frame, FindItemLabelProperty(item), fix.Language, existing, label, item);
-            return new CurationFixApplication(new CurationFixResult(CurationFixOutcome.Applied), $"Labeled value {fix.Notation} \"{label}\" in {setName}", undo);
+            return new CurationFixApplication(new CurationFixResult(CurationFixOutcome.Applied, null), $"Labeled value {fix.Notation} \"{label}\" in {setName}", undo);
         }
 
         // The item is created through an edit, then found again by notation, because the add
@@ -127,14 +127,14 @@ public sealed class CurationFixApplier(
         item = FindValueLabelItem(set, fix.Notation);
         if (item is null)
         {
-            return Failed(CurationFixOutcome.NotFound, "The value label item could not be created.");
+            return Failed(CurationFixOutcome.TargetNotFound, "The value label item could not be created.");
         }
 
         // The label is set after the add, as a separate edit. The undo built below removes the
         // whole item, which also discards this label.
         SetItemLabel(item, fix.Language, label);
         CurationUndoChange added = AddedItemUndo(frame, set, item, fix.Notation);
-        return new CurationFixApplication(new CurationFixResult(CurationFixOutcome.Applied), $"Labeled value {fix.Notation} \"{label}\" in {setName}", added);
+        return new CurationFixApplication(new CurationFixResult(CurationFixOutcome.Applied, null), $"Labeled value {fix.Notation} \"{label}\" in {setName}", added);
     }
 
     private CurationFixApplication ApplyReplaceWord(CurationFinding finding, ReplaceWordFix fix, string userInput)
@@ -142,7 +142,7 @@ public sealed class CurationFixApplier(
         string? replacement = userInput?.Trim();
         if (string.IsNullOrEmpty(replacement))
         {
-            return Failed(CurationFixOutcome.Unable, "Enter the corrected spelling first.");
+            return Failed(CurationFixOutcome.InvalidInput, "Enter the corrected spelling first.");
         }
 
         // An unchanged result means the word no longer occurs as a whole word in the captured
@@ -151,7 +151,7 @@ public sealed class CurationFixApplier(
         string newText = CurationCheckHelpers.ReplaceWholeWord(fix.OldText, fix.Word, replacement);
         if (newText == fix.OldText)
         {
-            return Failed(CurationFixOutcome.Stale, "\"" + fix.Word + "\" no longer appears in the text. Run checks again.");
+            return Failed(CurationFixOutcome.StaleValue, "\"" + fix.Word + "\" no longer appears in the text. Run checks again.");
         }
 
         // The rewritten text is compared against the captured old text, so a spelling fix is
@@ -166,13 +166,13 @@ public sealed class CurationFixApplier(
             string what = appliedFinding.BodyHighlight is not null
                 ? "\"" + appliedFinding.BodyHighlight + "\" replaced in " + appliedFinding.Location
                 : "Characters fixed in " + appliedFinding.Location;
-            return new CurationFixApplication(new CurationFixResult(CurationFixOutcome.Applied), what, undo);
+            return new CurationFixApplication(new CurationFixResult(CurationFixOutcome.Applied, null), what, undo);
         }
 
         switch (field.Kind)
         {
             case CurationFieldKind.VariableLabel:
-            case CurationFieldKind.VariableDescription:
+            case CurationFieldKind.RepresentationDescription:
             case CurationFieldKind.VariableName:
             {
                 // For variable names, the column is looked up by column id. The label and
@@ -183,12 +183,12 @@ public sealed class CurationFixApplier(
                     : dataFileService.LocalEntityStore.GetById(field.EntityId);
                 if (column is null)
                 {
-                    return Failed(CurationFixOutcome.NotFound, "The variable no longer exists.");
+                    return Failed(CurationFixOutcome.TargetNotFound, "The variable no longer exists.");
                 }
 
                 // The variable name kind is edited through the label property, because only the
                 // description kind selects a different URI.
-                string uri = field.Kind == CurationFieldKind.VariableDescription ? DescriptionUri : LabelUri;
+                string uri = field.Kind == CurationFieldKind.RepresentationDescription ? DescriptionUri : LabelUri;
                 // A field with no language is treated as English, which matches the language used
                 // elsewhere when a fix supplies none.
                 string language = field.Language ?? "en";
@@ -198,7 +198,7 @@ public sealed class CurationFixApplier(
                 // this field, so its absence means the document changed since then.
                 if (property is null || current != oldText)
                 {
-                    return Failed(CurationFixOutcome.Stale, "The text changed since the checks ran. Run checks again.");
+                    return Failed(CurationFixOutcome.StaleValue, "The text changed since the checks ran. Run checks again.");
                 }
 
                 // This read happens before the edit, which replaces the collection with a copy, so
@@ -216,13 +216,13 @@ public sealed class CurationFixApplier(
                 EntityResponse? set = FindValueLabelSet(field.EntityId);
                 if (set is null)
                 {
-                    return Failed(CurationFixOutcome.NotFound, "The value label set no longer exists.");
+                    return Failed(CurationFixOutcome.TargetNotFound, "The value label set no longer exists.");
                 }
 
                 PropertyString? name = FindStringProperty(set, NameUri);
                 if (name is null || name.Value != oldText)
                 {
-                    return Failed(CurationFixOutcome.Stale, "The set name changed since the checks ran. Run checks again.");
+                    return Failed(CurationFixOutcome.StaleValue, "The set name changed since the checks ran. Run checks again.");
                 }
 
                 // The old name is captured before the edit replaces it, so undo can restore it.
@@ -232,18 +232,18 @@ public sealed class CurationFixApplier(
                 return Applied(finding, undo);
             }
 
-            case CurationFieldKind.ValueItemLabel:
+            case CurationFieldKind.ValueLabel:
             {
                 EntityResponse? set = FindValueLabelSet(field.EntityId);
                 if (set is null)
                 {
-                    return Failed(CurationFixOutcome.NotFound, "The value label set no longer exists.");
+                    return Failed(CurationFixOutcome.TargetNotFound, "The value label set no longer exists.");
                 }
 
                 InlineEntity? item = FindValueLabelItem(set, field.Notation ?? string.Empty);
                 if (item is null)
                 {
-                    return Failed(CurationFixOutcome.NotFound, "The value label item no longer exists.");
+                    return Failed(CurationFixOutcome.TargetNotFound, "The value label item no longer exists.");
                 }
 
                 PropertyLangStringCollection? label = item.Properties
@@ -252,7 +252,7 @@ public sealed class CurationFixApplier(
                     .FirstOrDefault(existing => existing.Uri == LabelUri);
                 if (label?.Values is null || label.Values.Count == 0)
                 {
-                    return Failed(CurationFixOutcome.Stale, "The label changed since the checks ran. Run checks again.");
+                    return Failed(CurationFixOutcome.StaleValue, "The label changed since the checks ran. Run checks again.");
                 }
 
                 // A language named by the finding is used only when the label still has it;
@@ -267,7 +267,7 @@ public sealed class CurationFixApplier(
                 // refused.
                 if (label.Values[language] != oldText)
                 {
-                    return Failed(CurationFixOutcome.Stale, "The label changed since the checks ran. Run checks again.");
+                    return Failed(CurationFixOutcome.StaleValue, "The label changed since the checks ran. Run checks again.");
                 }
 
                 // This is the value the undo change restores for this language.
@@ -282,7 +282,7 @@ public sealed class CurationFixApplier(
             }
 
             default:
-                return Failed(CurationFixOutcome.Unable, $"Unsupported field kind {field.Kind}.");
+                return Failed(CurationFixOutcome.InvalidInput, $"Unsupported field kind {field.Kind}.");
         }
     }
 
@@ -291,7 +291,7 @@ public sealed class CurationFixApplier(
         EntityResponse? column = FindColumn(fix.ColumnId);
         if (column is null)
         {
-            return Failed(CurationFixOutcome.NotFound, "The variable no longer exists.");
+            return Failed(CurationFixOutcome.TargetNotFound, "The variable no longer exists.");
         }
 
         // The role property is created through the edit service if it is missing. "before" is then
@@ -302,7 +302,7 @@ public sealed class CurationFixApplier(
 
         string name = column.GetName(dataFileService.MetadataContext);
         CurationUndoChange undo = StringUndo(column, property, before, "Identifier");
-        return new CurationFixApplication(new CurationFixResult(CurationFixOutcome.Applied), "Marked " + name + " as the identifier variable", undo);
+        return new CurationFixApplication(new CurationFixResult(CurationFixOutcome.Applied, null), "Marked " + name + " as the identifier variable", undo);
     }
 
     private CurationFixApplication ApplyMarkValueAsMissing(MarkValueAsMissingFix fix, string userInput)
@@ -310,7 +310,7 @@ public sealed class CurationFixApplier(
         EntityResponse? set = FindValueLabelSet(fix.ValueLabelSetId);
         if (set is null)
         {
-            return Failed(CurationFixOutcome.NotFound, "The missing value label set no longer exists.");
+            return Failed(CurationFixOutcome.TargetNotFound, "The missing value label set no longer exists.");
         }
 
         // An existing item with this notation means the value is already a missing code, so
@@ -318,7 +318,7 @@ public sealed class CurationFixApplier(
         if (FindValueLabelItem(set, fix.Notation) is not null)
         {
             // Already a code, so the check is stale.
-            return Failed(CurationFixOutcome.Stale, "Value " + fix.Notation + " is already a missing code.");
+            return Failed(CurationFixOutcome.StaleValue, "Value " + fix.Notation + " is already a missing code.");
         }
 
         EntityResponse? frame = dataFileService.DataFrameContext!.Frame;
@@ -326,7 +326,7 @@ public sealed class CurationFixApplier(
         InlineEntity? item = FindValueLabelItem(set, fix.Notation);
         if (item is null)
         {
-            return Failed(CurationFixOutcome.NotFound, "The missing code could not be created.");
+            return Failed(CurationFixOutcome.TargetNotFound, "The missing code could not be created.");
         }
 
         // An empty or blank input falls back to the label "Missing", so this fix never fails for
@@ -336,7 +336,7 @@ public sealed class CurationFixApplier(
         SetItemLabel(item, "en", label);
         CurationUndoChange undo = AddedItemUndo(frame, set, item, fix.Notation);
         string setName = CurationCheckDisplay.GetSetName(set, dataFileService.MetadataContext);
-        return new CurationFixApplication(new CurationFixResult(CurationFixOutcome.Applied), $"Marked value {fix.Notation} as missing in \"{setName}\"", undo);
+        return new CurationFixApplication(new CurationFixResult(CurationFixOutcome.Applied, null), $"Marked value {fix.Notation} as missing in \"{setName}\"", undo);
     }
 
     /// <summary>A copy of a lang-string collection with a language added or changed, for

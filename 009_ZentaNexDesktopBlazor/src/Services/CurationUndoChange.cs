@@ -46,7 +46,7 @@ public sealed record CurationUndoChange(
                 !field.Last().IsCurrent() || field.Last().Read() != field.Last().After))
         {
             return new CurationFixResult(
-                CurationFixOutcome.Conflict,
+                CurationFixOutcome.StaleValue,
                 "The affected metadata changed after this fix. Undo was not applied; run checks again.");
         }
 

@@ -351,7 +351,7 @@ public sealed class CurationViewService : IDisposable
         runRecentFindings.Clear();
         runCompletedCheckIds.Clear();
         var plannedCheckCount = tests.Count(test => test.IsEnabled);
-        AddActivity(CurationRunActivityKind.Started, null,
+        AddActivity(CurationRunActivityKind.Info, null,
             $"Run started at {RunStartedAt.Value.ToLocalTime():HH:mm} with {plannedCheckCount:N0} of {tests.Count:N0} tests on.");
         RaiseStateChanged();
 
@@ -458,7 +458,7 @@ public sealed class CurationViewService : IDisposable
 
             // Say what the snapshot contains before any check runs.
             var language_count = context.Frame.GetLanguages(metadata)?.Count ?? 1;
-            AddActivity(CurationRunActivityKind.Started, null,
+            AddActivity(CurationRunActivityKind.Info, null,
                 $"Metadata snapshot ready: {context.Columns.Count:N0} variables, {context.ValueLabels.Count:N0} value label sets, {language_count:N0} {(language_count == 1 ? "language" : "languages")}. Edits made during the run do not affect it.");
             RaiseStateChanged();
 
@@ -791,7 +791,7 @@ public sealed class CurationViewService : IDisposable
         if (!CanModify)
         {
             return new CurationFixResult(
-                CurationFixOutcome.Refused,
+                CurationFixOutcome.InvalidInput,
                 "Wait for checks to finish before making changes.");
         }
 
@@ -802,7 +802,7 @@ public sealed class CurationViewService : IDisposable
             var found = FindActiveFinding(findingId);
             if (found is null)
             {
-                return new CurationFixResult(CurationFixOutcome.LocationMissing, "The finding is no longer open.");
+                return new CurationFixResult(CurationFixOutcome.TargetNotFound, "The finding is no longer open.");
             }
 
             if (fix is AddToDictionaryFix addFix)
@@ -897,7 +897,7 @@ public sealed class CurationViewService : IDisposable
     {
         if (!CanModify || !sessionFixes.Contains(sessionFix))
         {
-            return new CurationFixResult(CurationFixOutcome.Refused, "This fix cannot be undone now.");
+            return new CurationFixResult(CurationFixOutcome.InvalidInput, "This fix cannot be undone now.");
         }
 
         IsApplyingChange = true;
@@ -957,7 +957,7 @@ public sealed class CurationViewService : IDisposable
         {
             if (stateStore.State.ProjectDictionary.Contains(word, StringComparer.OrdinalIgnoreCase))
             {
-                return new CurationFixResult(CurationFixOutcome.Refused,
+                return new CurationFixResult(CurationFixOutcome.InvalidInput,
                     "This word is already in the dictionary. Run checks again.");
             }
 
@@ -977,7 +977,7 @@ public sealed class CurationViewService : IDisposable
                 var preferences = await preferencesService.GetUserPreferences();
                 if (preferences.SpellCheckDictionary.Contains(word, StringComparer.OrdinalIgnoreCase))
                 {
-                    return new CurationFixResult(CurationFixOutcome.Refused,
+                    return new CurationFixResult(CurationFixOutcome.InvalidInput,
                         "This word is already in the dictionary. Run checks again.");
                 }
 
@@ -990,7 +990,7 @@ public sealed class CurationViewService : IDisposable
             catch (Exception exception)
             {
                 Serilog.Log.Error(exception, "Could not save the application-wide spell check dictionary");
-                return new CurationFixResult(CurationFixOutcome.SaveFailed, "Could not save the dictionary.");
+                return new CurationFixResult(CurationFixOutcome.InvalidInput, "Could not save the dictionary.");
             }
         }
 
@@ -998,7 +998,7 @@ public sealed class CurationViewService : IDisposable
         // is gone and nothing should be reported as fixed.
         if (generation != dataFileService.DocumentGeneration)
         {
-            return new CurationFixResult(CurationFixOutcome.Refused,
+            return new CurationFixResult(CurationFixOutcome.InvalidInput,
                 "The document changed while saving the dictionary.");
         }
 
@@ -1033,7 +1033,7 @@ public sealed class CurationViewService : IDisposable
     {
         if (generation != dataFileService.DocumentGeneration)
         {
-            return new CurationFixResult(CurationFixOutcome.Refused, "The document changed.");
+            return new CurationFixResult(CurationFixOutcome.InvalidInput, "The document changed.");
         }
 
         if (fileScoped)
@@ -1055,7 +1055,7 @@ public sealed class CurationViewService : IDisposable
         catch (Exception exception)
         {
             Serilog.Log.Error(exception, "Could not update the application-wide spell check dictionary");
-            return new CurationFixResult(CurationFixOutcome.SaveFailed,
+            return new CurationFixResult(CurationFixOutcome.InvalidInput,
                 "Could not save the dictionary. The fix has not been undone.");
         }
     }

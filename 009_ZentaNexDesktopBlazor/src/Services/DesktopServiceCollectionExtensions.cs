@@ -9,6 +9,7 @@ using ZentaNex.Blazor.Edits;
 using ZentaNex.Blazor.Services;
 using ZentaNex.DesktopBlazor.Services.Licensing;
 using Renbetra.Catalog.Domain;
+using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.FluentUI.AspNetCore.Components;
 
@@ -82,7 +83,13 @@ public static class DesktopServiceCollectionExtensions
         services.AddScoped<IGazetteerService, GazetteerService>();
         services.AddScoped<ShellMenuCoordinator>();
         services.AddScoped<ThemeApplicationService>();
-        services.AddSingleton<DatasetsLicenseService>();
+        // The licence sits beside settings.json; the store's address is the DatasetsStoreUrl setting.
+        services.AddSingleton(provider => new DatasetsLicenseService(
+            Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Renbetra", "Datasets", "DatasetsLicense.xml"),
+            new HttpClient { BaseAddress = new Uri(provider.GetService<IConfiguration>()?["DatasetsStoreUrl"] ?? "https://store.example/") },
+            new DatasetsLicenseVerifier(DatasetsLicenseVerifier.StorePublicKey, TimeProvider.System),
+            cancellationToken => DatasetsRegistration.ReadAsync(
+                System.Reflection.Assembly.GetEntryAssembly()?.GetName().Version ?? new Version(1, 0), cancellationToken)));
         // The license context resolves to the same singleton service instead of a second instance.
         services.AddSingleton<IDatasetsLicenseContext>(provider => provider.GetRequiredService<DatasetsLicenseService>());
         return services;

@@ -5,7 +5,7 @@ using ZentaNex.Blazor.Components.Package;
 using ZentaNex.Blazor.Interaction;
 using ZentaNex.Blazor.Services;
 using ZentaNex.Commands;
-using ZentaNex.Commands.Convert;
+using ZentaNex.DesktopBlazor.Controls;
 using ZentaNex.Commands.DataDictionary;
 using ZentaNex.Commands.Export;
 using Renbetra.Data.Export;
@@ -49,13 +49,13 @@ public class ExportService
     }
 
 
-    public Task ExportDataAsSasAsync() => ShowDataExportAsync(DatasetExportTarget.Sas7BDat);
+    public Task ExportDataAsSasAsync() => ShowDataExportAsync(DatasetExportTarget.Sas7bdat);
 
-    public Task ExportDataAsXportAsync() => ShowDataExportAsync(DatasetExportTarget.Xpt);
+    public Task ExportDataAsXportAsync() => ShowDataExportAsync(DatasetExportTarget.Xport5);
 
-    public Task ExportDataAsSpssAsync() => ShowDataExportAsync(DatasetExportTarget.Spss);
+    public Task ExportDataAsSpssAsync() => ShowDataExportAsync(DatasetExportTarget.Sav);
 
-    public Task ExportDataAsStataAsync() => ShowDataExportAsync(DatasetExportTarget.Stata);
+    public Task ExportDataAsStataAsync() => ShowDataExportAsync(DatasetExportTarget.Stata118);
 
     public Task ExportDataAsExcelAsync() => ShowDataExportAsync(DatasetExportTarget.Excel);
 
@@ -130,12 +130,39 @@ public class ExportService
         // later Overwrite, WritesCsvw and Settings values. It is replaced at once by the real
         // object.
         DataExportContent content = null!;
+        // The CSVW option exists only when metadata is loaded.
+        var csvw = context is null ? null : new CsvwExportContent
+        {
+            Enabled = csvwFirst,
+            ShowFirst = csvwFirst,
+            Describe = async token =>
+            {
+                await gate.WaitAsync(token);
+                try
+                {
+                    // Describe needs a session that has been prepared for CSV. When no layout
+                    // exists it throws instead of describing a file that was never laid out.
+                    var layout = prepared?.CsvLayout
+                        ?? throw new InvalidOperationException("The CSV export has not been prepared.");
+                    // The target name and language are read when Describe runs, so the preview
+                    // follows whatever the dialog currently holds.
+                    var target = content.TargetFileName;
+                    var language = content.Settings.Language;
+
+                    return await Task.Run(
+                        () => DescribeCsv(context, layout, target, language, token).ToPreview(), token);
+                }
+                finally { gate.Release(); }
+            }
+        };
+
         content = new DataExportContent
         {
             SourceFileName = sourcePath,
             TargetFileName = Path.Combine(directory, $"{sourceName}.{settings.Extension}"),
             Settings = settings,
             FeatherDatasetName = featherName,
+            Csvw = csvw,
             Columns = columns,
             RowCount = frame.RecordCount,
             Prepare = async (options, token) =>
@@ -205,34 +232,6 @@ public class ExportService
                 finally { gate.Release(); }
             }
         };
-
-        if (context is not null)
-        {
-            content.Csvw = new CsvwExportContent
-            {
-                Enabled = csvwFirst,
-                ShowFirst = csvwFirst,
-                Describe = async token =>
-                {
-                    await gate.WaitAsync(token);
-                    try
-                    {
-                        // Describe needs a session that has been prepared for CSV. When no layout
-                        // exists it throws instead of describing a file that was never laid out.
-                        var layout = prepared?.CsvLayout
-                            ?? throw new InvalidOperationException("The CSV export has not been prepared.");
-                        // The target name and language are read when Describe runs, so the preview
-                        // follows whatever the dialog currently holds.
-                        var target = content.TargetFileName;
-                        var language = content.Settings.Language;
-
-                        return await Task.Run(
-                            () => DescribeCsv(context, layout, target, language, token).ToPreview(), token);
-                    }
-                    finally { gate.Release(); }
-                }
-            };
-        }
 
         try
         {
@@ -440,11 +439,11 @@ public class ExportService
     }
 
     public Task ExportMetadataAsDdiLifecycleAsync() =>
-        ShowMetadataExportAsync(_ => new DdiExportOptions(string.Empty, DdiVersion.Lifecycle, "int.example"),
+        ShowMetadataExportAsync(_ => new DdiExportOptions(string.Empty, DdiVersion.Ddi33, "int.example"),
             (options, facts, context) => MetadataExporters.Create(options, context, facts));
     
     public Task ExportMetadataAsDdiCodebookAsync() =>
-        ShowMetadataExportAsync(_ => new DdiExportOptions(string.Empty, DdiVersion.Codebook, "int.example"),
+        ShowMetadataExportAsync(_ => new DdiExportOptions(string.Empty, DdiVersion.Ddi25, "int.example"),
             (options, facts, context) => MetadataExporters.Create(options, context, facts));
 
     public Task ExportMetadataAsSchemaOrgAsync() => ExportJsonLdAsync(JsonLdFlavor.SchemaOrg);
@@ -458,11 +457,11 @@ public class ExportService
             (options, facts, context) => MetadataExporters.Create(options, context, facts));
 
     public Task ExportMetadataAsDataCiteAsync() =>
-        ShowMetadataExportAsync(_ => new DataCiteExportOptions(string.Empty),
+        ShowMetadataExportAsync(_ => new DataCiteExportOptions(string.Empty, DataCiteFormat.Xml),
             (options, facts, context) => MetadataExporters.Create(options, context, facts));
 
     public Task ExportMetadataAsDcatAsync() =>
-        ShowMetadataExportAsync(_ => new DcatExportOptions(string.Empty),
+        ShowMetadataExportAsync(_ => new DcatExportOptions(string.Empty, DcatProfile.DcatAp, RdfFormat.Turtle),
             (options, facts, context) => MetadataExporters.Create(options, context, facts));
 
     public Task ExportMetadataAsFrictionlessAsync() =>
@@ -474,7 +473,7 @@ public class ExportService
             (options, facts, context) => MetadataExporters.Create(options, context, facts));
 
     public Task ExportMetadataAsPremisAsync() =>
-        ShowMetadataExportAsync(_ => new PremisExportOptions(string.Empty),
+        ShowMetadataExportAsync(_ => new PremisExportOptions(string.Empty, PremisSerialization.Xml),
             (options, facts, context) => MetadataExporters.Create(options, context, facts));
 
     public Task ExportMetadataAsDataDocAsync()

@@ -25,13 +25,13 @@ public abstract class FileInteractionServiceBase : IInteractionService
 
     public abstract void SetWindowTitle(string title);
 
-    public abstract Task<string> PromptForOpenFile(string defaultPath, (string name, string[] extensions)[] filters);
+    public abstract Task<string?> PromptForOpenFile(string defaultPath, (string Name, string[] Filter)[] filters);
 
-    public abstract Task<IReadOnlyList<string>> PromptForOpenFiles(string defaultPath, (string name, string[] extensions)[] filters);
+    public abstract Task<IReadOnlyList<string>> PromptForOpenFiles(string defaultPath, (string Name, string[] Filter)[] filters);
 
-    public abstract Task<string> PromptForSaveFile(string defaultPath, string extension, (string name, string[] extensions)[] filters);
+    public abstract Task<string?> PromptForSaveFile(string defaultPath, string extension, (string Name, string[] Filter)[] filters);
 
-    public abstract Task<string> PromptForFolder(string defaultPath);
+    public abstract Task<string?> PromptForFolder(string defaultPath);
 
     public abstract Task OpenFolderAndSelectFile(string targetFileName);
 

@@ -1,4 +1,5 @@
 using Renbetra.Data;
+using Renbetra.Data.Metadata;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 

@@ -4,15 +4,11 @@ using Renbetra.Data.Metadata;
 using Renbetra.Data.CommandContracts.Options;
 using Renbetra.Data.CommandContracts.Services;
 using Microsoft.AspNetCore.Components.Forms;
-using ZentaNex.Blazor.Menu;
 using System;
 using System.Diagnostics.CodeAnalysis;
 using System.Threading.Tasks;
 using System.Text.Json;
-using ZentaNex.Blazor.Pipeline;
-using ZentaNex.Blazor.Templates;
 using ZentaNex.Blazor.ViewConfiguration;
-using ZentaNex.Blazor.FileFunctions;
 using ZentaNex.Blazor.Services;
 
 namespace ZentaNex.DesktopBlazor.Services;

@@ -218,7 +218,7 @@ namespace ZentaNex.DesktopBlazor.Services
                 // The slug may collide with a built-in, another profile's current slug, or another
                 // profile's old slug; only the profile's own entry is exempt.
                 if (IsBuiltIn(slug) || IsTakenByAnother(slug, self))
-                    return Task.FromResult(MetadataProfileSaveResult.DuplicateSlug);
+                    return Task.FromResult(MetadataProfileSaveResult.SlugTaken);
 
                 // Rename history: e.g. A renamed to B then to C stores [A, B]; renaming C back to
                 // A stores [B, C], because the new slug is dropped from its own history.

@@ -1,4 +1,3 @@
-using ZentaNex.Blazor.Menu;
 
 namespace ZentaNex.DesktopBlazor.Services;
 

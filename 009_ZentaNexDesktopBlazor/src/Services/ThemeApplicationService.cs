@@ -1,8 +1,6 @@
 using Renbetra.Data.CommandContracts.Options;
 using Renbetra.Data.CommandContracts.Services;
-using Renbetra.Data.CommandContracts.Services.Version;
 using ZentaNex.Blazor;
-using ZentaNex.Blazor.Pipeline;
 using ZentaNex.Blazor.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
@@ -13,7 +11,6 @@ using Microsoft.JSInterop;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
-using ZentaNex.Blazor.UI;
 using ThemeMode = Renbetra.Data.CommandContracts.Options.ThemeMode;
 
 namespace ZentaNex.DesktopBlazor.Services;

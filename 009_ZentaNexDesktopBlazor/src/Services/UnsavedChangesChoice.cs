@@ -14,3 +14,11 @@ public enum UnsavedChangesChoice
     Save,
     Discard
 }
+
+/// <summary>
+/// The box the unsaved-changes dialog writes the user's choice into; Cancel until one is made.
+/// </summary>
+public sealed class UnsavedChangesDecision
+{
+    public UnsavedChangesChoice Choice { get; set; }
+}

@@ -1,3 +1,4 @@
+using Ixvoria.Renbetra.Model;
 using System.Globalization;
 using Ixvoria.Renbetra.Model.Repository;
 using Ixvoria.Renbetra.Model.Utility;

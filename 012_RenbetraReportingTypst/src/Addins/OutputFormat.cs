@@ -13,6 +13,12 @@ namespace Renbetra.Reporting.Typst.Addins;
 /// </remarks>
 public sealed class OutputFormat : IEquatable<OutputFormat>
 {
+    /// <summary>
+    /// Lowercase only, so that Ordinal equality and hashing agree with ids written in any form. It
+    /// stands first, as static fields are set in order and the formats below are checked against it.
+    /// </summary>
+    private static readonly Regex IdPattern = new("^[a-z0-9._-]+$", RegexOptions.CultureInvariant);
+
     /// <summary>The host program's own pdf format.</summary>
     public static OutputFormat Pdf { get; } = new("pdf", "PDF", "application/pdf", ".pdf");
 
@@ -130,8 +136,4 @@ public sealed class OutputFormat : IEquatable<OutputFormat>
     /// <summary>The name, for the interfaces that show it.</summary>
     public override string ToString() => Name;
 
-    /// <summary>
-    /// Lowercase only, so that Ordinal equality and hashing agree with ids written in any form.
-    /// </summary>
-    private static readonly Regex IdPattern = new("^[a-z0-9._-]+$", RegexOptions.CultureInvariant);
 }

@@ -39,8 +39,8 @@ public class ClassificationCorrespondenceTableRenderer : IItemRenderer
                 // adding or removing a cell here must change the column list too. Labels go
                 // through rich-text conversion (keeping inline HTML only for HTML output), while
                 // the other cells are plain escaped text.
-                content.Append("[#text(size: 10.5pt)[" + TypstRichText.Inline(map.SourceItem?.DisplayLabel, inlineHtml: writer.Context.Options.Target == global::Renbetra.Reporting.Typst.DocumentGeneration.TypstOutputFormat.Html) + "]], ");
-                content.Append("[#text(size: 10.5pt)[" + TypstRichText.Inline(map.TargetItem?.DisplayLabel, inlineHtml: writer.Context.Options.Target == global::Renbetra.Reporting.Typst.DocumentGeneration.TypstOutputFormat.Html) + "]], ");
+                content.Append("[#text(size: 10.5pt)[" + TypstRichText.Inline(map.SourceItem?.DisplayLabel, html: writer.Context.Options.Target == global::Renbetra.Reporting.Typst.DocumentGeneration.TypstOutputFormat.Html) + "]], ");
+                content.Append("[#text(size: 10.5pt)[" + TypstRichText.Inline(map.TargetItem?.DisplayLabel, html: writer.Context.Options.Target == global::Renbetra.Reporting.Typst.DocumentGeneration.TypstOutputFormat.Html) + "]], ");
                 content.Append("[#text(size: 10.5pt)[" + TypstWriter.Escape(map.IsComplete.ToString()) + "]], ");
                 // A missing date becomes an empty cell, which keeps the row aligned.
                 content.Append("[#text(size: 10.5pt)[" + TypstWriter.Escape(map.ValidFrom?.ToString()) + "]], ");

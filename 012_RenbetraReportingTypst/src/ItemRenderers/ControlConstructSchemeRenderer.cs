@@ -20,7 +20,7 @@ public class ControlConstructSchemeRenderer : IItemRenderer
         // Only a first construct that is a custom sequence is drawn as an instrument sequence;
         // other schemes show just their groups.
         if (scheme.ControlConstructs.Count > 0 && scheme.ControlConstructs[0] is CustomSequenceActivity activity)
-            writer.InstrumentSequence(activity, skipInstrumentRef: true);
+            writer.InstrumentSequence(activity);
 
         foreach (ControlConstructGroup group in scheme.ControlConstructGroups)
             await writer.NestedItemAsync(group).ConfigureAwait(false);

@@ -17,7 +17,7 @@ public class DataCollectionRenderer : IItemRenderer
         writer.ItemHeader(dataCollection, DisplayLabelType.NameAndLabel);
         await writer.DescriptiveInformationAsync(dataCollection).ConfigureAwait(false);
 
-        MethodologyHolder? methodologyHolder = dataCollection.Methodology;
+        DataCollectionMethodology? methodologyHolder = dataCollection.Methodology;
         // A holder that exists but is empty produces no Methodology section.
         if (methodologyHolder is not null && !methodologyHolder.IsEmpty)
         {

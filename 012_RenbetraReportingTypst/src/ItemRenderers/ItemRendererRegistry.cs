@@ -136,7 +136,7 @@ public sealed class ItemRendererRegistry
             { DdiItemType.Loop, GenericItemRenderer.DescriptiveOnly },
             { DdiItemType.RepeatUntil, GenericItemRenderer.DescriptiveOnly },
             { DdiItemType.RepeatWhile, GenericItemRenderer.DescriptiveOnly },
-            { DdiItemType.Sequence, new GenericItemRenderer { IncludeVersionable = false, ExtraContent = (i, w) => { w.InstrumentSequence((CustomSequenceActivity)i, allowCollection: false); } } },
+            { DdiItemType.Sequence, new GenericItemRenderer { IncludeVersionable = false, ExtraContent = (i, w) => { w.InstrumentSequence((CustomSequenceActivity)i, includeHeader: false); } } },
             { DdiItemType.QuestionConstruct, GenericItemRenderer.Default },
             { DdiItemType.StatementItem, new GenericItemRenderer { ExtraContentAsync = (i, w) =>
             {
@@ -185,9 +185,9 @@ public sealed class ItemRendererRegistry
                     {
                         // Summary mode: collect the instrument instead of rendering its sequence.
                         if (w.Context.SummarizeInstruments) { w.Context.CollectInstrument((Instrument)i); return; }
-                        // Only reached when SummarizeInstruments is off. allowCollection is false
+                        // Only reached when SummarizeInstruments is off. includeHeader is false
                         // here, as it is for Sequence.
-                        w.InstrumentSequence(((Instrument)i).Sequence, allowCollection: false);
+                        w.InstrumentSequence(((Instrument)i).Sequence, includeHeader: false);
                     }
                 } },
             { DdiItemType.LogicalProduct, new LogicalProductRenderer() },
@@ -241,7 +241,7 @@ public sealed class ItemRendererRegistry
             { DdiItemType.PhysicalStructure, UnsupportedTypeRenderer.Instance },
             { DdiItemType.RecordLayout, UnsupportedTypeRenderer.Instance },
             { DdiItemType.ManagedMissingValuesRepresentation, new GenericItemRenderer
-                { ExtraContent = (i, w) => { foreach (var r in ((ManagedMissingValuesRepresentation)i).MissingRepresentations) w.ResponseDomain(r, missingRepresentation: true); } } },
+                { ExtraContent = (i, w) => { foreach (var r in ((ManagedMissingValuesRepresentation)i).MissingRepresentations) w.ResponseDomain(r); } } },
             { DdiItemType.ManagedTextRepresentation, new GenericItemRenderer
                 {
                     ExtraContent = (i, w) =>
@@ -396,7 +396,7 @@ public sealed class ItemRendererRegistry
             { DdiItemType.ManagedRepresentationGroup, Group },
             { DdiItemType.UnitTypeGroup, Group },
             { DdiItemType.OtherMaterialGroup, Group },
-            { DdiItemType.QuestionGroup, new GroupRenderer { ExtraCollections = i => new[] { ((QuestionGroup)i).QuestionGrids, ((QuestionGroup)i).QuestionBlocks } } },
+            { DdiItemType.QuestionGroup, new GroupRenderer { ExtraCollections = i => new System.Collections.IList[] { ((QuestionGroup)i).QuestionGrids, ((QuestionGroup)i).QuestionBlocks } } },
             { DdiItemType.ProcessingInstructionGroup, new GroupRenderer { ExtraCollections = i => new[] { ((ProcessingInstructionGroup)i).GenerationInstructions } } },
             // Schemes
             { DdiItemType.OrganizationScheme, new SchemeRenderer(

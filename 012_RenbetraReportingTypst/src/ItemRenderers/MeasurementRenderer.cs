@@ -27,7 +27,7 @@ public class MeasurementRenderer : IItemRenderer
         }
         foreach (ResponseDomain domain in measurement.ResponseDomains)
         {
-            writer.ResponseDomain(domain, includeHeader: true);
+            writer.ResponseDomain(domain);
         }
         await writer.OtherMaterialsAsync(measurement.ExternalAids, ReportingStrings.ExternalAids).ConfigureAwait(false);
         writer.KeyValue(ReportingStrings.Intent, measurement.MeasureIntent);

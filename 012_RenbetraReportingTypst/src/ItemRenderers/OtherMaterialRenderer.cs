@@ -15,7 +15,7 @@ public class OtherMaterialRenderer : IItemRenderer
         writer.ItemHeader(material);
         await writer.DescriptiveInformationAsync(material).ConfigureAwait(false);
         await writer.VersionableInformationAsync(material).ConfigureAwait(false);
-        writer.Citation(material.DublinCoreMetadata, sourceHeader: true);
+        writer.Citation(material.DublinCoreMetadata);
         writer.KeyValue(ReportingStrings.MaterialType, material.MaterialType);
         writer.LiteralKeyValue(ReportingStrings.MIMEType, material.MimeType);
         // The size only appears when known. It uses invariant "N0" grouping, so 1234567 prints as

@@ -19,7 +19,7 @@ public class QualityStandardRenderer : IItemRenderer
         await writer.VersionableInformationAsync(standard).ConfigureAwait(false);
         if (standard.OtherMaterial != null)
         {
-            writer.Citation(standard.OtherMaterial.DublinCoreMetadata, sourceHeader: true);
+            writer.Citation(standard.OtherMaterial.DublinCoreMetadata);
         }
         if (standard.ConceptScheme != null)
         {
@@ -42,7 +42,7 @@ public class QualityStandardRenderer : IItemRenderer
                     ResponseDomain? domain = question?.ResponseDomains.FirstOrDefault();
                     if (domain != null)
                     {
-                        writer.ResponseDomain(domain, includeHeader: true);
+                        writer.ResponseDomain(domain);
                     }
                 }
             }

@@ -1,5 +1,6 @@
 using Ixvoria.Renbetra.Model;
 using Ixvoria.Renbetra.Model.Ddi;
+using Ixvoria.Renbetra.Model.Utility;
 using Renbetra.Reporting.Typst.DocumentGeneration;
 using Renbetra.Reporting.Typst.Rendering;
 

@@ -36,7 +36,7 @@ public class QuestionGridRenderer : IItemRenderer
             {
                 writer.SectionTitle(ReportingStrings.CodeListDimension);
                 // Codes are laid out in full rather than as a delimited list.
-                writer.CodeDomainDetails(dimension.CodeDomain, useDelimitedList: false);
+                writer.CodeDomainDetails(dimension.CodeDomain);
             }
         }
         // The Responses title only appears when at least one response domain exists.
@@ -45,7 +45,7 @@ public class QuestionGridRenderer : IItemRenderer
             writer.SectionTitle(ReportingStrings.Responses);
             foreach (ResponseDomain domain in grid.ResponseDomains)
             {
-                writer.ResponseDomain(domain, includeHeader: true);
+                writer.ResponseDomain(domain);
             }
         }
         writer.KeyValue(ReportingStrings.QuestionIntent, grid.QuestionIntent);

@@ -1,3 +1,5 @@
+using Ixvoria.Renbetra.Model;
+using Ixvoria.Renbetra.Model.Ddi;
 using System.Threading.Tasks;
 using Renbetra.Reporting.Typst.Localization;
 using Renbetra.Reporting.Typst.Rendering;

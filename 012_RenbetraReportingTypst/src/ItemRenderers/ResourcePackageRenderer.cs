@@ -1,3 +1,5 @@
+using Ixvoria.Renbetra.Model;
+using Ixvoria.Renbetra.Model.Ddi;
 using System.Collections;
 using System.Linq;
 using System.Threading.Tasks;

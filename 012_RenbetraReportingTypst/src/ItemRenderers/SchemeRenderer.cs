@@ -1,3 +1,4 @@
+using Ixvoria.Renbetra.Model;
 using System;
 using System.Collections;
 using System.Linq;

@@ -1,3 +1,5 @@
+using Ixvoria.Renbetra.Model;
+using Ixvoria.Renbetra.Model.Ddi;
 using System.Text;
 using System.Threading.Tasks;
 using Ixvoria.Renbetra.Model.Ddi.Utility;

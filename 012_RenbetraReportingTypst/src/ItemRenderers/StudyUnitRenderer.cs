@@ -1,3 +1,5 @@
+using Ixvoria.Renbetra.Model;
+using Ixvoria.Renbetra.Model.Ddi;
 using System.Threading.Tasks;
 using Ixvoria.Renbetra.Model.Utility;
 using Renbetra.Reporting.Typst.Localization;

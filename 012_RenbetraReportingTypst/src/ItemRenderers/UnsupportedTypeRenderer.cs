@@ -1,3 +1,4 @@
+using Ixvoria.Renbetra.Model;
 using System.Threading.Tasks;
 using Renbetra.Reporting.Typst.Rendering;
 using ItemMarkupWriter = Renbetra.Reporting.Typst.Rendering.ItemMarkupWriter;

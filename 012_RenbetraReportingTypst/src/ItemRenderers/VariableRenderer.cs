@@ -1,5 +1,6 @@
 using Ixvoria.Renbetra.Model;
 using Ixvoria.Renbetra.Model.Ddi;
+using Ixvoria.Renbetra.Model.Utility;
 using Renbetra.Reporting.Typst.Localization;
 using Renbetra.Reporting.Typst.Rendering;
 
@@ -153,7 +154,7 @@ public class VariableRenderer : IItemRenderer
 
             // Aggregation method is listed only inside the numeric branch, and only when one of
             // scale, decimals or interval is set.
-            if (variable.AggregationMethod != AggregationMethodType.NotSpecified)
+            if (variable.AggregationMethod != AggregationMethodType.Unspecified)
             {
                 constraints.Add($"{ReportingStrings.AggregationMethod}: {variable.AggregationMethod}");
             }

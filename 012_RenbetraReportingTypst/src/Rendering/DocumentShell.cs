@@ -92,7 +92,7 @@ public static class DocumentShell
         }
 
         output.WriteLine($"#set document(title: \"{TypstWriter.EscapeLiteral(documentTitle)}\")");
-        if (options.Target == TypstTarget.Pdf)
+        if (options.Target == TypstOutputFormat.Pdf)
         {
             // Margins are emitted in inches with invariant formatting, e.g. 0.75 becomes "0.75in"
             // and 1.0 becomes "1in".
@@ -116,7 +116,7 @@ public static class DocumentShell
         output.WriteLine("#set heading(numbering: none, outlined: false, bookmarked: true)");
         // Headings that are not bookmarked are shrunk back to body size (level 1 divided by 1.4,
         // level 2 by 1.2) and printed as a plain paragraph in the PDF target.
-        if (options.Target == TypstTarget.Pdf)
+        if (options.Target == TypstOutputFormat.Pdf)
         {
             output.WriteLine("#show heading.where(bookmarked: false): it => {");
             output.WriteLine("  set text(size: 1em / (if it.level == 1 { 1.4 } else if it.level == 2 { 1.2 } else { 1.0 }), weight: \"regular\")");
@@ -127,7 +127,7 @@ public static class DocumentShell
         }
 
         output.WriteLine();
-        if (options.Target == TypstTarget.Pdf)
+        if (options.Target == TypstOutputFormat.Pdf)
         {
             // The cover comes after all set rules so it inherits the fonts and language, then
             // overrides margins, header and footer on its own page.
@@ -205,7 +205,7 @@ public static class DocumentShell
         var source = TypstRunner.LogoAssetName(options.LogoPath!).Replace('\\', '/');
         var alt = decorative ? string.Empty : Renbetra.Reporting.Typst.Localization.ReportingStrings.Logo;
         var image = $"#box(height: 32pt)[#image(\"{TypstWriter.EscapeLiteral(source)}\", height: 32pt, alt: \"{TypstWriter.EscapeLiteral(alt)}\")]";
-        return decorative && options.Target == TypstTarget.Pdf ? $"#pdf.artifact[{image}]" : image;
+        return decorative && options.Target == TypstOutputFormat.Pdf ? $"#pdf.artifact[{image}]" : image;
     }
 
     /// <summary>

@@ -135,7 +135,7 @@ public class ItemMarkupWriter
             label = individual.DisplayLabel;
         }
 
-        if (displayLabelType == DisplayLabelType.Default)
+        if (displayLabelType == DisplayLabelType.NameOnly)
             label = null;
         else if (displayLabelType == DisplayLabelType.LabelOnly)
             itemName = null;
@@ -894,9 +894,9 @@ public class ItemMarkupWriter
         KeyValue(ReportingStrings.Description, codeDomain.Description);
         if (includeSelectionType)
         {
-            if (codeDomain.MultipleChoiceType != MultipleChoiceType.None)
+            if (codeDomain.MultipleChoiceType != MultipleChoiceType.SelectOne)
                 KeyValue(ReportingStrings.SelectionType, codeDomain.MultipleChoiceType.ToString());
-            if (codeDomain.MultipleChoiceType == MultipleChoiceType.MultipleSelectGreaterThanOne && codeDomain.SelectUpTo.HasValue)
+            if (codeDomain.MultipleChoiceType == MultipleChoiceType.SelectUpToN && codeDomain.SelectUpTo.HasValue)
                 LiteralKeyValue(ReportingStrings.SelectUpTo, codeDomain.SelectUpTo.Value.ToString());
         }
         CodeListTable(codeDomain.Codes);

@@ -26,23 +26,3 @@ public static class TypstInlineText
         // does not read as a filled value.
         => $"#box(width: 54pt, baseline: 15%)[#line(length: 100%, stroke: 0.6pt + {t.InkColor})]";
 }
-
-/// <summary>The converter's output: Typst markup, plus sanitized HTML anchors
-/// for an optional HTML output path.</summary>
-internal sealed class RichTextResult
-{
-    /// <summary>Typst markup.</summary>
-    public string? Content { get; set; }
-
-    /// <summary>True when the markup contains block syntax (a heading or a
-    /// list). An inline #link has no way to hold those, so <see
-    /// cref="TypstRichTextExtensions.Link"/> routes such content through the
-    /// supplement dialog instead.</summary>
-    public bool HasBlocks { get; set; }
-
-    /// <summary>
-    /// The sanitized-HTML anchors for an optional HTML output path. Empty by
-    /// default.
-    /// </summary>
-    public IReadOnlyList<string> Links { get; set; } = [];
-}

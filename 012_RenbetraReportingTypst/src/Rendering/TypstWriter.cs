@@ -205,7 +205,7 @@ public static class TypstWriter
         => $"#block(width: 100%, breakable: false, above: {abovePt}pt, below: 4pt, fill: {Rgb("757575")}, " +
            $"stroke: (top: 1pt + {Rgb("595959")}, bottom: 1pt + {Rgb("595959")}), inset: (x: 5pt, y: 5pt))[{content}]";
 
-    public static string V7Banner(DocumentTheme t, string text, int sizePt, int abovePt)
+    public static string V7Banner(DocumentTheme t, string text, int sizePt, int abovePt = 14)
     {
         return
             $"#block(width: 100%, breakable: false, above: {abovePt}pt, below: 4pt, fill: {Rgb("757575")}, " +

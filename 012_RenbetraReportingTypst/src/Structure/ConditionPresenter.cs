@@ -200,27 +200,27 @@ public static class ConditionPresenter
                 operatorText = ReportingStrings.OpIsLessThan; takesValue = true; break;
             case OperatorType.LessThanOrEqual:
                 operatorText = ReportingStrings.OpIsAtMost; takesValue = true; break;
-            case OperatorType.IsNull:
+            case OperatorType.Empty:
                 operatorText = ReportingStrings.OpIsUnanswered; takesValue = false; break;
-            case OperatorType.IsNotNull:
+            case OperatorType.NotEmpty:
                 operatorText = ReportingStrings.OpIsAnswered; takesValue = false; break;
             case OperatorType.Contains:
                 operatorText = ReportingStrings.OpIncludes; takesValue = true; break;
             case OperatorType.DoesNotContain:
                 operatorText = ReportingStrings.OpDoesNotInclude; takesValue = true; break;
-            case OperatorType.IncludesAnyOf:
+            case OperatorType.ContainsAny:
                 operatorText = ReportingStrings.OpIncludesAnyOf; takesValue = true; break;
-            case OperatorType.IncludesAllOf:
+            case OperatorType.ContainsAll:
                 operatorText = ReportingStrings.OpIncludesAllOf; takesValue = true; break;
-            case OperatorType.IncludesNoneOf:
+            case OperatorType.ContainsNone:
                 operatorText = ReportingStrings.OpIncludesNoneOf; takesValue = true; break;
-            case OperatorType.IsRefused:
+            case OperatorType.Refused:
                 operatorText = ReportingStrings.OpWasRefused; takesValue = false; break;
-            case OperatorType.IsNotRefused:
+            case OperatorType.NotRefused:
                 operatorText = ReportingStrings.OpWasNotRefused; takesValue = false; break;
-            case OperatorType.IsDontKnow:
+            case OperatorType.DontKnow:
                 operatorText = ReportingStrings.OpWasDontKnow; takesValue = false; break;
-            case OperatorType.IsNotDontKnow:
+            case OperatorType.NotDontKnow:
                 operatorText = ReportingStrings.OpWasNotDontKnow; takesValue = false; break;
             default:
                 return null;

@@ -226,7 +226,7 @@ public sealed class SurveyStructure
                 return;
             }
 
-            var kind = action.IsEditCheck ? SurveyItemKind.EditCheck : SurveyItemKind.Calculation;
+            var kind = action.IsEditCheck ? SurveyItemKind.EditCheck : SurveyItemKind.Computation;
             var item = AddItem(kind, action, parent, depth);
             item.OwnConditions.AddRange(own);
             item.InheritedConditions.AddRange(inherited);
@@ -911,7 +911,7 @@ public sealed class SurveyStructure
         protected override void ActOnNoResponseDomains(
             Question question, string source, string automaticName, string finalName)
         {
-            this.Add(RepresentationType.None, automaticName, finalName, null, ReportingStrings.RuleNoResponseDomain);
+            this.Add(RepresentationType.Unknown, automaticName, finalName, null, ReportingStrings.RuleNoResponseDomain);
         }
 
         protected override void ActOnBasicResponseDomain(
@@ -944,7 +944,7 @@ public sealed class SurveyStructure
             Ixvoria.Renbetra.Model.Ddi.Code row, string source, string automaticName, string finalName)
         {
             this.Add(
-                RepresentationType.ListDomain,
+                RepresentationType.Code,
                 automaticName,
                 finalName,
                 string.Format(ReportingStrings.Row0, this.Describe(row)),
@@ -1042,11 +1042,11 @@ public sealed class SurveyStructure
             {
                 RepresentationType.Text => ReportingStrings.Text,
                 RepresentationType.Numeric => ReportingStrings.Numeric,
-                RepresentationType.ListDomain => ReportingStrings.SingleChoice,
+                RepresentationType.Code => ReportingStrings.SingleChoice,
                 RepresentationType.MultipleChoice => ReportingStrings.YesNoFlag,
                 RepresentationType.DateTime => ReportingStrings.DateTimeShort,
-                RepresentationType.CategoryScheme => ReportingStrings.Category,
-                RepresentationType.None => ReportingStrings.NoneLabel,
+                RepresentationType.Category => ReportingStrings.Category,
+                RepresentationType.Unknown => ReportingStrings.NoneLabel,
                 _ => type.ToString()
             };
         }

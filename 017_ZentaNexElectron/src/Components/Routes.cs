@@ -6,6 +6,7 @@ using ZentaNex.DesktopBlazor.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Routing;
+using RouteData = Microsoft.AspNetCore.Components.RouteData;
 
 namespace ZentaNex.Electron.Components;
 

@@ -67,7 +67,7 @@ public sealed class UpdateNotificationConnector : ComponentBase, IUpdatePresente
 				title,
 				"Restart to apply the update. You can also restart later from the Help menu.",
 				ToastLevel.Info,
-				new ToastAction("Restart Now", RestartAsync, primary: true),
+				new ToastAction("Restart Now", RestartAsync, Primary: true),
 				new ToastAction("Later", () =>
 				{
 					UpdateService.DismissRestartNotice(version);

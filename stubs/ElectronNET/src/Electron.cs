@@ -8,7 +8,7 @@ namespace ElectronNET.API;
 /// <summary>The entry point to the host's modules.</summary>
 public static class Electron
 {
-    public static App App { get; } = new();
+    public static ElectronApp App { get; } = new();
 
     public static WindowManager WindowManager { get; } = new();
 
@@ -22,7 +22,7 @@ public static class Electron
 }
 
 /// <summary>The application's lifetime. Quitting stops the web host.</summary>
-public sealed class App
+public sealed class ElectronApp
 {
     /// <summary>Raised when the last window closes. No window closes here, so it is never raised.</summary>
 #pragma warning disable CS0067

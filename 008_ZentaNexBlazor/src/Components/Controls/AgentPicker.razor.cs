@@ -1,14 +1,14 @@
 using Renbetra.Catalog.Domain;
 using Renbetra.Catalog.Domain.Entities;
-using Renbetra.Catalog.Domain.Exceptions;
 using Renbetra.Data.Metadata;
 using Renbetra.Data.Metadata.EntityHelpers;
-using ZentaNex.Blazor.Components.Modals.AgentDialog;
+using ZentaNex.Blazor.Components.Modals;
+using static ZentaNex.Blazor.Components.Modals.AgentDialog;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.FluentUI.AspNetCore.Components;
-using Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size20;
+using static Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size20;
 using System;
 using Size16Icons = Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size16;
 

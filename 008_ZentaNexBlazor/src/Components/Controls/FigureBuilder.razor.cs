@@ -77,11 +77,11 @@ public partial class FigureBuilder : ComponentBase, IAsyncDisposable
     /// real Leaflet basemap. Only choropleth and symbol maps can sit on a tiled basemap.</summary>
     private bool SupportsRealMap => _def.Type is "choropleth" or "symbol";
 
-    private MapRepresentation Representation => _def.Geo ?? MapRepresentation.Plain;
+    private MapRepresentation Representation => _def.Geo ?? MapRepresentation.Tiles;
 
     /// <summary>Whether the preview should be the Leaflet map rather than the server SVG.</summary>
     private bool ShowLeaflet =>
-        SupportsRealMap && Representation == MapRepresentation.Leaflet
+        SupportsRealMap && Representation == MapRepresentation.Real
             && _geometry is { Features.Count: > 0 };
 
     protected override async Task OnParametersSetAsync()
@@ -1000,13 +1000,13 @@ public partial class FigureBuilder : ComponentBase, IAsyncDisposable
 
     private static Icon ModeIcon(AnalysisMode mode) => mode switch
     {
-        AnalysisMode.Compare => new Regular20.DataBarVertical(),
-        AnalysisMode.Correlate => new Regular20.DataScatter(),
-        AnalysisMode.Network => new Regular20.Share(),
-        AnalysisMode.Change => new Regular20.DataTrending(),
-        AnalysisMode.Measurement => new Regular20.DataArea(),
-        AnalysisMode.Composition => new Regular20.DataPie(),
-        AnalysisMode.Map => new Regular20.Map(),
+        AnalysisMode.Tab => new Regular20.DataBarVertical(),
+        AnalysisMode.Rel => new Regular20.DataScatter(),
+        AnalysisMode.Net => new Regular20.Share(),
+        AnalysisMode.Trend => new Regular20.DataTrending(),
+        AnalysisMode.Ineq => new Regular20.DataArea(),
+        AnalysisMode.Multi => new Regular20.DataPie(),
+        AnalysisMode.Spatial => new Regular20.Map(),
         _ => new Regular20.DataBarVertical()
     };
 }

@@ -11,7 +11,7 @@ internal static class FigureRequestBuilder
     {
         // A geometry map takes its value(s) and a feature key; bivariate
         // maps and cartograms take two values for the one surface.
-        if (mode == AnalysisMode.Maps
+        if (mode == AnalysisMode.Spatial
             && FigureTypes.FamilyOf(type) == "map")
         {
             // Bivariate maps and cartograms take several measures, so their value role allows more
@@ -57,38 +57,38 @@ internal static class FigureRequestBuilder
 
     private static IReadOnlyList<RoleSection> RolesForMode(AnalysisMode mode) => mode switch
     {
-        AnalysisMode.Tables => new[]
+        AnalysisMode.Tab => new[]
         {
             new RoleSection("dims", "Dimensions", false),
             new RoleSection("measures", "Measures", true, true),
         },
-        AnalysisMode.Statistics => new[]
+        AnalysisMode.Rel => new[]
         {
             new RoleSection("vars", "Quantitative variables", true),
             new RoleSection("cvars", "Categorical variables", false),
         },
-        AnalysisMode.Networks => new[]
+        AnalysisMode.Net => new[]
         {
             new RoleSection("nodes", "Node fields", false),
             new RoleSection("weights", "Weight", true, true, true),
         },
-        AnalysisMode.TimeSeries => new[]
+        AnalysisMode.Trend => new[]
         {
             new RoleSection("dims", "Time / wave", false),
             new RoleSection("measures", "Measures", true, true),
             new RoleSection("grp", "Series", false, false, true),
         },
-        AnalysisMode.Categorical => new[]
+        AnalysisMode.Ineq => new[]
         {
             new RoleSection("vars", "Variables", true),
             new RoleSection("grp", "Group by", false, false, true),
         },
-        AnalysisMode.Multivariate => new[]
+        AnalysisMode.Multi => new[]
         {
             new RoleSection("vars", "Variables", true),
             new RoleSection("grp", "Label / colour", false, false, true),
         },
-        AnalysisMode.Maps => new[]
+        AnalysisMode.Spatial => new[]
         {
             new RoleSection("measures", "Value", true, true),
             new RoleSection("lat", "Latitude", true),
@@ -112,134 +112,134 @@ internal static class FigureRequestBuilder
     private static IReadOnlyList<ChannelSpec> ChannelsFor(
         AnalysisMode mode, string type, string family) => mode switch
     {
-        AnalysisMode.Tables => family switch
+        AnalysisMode.Tab => family switch
         {
             "column" or "bar" or "line" => new[]
             {
-                new ChannelSpec("cat", "dims", VariableKind.Any, false, false, false),
-                new ChannelSpec("series", "dims", VariableKind.Any, false, true, false),
+                new ChannelSpec("cat", "dims", VariableKind.Cat, false, false, false),
+                new ChannelSpec("series", "dims", VariableKind.Cat, false, true, false),
                 new ChannelSpec(
-                    "value", "measures", VariableKind.Quantitative, false, false, true),
+                    "value", "measures", VariableKind.Num, false, false, true),
             },
             "part" => new[]
             {
-                new ChannelSpec("cat", "dims", VariableKind.Any, false, false, false),
+                new ChannelSpec("cat", "dims", VariableKind.Cat, false, false, false),
                 new ChannelSpec(
-                    "value", "measures", VariableKind.Quantitative, false, false, true),
+                    "value", "measures", VariableKind.Num, false, false, true),
             },
             "matrix" => new[]
             {
-                new ChannelSpec("cat", "dims", VariableKind.Any, false, false, false),
-                new ChannelSpec("series", "dims", VariableKind.Any, false, false, false),
+                new ChannelSpec("cat", "dims", VariableKind.Cat, false, false, false),
+                new ChannelSpec("series", "dims", VariableKind.Cat, false, false, false),
                 new ChannelSpec(
-                    "value", "measures", VariableKind.Quantitative, false, false, true),
+                    "value", "measures", VariableKind.Num, false, false, true),
             },
             "dist" => new[]
             {
                 new ChannelSpec(
-                    "value", "measures", VariableKind.Quantitative, false, false, true),
-                new ChannelSpec("cat", "dims", VariableKind.Any, false, true, false),
+                    "value", "measures", VariableKind.Num, false, false, true),
+                new ChannelSpec("cat", "dims", VariableKind.Cat, false, true, false),
             },
             "summary" =>
                 type == "freq"
                     ? new[]
                     {
-                        new ChannelSpec("cat", "dims", VariableKind.Any, false, false, false),
+                        new ChannelSpec("cat", "dims", VariableKind.Cat, false, false, false),
                     }
                     : new[]
                     {
-                        new ChannelSpec("cat", "dims", VariableKind.Any, false, false, false),
+                        new ChannelSpec("cat", "dims", VariableKind.Cat, false, false, false),
                         new ChannelSpec(
-                            "value", "measures", VariableKind.Quantitative, false, false, true),
+                            "value", "measures", VariableKind.Num, false, false, true),
                     },
             _ => System.Array.Empty<ChannelSpec>(),
         },
-        AnalysisMode.Statistics => (family, type) switch
+        AnalysisMode.Rel => (family, type) switch
         {
             ("point", "bubble") => new[]
             {
-                new ChannelSpec("x", "vars", VariableKind.Quantitative, false, false, false),
-                new ChannelSpec("y", "vars", VariableKind.Quantitative, false, false, false),
-                new ChannelSpec("size", "vars", VariableKind.Quantitative, false, true, false),
-                new ChannelSpec("colour", "cvars", VariableKind.Any, false, true, false),
+                new ChannelSpec("x", "vars", VariableKind.Num, false, false, false),
+                new ChannelSpec("y", "vars", VariableKind.Num, false, false, false),
+                new ChannelSpec("size", "vars", VariableKind.Num, false, true, false),
+                new ChannelSpec("colour", "cvars", VariableKind.Cat, false, true, false),
             },
             ("point", _) => new[]
             {
-                new ChannelSpec("x", "vars", VariableKind.Quantitative, false, false, false),
-                new ChannelSpec("y", "vars", VariableKind.Quantitative, false, false, false),
-                new ChannelSpec("colour", "cvars", VariableKind.Any, false, true, false),
+                new ChannelSpec("x", "vars", VariableKind.Num, false, false, false),
+                new ChannelSpec("y", "vars", VariableKind.Num, false, false, false),
+                new ChannelSpec("colour", "cvars", VariableKind.Cat, false, true, false),
             },
             ("stats", "regression" or "forest") => new[]
             {
-                new ChannelSpec("dep", "vars", VariableKind.Quantitative, false, false, false),
-                new ChannelSpec("pred", "vars", VariableKind.Quantitative, true, false, false),
+                new ChannelSpec("dep", "vars", VariableKind.Num, false, false, false),
+                new ChannelSpec("pred", "vars", VariableKind.Num, true, false, false),
             },
             ("stats", "chi-square") => new[]
             {
-                new ChannelSpec("row", "cvars", VariableKind.Any, false, false, false),
-                new ChannelSpec("col", "cvars", VariableKind.Any, false, false, false),
+                new ChannelSpec("row", "cvars", VariableKind.Cat, false, false, false),
+                new ChannelSpec("col", "cvars", VariableKind.Cat, false, false, false),
             },
             ("stats", _) => new[]
             {
-                new ChannelSpec("vars", "vars", VariableKind.Quantitative, true, false, false),
+                new ChannelSpec("vars", "vars", VariableKind.Num, true, false, false),
             },
             _ => System.Array.Empty<ChannelSpec>(),
         },
-        AnalysisMode.Multivariate when family == "cluster" &&
+        AnalysisMode.Multi when family == "cluster" &&
             type == "dendrogram" => new[]
         {
-            new ChannelSpec("vars", "vars", VariableKind.Quantitative, true, false, false),
-            new ChannelSpec("group", "grp", VariableKind.Any, false, false, false),
+            new ChannelSpec("vars", "vars", VariableKind.Num, true, false, false),
+            new ChannelSpec("group", "grp", VariableKind.Cat, false, false, false),
         },
-        AnalysisMode.Multivariate => new[]
+        AnalysisMode.Multi => new[]
         {
-            new ChannelSpec("vars", "vars", VariableKind.Quantitative, true, false, false),
-            new ChannelSpec("colour", "grp", VariableKind.Any, false, true, false),
+            new ChannelSpec("vars", "vars", VariableKind.Num, true, false, false),
+            new ChannelSpec("colour", "grp", VariableKind.Cat, false, true, false),
         },
         // A geometry map plots its value(s) against a feature key.
-        AnalysisMode.Maps when family == "map" => type switch
+        AnalysisMode.Spatial when family == "map" => type switch
         {
             "bivariate" or "cartogram" => new[]
             {
                 // Two values for the one surface.
-                new ChannelSpec("value", "measures", VariableKind.Quantitative,
+                new ChannelSpec("value", "measures", VariableKind.Num,
                     false, false, true),
-                new ChannelSpec("value2", "measures", VariableKind.Quantitative,
+                new ChannelSpec("value2", "measures", VariableKind.Num,
                     false, false, true),
-                new ChannelSpec("feature", "feature", VariableKind.Any, false, false, false),
+                new ChannelSpec("feature", "feature", VariableKind.Cat, false, false, false),
             },
             _ => new[]
             {
-                new ChannelSpec("value", "measures", VariableKind.Quantitative,
+                new ChannelSpec("value", "measures", VariableKind.Num,
                     false, false, true),
-                new ChannelSpec("feature", "feature", VariableKind.Any, false, false, false),
+                new ChannelSpec("feature", "feature", VariableKind.Cat, false, false, false),
             },
         },
-        AnalysisMode.Maps => new[]
+        AnalysisMode.Spatial => new[]
         {
-            new ChannelSpec("value", "measures", VariableKind.Quantitative, false, false, true),
-            new ChannelSpec("lat", "lat", VariableKind.Quantitative, false, false, false),
-            new ChannelSpec("lon", "lon", VariableKind.Quantitative, false, false, false),
-            new ChannelSpec("region", "grp", VariableKind.Any, false, true, false),
+            new ChannelSpec("value", "measures", VariableKind.Num, false, false, true),
+            new ChannelSpec("lat", "lat", VariableKind.Num, false, false, false),
+            new ChannelSpec("lon", "lon", VariableKind.Num, false, false, false),
+            new ChannelSpec("region", "grp", VariableKind.Cat, false, true, false),
         },
-        AnalysisMode.TimeSeries => new[]
+        AnalysisMode.Trend => new[]
         {
-            new ChannelSpec("time", "dims", VariableKind.Any, false, false, false),
+            new ChannelSpec("time", "dims", VariableKind.Cat, false, false, false),
             new ChannelSpec(
-                "value", "measures", VariableKind.Quantitative, false, false, true),
-            new ChannelSpec("series", "grp", VariableKind.Any, false, true, false),
+                "value", "measures", VariableKind.Num, false, false, true),
+            new ChannelSpec("series", "grp", VariableKind.Cat, false, true, false),
         },
-        AnalysisMode.Categorical => new[]
+        AnalysisMode.Ineq => new[]
         {
-            new ChannelSpec("var", "vars", VariableKind.Quantitative, false, false, false),
-            new ChannelSpec("group", "grp", VariableKind.Any, false, true, false),
+            new ChannelSpec("var", "vars", VariableKind.Num, false, false, false),
+            new ChannelSpec("group", "grp", VariableKind.Cat, false, true, false),
         },
-        AnalysisMode.Networks => new[]
+        AnalysisMode.Net => new[]
         {
-            new ChannelSpec("from", "nodes", VariableKind.Any, false, false, false),
-            new ChannelSpec("to", "nodes", VariableKind.Any, false, false, false),
+            new ChannelSpec("from", "nodes", VariableKind.Cat, false, false, false),
+            new ChannelSpec("to", "nodes", VariableKind.Cat, false, false, false),
             new ChannelSpec(
-                "weight", "weights", VariableKind.Quantitative, false, true, true),
+                "weight", "weights", VariableKind.Num, false, true, true),
         },
         _ => System.Array.Empty<ChannelSpec>(),
     };

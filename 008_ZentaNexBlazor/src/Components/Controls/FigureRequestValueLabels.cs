@@ -22,7 +22,7 @@ internal static class FigureRequestValueLabels
 
         foreach (var channel in request.Channels)
         {
-            if (channel.Kind != VariableKind.Dimension) continue;
+            if (channel.Kind != VariableKind.Cat) continue;
             // The "feature" dimension channel is skipped on purpose; its columns keep whatever
             // ValueLabels they already had.
             if (channel.Id == "feature") continue;

@@ -428,9 +428,9 @@ public class Iso8601Control : FluentInputBase<Iso8601TemporalExpression?>
                 return $"{MonthAbbrev[(p.Month ?? 1) - 1]} {p.Year:D4}";
             default:
                 var s = $"{p.Day ?? 1} {MonthAbbrev[(p.Month ?? 1) - 1]} {p.Year:D4}";
-                // A time is appended only for MonthDayTime values that have both hour and minute.
+                // A time is appended only for DateTime values that have both hour and minute.
                 // For example, "5 Mar 2024, 09:30".
-                if (p.DateGranularity == Granularity.MonthDayTime && p.Hour is not null && p.Minute is not null)
+                if (p.DateGranularity == Granularity.DateTime && p.Hour is not null && p.Minute is not null)
                 {
                     s += $", {p.Hour.Value:D2}:{p.Minute.Value:D2}";
                 }

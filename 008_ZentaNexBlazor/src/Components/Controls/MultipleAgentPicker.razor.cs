@@ -6,7 +6,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.FluentUI.AspNetCore.Components;
-using Icons = Microsoft.FluentUI.AspNetCore.Components.Icons;
 
 namespace ZentaNex.Blazor.Components.Controls
 {
@@ -55,7 +54,7 @@ namespace ZentaNex.Blazor.Components.Controls
         /// </summary>
         private async Task AddNewAgent(string shapeUri)
         {
-            var agent = await AgentPicker.GetNewAgent(shapeUri, OrgId, DialogService, CatalogClient, MetadataContext);
+            var agent = await AgentPicker.GetNewAgent(shapeUri, OrgId, DialogService, CatalogClient, MetadataContext, []);
 
             // A null result means no agent was created, and the selection is then left unchanged
             // and no change is raised.

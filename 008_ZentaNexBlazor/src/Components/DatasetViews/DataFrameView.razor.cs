@@ -16,6 +16,7 @@ using Serilog;
 using System.Linq.Expressions;
 using System.Text.Json.Serialization;
 
+using ThemeMode = Renbetra.Data.CommandContracts.Options.ThemeMode;
 namespace ZentaNex.Blazor.Components.DatasetViews;
 
 /// <summary>
@@ -134,7 +135,7 @@ public partial class DataFrameView : ComponentBase, IDisposable, IAsyncDisposabl
     /// <summary>
     /// Sets the data frame to show labels instead of values.
     /// </summary>
-    public Task SetDataFrameShowLabels() => ApplyDisplayChangeAsync(p => p.DataFrameDisplay = DataFrameDisplayType.ShowLabelsOnly);
+    public Task SetDataFrameShowLabels() => ApplyDisplayChangeAsync(p => p.DataFrameDisplay = DataFrameDisplayType.ShowLabels);
 
     /// <summary>
     /// Sets the data frame to show both values and labels.
@@ -144,19 +145,19 @@ public partial class DataFrameView : ComponentBase, IDisposable, IAsyncDisposabl
     /// <summary>
     /// Sets the data frame to show column headers with the column name only (e.g. P32).
     /// </summary>
-    public Task SetDataFrameHeaderShowNames() => ApplyDisplayChangeAsync(p => p.DataFrameColumnHeaderDisplay = DataFrameColumnHeaderDisplayType.Names);
+    public Task SetDataFrameHeaderShowNames() => ApplyDisplayChangeAsync(p => p.DataFrameColumnHeaderDisplay = DataFrameColumnHeaderDisplayType.ShowNames);
 
     /// <summary>
     /// Sets the data frame to show column headers with the label only (e.g. DEGREE thru
     /// identifies the highest degree or level of school you have...).
     /// </summary>
-    public Task SetDataFrameHeaderShowLabels() => ApplyDisplayChangeAsync(p => p.DataFrameColumnHeaderDisplay = DataFrameColumnHeaderDisplayType.Labels);
+    public Task SetDataFrameHeaderShowLabels() => ApplyDisplayChangeAsync(p => p.DataFrameColumnHeaderDisplay = DataFrameColumnHeaderDisplayType.ShowLabels);
 
     /// <summary>
     /// Sets the data frame to show column headers with both the column name and label
     /// (e.g. P32 (DEGREE thru identifies the highest degree or level of school you have...)).
     /// </summary>
-    public Task SetDataFrameHeaderShowNamesAndLabels() => ApplyDisplayChangeAsync(p => p.DataFrameColumnHeaderDisplay = DataFrameColumnHeaderDisplayType.NamesAndLabels);
+    public Task SetDataFrameHeaderShowNamesAndLabels() => ApplyDisplayChangeAsync(p => p.DataFrameColumnHeaderDisplay = DataFrameColumnHeaderDisplayType.ShowNamesAndLabels);
 
     /// <summary>
     /// Sets whether user-defined missing values should render as blanks in data grid cells.
@@ -214,7 +215,7 @@ public partial class DataFrameView : ComponentBase, IDisposable, IAsyncDisposabl
         int numColumns = frameSummary.Count;
 
         // Should we show value as labels
-        bool showValueAsLabels = UserPreferences!.DataFrameDisplay == DataFrameDisplayType.ShowLabelsOnly
+        bool showValueAsLabels = UserPreferences!.DataFrameDisplay == DataFrameDisplayType.ShowLabels
             || UserPreferences!.DataFrameDisplay == DataFrameDisplayType.ShowValuesAndLabels;
 
         // Should we show actual values
@@ -256,9 +257,9 @@ public partial class DataFrameView : ComponentBase, IDisposable, IAsyncDisposabl
             string label = frameColumn.Label ?? string.Empty;
             string headerText = UserPreferences.DataFrameColumnHeaderDisplay switch
             {
-                DataFrameColumnHeaderDisplayType.Names => frameColumn.Name,
-                DataFrameColumnHeaderDisplayType.Labels => label,
-                DataFrameColumnHeaderDisplayType.NamesAndLabels =>
+                DataFrameColumnHeaderDisplayType.ShowNames => frameColumn.Name,
+                DataFrameColumnHeaderDisplayType.ShowLabels => label,
+                DataFrameColumnHeaderDisplayType.ShowNamesAndLabels =>
                     $"{frameColumn.Name} ({label})",
                 _ => frameColumn.Name
             };

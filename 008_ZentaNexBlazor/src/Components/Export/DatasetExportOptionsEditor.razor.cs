@@ -74,7 +74,7 @@ public class DatasetExportOptionsEditor : ComponentBase
     private bool IsNative =>
         Settings.Target is not DatasetExportTarget.Csv
             and not DatasetExportTarget.Excel
-            and not DatasetExportTarget.Parquet;
+            and not DatasetExportTarget.Feather;
 
     private Task NotifyChanged() => Changed.InvokeAsync();
 
@@ -206,7 +206,7 @@ public class DatasetExportOptionsEditor : ComponentBase
             builder.CloseElement();
         }
 
-        if (Settings.Target == DatasetExportTarget.Parquet)
+        if (Settings.Target == DatasetExportTarget.Feather)
         {
             OpenSection(builder, 90, "Dataset");
             OpenField(builder, 93);
@@ -229,7 +229,7 @@ public class DatasetExportOptionsEditor : ComponentBase
         // Stata 118 and 119, Excel and Parquet get no encoding choice. Every other target, CSV
         // included, shows the Text section.
         if (Settings.Target is not (DatasetExportTarget.Stata118 or DatasetExportTarget.Stata119
-            or DatasetExportTarget.Excel or DatasetExportTarget.Parquet))
+            or DatasetExportTarget.Excel or DatasetExportTarget.Feather))
         {
             OpenSection(builder, 110, "Text");
             OpenField(builder, 113);

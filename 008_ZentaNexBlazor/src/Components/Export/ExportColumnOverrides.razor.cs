@@ -34,15 +34,15 @@ public class ExportColumnOverrides : ComponentBase
     private DatasetExportColumn? Hint => Settings.Columns.GetValueOrDefault(Index);
 
     private bool IsSpss =>
-        Settings.Target is DatasetExportTarget.Spss or DatasetExportTarget.SpssVersion3;
+        Settings.Target is DatasetExportTarget.Sav or DatasetExportTarget.Zsav;
 
     private bool IsStata =>
-        Settings.Target is DatasetExportTarget.Stata or DatasetExportTarget.Stata15;
+        Settings.Target is DatasetExportTarget.Stata118 or DatasetExportTarget.Stata119;
 
     private bool IsSas =>
-        Settings.Target is DatasetExportTarget.Sas
-        or DatasetExportTarget.SasV5
-        or DatasetExportTarget.SasV8;
+        Settings.Target is DatasetExportTarget.Sas7bdat
+        or DatasetExportTarget.Xport5
+        or DatasetExportTarget.Xport8;
 
     private bool IsNative => IsSpss || IsStata || IsSas;
 

@@ -9,6 +9,7 @@ using Serilog;
 using System.Diagnostics;
 using System.Text.Json;
 
+using Size16 = Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size16;
 namespace ZentaNex.Blazor.Components.Export;
 
 /// <summary>
@@ -491,7 +492,7 @@ public partial class ExportDialog : ComponentBase, IAsyncDisposable
             cancellation.Token.ThrowIfCancellationRequested();
             writeClock.Stop();
             writeSeconds = writeClock.Elapsed.TotalSeconds;
-            Outcome = new ExportDialogOutcome(files);
+            Outcome = new ExportDialogOutcome(files, null);
             done = true;
             RefreshNotes();
         }

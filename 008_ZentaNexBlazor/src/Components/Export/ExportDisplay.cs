@@ -279,7 +279,7 @@ public static class ExportDisplay
         string scale = content.Columns.Count == 1 ? "1 variable" : $"{content.Columns.Count:N0} variables";
         var files = new List<OutputFileRow> { new(name, $"Data, {scale}") };
 
-        var sas = content.Settings.Target == DatasetExportTarget.Sas7Bdat;
+        var sas = content.Settings.Target == DatasetExportTarget.Sas7bdat;
         if (sas && content.Settings.IncludeSasCatalog)
         {
             // The catalog shares the data file's base name. For example, "survey.sas7bdat" gives
@@ -327,12 +327,12 @@ public static class ExportDisplay
         var settings = content.Settings;
         DatasetExportTarget target = settings.Target;
 
-        var sas = target == DatasetExportTarget.Sas7Bdat;
-        var transport = target is DatasetExportTarget.XptV5 or DatasetExportTarget.XptV8;
+        var sas = target == DatasetExportTarget.Sas7bdat;
+        var transport = target is DatasetExportTarget.Xport5 or DatasetExportTarget.Xport8;
         var spss = target is DatasetExportTarget.Sav or DatasetExportTarget.Zsav;
-        var stata = target is DatasetExportTarget.Stata or DatasetExportTarget.StataLegacy;
-        var unlabelled = target is DatasetExportTarget.Csv or DatasetExportTarget.Parquet;
-        var arrow = target == DatasetExportTarget.Arrow;
+        var stata = target is DatasetExportTarget.Stata118 or DatasetExportTarget.Stata119;
+        var unlabelled = target is DatasetExportTarget.Csv or DatasetExportTarget.Feather;
+        var arrow = target == DatasetExportTarget.Feather;
 
         var facts = new List<KeyValuePair<string, string>>
         {
@@ -347,7 +347,7 @@ public static class ExportDisplay
         }
 
         // Parquet, Stata and Arrow are left out, so no encoding line is shown for them.
-        if (target != DatasetExportTarget.Parquet && !stata && !arrow)
+        if (target != DatasetExportTarget.Feather && !stata && !arrow)
         {
             // Used only when no encoding was chosen. Transport files default to ISO-8859-1 and all
             // others to UTF-8.
@@ -377,7 +377,7 @@ public static class ExportDisplay
             facts.Add(new("Compression", settings.Compression switch
             {
                 DatasetExportCompression.None => "Uncompressed",
-                DatasetExportCompression.Zstd => "Zstandard",
+                DatasetExportCompression.Zstandard => "Zstandard",
                 _ => "LZ4 Frame",
             }));
         }
@@ -455,15 +455,14 @@ public static class ExportDisplay
     /// <summary>The kind marker a dataset table draws in front of a type name.</summary>
     public static string TypeChipClass(DataType dataType) => dataType switch
     {
-        DataType.Boolean or DataType.Byte or DataType.UnsignedByte
-            or DataType.Short or DataType.UnsignedShort or DataType.Int or DataType.UnsignedInt
-            or DataType.Long or DataType.UnsignedLong
+        DataType.Boolean or DataType.Int8 or DataType.UInt8
+            or DataType.Int16 or DataType.UInt16 or DataType.Int32 or DataType.UInt32
+            or DataType.Int64 or DataType.UInt64
             or DataType.Float or DataType.Double or DataType.Decimal
             => "k-num",
         DataType.String => "k-text",
-        DataType.Enumeration => "k-cat",
-        DataType.Date or DataType.DateTime or DataType.DateTimeZoned or DataType.DateTimeDuration
-            or DataType.Time => "k-date",
+        DataType.DateOnly or DataType.DateTime or DataType.DateTime64 or DataType.DateTime96
+            or DataType.TimeSpan or DataType.TimeSpan64 => "k-date",
         _ => string.Empty,
     };
 

@@ -48,5 +48,5 @@ public partial class ExportIssueChecklist
     /// still keeps the empty message hidden.
     /// </summary>
     private IReadOnlyList<ExportIssue> Notes =>
-        Issues.Where(issue => issue.Level == ExportIssueLevel.Info).ToList();
+        Issues.Where(issue => issue.Level == ExportIssueLevel.Note).ToList();
 }

@@ -153,7 +153,7 @@ public static partial class ExportReadiness
 
         // Empty required fields still leave the status at Ready with writing allowed. The file is
         // written either way, and the message only warns that a repository will reject it.
-        var errors = preview.Issues.Where(issue => issue.Level == ExportIssueLevel.Error).ToList();
+        var errors = preview.Issues.Where(issue => issue.Level == ExportIssueLevel.Required).ToList();
         int recommended = preview.Issues.Count(issue => issue.Level == ExportIssueLevel.Recommended);
 
         if (errors.Count == 1)
@@ -303,7 +303,7 @@ public static partial class ExportReadiness
         }
 
         bool isSpss = settings.Target is DatasetExportTarget.Sav or DatasetExportTarget.Zsav;
-        bool isWebMetadata = settings.Target is DatasetExportTarget.CsvW or DatasetExportTarget.FrictionlessPackage;
+        bool isWebMetadata = settings.Target is DatasetExportTarget.Csv;
         int? column = ColumnOf(diagnostic);
 
         switch (diagnostic.Code)
@@ -336,7 +336,7 @@ public static partial class ExportReadiness
                         target => target.KeepUnrepresentableMissingColumns = true);
 
             case "ValueLabelsOmitted":
-                if (settings.Target == DatasetExportTarget.Sas)
+                if (settings.Target == DatasetExportTarget.Sas7bdat)
                 {
                     return settings.IncludeSasCatalog
                         ? null
@@ -414,6 +414,11 @@ public static partial class ExportReadiness
                     : null;
         }
     }
+
+    /// <summary>True when the entry carries any SPSS format field.</summary>
+    private static bool HasSpssFormat(DatasetExportColumn hint) =>
+        hint.SpssPrintType != null || hint.SpssPrintWidth != null || hint.SpssPrintDecimals != null
+        || hint.SpssWriteType != null || hint.SpssWriteWidth != null || hint.SpssWriteDecimals != null;
 
     /// <summary>
     /// Removes every SPSS format field the entry carries, then drops the

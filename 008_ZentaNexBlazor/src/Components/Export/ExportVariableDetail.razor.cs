@@ -33,10 +33,10 @@ public class ExportVariableDetail : ComponentBase
     private string Label => ExportDisplay.Label(Column, Settings.Language);
 
     /// <summary>
-    /// Every target other than these three counts as native; only native targets get the
+    /// Every target other than these three (no typed columns of their own) counts as native; only native targets get the
     /// per-variable "Written as" settings.
     /// </summary>
-    private bool IsNative => Settings.Target is not (DatasetExportTarget.Ddi4 or DatasetExportTarget.Spss or DatasetExportTarget.Dta);
+    private bool IsNative => Settings.Target is not (DatasetExportTarget.Csv or DatasetExportTarget.Excel or DatasetExportTarget.Feather);
 
     /// <summary>
     /// True only when an entry exists for this column and it holds at least one setting; an entry

@@ -96,7 +96,7 @@ public class MetadataDetailsPane : ComponentBase
     /// so instead of asking for one.
     /// </summary>
     string CatalogTitleHelp =>
-        Options is DcatExportOptions { Profile: DcatProfile.RenbetraHealth }
+        Options is DcatExportOptions { Profile: DcatProfile.HealthDcatAp }
             ? "Leave empty to describe the dataset alone, as a health data catalogue expects."
             : "The catalog or repository the dataset is published in.";
 

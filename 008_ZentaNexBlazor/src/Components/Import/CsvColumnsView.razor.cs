@@ -76,7 +76,7 @@ public partial class CsvColumnsView : ComponentBase
 			: string.Empty;
 	}
 
-	private bool HasOverride(CsvColumnProfile column) => this.ChosenKind(column) != CsvColumnKind.Automatic;
+	private bool HasOverride(CsvColumnProfile column) => this.ChosenKind(column) != CsvColumnKind.Auto;
 
 	private CsvColumnKind ChosenKind(CsvColumnProfile column) => this.Options.ColumnOverrides.GetValueOrDefault(column.SourceIndex);
 
@@ -84,18 +84,18 @@ public partial class CsvColumnsView : ComponentBase
 	{
 		var chosen = this.ChosenKind(column);
 		return column.Options.FirstOrDefault(option => option.Kind == chosen)
-			   ?? column.Options.FirstOrDefault(option => option.Kind == CsvColumnKind.Automatic);
+			   ?? column.Options.FirstOrDefault(option => option.Kind == CsvColumnKind.Auto);
 	}
 
 	private void OnOverrideChanged(CsvColumnProfile column, string value)
 	{
-		var kind = Enum.TryParse<CsvColumnKind>(value, out var parsed) ? parsed : CsvColumnKind.Automatic;
+		var kind = Enum.TryParse<CsvColumnKind>(value, out var parsed) ? parsed : CsvColumnKind.Auto;
 		this.SetOverride(column, kind);
 	}
 
 	private void SetOverride(CsvColumnProfile column, CsvColumnKind kind)
 	{
-		if (kind == CsvColumnKind.Automatic)
+		if (kind == CsvColumnKind.Auto)
 		{
 			this.Options.ColumnOverrides.Remove(column.SourceIndex);
 		}

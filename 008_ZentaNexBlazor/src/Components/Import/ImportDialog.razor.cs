@@ -3,10 +3,8 @@ using Renbetra.Data.Metadata;
 using Renbetra.Data.Metadata.Model;
 using ZentaNex.Blazor.Components.Controls;
 using ZentaNex.Blazor.Components.Dialogs;
-using ZentaNex.Blazor.Extensions;
 using ZentaNex.Blazor.Helpers;
 using ZentaNex.Blazor.Interaction;
-using Icons = Microsoft.FluentUI.AspNetCore.Components.Icons.Regular;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Web;
@@ -67,7 +65,7 @@ public partial class ImportDialog : ComponentBase, IAsyncDisposable
             return "0";
         }
     }
-    Icon NotesChevron => notesOpen ? new Icons.Size16.ChevronDown() : new Icons.Size16.ChevronRight();
+    Icon NotesChevron => notesOpen ? new Icons.Regular.Size16.ChevronDown() : new Icons.Regular.Size16.ChevronRight();
 
     string NotesSummary => notes.Count == 0 ? "The reader left no notes." : !notesOpen ? notes[0].Message : string.Empty;
 

@@ -36,7 +36,7 @@ public static class ImportNotes
             // file.
             foreach (string warning in profile.Warnings)
             {
-                notes.Add(new ImportNote(warning));
+                notes.Add(new ImportNote(warning, null, null));
             }
         }
 

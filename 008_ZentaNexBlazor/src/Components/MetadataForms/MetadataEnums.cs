@@ -5,7 +5,7 @@ namespace ZentaNex.Blazor.Components.MetadataForms;
 /// <summary>
 /// The save state shown for a single form field.
 /// </summary>
-public enum FieldSaveStatus { Saving, Saved, Error }
+public enum FieldSaveStatus { Queued, Saving, Saved, Error }
 
 /// <summary>
 /// A three-way choice, so "not selected" stays separate from an explicit No.

@@ -40,7 +40,7 @@ namespace ZentaNex.Blazor.Components.MetadataForms
                 // etag; a removal conflict with a null property is kept.
                 if (_conflicts.TryGetValue(uri, out var conflict)
                     && conflict.Property?.Etag == Entity.Properties.FirstOrDefault(
-                        property => property.Uri == uri)?.Etag
+                        property => property.Value.Uri == uri)?.Etag
                     && conflict.Property is not null)
                 {
                     _conflicts.Remove(uri);
@@ -96,7 +96,7 @@ namespace ZentaNex.Blazor.Components.MetadataForms
                         try
                         {
                             var latest = await recovery.ReadLatestAsync(Entity);
-                            var theirs = latest?.Properties.FirstOrDefault(property => property.Uri == uri);
+                            var theirs = latest?.Properties.FirstOrDefault(property => property.Value.Uri == uri);
                             // If the server no longer has the field, no conflict is recorded.
                             if (!_disposed && Entity.Id == entityId && theirs is not null)
                                 _conflicts[uri] = ConflictWith(theirs);

@@ -15,7 +15,7 @@ namespace ZentaNex.Blazor.Components.MetadataForms;
 /// </summary>
 public class MetadataFormNavigator : ComponentBase, IDisposable
 {
-    [CascadingParameter(Name = nameof(LivePresence))]
+    [CascadingParameter(Name = ILivePresence.CascadeName)]
     public ILivePresence? Live { get; set; }
 
     /// <summary>
@@ -34,7 +34,7 @@ public class MetadataFormNavigator : ComponentBase, IDisposable
     public CatalogRecord? CatalogRecord { get; set; }
 
     [Parameter]
-    public required Catalog.Domain.Entities.EntityResponse Entity { get; set; }
+    public required Renbetra.Catalog.Domain.Entities.EntityResponse Entity { get; set; }
 
     [Parameter]
     public string? SelectedTopic { get; set; }
@@ -102,7 +102,7 @@ public class MetadataFormNavigator : ComponentBase, IDisposable
     /// in the order topics are first seen. Properties with no topic share one group whose Topic is
     /// null.
     /// </summary>
-    public static List<TopicProgressViewModel> GetTopicProgress(Catalog.Domain.Entities.EntityResponse entity, MetadataContext metadataContext, HashSet<string>? remoteChangedUris = null)
+    public static List<TopicProgressViewModel> GetTopicProgress(Renbetra.Catalog.Domain.Entities.EntityResponse entity, MetadataContext metadataContext, HashSet<string>? remoteChangedUris = null)
     {
         var metaproperties = entity.Properties
             .Where(p => p.UserEditable)

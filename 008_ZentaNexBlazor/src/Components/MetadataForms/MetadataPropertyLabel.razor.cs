@@ -4,7 +4,8 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.FluentUI.AspNetCore.Components;
-using Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size16;
+using static Microsoft.FluentUI.AspNetCore.Components.Icons.Regular.Size16;
+using Color = Microsoft.FluentUI.AspNetCore.Components.Color;
 
 namespace ZentaNex.Blazor.Components.MetadataForms;
 

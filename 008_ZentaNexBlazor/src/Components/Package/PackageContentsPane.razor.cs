@@ -98,48 +98,69 @@ public class PackageContentsPane : ComponentBase
         builder.CloseElement();
     }
 
-    /// <summary>How one group's row is rendered.</summary>
+    /// <summary>How one group is rendered: its title, then a row for each of its parts.</summary>
     private RenderFragment<PackageGroup> Group => group => builder =>
+    {
+        builder.OpenElement(0, "div");
+        builder.AddAttribute(1, "class", $"pkg-group pkg-group-{group.Folder}");
+        builder.OpenElement(2, "div");
+        builder.AddAttribute(3, "class", "pkg-group-title");
+        builder.AddContent(4, group.Title);
+        builder.CloseElement();
+        foreach (var current in group.Parts)
+        {
+            builder.AddContent(5, Row(PackageReadiness.Status(current, Content.Options.Parts.Contains(current),
+                Checks.GetValueOrDefault(current), Errors.GetValueOrDefault(current), Checking)));
+        }
+        builder.CloseElement();
+    };
+
+    /// <summary>How one part's row is rendered.</summary>
+    private RenderFragment<PackagePartStatus> Row => group => builder =>
     {
         // ── The part checkbox ────────────────────────────────────────────
         var current = group.Part;
-        builder.OpenElement(0, "label");
-        builder.AddAttribute(1, "class", "pkg-part-toggle");
-        builder.OpenElement(2, "input");
-        builder.AddAttribute(3, "type", "checkbox");
-        builder.AddAttribute(4, "checked", Content.Options.Includes(current));
+        builder.OpenElement(0, "div");
+        builder.AddAttribute(1, "class", "pkg-part-row");
+        builder.OpenElement(2, "label");
+        builder.AddAttribute(3, "class", "pkg-part-toggle");
+        builder.OpenElement(4, "input");
+        builder.AddAttribute(5, "type", "checkbox");
+        builder.AddAttribute(6, "checked", Content.Options.Parts.Contains(current));
         // Disabled only greys out the checkboxes. The Options links stay usable.
-        builder.AddAttribute(5, "disabled", Disabled);
+        builder.AddAttribute(7, "disabled", Disabled);
         // The handler closes over current, so each row reports its own part. A change value that
         // is not boolean true counts as exclude.
-        builder.AddAttribute(6, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(
+        builder.AddAttribute(8, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(
             this, args => PartToggled.InvokeAsync((current, args.Value is true))));
         builder.CloseElement();
-        builder.AddContent(7, PackageLayout.Label(group.Part));
+        builder.AddContent(9, PackageDisplay.Name(group.Part, Content.Options));
         builder.CloseElement();
 
         // The state's wording, where there is any.
-        if (group.Status is { } state and not PackagePartState.Included)
+        if (group.State is var state and not PackagePartState.Ready && group.Text.Length > 0)
         {
-            builder.OpenElement(8, "span");
-            builder.AddAttribute(9, "class", $"pkg-status {StatusClass(state)}");
-            builder.AddContent(10, state.Label());
+            builder.OpenElement(10, "span");
+            builder.AddAttribute(11, "class", $"pkg-status {StatusClass(state)}");
+            builder.AddContent(12, group.Text);
             builder.CloseElement();
         }
 
         // The group's settings are one settings page, reached on its section.
-        if (group.Part is PackagePart part)
+        if (PackageDisplay.HasOptions(group.Part))
         {
-            builder.OpenElement(11, "button");
-            builder.AddAttribute(12, "type", "button");
+            var part = group.Part;
+            builder.OpenElement(13, "button");
+            builder.AddAttribute(14, "type", "button");
             // This marks the link of the part the settings pane is showing, so at most one row is
             // highlighted.
-            builder.AddAttribute(13, "class", $"dlg-action-link{(SelectedPart == part ? " is-selected" : "")}");
-            builder.AddAttribute(14, "onclick", EventCallback.Factory.Create<MouseEventArgs>(
+            builder.AddAttribute(15, "class", $"dlg-action-link{(SelectedPart == part ? " is-selected" : "")}");
+            builder.AddAttribute(16, "onclick", EventCallback.Factory.Create<MouseEventArgs>(
                 this, () => OptionsRequested.InvokeAsync(current)));
-            builder.AddContent(15, "Options");
+            builder.AddContent(17, "Options");
             builder.CloseElement();
         }
+        builder.CloseElement();
     };
 
     /// <summary>

@@ -21,41 +21,41 @@ public static class PackageDisplay {
     public static IReadOnlyList<PackageGroup> LeftGroups { get; } = [
         new ("Data", "data",
         [
-            PackagePart.ParquetFile,
-            PackagePart.CsvFile,
-            PackagePart.CsvOnTheWebMetadata
+            PackagePart.ParquetData,
+            PackagePart.CsvData,
+            PackagePart.Csvw
         ]),
         new ("Third-party statistical packages", "data",
         [
-            PackagePart.SpssFormat,
-            PackagePart.StataFormat,
-            PackagePart.SasXportFormat
+            PackagePart.SpssData,
+            PackagePart.StataData,
+            PackagePart.SasData
         ])
     ];
 
     public static IReadOnlyList<PackageGroup> RightGroups { get; } = [
         new ("Viewing", "view",
         [
-            PackagePart.ExcelWorkbook,
-            PackagePart.PdfCodebook,
-            PackagePart.HtmlCodebook
+            PackagePart.ExcelData,
+            PackagePart.PdfDictionary,
+            PackagePart.HtmlDictionary
         ]),
         new ("Machine readable metadata", "metadata",
         [
             PackagePart.DdiCodebook,
             PackagePart.DdiLifecycle,
-            PackagePart.SchemaOrgDataset,
+            PackagePart.SchemaOrg,
             PackagePart.DataCite,
             PackagePart.DcatAp,
-            PackagePart.PremisXml,
+            PackagePart.Premis,
             PackagePart.PremisRdf
         ]),
         new ("Containers", "wrapper",
         [
-            PackagePart.FrictionlessDataPackage,
+            PackagePart.Frictionless,
             PackagePart.Readme,
-            PackagePart.MetsWithPremis,
-            PackagePart.ROCrate
+            PackagePart.Mets,
+            PackagePart.RoCrate
         ])
     ];
 
@@ -76,27 +76,27 @@ public static class PackageDisplay {
     // Naming: the plain name of each kind of file.
     // ------------------------------------------------------------------------------------------------
     public static string Name(PackagePart part, PackageOptions options) => part switch {
-        PackagePart.ParquetFile => "Parquet",
-        PackagePart.CsvFile => "CSV",
-        PackagePart.CsvOnTheWebMetadata => "CSV on the Web metadata",
-        PackagePart.SpssFormat => "SPSS",
-        PackagePart.StataFormat => "Stata",
-        PackagePart.SasXportFormat => "SAS",
-        PackagePart.ExcelWorkbook => "Excel",
-        PackagePart.PdfCodebook => "PDF",
-        PackagePart.HtmlCodebook => "HTML",
-        PackagePart.XlsxSpssSyntaxCode => "Excel",
-        PackagePart.CsvSpssSyntaxCode => "CSV",
+        PackagePart.ParquetData => "Parquet",
+        PackagePart.CsvData => "CSV",
+        PackagePart.Csvw => "CSV on the Web metadata",
+        PackagePart.SpssData => "SPSS",
+        PackagePart.StataData => "Stata",
+        PackagePart.SasData => "SAS",
+        PackagePart.ExcelData => "Excel",
+        PackagePart.PdfDictionary => "PDF",
+        PackagePart.HtmlDictionary => "HTML",
+        PackagePart.ExcelDictionary => "Excel",
+        PackagePart.CsvDictionary => "CSV",
         PackagePart.DdiCodebook => options.DdiCodebookVersion == DdiVersion.Ddi26 ? "DDI Codebook 2.6" : "DDI Codebook 2.5",
         PackagePart.DdiLifecycle => "DDI Lifecycle 3.3",
-        PackagePart.SchemaOrgDataset => "Schema.org Dataset",
+        PackagePart.SchemaOrg => "Schema.org Dataset",
         PackagePart.DataCite => "DataCite 4.6",
         PackagePart.DcatAp => "DCAT-AP",
-        PackagePart.PremisXml => "PREMIS 3.0 (XML)",
+        PackagePart.Premis => "PREMIS 3.0 (XML)",
         PackagePart.PremisRdf => "PREMIS 3.0 (RDF, Turtle)",
-        PackagePart.FrictionlessDataPackage => "Frictionless Data Package",
+        PackagePart.Frictionless => "Frictionless Data Package",
         PackagePart.Readme => "Readme",
-        PackagePart.MetsWithPremis => "METS with PREMIS",
+        PackagePart.Mets => "METS with PREMIS",
         _ => "RO-Crate manifest"
     };
 
@@ -151,7 +151,7 @@ public static class PackageDisplay {
     // Which parts have a section of options of their own, and the id of that section.
     // ------------------------------------------------------------------------------------------------
     public static bool HasOptions (PackagePart part) => PackageLayout.HasTarget (PackageLayout.SettingsPart (part)) ||
-        part is PackagePart.DdiCodebook or PackagePart.DdiLifecycle or PackagePart.SchemaOrgDataset or PackagePart.FrictionlessDataPackage or PackagePart.Readme;
+        part is PackagePart.DdiCodebook or PackagePart.DdiLifecycle or PackagePart.SchemaOrg or PackagePart.Frictionless or PackagePart.Readme;
 
 
     /// <summary>
@@ -163,7 +163,7 @@ public static class PackageDisplay {
         ? "pkg-opt-" + PackageLayout.SettingsPart (part).ToString ().ToLowerInvariant ()
         : part switch {
             PackagePart.DdiCodebook or PackagePart.DdiLifecycle => "pkg-opt-ddi",
-            PackagePart.SchemaOrgDataset or PackagePart.FrictionlessDataPackage => "pkg-opt-web",
+            PackagePart.SchemaOrg or PackagePart.Frictionless => "pkg-opt-web",
             PackagePart.Readme => "pkg-opt-readme",
             _ => "pkg-opt-package"
         };
@@ -226,7 +226,7 @@ public static class PackageDisplay {
             else if (building) {
                 rows.Add (new (entry, "queued", false, false));
             }
-            else if (entry.Part is PackagePart.ParquetFile) {
+            else if (entry.Part is PackagePart.ParquetData) {
                 rows.Add (new (entry, ExportDisplay.FileSize (content.ParquetLength), false, false));
             }
             else {

@@ -8,7 +8,7 @@ namespace ZentaNex.Blazor.Components.Package;
 
 public static class PackageReadiness
 {
-    public static bool NeedsCheck(PackagePart part) => PackageLayout.HasTarget(part) || PackageLayout.IsMetadata(part) || PackageLayout.IsDictionary(part) || part == PackagePart.ValueLabels;
+    public static bool NeedsCheck(PackagePart part) => PackageLayout.HasTarget(part) || PackageLayout.IsMetadata(part) || PackageLayout.IsDictionary(part) || part == PackagePart.Csvw;
 
     public static string Fingerprint(PackagePart part, PackageContent content)
     {
@@ -90,7 +90,7 @@ public static class PackageReadiness
             return new PackagePartStatus(part, PackagePartState.Blocked, blocked == 1 ? "1 blocked" : $"{blocked:N0} blocked");
         }
 
-        var warnings = check.Issues.Count(issue => issue.Level == ExportIssueLevel.Warning);
+        var warnings = check.Issues.Count(issue => issue.Level == ExportIssueLevel.Recommended);
         return warnings > 0
             ? new PackagePartStatus(part, PackagePartState.Warn, warnings == 1 ? "1 field empty" : $"{warnings:N0} fields empty")
             : new PackagePartStatus(part, PackagePartState.Ready, "Ready");
@@ -124,7 +124,7 @@ public static class PackageReadiness
 
     public static IReadOnlyList<(PackagePart Part, ExportIssue Issue)> RequiredFields(IReadOnlyDictionary<PackagePart, PackagePartCheck> checks, PackageOptions options) => IncludedParts(options)
         .Where(PackageLayout.IsMetadata)
-        .SelectMany(part => (checks.GetValueOrDefault(part)?.Issues ?? Array.Empty<ExportIssue>()).Where(issue => issue.Level == ExportIssueLevel.Warning)
+        .SelectMany(part => (checks.GetValueOrDefault(part)?.Issues ?? Array.Empty<ExportIssue>()).Where(issue => issue.Level == ExportIssueLevel.Recommended)
         .Select(issue => (part, issue)))
         .ToList();
 
@@ -148,7 +148,7 @@ public static class PackageReadiness
             {
                 // When value labels are also written, the metadata document's diagnostics are
                 // adjusted through WithCsvwMetadata before they become notes.
-                if (part == PackagePart.MetadataDocument && included.Contains(PackagePart.ValueLabels))
+                if (part == PackagePart.CsvData && included.Contains(PackagePart.Csvw))
                 {
                     report = report with { Diagnostics = ExportReadiness.WithCsvwMetadata(report.Diagnostics) };
                 }
@@ -165,8 +165,8 @@ public static class PackageReadiness
             {
                 var severity = issue.Level switch
                 {
-                    ExportIssueLevel.Warning => NoteSeverity.Block,
-                    ExportIssueLevel.Error => NoteSeverity.Change,
+                    ExportIssueLevel.Recommended => NoteSeverity.Block,
+                    ExportIssueLevel.Required => NoteSeverity.Change,
                     _ => NoteSeverity.Note,
                 };
 

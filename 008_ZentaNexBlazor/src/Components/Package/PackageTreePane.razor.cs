@@ -59,7 +59,7 @@ public class PackageTreePane : ComponentBase
         return row.Entry.Kind switch
         {
             PackageEntryKind.Folder => new Size16.Folder(),
-            PackageEntryKind.Archive => new Size16.FolderZip(),
+            PackageEntryKind.Zip => new Size16.FolderZip(),
             _ => new Size16.Document()
         };
     }

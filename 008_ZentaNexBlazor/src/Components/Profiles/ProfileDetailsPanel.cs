@@ -214,11 +214,11 @@ public class ProfileDetailsPanel : ComponentBase
                         __builder.OpenElement(65, "span");
                         // Only error severity gets the red dot; every other severity shows amber,
                         // matching the hint below the list.
-                        __builder.AddAttribute(66, "class", "pe-dot " + ((issue.Severity == ProfileIssueSeverity.Error) ? "pe-dot-danger" : "pe-dot-warning"));
+                        __builder.AddAttribute(66, "class", "pe-dot " + ((issue.Severity == ProfileIssueSeverity.Blocking) ? "pe-dot-danger" : "pe-dot-warning"));
                         __builder.CloseElement();
                         // Profile level issues have no property row to go to, so they render as
                         // plain text and not as a link.
-                        if (issue.Shape == ProfileShape.Profile)
+                        if (issue.Shape == ProfileShape.None)
                         {
                             __builder.OpenElement(67, "span");
                             __builder.AddContent(68, issue.Message);

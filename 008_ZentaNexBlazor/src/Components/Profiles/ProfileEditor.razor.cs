@@ -19,7 +19,7 @@ public partial class ProfileEditor : ComponentBase, IDisposable
     public required IDialogService DialogService { get; set; }
 
     private ProfileEditorSession? _subscribed;
-    private ProfileShape _shape = ProfileShape.Registration;
+    private ProfileShape _shape = ProfileShape.Dataset;
     private DcTapProperty? _selected;
     private bool _showColumns = true;
     private string _filter = string.Empty;
@@ -43,7 +43,7 @@ public partial class ProfileEditor : ComponentBase, IDisposable
                 _showOtherShapes
                 || Draft.GetPropertyList(shape).Count > 0
                 || (shape == _shape && !_showDetails)
-                || (empty && shape == ProfileShape.Registration)
+                || (empty && shape == ProfileShape.Dataset)
             ).ToList();
         }
     }
@@ -89,7 +89,7 @@ public partial class ProfileEditor : ComponentBase, IDisposable
             _subscribed = Session;
             Session.Changed += OnSessionChanged;
             var populated = ProfileShapes.Populated(Session.Draft);
-            _shape = populated.Count > 0 ? populated[0] : ProfileShape.Registration;
+            _shape = populated.Count > 0 ? populated[0] : ProfileShape.Dataset;
             _showDetails = Session.IsNew || populated.Count == 0;
             _filter = string.Empty;
             _selected = ShapeProperties.FirstOrDefault();
@@ -150,7 +150,7 @@ public partial class ProfileEditor : ComponentBase, IDisposable
 
     private string ShapeDotClass(ProfileShape shape) =>
         Session.Issues.Any(issue => issue.Shape == shape
-            && issue.Severity == ProfileIssueSeverity.Error)
+            && issue.Severity == ProfileIssueSeverity.Blocking)
             ? "pe-dot-danger" : "pe-dot-warning";
 
     private IReadOnlyList<ProfileIssue> IssuesFor(DcTapProperty property)

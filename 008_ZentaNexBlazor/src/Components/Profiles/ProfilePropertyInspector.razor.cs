@@ -93,7 +93,7 @@ public partial class ProfilePropertyInspector : ComponentBase
                 return target;
             }
 
-            return ProfileShape.Org;
+            return ProfileShape.Organization;
         }
     }
 
@@ -111,8 +111,8 @@ public partial class ProfilePropertyInspector : ComponentBase
 
     private string? ValueTypeHint => ValueType switch
     {
-        ProfileValueType.PicklistValue => "A short fixed list kept in the profile itself. For a shared or hierarchical list, use Vocabulary term.",
-        ProfileValueType.Agent => "Values are people or organizations picked from the catalog, or typed as new entries.",
+        ProfileValueType.PickList => "A short fixed list kept in the profile itself. For a shared or hierarchical list, use Vocabulary term.",
+        ProfileValueType.PersonOrOrganization => "Values are people or organizations picked from the catalog, or typed as new entries.",
         ProfileValueType.Text => "One value per profile language. Shown as a tabbed text box in the form.",
         ProfileValueType.Other => "These columns describe a value the editor has no choice for. They are kept exactly as written.",
         _ => null,

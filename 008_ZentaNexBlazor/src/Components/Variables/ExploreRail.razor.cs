@@ -321,7 +321,7 @@ public class ExploreRail : ComponentBase, IAsyncDisposable
         var categorical = Selection.Where(r => MeasureTaxonomy.IsCategorical(r.Measure)).ToList();
         // Only DateTime counts as a date here. Any other temporal measure falls through to the
         // numeric or categorical tests.
-        var dates = Selection.Where(r => r.Measure == Measure.DateTime).ToList();
+        var dates = Selection.Where(r => r.Measure == Measure.Date).ToList();
 
         // Text and identifier variables are tested first, so they never take a numeric or
         // categorical role, even when their measure would qualify.
@@ -555,7 +555,7 @@ public class ExploreRail : ComponentBase, IAsyncDisposable
             Selected = [],
             DataFrameId = DataFrameContext.Frame.Id,
             CatalogRecordId = RecordId,
-            MeasureGroup = MeasureGroup.Quantitative
+            MeasureGroup = MeasureGroup.Numeric
         };
 
         var options = new DialogOptions { Class = "lib-dialog", Modal = true, Width = "560px" };

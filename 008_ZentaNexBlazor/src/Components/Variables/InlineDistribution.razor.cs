@@ -31,7 +31,7 @@ public class InlineDistribution : ComponentBase {
 	/// <summary>
 	/// Checked before categories, so the histogram wins when both conditions hold.
 	/// </summary>
-	private bool ShowHistogram => (MeasureTaxonomy.IsNumeric(this.Row.Measure) || this.Row.Group == MeasureGroup.DateTime) && this.Row.Stats?.Histogram is { Count: > 0 };
+	private bool ShowHistogram => (MeasureTaxonomy.IsNumeric(this.Row.Measure) || this.Row.Group == MeasureGroup.Date) && this.Row.Stats?.Histogram is { Count: > 0 };
 
 	private bool ShowCategories => MeasureTaxonomy.IsCategorical(this.Row.Measure) && this.Row.Stats?.ValidCategoryStatistics is { Count: > 0 };
 
@@ -55,12 +55,12 @@ public class InlineDistribution : ComponentBase {
 		}
 
 		// Reached only when neither chart applies.
-		if (this.Row.Measure == Measure.UniqueKey) {
+		if (this.Row.Measure == Measure.Id) {
 			builder.AddMarkupContent(7, "<span class=\"vv-inline-note\">unique key</span>");
 			return;
 		}
 
-		if (this.Row.Measure == Measure.FreeText)
+		if (this.Row.Measure == Measure.Text)
 			builder.AddMarkupContent(8, "<span class=\"vv-inline-note\">free text</span>");
 	}
 }

@@ -1,6 +1,4 @@
 using Renbetra.Catalog.Domain;
-using Renbetra.Catalog.Domain.DataStructures;
-using Renbetra.Catalog.Domain.Edits;
 using Renbetra.Catalog.Domain.Entities;
 using Renbetra.Data.CommandContracts;
 using Renbetra.Data.Metadata;

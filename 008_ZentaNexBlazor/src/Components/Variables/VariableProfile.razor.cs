@@ -35,7 +35,7 @@ public class VariableProfile : ComponentBase
     {
         // The bins and their labels are rebuilt on every parameter change, so they stay in step
         // with the current Row. They are left null for any variable that is not temporal.
-        _dateBins = Row.Group == MeasureGroup.Temporal ? TemporalSummary.ReadBins(Row.Stats) : null;
+        _dateBins = Row.Group == MeasureGroup.Date ? TemporalSummary.ReadBins(Row.Stats) : null;
         // One label per bin, indexed from 0 to Count - 1, passed to the histogram as BinLabels.
         _dateBinLabels = _dateBins is { } bins ? Enumerable.Range(0, bins.Count).Select(bins.Label).ToList() : null;
     }
@@ -44,7 +44,7 @@ public class VariableProfile : ComponentBase
     /// Temporal variables also use the histogram, over their date bins, even when their measure is
     /// not numeric.
     /// </summary>
-    private bool ShowHistogram => (MeasureTaxonomy.IsNumeric(Row.Measure) || Row.Group == MeasureGroup.Temporal)
+    private bool ShowHistogram => (MeasureTaxonomy.IsNumeric(Row.Measure) || Row.Group == MeasureGroup.Date)
         && Row.Stats?.Histogram is { Count: > 0 };
 
     /// <summary>
@@ -72,7 +72,7 @@ public class VariableProfile : ComponentBase
     /// The temporal check comes first, so a temporal variable is titled "Records over time"
     /// whatever its other flags are.
     /// </summary>
-    private string DistributionTitle => Row.Group == MeasureGroup.Temporal ? "Records over time" : ShowFrequency ? "Frequency" : "Distribution";
+    private string DistributionTitle => Row.Group == MeasureGroup.Date ? "Records over time" : ShowFrequency ? "Frequency" : "Distribution";
 
     private readonly record struct FrequencyRow(string Label, long Count, double Fraction);
 
@@ -154,7 +154,7 @@ public class VariableProfile : ComponentBase
             {
                 badges.Add(new QualityBadge(skew > 0 ? "Right-skewed" : "Left-skewed", "neutral"));
             }
-            if (Row.Measure == Measure.Identifier)
+            if (Row.Measure == Measure.Id)
             {
                 badges.Add(new QualityBadge("Primary key", "info"));
             }

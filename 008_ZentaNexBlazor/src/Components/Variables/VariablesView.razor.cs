@@ -225,7 +225,7 @@ public class VariablesView : ComponentBase, IAsyncDisposable
         if (change.EntityId == FrameId
             && change.Property?.Value is PropertyEntityReferenceCollection
             || change.FileProcessingStatus?.Status is
-                FileProcessingStatus.Warning or FileProcessingStatus.Error)
+                FileProcessingStatus.Failed)
         {
             await RefreshCatalogAsync();
         }
@@ -266,7 +266,7 @@ public class VariablesView : ComponentBase, IAsyncDisposable
                 {
                     await editor.ApplyRemoteAsync(new CatalogRecordChangeEvent
                     {
-                        Kind = CatalogRecordChangeKind.EntityDataSet,
+                        Kind = CatalogRecordChangeKind.EntityPropertyUpserted,
                         OrganizationId = OrgId,
                         CatalogRecordId = RecordId,
                         EntityId = row.Id,
@@ -279,7 +279,7 @@ public class VariablesView : ComponentBase, IAsyncDisposable
                 {
                     await editor.ApplyRemoteAsync(new CatalogRecordChangeEvent
                     {
-                        Kind = CatalogRecordChangeKind.EntityDataRemoved,
+                        Kind = CatalogRecordChangeKind.EntityPropertiesRemoved,
                         OrganizationId = OrgId,
                         CatalogRecordId = RecordId,
                         EntityId = row.Id,
@@ -1264,7 +1264,12 @@ public class VariablesView : ComponentBase, IAsyncDisposable
             // When the remembered row is not in the loaded window, scroll the virtualiser to its
             // index first; then land at the remembered fractional offset.
             if (windowIndex < 0)
-                await virtualize.ScrollToItemAsync(index, cancellation);
+            {
+                // Virtualize has no scroll-to-item: the script scrolls to the row's place (ItemSize
+                // 59 px a row) and waits a frame, so the virtualiser loads the window around it.
+                await module.InvokeVoidAsync("scrollToIndex", cancellation, _listElement, index, 59);
+                await module.InvokeVoidAsync("afterRender", cancellation);
+            }
             if (generation == _queryGeneration
                 && navigation == _navigationGeneration
                 && ListShown
@@ -1823,10 +1828,8 @@ public class VariablesView : ComponentBase, IAsyncDisposable
 
         builder.OpenComponent<Virtualize<VariableRowModel>>(275);
         builder.AddComponentParameter(276, "ItemsProvider", new ItemsProviderDelegate<VariableRowModel>(LoadRows));
-        // The virtualiser reads InitialIndex only when mounted, which happens under a new query or
-        // scope key; the saved position then starts at 0.
-        builder.AddComponentParameter(277, "InitialIndex", _listPosition.Index);
-        builder.AddComponentParameter(278, "ItemComparer", EqualityComparer<VariableRowModel>.Default);
+        // Virtualize in ASP.NET Core 10 has no initial index or item comparer: a remounted list
+        // starts at its top, and a remembered position is restored after render (OnAfterRenderAsync).
         // The item size should stay in line with the row height in the stylesheet, or scrolling to
         // an index and position restores drift.
         builder.AddComponentParameter(279, "ItemSize", 59f);

@@ -273,7 +273,7 @@ public class WorkbookEditor : ComponentBase, IAsyncDisposable, IActiveEditor
             block.Level = 2;
             block.Text = "New section heading";
         }
-        else if (type == WorkbookBlockType.Paragraph)
+        else if (type == WorkbookBlockType.Markdown)
         {
             block.Text = "";
         }
@@ -300,7 +300,7 @@ public class WorkbookEditor : ComponentBase, IAsyncDisposable, IActiveEditor
             await RefreshSlotsAsync();
             EditFigure(figureId);
         }
-        else if (type == WorkbookBlockType.Paragraph)
+        else if (type == WorkbookBlockType.Markdown)
         {
             // A new text block opens straight into its markdown editor, with focus given in
             // OnAfterRenderAsync.
@@ -406,7 +406,7 @@ public class WorkbookEditor : ComponentBase, IAsyncDisposable, IActiveEditor
     {
         // A chart tile's head shows its Caption and other tiles show their Title, matching the
         // value handed to the head's InlineEditText.
-        if (tile.Type == WorkbookTileType.Chart) tile.Caption = value;
+        if (tile.Type == WorkbookTileType.Figure) tile.Caption = value;
         else tile.Title = value;
         SaveDefinition();
     }
@@ -421,10 +421,10 @@ public class WorkbookEditor : ComponentBase, IAsyncDisposable, IActiveEditor
     {
         // New chart tiles are 6 of the 12 columns wide and other tiles 4, each 4 rows high;
         // PlaceNew finds a free spot for that size.
-        var width = type == WorkbookTileType.Chart ? 6 : 4;
+        var width = type == WorkbookTileType.Figure ? 6 : 4;
         var (x, y) = WorkbookGridLayout.PlaceNew(_wb.Tiles, width, 4);
         var tile = new WorkbookTile { Id = Guid.CreateVersion7(), Type = type, X = x, Y = y, W = width, H = 4 };
-        if (type == WorkbookTileType.Chart)
+        if (type == WorkbookTileType.Figure)
         {
             tile.Caption = "New figure";
             tile.FigureId = CreateChildFigure().Id;
@@ -444,7 +444,7 @@ public class WorkbookEditor : ComponentBase, IAsyncDisposable, IActiveEditor
         WorkbookGridLayout.Compact(_wb.Tiles);
         _openMenu = null;
         SaveDefinition();
-        if (type == WorkbookTileType.Chart && tile.FigureId is { } figureId)
+        if (type == WorkbookTileType.Figure && tile.FigureId is { } figureId)
         {
             await RefreshSlotsAsync();
             EditFigure(figureId);
@@ -1069,9 +1069,9 @@ public class WorkbookEditor : ComponentBase, IAsyncDisposable, IActiveEditor
             builder.CloseElement();
             builder.OpenElement(15, "button");
             builder.AddAttribute(16, "type", "button");
-            builder.AddAttribute(17, "class", "wb-seg-btn " + (block.Width == WorkbookFigureWidth.FullBleed ? "active" : ""));
+            builder.AddAttribute(17, "class", "wb-seg-btn " + (block.Width == WorkbookFigureWidth.Bleed ? "active" : ""));
             builder.AddAttribute(18, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this,
-                () => SetBlockWidth(block, WorkbookFigureWidth.FullBleed)));
+                () => SetBlockWidth(block, WorkbookFigureWidth.Bleed)));
             builder.AddContent(19, "Full-bleed");
             builder.CloseElement();
             builder.CloseElement();
@@ -1159,7 +1159,7 @@ public class WorkbookEditor : ComponentBase, IAsyncDisposable, IActiveEditor
             builder.AddAttribute(21, "class", "wb-tile-title");
             builder.OpenComponent<InlineEditText>(22);
             builder.AddComponentParameter(23, "Class", "wb-tile-title-text");
-            builder.AddComponentParameter(24, "Value", tile.Type == WorkbookTileType.Chart ? tile.Caption : tile.Title);
+            builder.AddComponentParameter(24, "Value", tile.Type == WorkbookTileType.Figure ? tile.Caption : tile.Title);
             builder.AddComponentParameter(25, "ValueChanged",
                 EventCallback.Factory.Create<string>(this, v => CommitTileTitle(tile, v)));
             builder.AddComponentParameter(26, "Placeholder", "Title");
@@ -1168,7 +1168,7 @@ public class WorkbookEditor : ComponentBase, IAsyncDisposable, IActiveEditor
 
             builder.OpenElement(27, "span");
             builder.AddAttribute(28, "class", "wb-tile-actions");
-            if (tile.Type == WorkbookTileType.Chart && tile.FigureId is { } tileFigureId)
+            if (tile.Type == WorkbookTileType.Figure && tile.FigureId is { } tileFigureId)
             {
                 builder.OpenElement(29, "button");
                 builder.AddAttribute(30, "type", "button");
@@ -1190,7 +1190,7 @@ public class WorkbookEditor : ComponentBase, IAsyncDisposable, IActiveEditor
 
             builder.OpenElement(41, "div");
             builder.AddAttribute(42, "class", "wb-tile-body");
-            if (tile.Type == WorkbookTileType.Chart)
+            if (tile.Type == WorkbookTileType.Figure)
             {
                 var slot = SlotOf(tile.FigureId);
                 if (slot != null)
@@ -1246,7 +1246,7 @@ public class WorkbookEditor : ComponentBase, IAsyncDisposable, IActiveEditor
     }
 
     private bool IsBleed(WorkbookBlock block)
-        => block.Type == WorkbookBlockType.Figure && block.Width == WorkbookFigureWidth.FullBleed;
+        => block.Type == WorkbookBlockType.Figure && block.Width == WorkbookFigureWidth.Bleed;
 
     private RenderFragment BlockContent(WorkbookBlock block) => builder =>
     {
@@ -1298,7 +1298,7 @@ public class WorkbookEditor : ComponentBase, IAsyncDisposable, IActiveEditor
                 builder.CloseElement();
                 break;
 
-            case WorkbookBlockType.Paragraph:
+            case WorkbookBlockType.Markdown:
                 builder.OpenElement(28, "div");
                 builder.AddAttribute(29, "class", "wb-block-pad");
                 if (_editingMarkdownId == block.Id)
@@ -1416,7 +1416,7 @@ public class WorkbookEditor : ComponentBase, IAsyncDisposable, IActiveEditor
         builder.AddAttribute(13, "type", "button");
         builder.AddAttribute(14, "class", "wb-menu-row");
         builder.AddAttribute(15, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this,
-            () => InsertBlockAsync(afterBlockId, WorkbookBlockType.Paragraph)));
+            () => InsertBlockAsync(afterBlockId, WorkbookBlockType.Markdown)));
         builder.AddContent(16, Icon("text", 15));
         builder.AddContent(17, " Text");
         builder.CloseElement();
@@ -1457,7 +1457,7 @@ public class WorkbookEditor : ComponentBase, IAsyncDisposable, IActiveEditor
         builder.AddAttribute(7, "type", "button");
         builder.AddAttribute(8, "class", "wb-menu-row");
         builder.AddAttribute(9, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this,
-            () => AddTileAsync(WorkbookTileType.Chart)));
+            () => AddTileAsync(WorkbookTileType.Figure)));
         builder.AddContent(10, Icon("chart", 15));
         builder.AddContent(11, " Figure");
         builder.CloseElement();

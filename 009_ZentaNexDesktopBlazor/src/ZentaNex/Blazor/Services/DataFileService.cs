@@ -876,10 +876,8 @@ public class DataFileService
             }
             else
             {
-                var copy = new DataFrameContext
+                var copy = DataFrameContext with
                 {
-                    Frame = DataFrameContext.Frame,
-                    Columns = DataFrameContext.Columns,
                     ValueLabels = [.. DataFrameContext.ValueLabels, set]
                 };
                 DataFrameContext = copy;

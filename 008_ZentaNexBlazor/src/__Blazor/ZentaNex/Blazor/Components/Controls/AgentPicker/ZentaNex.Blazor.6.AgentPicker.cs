@@ -15,11 +15,10 @@ namespace __Blazor.ZentaNex.Blazor.Components.Controls.AgentPicker
     using global::Microsoft.FluentUI.AspNetCore.Components.Icons.Filled;
     using global::Microsoft.FluentUI.AspNetCore.Components.Icons.Regular;
     using global::Microsoft.AspNetCore.Components.Web;
-    using Renbetra.Data.CommandContracts;
-    using ZentaNex.Blazor;
-    using Renbetra.Data.Metadata;
-    using ZentaNex.Blazor.Components.Controls;
-    using ZentaNex.Blazor.Components.Pages.Control;
+    using global::Renbetra.Data.CommandContracts;
+    using global::ZentaNex.Blazor;
+    using global::Renbetra.Data.Metadata;
+    using global::ZentaNex.Blazor.Components.Controls;
     #nullable enable
     /// <summary>
     /// Icon helpers for the agent picker; only Value is set, so color and style come from

@@ -15,7 +15,7 @@ namespace __Blazor.ZentaNex.Blazor.Components.Controls.BooleanSegmentedControl
     using global::Microsoft.FluentUI.AspNetCore.Components.Icons.Filled;
     using global::Microsoft.FluentUI.AspNetCore.Components.Icons.Regular;
     using global::Microsoft.AspNetCore.Components.Web;
-    using ZentaNex.Blazor;
+    using global::ZentaNex.Blazor;
     /// <summary>
     /// Icon helpers for the segmented control; each takes Value, Color and Style.
     /// </summary>

@@ -15,8 +15,8 @@ namespace __Blazor.ZentaNex.Blazor.Components.Controls.CollectionEditor
     using global::Microsoft.FluentUI.AspNetCore.Components.Icons.Filled;
     using global::Microsoft.FluentUI.AspNetCore.Components.Icons.Regular;
     using global::Microsoft.AspNetCore.Components.Web;
-    using ZentaNex.Blazor;
-    using System.Text.Json.Serialization;
+    using global::ZentaNex.Blazor;
+    using global::System.Text.Json.Serialization;
     /// <summary>
     /// Icon helpers for the collection editor; the icon type is inferred from the value.
     /// </summary>

@@ -15,9 +15,9 @@ namespace __Blazor.ZentaNex.Blazor.Components.Controls.ConceptPicker
     using global::Microsoft.FluentUI.AspNetCore.Components.Icons.Filled;
     using global::Microsoft.FluentUI.AspNetCore.Components.Icons.Regular;
     using global::Microsoft.AspNetCore.Components.Web;
-    using ZentaNex.Blazor;
-    using ZentaNex.Blazor.Components.Controls;
-    using ZentaNex.Blazor.Utility;
+    using global::ZentaNex.Blazor;
+    using global::ZentaNex.Blazor.Components.Controls;
+    using global::ZentaNex.Blazor.Utility;
     /// <summary>
     /// Icon helpers for the concept picker; the icon type comes from the argument.
     /// </summary>

@@ -15,13 +15,13 @@ namespace __Blazor.ZentaNex.Blazor.Components.Controls.ConceptPickerDialog
     using global::Microsoft.FluentUI.AspNetCore.Components.Icons.Filled;
     using global::Microsoft.FluentUI.AspNetCore.Components.Icons.Regular;
     using global::Microsoft.AspNetCore.Components.Web;
-    using Renbetra.Data.Metadata;
-    using Renbetra.Data.Metadata.Vocabularies;
-    using Renbetra.Data.Metadata.Vocabularies.ConceptScheme;
-    using Microsoft.AspNetCore.Http;
-    using ZentaNex.Blazor;
-    using ZentaNex.Blazor.Components.Controls;
-    using Renbetra.Data.CommandContracts;
+    using global::Renbetra.Data.Metadata;
+    using global::Renbetra.Data.Metadata.Vocabularies;
+    using static global::Renbetra.Data.Metadata.Vocabularies.ConceptScheme;
+    using global::Microsoft.AspNetCore.Http;
+    using global::ZentaNex.Blazor;
+    using global::ZentaNex.Blazor.Components.Controls;
+    using global::Renbetra.Data.CommandContracts;
     /// <summary>
     /// Icon helpers for the concept dialog; the type argument comes from the icon value passed in.
     /// </summary>

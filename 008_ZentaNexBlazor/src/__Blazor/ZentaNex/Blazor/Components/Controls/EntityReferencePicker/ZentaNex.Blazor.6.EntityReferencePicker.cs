@@ -15,9 +15,9 @@ namespace __Blazor.ZentaNex.Blazor.Components.Controls.EntityReferencePicker
     using global::Microsoft.FluentUI.AspNetCore.Components.Icons.Filled;
     using global::Microsoft.FluentUI.AspNetCore.Components.Icons.Regular;
     using global::Microsoft.AspNetCore.Components.Web;
-    using ZentaNex.Blazor;
-    using ZentaNex.Blazor.Components.Controls;
-    using ZentaNex.Blazor.Utility;
+    using global::ZentaNex.Blazor;
+    using global::ZentaNex.Blazor.Components.Controls;
+    using global::ZentaNex.Blazor.Utility;
     /// <summary>
     /// Icon helpers for the picker; the icon type is inferred from the value argument.
     /// </summary>

@@ -15,9 +15,9 @@ namespace __Blazor.ZentaNex.Blazor.Components.Controls.EntityReferencePickerDial
     using global::Microsoft.FluentUI.AspNetCore.Components.Icons.Filled;
     using global::Microsoft.FluentUI.AspNetCore.Components.Icons.Regular;
     using global::Microsoft.AspNetCore.Components.Web;
-    using Renbetra.Data.Metadata;
-    using ZentaNex.Blazor;
-    using ZentaNex.Blazor.Components.Controls;
+    using global::Renbetra.Data.Metadata;
+    using global::ZentaNex.Blazor;
+    using global::ZentaNex.Blazor.Components.Controls;
     /// <summary>
     /// Builds FluentIcon components for this dialog's markup; the icon type is inferred from the
     /// value passed in, so callers never name it.
