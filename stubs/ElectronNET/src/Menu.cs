@@ -14,5 +14,12 @@ public sealed class Menu
     public void SetApplicationMenu(MenuItem[] menuItems)
     {
         applicationMenu = menuItems ?? [];
+        // Electron carries out a quit role itself; here its item quits the app when clicked.
+        foreach (var item in Flatten(applicationMenu))
+            if (item.Role == MenuRole.quit && item.Click is null)
+                item.Click = () => Electron.App.Quit();
     }
+
+    private static IEnumerable<MenuItem> Flatten(IEnumerable<MenuItem> items)
+        => items.SelectMany(item => new[] { item }.Concat(Flatten(item.Submenu ?? [])));
 }
