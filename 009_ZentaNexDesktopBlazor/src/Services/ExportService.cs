@@ -103,6 +103,11 @@ public class ExportService
         var featherName = recordedName ?? sourceName;
 
         var settings = new DatasetExportSettings { Target = target };
+        // Feather takes no default compression; it starts uncompressed, as the dialog sets it on switching to Feather.
+        if (target == DatasetExportTarget.Feather)
+        {
+            settings.Compression = DatasetExportCompression.None;
+        }
         // Feather keeps the recorded or file name as it is. Every other target gets the file name
         // sanitised and cut to that target's maximum name length.
         settings.DatasetName = target == DatasetExportTarget.Feather

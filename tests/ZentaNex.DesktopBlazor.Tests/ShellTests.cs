@@ -1,0 +1,177 @@
+using Bunit;
+using Bunit.Rendering;
+using Microsoft.Extensions.DependencyInjection;
+using Renbetra.Catalog.Domain.Entities;
+using Renbetra.Data.Metadata;
+using Renbetra.Data.Metadata.EntityHelpers;
+using Renbetra.Data.CommandContracts.Curation;
+using ZentaNex.Blazor.Components.Import;
+using ZentaNex.Blazor.Edits;
+using ZentaNex.Blazor.Services;
+using ZentaNex.Blazor.ViewConfiguration;
+using ZentaNex.DesktopBlazor.DatasetViews;
+using ZentaNex.DesktopBlazor.Pages;
+using ZentaNex.DesktopBlazor.Services;
+
+namespace ZentaNex.DesktopBlazor.Tests;
+
+/// <summary>The shell as the licence gate opens it: open, edit, save, reopen and close a data file.</summary>
+public class ShellTests
+{
+    private const string LabelUri = "https://datadocumentation.org/ns/datadoc#label";
+
+    internal static (IRenderedComponent<ContainerFragment> Cut, Shell Shell) RenderShell(DesktopHost host)
+    {
+        var cut = host.RenderWithDialogs<Shell>();
+        return (cut, cut.FindComponent<Shell>().Instance);
+    }
+
+    /// <summary>Opens a file that needs the import dialog, and presses its Import button.</summary>
+    internal static async Task OpenThroughImportDialogAsync(IRenderedComponent<ContainerFragment> cut, Shell shell, string path)
+    {
+        var opening = cut.InvokeAsync(() => shell.OpenFile(path));
+        cut.WaitForAssertion(() => Assert.Contains(cut.FindAll("fluent-button"), button => button.TextContent.Trim() == "Import"),
+            TimeSpan.FromSeconds(60));
+        cut.WaitForAssertion(() => Assert.Null(cut.FindAll("fluent-button").First(button => button.TextContent.Trim() == "Import")
+            .GetAttribute("disabled")), TimeSpan.FromSeconds(60));
+        await cut.FindAll("fluent-button").First(button => button.TextContent.Trim() == "Import").ClickAsync(new());
+        await opening.WaitAsync(TimeSpan.FromSeconds(120));
+    }
+
+    internal static string WriteCsv(DesktopHost host)
+    {
+        var csv = Path.Combine(host.AppData, "survey.csv");
+        File.WriteAllText(csv, "id,age,sex\n1,34,1\n2,51,2\n3,29,1\n");
+        return csv;
+    }
+
+    [Fact]
+    public async Task A_csv_opens_through_the_import_dialog_and_is_listed_as_recent()
+    {
+        using var host = new DesktopHost();
+        var (cut, shell) = RenderShell(host);
+
+        await OpenThroughImportDialogAsync(cut, shell, WriteCsv(host));
+
+        var data = host.Services.GetRequiredService<DataFileService>();
+        Assert.True(shell.HasOpenFile);
+        Assert.Equal(Path.Combine(host.AppData, "survey.parquet"), data.ParquetFileName);
+        Assert.Equal(["id", "age", "sex"], data.DataFrameContext!.Columns.Select(column => column.GetName(data.MetadataContext)));
+        Assert.Contains("survey.parquet", host.Interaction.Title);
+        var settings = (LocalSettingsService)host.Services.GetRequiredService<Renbetra.Data.CommandContracts.Services.IPreferencesService>();
+        Assert.Contains(settings.StartPageModel.FileEntries, entry => entry.FileName == data.ParquetFileName);
+
+        await cut.InvokeAsync(shell.TogglePin);
+        Assert.Contains(settings.StartPageModel.FileEntries,
+            entry => entry.FileName == data.ParquetFileName && entry.Type == StartPageFileEntryType.Pinned);
+    }
+
+    [Fact]
+    public async Task Saved_edits_and_figures_come_back_when_the_file_is_reopened()
+    {
+        using var host = new DesktopHost();
+        var (cut, shell) = RenderShell(host);
+        await OpenThroughImportDialogAsync(cut, shell, WriteCsv(host));
+        var data = host.Services.GetRequiredService<DataFileService>();
+        var parquet = data.ParquetFileName!;
+
+        await cut.InvokeAsync(() =>
+        {
+            var age = data.DataFrameContext!.Columns.Single(column => column.GetName(data.MetadataContext) == "age");
+            var label = age.Properties.Select(property => property.Value).OfType<PropertyLangStringCollection>().Single(property => property.Uri == LabelUri);
+            var edits = host.Services.GetRequiredService<IEditMetadataPropertyService>();
+            host.Services.GetRequiredService<EditService>().Execute(
+                edits.EditPropertyLangStringCollection(age, label, new Dictionary<string, string> { ["en"] = "Age in years" }));
+            host.Services.GetRequiredService<AnalysisStateStore>().AddFigure(null, "Ages");
+        });
+        // Saving waits for the summary statistics that opening started.
+        cut.WaitForState(() => !host.Services.GetRequiredService<ProgressService>().IsWorkingBackgroundJob, TimeSpan.FromSeconds(60));
+        Assert.Equal(DocumentSaveOutcome.Saved, await cut.InvokeAsync(shell.Save).WaitAsync(TimeSpan.FromSeconds(60)));
+        Assert.True(await cut.InvokeAsync(shell.Close).WaitAsync(TimeSpan.FromSeconds(60)));
+
+        await cut.InvokeAsync(() => shell.OpenFile(parquet)).WaitAsync(TimeSpan.FromSeconds(120));
+
+        Assert.Equal(parquet, data.ParquetFileName);
+        var reopened = data.DataFrameContext!.Columns.Single(column => column.GetName(data.MetadataContext) == "age");
+        Assert.Equal("Age in years", reopened.GetFirstLabel(data.MetadataContext));
+        Assert.Equal("Ages", Assert.Single(host.Services.GetRequiredService<AnalysisStateStore>().State.Items).Entity.GetFirstLabel(data.MetadataContext));
+    }
+
+    [Fact]
+    public async Task Closing_with_unsaved_changes_asks_and_cancel_keeps_the_file_while_discard_closes_it()
+    {
+        using var host = new DesktopHost();
+        var (cut, shell) = RenderShell(host);
+        await OpenThroughImportDialogAsync(cut, shell, WriteCsv(host));
+        await cut.InvokeAsync(() => host.Services.GetRequiredService<EditService>().Execute(new GenericEditCommand(() => { })));
+
+        async Task<bool> CloseChoosing(string choice)
+        {
+            var closing = cut.InvokeAsync(shell.Close);
+            cut.WaitForAssertion(() => cut.FindComponent<UnsavedChangesDialog>());
+            await cut.FindAll("fluent-button").First(button => button.TextContent.Trim() == choice).ClickAsync(new());
+            return await closing.WaitAsync(TimeSpan.FromSeconds(30));
+        }
+
+        Assert.False(await CloseChoosing("Cancel"));
+        Assert.True(shell.HasOpenFile);
+        Assert.True(await CloseChoosing("Discard"));
+        Assert.False(shell.HasOpenFile);
+        Assert.Null(host.Services.GetRequiredService<DataFileService>().DataFrameContext);
+    }
+
+    [Fact]
+    public async Task Curation_checks_run_and_a_fix_is_applied_undone_and_a_finding_dismissed()
+    {
+        using var host = new DesktopHost();
+        var (cut, shell) = RenderShell(host);
+        await OpenThroughImportDialogAsync(cut, shell, WriteCsv(host));
+        var curation = host.Services.GetRequiredService<CurationViewService>();
+        var data = host.Services.GetRequiredService<DataFileService>();
+
+        await cut.InvokeAsync(() => curation.RunAsync(action => cut.InvokeAsync(action)));
+
+        var labels = curation.Tests.Single(test => test.Check.Id == 100);
+        Assert.Equal(3, labels.ActiveFindings.Count);
+        var finding = labels.ActiveFindings[0];
+        var result = await cut.InvokeAsync(() => curation.ApplyFixAsync(finding.Id, finding.Fixes[0], "Respondent number"));
+        Assert.Equal(CurationFixOutcome.Applied, result.Outcome);
+        Assert.Contains(data.DataFrameContext!.Columns, column => column.GetFirstLabel(data.MetadataContext) == "Respondent number");
+        Assert.Equal(2, labels.ActiveFindings.Count);
+
+        Assert.Equal(CurationFixOutcome.Applied, (await cut.InvokeAsync(() => curation.UndoAsync(curation.SessionFixes.Single()))).Outcome);
+        Assert.DoesNotContain(data.DataFrameContext!.Columns, column => column.GetFirstLabel(data.MetadataContext) == "Respondent number");
+        Assert.Equal(3, labels.ActiveFindings.Count);
+
+        await cut.InvokeAsync(() => curation.Dismiss(labels.ActiveFindings[0].Id, "Kept as is"));
+        Assert.Equal(2, labels.ActiveFindings.Count);
+        Assert.Equal("Kept as is", Assert.Single(labels.DismissedFindings).Note);
+    }
+
+    [Fact]
+    public async Task File_settings_languages_and_profiles_are_saved_with_the_file()
+    {
+        using var host = new DesktopHost();
+        var (cut, shell) = RenderShell(host);
+        await OpenThroughImportDialogAsync(cut, shell, WriteCsv(host));
+        var data = host.Services.GetRequiredService<DataFileService>();
+        var settings = host.Services.GetRequiredService<FileSettingsStore>();
+        var parquet = data.ParquetFileName!;
+
+        await cut.InvokeAsync(() =>
+        {
+            data.SetLanguages(["en", "fr"]);
+            settings.SetActiveMetadataProfiles([MetadataContext.StructuralProfileSlug]);
+        });
+        cut.WaitForState(() => !host.Services.GetRequiredService<ProgressService>().IsWorkingBackgroundJob, TimeSpan.FromSeconds(60));
+        Assert.Equal(DocumentSaveOutcome.Saved, await cut.InvokeAsync(shell.Save).WaitAsync(TimeSpan.FromSeconds(60)));
+        Assert.True(await cut.InvokeAsync(shell.Close).WaitAsync(TimeSpan.FromSeconds(60)));
+        Assert.Null(settings.ActiveMetadataProfiles);
+
+        await cut.InvokeAsync(() => shell.OpenFile(parquet)).WaitAsync(TimeSpan.FromSeconds(120));
+
+        Assert.Equal(["en", "fr"], data.GetLanguages());
+        Assert.Equal([MetadataContext.StructuralProfileSlug], settings.ActiveMetadataProfiles!);
+        Assert.Equal([MetadataContext.StructuralProfileSlug], data.CatalogRecord!.ActiveMetadataProfiles);
+    }
+}
