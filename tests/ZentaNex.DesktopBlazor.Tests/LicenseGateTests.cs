@@ -24,6 +24,19 @@ public class LicenseGateTests
     }
 
     [Fact]
+    public async Task An_empty_code_is_answered_without_asking_the_store()
+    {
+        using var store = new RefusingStore("invalidCode");
+        using var host = new DesktopHost(store.Url);
+
+        var result = await host.Services.GetRequiredService<DatasetsLicenseService>()
+            .ActivateAsync("   ", null, CancellationToken.None);
+
+        Assert.Equal("Enter an activation code.", result.Error);
+        Assert.Equal(0, store.Requests);
+    }
+
+    [Fact]
     public void A_code_the_store_refuses_shows_the_store_message_and_the_gate_stays_shut()
     {
         using var store = new RefusingStore("invalidCode");
