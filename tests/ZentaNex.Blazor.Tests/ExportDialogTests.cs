@@ -4,10 +4,13 @@ using Renbetra.Data.CommandContracts.Options;
 using Renbetra.Data.Export;
 using ZentaNex.Blazor.Components.Export;
 using ZentaNex.Blazor.Interaction;
+using Microsoft.Extensions.DependencyInjection;
+using ZentaNex.DesktopBlazor.Services;
 
 namespace ZentaNex.Blazor.Tests;
 
-/// <summary>The export dialog writing a data file, prepared and written by the export session as the program wires it.</summary>
+/// <summary>The export dialog writing a data file, prepared and written by the export session as the program wires it,
+/// and a data dictionary and a metadata document, shown by the program's export service.</summary>
 public class ExportDialogTests
 {
     [Fact]
@@ -56,5 +59,42 @@ public class ExportDialogTests
         var again = host.Render<ExportDialog>(parameters => parameters.Add(dialog => dialog.Content, content));
         await again.InvokeAsync(again.Instance.CheckNowAsync);
         Assert.False(again.Instance.Status.CanExport);
+    }
+
+    /// <summary>Shows the export dialog as the program's export menu does for the opened survey, checks
+    /// and writes it into the save folder, and returns the written files.</summary>
+    private static async Task<string[]> ExportThroughDialogAsync(BlazorHost host, Func<ExportService, Task> show)
+    {
+        var (cut, _) = await ShellViewTests.OpenSurveyAsync(host);
+        host.Interaction.Settings.LastSaveDirectory = Directory.CreateDirectory(Path.Combine(host.TempFolder, "out")).FullName;
+        _ = cut.InvokeAsync(() => show(host.Services.GetRequiredService<ExportService>()));
+        var dialog = cut.WaitForComponent<ExportDialog>().Instance;
+        await cut.InvokeAsync(dialog.CheckNowAsync);
+        cut.WaitForAssertion(() => Assert.True(dialog.Status.CanExport, dialog.Status.Text), TimeSpan.FromSeconds(30));
+        await cut.InvokeAsync(dialog.ExportAsync);
+        Assert.Null(dialog.WriteError);
+        Assert.All(dialog.Outcome!.Files, file => Assert.Equal(Path.Combine(host.TempFolder, "out"), Path.GetDirectoryName(file.FileName)));
+        return dialog.Outcome.Files.Select(file => file.FileName).ToArray();
+    }
+
+    [Fact]
+    public async Task A_data_dictionary_lists_the_variables()
+    {
+        using var host = new BlazorHost();
+        var written = await ExportThroughDialogAsync(host, export => export.ExportDataDictionaryAsCsvAsync());
+        Assert.Equal(["survey_variables.csv", "survey_valuelabels.csv"], written.Select(Path.GetFileName));
+        // One row a variable, with its name and type.
+        var rows = (await File.ReadAllLinesAsync(written[0])).Skip(1).Select(line => line.Split(',')).ToList();
+        Assert.Equal(["id:Int32", "age:Int32", "town:String"], rows.Select(row => $"{row[2]}:{row[4]}"));
+    }
+
+    [Fact]
+    public async Task A_metadata_document_describes_the_dataset_in_its_format()
+    {
+        using var host = new BlazorHost();
+        var written = await ExportThroughDialogAsync(host, export => export.ExportMetadataAsFrictionlessAsync());
+        using var document = System.Text.Json.JsonDocument.Parse(await File.ReadAllTextAsync(Assert.Single(written)));
+        var fields = document.RootElement.GetProperty("resources")[0].GetProperty("schema").GetProperty("fields");
+        Assert.Equal(["id", "age", "town"], fields.EnumerateArray().Select(field => field.GetProperty("name").GetString()));
     }
 }

@@ -22,7 +22,7 @@ public class ShellViewTests
 
     /// <summary>Writes a survey as the CSV importer does and opens it in the shell, whose data grid
     /// always renders.</summary>
-    private static async Task<(IRenderedComponent<ContainerFragment> Cut, Shell Shell)> OpenSurveyAsync(BlazorHost host)
+    internal static async Task<(IRenderedComponent<ContainerFragment> Cut, Shell Shell)> OpenSurveyAsync(BlazorHost host)
     {
         var csv = Path.Combine(host.TempFolder, "survey.csv");
         await File.WriteAllTextAsync(csv, "id,age,town\n1,34,Bern\n2,51,Chur\n3,29,Sion\n");
