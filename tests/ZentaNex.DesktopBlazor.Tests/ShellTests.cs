@@ -67,6 +67,35 @@ public class ShellTests
     }
 
     [Fact]
+    public async Task A_parquet_file_from_another_tool_opens_without_the_dialog_and_saves_in_place()
+    {
+        using var host = new DesktopHost();
+        var (cut, shell) = RenderShell(host);
+        var parquet = Path.Combine(host.AppData, "plain.parquet");
+        using (var writer = new ParquetSharp.ParquetFileWriter(parquet, [new ParquetSharp.Column<int>("id"), new ParquetSharp.Column<string>("region")]))
+        {
+            using var group = writer.AppendRowGroup();
+            using (var ids = group.NextColumn().LogicalWriter<int>()) ids.WriteBatch([1, 2]);
+            using (var regions = group.NextColumn().LogicalWriter<string>()) regions.WriteBatch(["North", "South"]);
+            writer.Close();
+        }
+
+        await cut.InvokeAsync(() => shell.OpenFile(parquet)).WaitAsync(TimeSpan.FromSeconds(120));
+
+        var data = host.Services.GetRequiredService<DataFileService>();
+        Assert.Equal(parquet, data.ParquetFileName);
+        Assert.Equal(["id", "region"], data.DataFrameContext!.Columns.Select(column => column.GetName(data.MetadataContext)));
+        var settings = (LocalSettingsService)host.Services.GetRequiredService<Renbetra.Data.CommandContracts.Services.IPreferencesService>();
+        Assert.Contains(settings.StartPageModel.FileEntries, entry => entry.FileName == parquet);
+        cut.WaitForState(() => !host.Services.GetRequiredService<ProgressService>().IsWorkingBackgroundJob, TimeSpan.FromSeconds(60));
+        Assert.Equal(DocumentSaveOutcome.Saved, await cut.InvokeAsync(shell.Save).WaitAsync(TimeSpan.FromSeconds(60)));
+        Assert.True(await cut.InvokeAsync(shell.Close).WaitAsync(TimeSpan.FromSeconds(60)));
+
+        await cut.InvokeAsync(() => shell.OpenFile(parquet)).WaitAsync(TimeSpan.FromSeconds(120));
+        Assert.Equal(2, data.DataFrameContext!.Columns.Count);
+    }
+
+    [Fact]
     public async Task Saved_edits_and_figures_come_back_when_the_file_is_reopened()
     {
         using var host = new DesktopHost();

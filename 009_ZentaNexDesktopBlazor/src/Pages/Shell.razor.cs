@@ -768,8 +768,8 @@ namespace ZentaNex.DesktopBlazor.Pages
         }
 
         /// <summary>
-        /// Opens <paramref name="fileName"/>: a Parquet file that carries a datadoc document opens as
-        /// it is; any other source is inspected, reviewed in the import dialog and written to Parquet.
+        /// Opens <paramref name="fileName"/>: a Parquet file opens as it is; any other source is
+        /// inspected, reviewed in the import dialog and written to Parquet.
         /// </summary>
         public async Task OpenFile(string fileName)
         {
@@ -796,8 +796,9 @@ namespace ZentaNex.DesktopBlazor.Pages
                 }
 
                 session = new ImportSessionHolder(importer);
-                var isDocument = importer.Options is ParquetImportOptions
-                    && await Task.Run(() => RenbetraParquetMetadata.ReadValueAsync(fileName, "datadoc", token), token) is not null;
+                // A Parquet file, with or without a datadoc document, opens as it is: the import
+                // dialog would write it over itself.
+                var isDocument = importer.Options is ParquetImportOptions;
                 Exception? inspectionFailure = null;
                 try
                 {
