@@ -114,10 +114,10 @@ public sealed class DataExportContent : ExportContent
 
     /// <summary>
     /// Gets a value indicating whether the companion CSVW pass applies: the option exists,
-    /// is enabled, and the target is Parquet.
+    /// is enabled, and the target is CSV.
     /// </summary>
     public bool WritesCsvw
-        => Csvw is { Enabled: true } && Settings.Target == DatasetExportTarget.Feather;
+        => Csvw is { Enabled: true } && Settings.Target == DatasetExportTarget.Csv;
 
     /// <summary>
     /// Gets the chosen target format's file extension, without the dot.
