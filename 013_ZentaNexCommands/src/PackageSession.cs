@@ -193,8 +193,9 @@ public sealed class PackageSession : IDisposable
 
             // Everything a data part needs is decided before anything is written, so a
             // part that cannot be written can be left out of the package instead of
-            // cancelling it.
-            foreach (var part in plan.Files.Select(entry => entry.Part).OfType<PackagePart>().Distinct().Where(PackageLayout.HasTarget))
+            // cancelling it. The options' parts are asked, not the plan's, because a plan
+            // may already have left the blocked parts out.
+            foreach (var part in PackageLayout.Included(options).Where(PackageLayout.HasTarget))
             {
                 // A part with no settings passes null. PrepareDataAsync then falls back to the
                 // layout's default settings for that part.
@@ -211,7 +212,7 @@ public sealed class PackageSession : IDisposable
 
             // The CSV on the Web describes the CSV file, so when the CSV is left out
             // its metadata is left out too.
-            if (leftOut.Contains(PackagePart.CsvData) && plan.Files.Any(entry => entry.Part == PackagePart.Csvw))
+            if (leftOut.Contains(PackagePart.CsvData) && PackageLayout.Included(options).Contains(PackagePart.Csvw))
                 leftOut.Add(PackagePart.Csvw);
 
             var entries = Prune(plan.Entries, leftOut);
@@ -227,7 +228,7 @@ public sealed class PackageSession : IDisposable
 
             var writer = new PackageWriter(
                 this, plan, entries, options, sessions, dataSettings, language,
-                staging, progress, cancellationToken);
+                staging, progress, leftOut, cancellationToken);
 
             try
             {
@@ -521,6 +522,7 @@ public sealed class PackageSession : IDisposable
         string language,
         string staging,
         IProgress<PackageProgress>? progress,
+        IReadOnlyList<PackagePart> leftOut,
         CancellationToken cancellationToken)
     {
         private readonly List<(string RelativePath, long Length)> files = [];
@@ -811,7 +813,8 @@ public sealed class PackageSession : IDisposable
 
             var text = PackageReadme.Build(
                 plan.PackageName, record, list,
-                options.ReadmeDatasetInformation, options.ReadmeFileList, DateTime.UtcNow);
+                options.ReadmeDatasetInformation, options.ReadmeFileList, DateTime.UtcNow,
+                leftOut.Select(part => PackageLayout.Describe(part, string.Empty, options)).ToList());
 
             var absolutePath = Absolute(entry.RelativePath);
             // The readme is written as UTF-8 without a byte order mark, as the bag's tag files

@@ -25,8 +25,9 @@ public static class PackageReadme
     /// <param name="datasetInformation">Whether to include the dataset-information section.</param>
     /// <param name="fileList">Whether to include the package-contents section.</param>
     /// <param name="utcNow">When the package was created, for the title header.</param>
+    /// <param name="leftOut">What each part that could not be written as configured, and was left out, would have held.</param>
     public static string Build(string packageName, ExportRecord record, IReadOnlyList<ReadmeFile> files,
-        bool datasetInformation, bool fileList, DateTime utcNow)
+        bool datasetInformation, bool fileList, DateTime utcNow, IReadOnlyList<string>? leftOut = null)
     {
         StringBuilder body = new();
 
@@ -76,6 +77,17 @@ public static class PackageReadme
 
                 body.AppendLine();
             }
+        }
+
+        if (leftOut is { Count: > 0 })
+        {
+            body.AppendLine("## Left Out");
+            body.AppendLine();
+            body.AppendLine("These parts could not be written as configured and were left out of this package:");
+            body.AppendLine();
+            foreach (string part in leftOut)
+                body.AppendLine($"- {part}");
+            body.AppendLine();
         }
 
         body.AppendLine("---");
