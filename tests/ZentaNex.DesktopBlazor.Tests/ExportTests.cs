@@ -85,6 +85,48 @@ public class ExportTests
     }
 
     [Fact]
+    public async Task The_csvw_export_writes_the_csv_and_its_csv_on_the_web_metadata_beside_it()
+    {
+        using var host = new DesktopHost();
+        var (cut, shell) = ShellTests.RenderShell(host);
+        await ShellTests.OpenThroughImportDialogAsync(cut, shell, ShellTests.WriteCsv(host));
+        cut.WaitForState(() => !host.Services.GetRequiredService<ProgressService>().IsWorkingBackgroundJob, TimeSpan.FromSeconds(60));
+        File.Delete(Path.Combine(host.AppData, "survey.csv"));
+
+        // The CSVW command opens the CSV export with "Write CSV on the Web metadata" ticked.
+        await ExportAsync(cut, shell, "csvw");
+
+        Assert.True(File.Exists(Path.Combine(host.AppData, "survey.csv")));
+        Assert.Contains("\"tableSchema\"", File.ReadAllText(Path.Combine(host.AppData, "survey.csv-metadata.json")));
+    }
+
+    [Fact]
+    public async Task A_bagit_package_is_chosen_in_the_package_dialog_and_needs_a_folder()
+    {
+        using var host = new DesktopHost();
+        var (cut, shell) = ShellTests.RenderShell(host);
+        await ShellTests.OpenThroughImportDialogAsync(cut, shell, ShellTests.WriteCsv(host));
+        cut.WaitForState(() => !host.Services.GetRequiredService<ProgressService>().IsWorkingBackgroundJob, TimeSpan.FromSeconds(60));
+
+        var packaging = cut.InvokeAsync(() => shell.LaunchExportAsync("package"));
+        cut.WaitForAssertion(() => Assert.Null(Button(cut, "Package").GetAttribute("disabled")), TimeSpan.FromSeconds(60));
+        var folder = cut.Find(".dlg-field-wide input").GetAttribute("value")!;
+        await cut.Find(".dlg-field-wide input").ChangeAsync(new() { Value = "" });
+        Assert.Equal("Choose where to save the package.", cut.Find(".dlg-status").TextContent);
+        await cut.Find(".dlg-field-wide input").ChangeAsync(new() { Value = folder });
+        await cut.FindAll(".dlg-field select")[1].ChangeAsync(new() { Value = "bagit" });
+        await Button(cut, "Package").ClickAsync(new());
+        cut.WaitForAssertion(() => Button(cut, "Close"), TimeSpan.FromSeconds(60));
+        await Button(cut, "Close").ClickAsync(new());
+        await packaging.WaitAsync(TimeSpan.FromSeconds(60));
+
+        Assert.False(File.Exists(folder + ".zip"));
+        Assert.True(File.Exists(Path.Combine(folder, "bagit.txt")));
+        Assert.Contains("Payload-Oxum", File.ReadAllText(Path.Combine(folder, "bag-info.txt")));
+        Assert.Contains("data/survey.csv", File.ReadAllText(Path.Combine(folder, "manifest-sha512.txt")));
+    }
+
+    [Fact]
     public async Task A_package_is_built_through_the_package_dialog()
     {
         using var host = new DesktopHost();
