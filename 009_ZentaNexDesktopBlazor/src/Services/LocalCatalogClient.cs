@@ -101,7 +101,7 @@ public class LocalCatalogClient(LocalEntityStore store, LibraryService library, 
         var query = request.Query == "*" ? null : request.Query;
         var columns = store.GetByShapeUri(EntityShapeUris.DataColumnShapeUri)
             .Where(column => referenced is not { Count: > 0 } || referenced.Contains(column.Id))
-            .Where(column => !request.FlagColumnsOnly || column.GetIsFlaggedMissingValues(context))
+            .Where(column => column.GetIsFlaggedMissingValues(context) == request.FlagColumnsOnly)
             .Where(column => Matches(column, query))
             .Select(column => Summarize(column, recordId, frameId))
             .ToList();
