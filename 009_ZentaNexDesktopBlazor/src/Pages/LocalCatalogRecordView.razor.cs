@@ -5,6 +5,7 @@ using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Rendering;
 using Serilog;
 using Microsoft.FluentUI.AspNetCore.Components;
+using Renbetra.Catalog.Domain;
 using Renbetra.Catalog.Domain.Entities;
 using Renbetra.Data.CommandContracts.Options;
 using Renbetra.Data.CommandContracts.Services;
@@ -132,6 +133,7 @@ public class LocalCatalogRecordView : ComponentBase, IDisposable
         ViewNavigation.VariableFocusRequested += OnVariableFocusRequested;
         ViewNavigation.MetadataTopicRequested += OnMetadataTopicRequested;
         ViewNavigation.MetadataFieldRequested += OnMetadataFieldRequested;
+        EditService.HistoryChanged += OnHistoryChanged;
         UserPreferences preferences = await PrefService.GetUserPreferences();
         activeMetadataTabId = preferences.SelectedTabId == "variables-tab"
             ? "variables-tab"
@@ -152,7 +154,30 @@ public class LocalCatalogRecordView : ComponentBase, IDisposable
         ViewNavigation.VariableFocusRequested -= OnVariableFocusRequested;
         ViewNavigation.MetadataTopicRequested -= OnMetadataTopicRequested;
         ViewNavigation.MetadataFieldRequested -= OnMetadataFieldRequested;
+        EditService.HistoryChanged -= OnHistoryChanged;
     }
+
+    /// <summary>
+    /// An edit made outside the variables view (a curation fix, its undo) is announced to it as a
+    /// change to the frame's variables, so its list and profile read the changed labels back.
+    /// </summary>
+    private void OnHistoryChanged(object? sender, EventArgs args) =>
+        _ = InvokeAsync(async () =>
+        {
+            if (variablesView is null || Shell?.ActiveViewKey == "variables" || DataFileService.DataFrameContext?.Frame is not { } frame)
+            {
+                return;
+            }
+            await variablesView.ApplyCatalogChangeAsync(new CatalogRecordChangeEvent
+            {
+                Kind = CatalogRecordChangeKind.EntityPropertyUpserted,
+                OrganizationId = Guid.Empty,
+                CatalogRecordId = DataFileService.CatalogRecord?.Id ?? Guid.Empty,
+                ChangedAt = DateTime.UtcNow,
+                EntityId = frame.Id,
+                Property = frame.Properties.FirstOrDefault(property => property.Value is PropertyEntityReferenceCollection)
+            });
+        });
 
     private void OnFileSettingsChanged(object? sender, EventArgs args) =>
         _ = InvokeAsync(StateHasChanged);
