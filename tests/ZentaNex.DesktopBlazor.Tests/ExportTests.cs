@@ -2,6 +2,8 @@ using AngleSharp.Dom;
 using Bunit;
 using Bunit.Rendering;
 using Microsoft.Extensions.DependencyInjection;
+using Renbetra.Catalog.Domain;
+using Renbetra.Catalog.Domain.Entities;
 using Renbetra.Data.Metadata.EntityHelpers;
 using ZentaNex.Blazor.Services;
 using ZentaNex.DesktopBlazor.Pages;
@@ -49,6 +51,10 @@ public class ExportTests
             .Where(column => !column.GetIsFlaggedMissingValues(data.MetadataContext))
             .Select(column => column.GetName(data.MetadataContext)));
         Assert.Equal(3, data.DataFrameContext.Frame!.GetRecordCount(data.MetadataContext));
+        // The variables list and the figure builder's pickers find the variables without their flags.
+        var found = await host.Services.GetRequiredService<ICatalogClient>().SearchDataColumnsAsync(Guid.Empty,
+            data.CatalogRecord!.Id, data.DataFrameContext.Frame.Id, new SearchDataColumnsRequest { DataFrameId = data.DataFrameContext.Frame.Id });
+        Assert.Equal(["id", "age", "sex"], found.Hits.Select(hit => hit.Name));
     }
 
     [Theory]

@@ -6,6 +6,8 @@ using Renbetra.Data.Metadata;
 using Renbetra.Data.Metadata.EntityHelpers;
 using Renbetra.Data.CommandContracts.Curation;
 using ZentaNex.Blazor.Components.Import;
+using ZentaNex.Blazor.Components.MetadataForms;
+using ZentaNex.Blazor.Components.Variables;
 using ZentaNex.Blazor.Edits;
 using ZentaNex.Blazor.Services;
 using ZentaNex.Blazor.ViewConfiguration;
@@ -157,6 +159,7 @@ public class ShellTests
         await OpenThroughImportDialogAsync(cut, shell, WriteCsv(host));
         var curation = host.Services.GetRequiredService<CurationViewService>();
         var data = host.Services.GetRequiredService<DataFileService>();
+        await cut.InvokeAsync(() => shell.SetActiveViewAsync("curation"));
 
         await cut.InvokeAsync(() => curation.RunAsync(action => cut.InvokeAsync(action)));
 
@@ -167,6 +170,8 @@ public class ShellTests
         Assert.Equal(CurationFixOutcome.Applied, result.Outcome);
         Assert.Contains(data.DataFrameContext!.Columns, column => column.GetFirstLabel(data.MetadataContext) == "Respondent number");
         Assert.Equal(2, labels.ActiveFindings.Count);
+        // The variables list shows the fixed label without its editor being opened.
+        cut.WaitForAssertion(() => Assert.Contains("Respondent number", cut.FindComponent<VariablesView>().Markup));
 
         Assert.Equal(CurationFixOutcome.Applied, (await cut.InvokeAsync(() => curation.UndoAsync(curation.SessionFixes.Single()))).Outcome);
         Assert.DoesNotContain(data.DataFrameContext!.Columns, column => column.GetFirstLabel(data.MetadataContext) == "Respondent number");
@@ -175,6 +180,22 @@ public class ShellTests
         await cut.InvokeAsync(() => curation.Dismiss(labels.ActiveFindings[0].Id, "Kept as is"));
         Assert.Equal(2, labels.ActiveFindings.Count);
         Assert.Equal("Kept as is", Assert.Single(labels.DismissedFindings).Note);
+    }
+
+    [Fact]
+    public async Task The_metadata_view_lists_the_fields_of_its_topic()
+    {
+        using var host = new DesktopHost();
+        var (cut, shell) = RenderShell(host);
+        await OpenThroughImportDialogAsync(cut, shell, WriteCsv(host));
+
+        await cut.InvokeAsync(() => shell.SetActiveViewAsync("metadata"));
+
+        var editor = cut.FindComponent<LocalCatalogRecordMetadataEditor>().Instance;
+        var form = cut.FindComponent<MetadataForm>();
+        Assert.Equal(editor.SelectedTopic, form.Instance.SelectedTopic);
+        Assert.DoesNotContain("0 of 0 fields", form.Markup);
+        Assert.Contains("Title", form.Markup);
     }
 
     [Fact]
