@@ -193,6 +193,15 @@ public sealed class DataJobsTests : IDisposable
             .OfType<Renbetra.Catalog.Domain.Entities.PropertyString>()
             .FirstOrDefault(property => property.Uri == SourceEvidence.PropertyUri)?.Value;
         Assert.NotNull(SourceEvidence.Read(provenance!)?.Format);
+
+        // The file read back, its companions included, exports again with its labels.
+        using (SasquatchExportSession again = await SasquatchExportSession.PrepareAsync(PathOf("back.parquet"), reread, settings))
+        {
+            Assert.True(again.Report.CanWrite, string.Join("; ", again.Report.Diagnostics.Select(item => item.Message)));
+            await again.WriteAsync(PathOf("again." + extension));
+        }
+        DatasetEntity twice = await ImportAsync(new SasquatchDatasetImporter(SasquatchImportOptions.FromDesktopPath(PathOf("again." + extension))!), PathOf("twice.parquet"));
+        Assert.Equal(reread.ValueLabels.Count, twice.DataFrames[0].ValueLabels.Count);
     }
 
     [Theory]

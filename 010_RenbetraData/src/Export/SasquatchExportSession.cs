@@ -95,7 +95,9 @@ public sealed class SasquatchExportSession : IDisposable
                 if (hint is not null && IsIncompleteFormat(hint.SpssPrintType, hint.SpssPrintWidth) | IsIncompleteFormat(hint.SpssWriteType, hint.SpssWriteWidth))
                     diagnostics.Add(new("SpssFormatIncomplete",
                         $"The SPSS format of '{column.Name}' needs both a type and a width.", true, column.Index));
-                described.Add(DataFrameColumnDescription.Create(column.Index, field.Name, field.DataType,
+                // The stream numbers the primaries alone; a companion travels with its primary.
+                if (companionPrimaries.ContainsKey(column.Index)) continue;
+                described.Add(DataFrameColumnDescription.Create(described.Count, field.Name, field.DataType,
                     Label(column.Label, settings.Language), hint?.StringWidth, hint?.Format, hint?.FormatWidth,
                     hint?.FormatDecimals, hint?.Informat));
             }
@@ -214,7 +216,7 @@ public sealed class SasquatchExportSession : IDisposable
     /// <summary>The target's text encoding: strict UTF-8 unless the settings name another.</summary>
     private static Encoding TargetEncoding(string? name) =>
         name is null ? new UTF8Encoding(false, true) : CsvEncoding(name);
-    /// <summary>The labels and value labels of the primary columns, keyed by document column.</summary>
+    /// <summary>The labels and value labels of the primary columns, keyed by their number among the primaries.</summary>
     private SasWriteDefinition SasDefinition(DataFrameEntity frame, DataColumn[] columns, DatasetExportSettings settings)
     {
         var definitions = new Dictionary<int, SasWriteColumnDefinition>();
@@ -225,7 +227,7 @@ public sealed class SasquatchExportSession : IDisposable
             settings.Columns.TryGetValue(column.Index, out var hint);
             var labels = ExportLabels(ExportedLabelSet(frame, column, byPrimary), null).ToArray();
             var text = column.DataType == DataType.String;
-            definitions[column.Index] = new SasWriteColumnDefinition
+            definitions[ordinal] = new SasWriteColumnDefinition
             {
                 Label = Label(column.Label, settings.Language),
                 StringWidth = hint?.StringWidth,
