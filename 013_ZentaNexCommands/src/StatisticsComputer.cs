@@ -189,7 +189,8 @@ public class StatisticsComputer
         totalColumnJobs = totalNonTemporalValidStatisticJobs + totalTemporalValidStatisticJobs + totalNonTemporalInvalidStatisticJobs;
         var numericTypes = new[]
         {
-            DataType.Decimal, DataType.Float, DataType.Double, DataType.Int32, DataType.Int64
+            DataType.Decimal, DataType.Float, DataType.Double, DataType.Int8, DataType.Int16, DataType.Int32, DataType.Int64,
+            DataType.UInt8, DataType.UInt16, DataType.UInt32, DataType.UInt64
         };
         var temporalTypes = new[]
         {

@@ -255,6 +255,30 @@ public sealed class CommandsJobsTests : IDisposable
         Assert.Equal(4, age.ValidCount);
     }
 
+    [Fact]
+    public async Task StatisticsCoverTheNarrowIntegersOfAnSpssFile()
+    {
+        Survey survey = await SurveyAsync();
+        string sav = PathOf("survey.sav");
+        using (SasquatchExportSession export = await SasquatchExportSession.PrepareAsync(survey.Parquet, survey.Frame,
+                   new DatasetExportSettings { Target = DatasetExportTarget.Sav }))
+            await export.WriteAsync(sav);
+        string parquet = PathOf("read.parquet");
+        DataFrameEntity frame;
+        using (IDatasetImportSession session = ConvertDatasetCommand.CreateImportSession(sav, "en")!)
+        {
+            DatasetImportInspection inspection = await session.InspectAsync();
+            frame = (await session.WriteParquetAsync(inspection.Frames[0], new ParquetOutputOptions(parquet))).DataFrames[0];
+        }
+        var statistics = new ConcurrentDictionary<string, SummaryStatistics>();
+
+        await new StatisticsComputer(parquet, frame.Columns, statistics, (_, _, _, _, _) => Task.CompletedTask).Compute();
+
+        Assert.Equal(DataType.Int8, frame.Columns.Single(column => column.Name == "age").DataType);
+        Assert.Equal(62, statistics["age"].Maximum);
+        Assert.Equal(44, statistics["age"].Mean!.Value, 6);
+    }
+
     [Theory]
     [InlineData("survey.csv", typeof(CsvDatasetImporter))]
     [InlineData("survey.tsv", typeof(CsvDatasetImporter))]
