@@ -174,6 +174,12 @@ public static class CurationCheckHelpers
 
                 case EntityShapeUris.DataColumnShapeUri:
                 {
+                    // Missing-value companions are left out, as every other check leaves them.
+                    if (entity.GetIsFlaggedMissingValues(context))
+                    {
+                        break;
+                    }
+
                     var name = entity.GetName(context);
                     var target = VariableTarget(entity);
                     yield return new CurationTextField(null, $"{name}:name", name, name, defaultLanguage, target);

@@ -55,6 +55,11 @@ public class ExportTests
         var found = await host.Services.GetRequiredService<ICatalogClient>().SearchDataColumnsAsync(Guid.Empty,
             data.CatalogRecord!.Id, data.DataFrameContext.Frame.Id, new SearchDataColumnsRequest { DataFrameId = data.DataFrameContext.Frame.Id });
         Assert.Equal(["id", "age", "sex"], found.Hits.Select(hit => hit.Name));
+        // The spelling check leaves the companions out, as every other check does.
+        var curation = host.Services.GetRequiredService<ZentaNex.DesktopBlazor.Services.CurationViewService>();
+        await cut.InvokeAsync(() => curation.RunAsync(action => cut.InvokeAsync(action)));
+        Assert.DoesNotContain(curation.Tests.Single(test => test.Check.Id == 107).ActiveFindings,
+            finding => finding.Location.Contains("__missing", StringComparison.Ordinal));
     }
 
     [Theory]
