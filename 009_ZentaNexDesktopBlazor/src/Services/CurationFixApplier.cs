@@ -163,7 +163,7 @@ public sealed class CurationFixApplier(
     {
         CurationFixApplication Applied(CurationFinding appliedFinding, CurationUndoChange undo)
         {
-            string what = appliedFinding.BodyHighlight is not null
+            string what = appliedFinding.BodyHighlight is { Length: > 0 }
                 ? "\"" + appliedFinding.BodyHighlight + "\" replaced in " + appliedFinding.Location
                 : "Characters fixed in " + appliedFinding.Location;
             return new CurationFixApplication(new CurationFixResult(CurationFixOutcome.Applied, null), what, undo);
