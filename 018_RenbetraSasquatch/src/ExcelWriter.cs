@@ -11,7 +11,7 @@ namespace Renbetra.Sasquatch;
 
 /// <summary>
 /// Writes Arrow data as an Office Open XML workbook (xlsx): one worksheet of inline cells, numbers
-/// as numbers when Excel holds them exactly, everything else as text.
+/// as numbers when Excel holds them exactly, dates and timestamps as Excel dates, everything else as text.
 /// </summary>
 public static class ExcelWriter
 {
@@ -121,8 +121,9 @@ public static class ExcelWriter
             WritePart(archive, "_rels/.rels", """<?xml version="1.0" encoding="UTF-8" standalone="yes"?><Relationships xmlns="http://schemas.openxmlformats.org/package/2006/relationships"><Relationship Id="rId1" Type="http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument" Target="xl/workbook.xml"/></Relationships>""");
             WritePart(archive, "xl/workbook.xml", $"""<?xml version="1.0" encoding="UTF-8" standalone="yes"?><workbook xmlns="{SpreadsheetNamespace}" xmlns:r="http://schemas.openxmlformats.org/officeDocument/2006/relationships"><sheets>{string.Concat(sheets.Select((name, i) => $"""<sheet name="{System.Security.SecurityElement.Escape(name)}" sheetId="{i + 1}" r:id="rId{i + 1}"/>"""))}</sheets></workbook>""");
             WritePart(archive, "xl/_rels/workbook.xml.rels", $"""<?xml version="1.0" encoding="UTF-8" standalone="yes"?><Relationships xmlns="http://schemas.openxmlformats.org/package/2006/relationships">{string.Concat(sheets.Select((_, i) => $"""<Relationship Id="rId{i + 1}" Type="http://schemas.openxmlformats.org/officeDocument/2006/relationships/worksheet" Target="worksheets/sheet{i + 1}.xml"/>"""))}<Relationship Id="rId{sheets.Count + 1}" Type="http://schemas.openxmlformats.org/officeDocument/2006/relationships/styles" Target="styles.xml"/></Relationships>""");
-            // Style 1 shades missing cells with a light grey solid fill.
-            WritePart(archive, "xl/styles.xml", $"""<?xml version="1.0" encoding="UTF-8" standalone="yes"?><styleSheet xmlns="{SpreadsheetNamespace}"><fonts count="1"><font><sz val="11"/><name val="Calibri"/></font></fonts><fills count="3"><fill><patternFill patternType="none"/></fill><fill><patternFill patternType="gray125"/></fill><fill><patternFill patternType="solid"><fgColor rgb="FFD9D9D9"/></patternFill></fill></fills><borders count="1"><border/></borders><cellStyleXfs count="1"><xf/></cellStyleXfs><cellXfs count="2"><xf/><xf fillId="2" applyFill="1"/></cellXfs></styleSheet>""");
+            // Style 1 shades missing cells with a light grey solid fill; styles 2 and 3 show date
+            // and timestamp serial numbers as dates.
+            WritePart(archive, "xl/styles.xml", $"""<?xml version="1.0" encoding="UTF-8" standalone="yes"?><styleSheet xmlns="{SpreadsheetNamespace}"><numFmts count="2"><numFmt numFmtId="164" formatCode="yyyy-mm-dd"/><numFmt numFmtId="165" formatCode="yyyy-mm-dd hh:mm:ss"/></numFmts><fonts count="1"><font><sz val="11"/><name val="Calibri"/></font></fonts><fills count="3"><fill><patternFill patternType="none"/></fill><fill><patternFill patternType="gray125"/></fill><fill><patternFill patternType="solid"><fgColor rgb="FFD9D9D9"/></patternFill></fill></fills><borders count="1"><border/></borders><cellStyleXfs count="1"><xf/></cellStyleXfs><cellXfs count="4"><xf/><xf fillId="2" applyFill="1"/><xf numFmtId="164" applyNumberFormat="1"/><xf numFmtId="165" applyNumberFormat="1"/></cellXfs></styleSheet>""");
         }
         await bounded.FlushAsync(token).ConfigureAwait(false);
         token.ThrowIfCancellationRequested();
@@ -135,7 +136,8 @@ public static class ExcelWriter
     /// <summary>
     /// Numbers that Excel holds exactly become numeric cells. Other numbers are refused or rounded
     /// to 15 significant digits as the precision policy says; a non-finite number stays text.
-    /// Booleans become Boolean cells, nulls empty (or shaded) cells, and the rest inline text.
+    /// Booleans become Boolean cells, dates and timestamps date-styled serial numbers, nulls empty
+    /// (or shaded) cells, and the rest inline text.
     /// </summary>
     private static void Cell(XmlWriter sheet, ScalarTextFormatting formatter, IArrowArray array, int row, int source, ExcelWriterOptions options)
     {
@@ -152,6 +154,14 @@ public static class ExcelWriter
             sheet.WriteStartElement("c", SpreadsheetNamespace);
             sheet.WriteAttributeString("t", "b");
             sheet.WriteElementString("v", SpreadsheetNamespace, flags.GetValue(row) == true ? "1" : "0");
+            sheet.WriteEndElement();
+            return;
+        }
+        if (Serial(array, row) is { } serial)
+        {
+            sheet.WriteStartElement("c", SpreadsheetNamespace);
+            sheet.WriteAttributeString("s", array is TimestampArray ? "3" : "2");
+            sheet.WriteElementString("v", SpreadsheetNamespace, serial.ToString("R", CultureInfo.InvariantCulture));
             sheet.WriteEndElement();
             return;
         }
@@ -176,6 +186,23 @@ public static class ExcelWriter
         if (text.Length > MaximumCellCharacters)
             throw new InvalidDataException($"A value in column {source} exceeds Excel's 32,767 characters per cell.");
         TextCell(sheet, text.ToString());
+    }
+
+    /// <summary>
+    /// Excel's serial date: days since 1899-12-30, the time of day (in UTC for a timestamp) as the
+    /// fraction. Dates before 1 March 1900, where Excel counts a 29 February 1900 that never was,
+    /// stay text.
+    /// </summary>
+    private static double? Serial(IArrowArray array, int row)
+    {
+        DateTime? value = array switch
+        {
+            Date32Array dates => dates.GetDateTime(row),
+            Date64Array dates => dates.GetDateTime(row),
+            TimestampArray stamps => stamps.GetTimestamp(row)?.UtcDateTime,
+            _ => null
+        };
+        return value >= new DateTime(1900, 3, 1) ? (value.Value - new DateTime(1899, 12, 30)).TotalDays : null;
     }
 
     private static void TextCell(XmlWriter sheet, string text)

@@ -222,6 +222,13 @@ public sealed class DataJobsTests : IDisposable
             Assert.Equal(frame.Columns.Count, session.CsvLayout!.Columns.Count);
             Assert.Equal(5, File.ReadAllLines(output).Length);
         }
+        else
+        {
+            using var workbook = System.IO.Compression.ZipFile.OpenRead(output);
+            using var sheet = new StreamReader(workbook.GetEntry("xl/worksheets/sheet1.xml")!.Open());
+            // A date is an Excel serial number in a date style: 4 March 2021 is day 44259.
+            Assert.Contains("<c s=\"2\"><v>44259</v></c>", sheet.ReadToEnd());
+        }
     }
 
     [Fact]
