@@ -28,8 +28,9 @@ internal static class SpssWriteDictionary {
             BinaryPrimitives.WriteInt32LittleEndian(header[76..], plan.WeightSlot);
             BinaryPrimitives.WriteInt32LittleEndian(header[80..], -1);
             BinaryPrimitives.WriteDoubleLittleEndian(header[84..], 100);
-            plan.Text(plan.Definition.CreationDate ?? "", 9).CopyTo(header[92..]);
-            plan.Text(plan.Definition.CreationTime ?? "", 8).CopyTo(header[101..]);
+            // Without a creation time the file gets 1970-01-01 00:00:00, as a portable file does.
+            plan.Text(plan.Definition.CreationDate ?? "01 Jan 70", 9).CopyTo(header[92..]);
+            plan.Text(plan.Definition.CreationTime ?? "00:00:00", 8).CopyTo(header[101..]);
             plan.Text(plan.Metadata.Label ?? "", 64).CopyTo(header[109..]);
             header[173..].Clear();
             output.Bytes(header);

@@ -434,7 +434,9 @@ internal sealed partial class SpssWritePlan
         foreach (var column in Columns)
         {
             CancellationToken.ThrowIfCancellationRequested();
-            var candidate = column.Metadata.Spss?.ShortName ?? column.Field.Name;
+            // Short names are upper case, as the generated and segment names are; the long-name
+            // record keeps the field's own name.
+            var candidate = (column.Metadata.Spss?.ShortName ?? column.Field.Name).ToUpperInvariant();
             if (IsShortName(candidate) && names.Add(candidate))
             {
                 column.ShortName = candidate;
