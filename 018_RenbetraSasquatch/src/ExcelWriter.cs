@@ -11,7 +11,8 @@ namespace Renbetra.Sasquatch;
 
 /// <summary>
 /// Writes Arrow data as an Office Open XML workbook (xlsx): one worksheet of inline cells, numbers
-/// as numbers when Excel holds them exactly, dates and timestamps as Excel dates, everything else as text.
+/// as numbers when Excel holds them exactly, dates and timestamps as Excel dates, everything else
+/// as text.
 /// </summary>
 public static class ExcelWriter
 {
