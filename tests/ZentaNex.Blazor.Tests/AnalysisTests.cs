@@ -1,4 +1,5 @@
 using Bunit;
+using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 using Renbetra.Catalog.Domain.Entities;
 using Renbetra.Figures;
@@ -75,5 +76,27 @@ public class AnalysisTests
         Assert.Equal((8, 5), (tile.W, tile.H));
         Assert.Contains($"grid-column: {tile.X + 1} / span 8; grid-row: {tile.Y + 1} / span 5;",
             editor.Find($"[data-wb-tile='{tile.Id}']").GetAttribute("style"));
+    }
+
+    [Fact]
+    public async Task A_workbook_switches_between_document_and_dashboard_both_ways()
+    {
+        using var host = new BlazorHost();
+        var dashboard = host.JSInterop.SetupModule("./_content/ZentaNex.Blazor/js/workbookEditor.js?v=2");
+        var (cut, shell) = await ShellViewTests.OpenSurveyAsync(host);
+        await cut.InvokeAsync(() => shell.SetActiveViewAsync("analysis"));
+        await cut.Find(".ana-empty-actions .ana-btn-outline").ClickAsync(new());
+        var editor = cut.WaitForComponent<WorkbookEditor>();
+        Task SwitchAsync(string layout) =>
+            editor.FindAll(".wb-seg-btn").Single(button => button.TextContent.Contains(layout)).ClickAsync(new());
+
+        await SwitchAsync("Dashboard");
+        await SwitchAsync("Document");
+        Assert.Equal(2, editor.FindAll(".wb-block").Count);
+        await SwitchAsync("Dashboard");
+
+        // The dashboard script is handed the grid element that is on the page.
+        var grid = (ElementReference)dashboard.Invocations["initDashboard"].Last().Arguments[0]!;
+        Assert.Equal(editor.Find(".wb-grid").GetAttribute("blazor:elementReference"), grid.Id);
     }
 }

@@ -60,12 +60,13 @@ export function initDashboard(grid, dotnet, options) {
         return;
     }
     disposeDashboard();
-    state = { grid, dotnet, options, observer: new ResizeObserver(reportWidth) };
+    // The state is kept only once the grid has been set up, so a failed init leaves none behind.
     grid.style.display = "grid";
     grid.style.gridTemplateColumns = `repeat(${options.columns}, 1fr)`;
     grid.style.gridAutoRows = `${options.rowHeight}px`;
     grid.style.gap = `${options.gap}px`;
     grid.addEventListener("pointerdown", onPointerDown);
+    state = { grid, dotnet, options, observer: new ResizeObserver(reportWidth) };
     state.observer.observe(grid);
     reportWidth();
 }

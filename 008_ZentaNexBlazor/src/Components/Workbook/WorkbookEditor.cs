@@ -950,10 +950,14 @@ public class WorkbookEditor : ComponentBase, IAsyncDisposable, IActiveEditor
         else
         {
             RenderTopBar(builder);
+            // Each layout renders in its own region, so its frames are never diffed against the
+            // other layout's frames that carry the same sequence numbers.
+            builder.OpenRegion(_wb.Layout == WorkbookLayout.Document ? 16 : 17);
             if (_wb.Layout == WorkbookLayout.Document)
                 RenderDocument(builder);
             else
                 RenderDashboard(builder);
+            builder.CloseRegion();
         }
 
         builder.CloseElement();
