@@ -112,7 +112,7 @@ public class ExportTests
     }
 
     [Fact]
-    public async Task A_bagit_package_is_chosen_in_the_package_dialog_and_needs_a_folder()
+    public async Task A_bagit_package_is_built_through_the_package_dialog_and_needs_a_folder()
     {
         using var host = new DesktopHost();
         var (cut, shell) = ShellTests.RenderShell(host);
@@ -135,25 +135,6 @@ public class ExportTests
         Assert.True(File.Exists(Path.Combine(folder, "bagit.txt")));
         Assert.Contains("Payload-Oxum", File.ReadAllText(Path.Combine(folder, "bag-info.txt")));
         Assert.Contains("data/survey.csv", File.ReadAllText(Path.Combine(folder, "manifest-sha512.txt")));
-    }
-
-    [Fact]
-    public async Task A_package_is_built_through_the_package_dialog()
-    {
-        using var host = new DesktopHost();
-        var (cut, shell) = ShellTests.RenderShell(host);
-        await ShellTests.OpenThroughImportDialogAsync(cut, shell, ShellTests.WriteCsv(host));
-        cut.WaitForState(() => !host.Services.GetRequiredService<ProgressService>().IsWorkingBackgroundJob, TimeSpan.FromSeconds(60));
-
-        var packaging = cut.InvokeAsync(() => shell.LaunchExportAsync("package"));
-        cut.WaitForAssertion(() => Assert.Null(Button(cut, "Package").GetAttribute("disabled")), TimeSpan.FromSeconds(60));
-        await Button(cut, "Package").ClickAsync(new());
-        cut.WaitForAssertion(() => Button(cut, "Close"), TimeSpan.FromSeconds(60));
-        await Button(cut, "Close").ClickAsync(new());
-        await packaging.WaitAsync(TimeSpan.FromSeconds(60));
-
-        var folder = Path.Combine(host.AppData, "survey");
-        Assert.True(Directory.Exists(folder) || File.Exists(folder + ".zip"));
         var saved = await host.Services.GetRequiredService<Renbetra.Data.CommandContracts.Services.IPreferencesService>().GetUserPreferences();
         Assert.Equal(host.AppData, saved.LastSaveDirectory);
     }
