@@ -5,7 +5,6 @@ using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Rendering;
 using Serilog;
 using Microsoft.FluentUI.AspNetCore.Components;
-using Renbetra.Catalog.Domain;
 using Renbetra.Catalog.Domain.Entities;
 using Renbetra.Data.CommandContracts.Options;
 using Renbetra.Data.CommandContracts.Services;
@@ -158,25 +157,17 @@ public class LocalCatalogRecordView : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// An edit made outside the variables view (a curation fix, its undo) is announced to it as a
-    /// change to the frame's variables, so its list and profile read the changed labels back.
+    /// An edit made outside the variables view (a curation fix, its undo) reloads the view's
+    /// variables from the catalogue, as a change to the frame's variables does, so its list and
+    /// profile show the changed labels.
     /// </summary>
     private void OnHistoryChanged(object? sender, EventArgs args) =>
         _ = InvokeAsync(async () =>
         {
-            if (variablesView is null || Shell?.ActiveViewKey == "variables" || DataFileService.DataFrameContext?.Frame is not { } frame)
+            if (variablesView is not null && Shell?.ActiveViewKey != "variables")
             {
-                return;
+                await variablesView.RefreshCatalogAsync();
             }
-            await variablesView.ApplyCatalogChangeAsync(new CatalogRecordChangeEvent
-            {
-                Kind = CatalogRecordChangeKind.EntityPropertyUpserted,
-                OrganizationId = Guid.Empty,
-                CatalogRecordId = DataFileService.CatalogRecord?.Id ?? Guid.Empty,
-                ChangedAt = DateTime.UtcNow,
-                EntityId = frame.Id,
-                Property = frame.Properties.FirstOrDefault(property => property.Value is PropertyEntityReferenceCollection)
-            });
         });
 
     private void OnFileSettingsChanged(object? sender, EventArgs args) =>
