@@ -706,9 +706,9 @@ public sealed class SasquatchDatasetImporter : DatasetImporter
     private void MapValueLabels(DataFrameDescription frame, DataFrameColumnDescription source, DataFrameEntity target,
         DataColumn column, IArrowType type)
     {
-        // SPSS datetime columns label values as strings. Every other column starts out numeric.
-        // The notation type is reset to the column's type once the labels are collected.
-        ValueLabels valueLabels = new(source.Spss?.StorageKind == SpssStorageKind.Datetime ?
+        // SPSS datetime and string columns label values as strings. Every other column starts out
+        // numeric. The notation type is reset to the column's type once the labels are collected.
+        ValueLabels valueLabels = new(source.Spss?.StorageKind is SpssStorageKind.Datetime or SpssStorageKind.String ?
             DataType.String : DataType.Double) { Name = source.Name };
 
         if (source.Sas?.ValueLabels is { Status: SasValueLabelResolutionStatus.Resolved } sasLabels)
@@ -796,7 +796,7 @@ public sealed class SasquatchDatasetImporter : DatasetImporter
                         _ => 1ul
                     });
                     CultureInfo invariant = CultureInfo.InvariantCulture;
-                    (MissingValueCode code, DataType notationType, value.Notation) = missingStorage switch
+                    (MissingValueCode code, value.NotationType, string notation) = missingStorage switch
                     {
                         StataStorageType.Byte => (MissingValueCode.FromInt8((sbyte)bits), DataType.Int8,
                             ((sbyte)bits).ToString(invariant)),
@@ -809,7 +809,7 @@ public sealed class SasquatchDatasetImporter : DatasetImporter
                         _ => (MissingValueCode.FromFloat64Bits(bits), DataType.Double,
                             BitConverter.UInt64BitsToDouble(bits).ToString("R", invariant))
                     };
-                    value.NotationType = notationType;
+                    value.Notation = notation;
                     MarkMissingLabel(value, code);
                 }
                 else if (type is Date32Type or TimestampType)

@@ -308,6 +308,37 @@ public sealed class DataJobsTests : IDisposable
     }
 
     [Fact]
+    public async Task LabelsAreReadAsTheTypeOfTheirCodes()
+    {
+        // An SPSS string variable labelled North, with "DK" a labelled user-missing code, and a
+        // Stata double labelled "Refused" on .a (2147483622, one above the long missing value).
+        string sav = PathOf("strlab.sav"), dta = PathOf("miss.dta");
+        var region = Sasquatch.DataFrameColumnDescription.Create(0, "region", Apache.Arrow.Types.StringType.Default, storageLength: 8);
+        await Sasquatch.SpssWriter.WriteAsync(sav, Sasquatch.DataFrameDescription.Create("S", null, 2, [region]),
+            new RecordBatch.Builder().Append("region", false, column => column.String(values => values.AppendRange(["North", "DK"]))).Build(),
+            new Sasquatch.SpssWriterOptions { Definition = new() { Columns = [new() {
+                MissingValues = Sasquatch.SpssMissingValues.Discrete(Sasquatch.SpssValue.FromString("DK")),
+                ValueLabels = [new(Sasquatch.SpssValue.FromString("North"), "North", default), new(Sasquatch.SpssValue.FromString("DK"), "Don't know", default)] }] } });
+        var age = Sasquatch.DataFrameColumnDescription.Create(0, "age", Apache.Arrow.Types.DoubleType.Default);
+        await Sasquatch.StataWriter.WriteAsync(dta, Sasquatch.DataFrameDescription.Create("M", null, 2, [age]),
+            new RecordBatch.Builder().Append("age", false, column => column.Double(values => values.AppendRange([34, 51]))).Build(),
+            new Sasquatch.StataWriterOptions { Definition = new() { Columns = [new() { ValueLabelName = "why" }],
+                ValueLabels = [Sasquatch.StataValueLabelTable.Create("why", [new Sasquatch.StataValueLabel(2_147_483_622, "Refused")])] } });
+
+        foreach ((string file, string label, string code) in new[] { (sav, "North", "North"), (sav, "Don't know", "DK"),
+            (dta, "Refused", BitConverter.UInt64BitsToDouble(0x7fe0_0100_0000_0000).ToString("R", System.Globalization.CultureInfo.InvariantCulture)) })
+        {
+            DatasetEntity dataset = await ImportAsync(new SasquatchDatasetImporter(SasquatchImportOptions.FromDesktopPath(file)!), PathOf(label + ".parquet"));
+            DataFrameEntity frame = dataset.DataFrames[0];
+            ValueLabel value = frame.ValueLabels.SelectMany(set => set.Values).Single(item => item.Label.Values.Single() == label);
+            Assert.Equal(code, value.Notation);
+            // Labels of missing codes sit on the missing-value companion, the others on the variable.
+            ValueLabels owner = frame.ValueLabels.Single(set => set.Values.Contains(value));
+            Assert.Equal(label != "North", frame.Columns.Single(column => column.ValueLabelsIdentifier == owner.Uuid).IsFlaggedMissingValues);
+        }
+    }
+
+    [Fact]
     public async Task EncryptedSpssFileAsksForItsPassword()
     {
         string sav = PathOf("secret.sav");
