@@ -835,7 +835,7 @@ public class StatisticsComputer
             {
                 string columnName = reader.GetString(0);
                 string notation = FrequencyNotation(reader.GetValue(1)?.ToString() ?? string.Empty,
-                    floatingPointColumns.Contains(columnName));
+                    targetsBySource[columnName].Any(floatingPointColumns.Contains));
                 long frequency = reader.GetInt64(2);
 
                 if (!frequencies.TryGetValue(columnName, out var categoryStatistics))

@@ -279,6 +279,31 @@ public sealed class CommandsJobsTests : IDisposable
         Assert.Equal(44, statistics["age"].Mean!.Value, 6);
     }
 
+    [Fact]
+    public async Task StataMissingCodesOfADoubleAreCountedUnderTheirLabelsNotation()
+    {
+        // age holds .a (one above Stata's largest double), labelled "Refused".
+        string dta = PathOf("miss.dta"), parquet = PathOf("miss.parquet");
+        double refused = BitConverter.UInt64BitsToDouble(0x7fe0_0100_0000_0000);
+        var age = Renbetra.Sasquatch.DataFrameColumnDescription.Create(0, "age", Apache.Arrow.Types.DoubleType.Default);
+        await Renbetra.Sasquatch.StataWriter.WriteAsync(dta, Renbetra.Sasquatch.DataFrameDescription.Create("M", null, 2, [age]),
+            new Apache.Arrow.RecordBatch.Builder().Append("age", false, column => column.Double(values => values.AppendRange([34, refused]))).Build(),
+            new Renbetra.Sasquatch.StataWriterOptions { InputMode = Renbetra.Sasquatch.StataInputMode.Raw, Definition = new() { Columns = [new() { ValueLabelName = "why" }],
+                ValueLabels = [Renbetra.Sasquatch.StataValueLabelTable.Create("why", [new Renbetra.Sasquatch.StataValueLabel(2_147_483_622, "Refused")])] } });
+        DataFrameEntity frame;
+        using (IDatasetImportSession session = ConvertDatasetCommand.CreateImportSession(dta, "en")!)
+        {
+            DatasetImportInspection inspection = await session.InspectAsync();
+            frame = (await session.WriteParquetAsync(inspection.Frames[0], new ParquetOutputOptions(parquet))).DataFrames[0];
+        }
+        var statistics = new ConcurrentDictionary<string, SummaryStatistics>();
+
+        await new StatisticsComputer(parquet, frame.Columns, statistics, (_, _, _, _, _) => Task.CompletedTask).Compute();
+
+        string notation = frame.ValueLabels.SelectMany(set => set.Values).Single().Notation!;
+        Assert.Equal(notation, Assert.Single(statistics["age"].InvalidCategoryStatistics!).Notation);
+    }
+
     [Theory]
     [InlineData("survey.csv", typeof(CsvDatasetImporter))]
     [InlineData("survey.tsv", typeof(CsvDatasetImporter))]
