@@ -534,7 +534,7 @@ public partial class CurationView : ComponentBase, IAsyncDisposable
         StateHasChanged();
     }
 
-    private async Task NavigateAsync(CurationNavigationTarget target)
+    private async Task NavigateAsync(CurationFinding finding, CurationNavigationTarget target)
     {
         switch (target.Kind)
         {
@@ -551,7 +551,12 @@ public partial class CurationView : ComponentBase, IAsyncDisposable
                 }
                 break;
             case CurationNavigationKind.DatasetMetadata:
-                ViewNavigation.RequestMetadataTopic(target.DisplayName);
+                // The form opens at the field the finding's fixes edit: the description or the label.
+                bool description = finding.Fixes.Any(fix => fix is
+                    ReplaceWordFix { Field.Kind: CurationFieldKind.RepresentationDescription }
+                    or ReplaceFieldTextFix { Field.Kind: CurationFieldKind.RepresentationDescription });
+                ViewNavigation.RequestMetadataField(
+                    "https://datadocumentation.org/ns/datadoc#" + (description ? "description" : "label"));
                 break;
         }
     }
