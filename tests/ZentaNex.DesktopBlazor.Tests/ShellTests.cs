@@ -1,6 +1,7 @@
 using Bunit;
 using Bunit.Rendering;
 using Microsoft.Extensions.DependencyInjection;
+using Renbetra.Catalog.Domain;
 using Renbetra.Catalog.Domain.Entities;
 using Renbetra.Data.Metadata;
 using Renbetra.Data.Metadata.EntityHelpers;
@@ -9,6 +10,7 @@ using ZentaNex.Blazor.Components.Import;
 using ZentaNex.Blazor.Components.MetadataForms;
 using ZentaNex.Blazor.Components.Variables;
 using ZentaNex.Blazor.Edits;
+using ZentaNex.Blazor.Helpers;
 using ZentaNex.Blazor.Services;
 using ZentaNex.Blazor.ViewConfiguration;
 using ZentaNex.DesktopBlazor.DatasetViews;
@@ -180,6 +182,44 @@ public class ShellTests
         await cut.InvokeAsync(() => curation.Dismiss(labels.ActiveFindings[0].Id, "Kept as is"));
         Assert.Equal(2, labels.ActiveFindings.Count);
         Assert.Equal("Kept as is", Assert.Single(labels.DismissedFindings).Note);
+    }
+
+    [Fact]
+    public async Task A_value_label_fixed_in_curation_shows_at_once_in_the_variables_list()
+    {
+        using var host = new DesktopHost();
+        var (cut, shell) = RenderShell(host);
+        await OpenThroughImportDialogAsync(cut, shell, WriteCsv(host));
+        var data = host.Services.GetRequiredService<DataFileService>();
+        var progress = host.Services.GetRequiredService<ProgressService>();
+        var parquet = data.ParquetFileName!;
+        var set = ValueLabelSets.Create("Sex", "en", DataType.Int64, ["1", "2"]);
+        foreach (var (item, text) in ValueLabelSets.GetItems(set)!.Values!.Zip(["Primary", "Secundary"]))
+            item.Properties.Select(property => property.Value).OfType<PropertyLangStringCollection>().Single(property => property.Uri == LabelUri).Values!["en"] = text;
+        await cut.InvokeAsync(async () =>
+        {
+            await host.Services.GetRequiredService<IValueLabelSetHost>().AddSetAsync(Guid.Empty, Guid.Empty, data.DataFrameContext!, set);
+            var sex = data.DataFrameContext!.Columns.Single(column => column.GetName(data.MetadataContext) == "sex");
+            sex.Properties.Add(new EntityProperty { Etag = "", UserEditable = true, Value = new PropertyEntityReference(
+                "https://datadocumentation.org/ns/datadoc#valueLabelsIdentifier") { Value = set.Id } });
+        });
+        // A labelled variable's frequencies are counted as its file opens, so the file is saved and reopened.
+        cut.WaitForState(() => !progress.IsWorkingBackgroundJob, TimeSpan.FromSeconds(60));
+        Assert.Equal(DocumentSaveOutcome.Saved, await cut.InvokeAsync(shell.Save).WaitAsync(TimeSpan.FromSeconds(60)));
+        await cut.InvokeAsync(() => shell.OpenFile(parquet)).WaitAsync(TimeSpan.FromSeconds(120));
+        cut.WaitForState(() => !progress.IsWorkingBackgroundJob, TimeSpan.FromSeconds(60));
+        await cut.InvokeAsync(() => shell.SetActiveViewAsync("curation"));
+        cut.WaitForAssertion(() => Assert.Contains("Secundary", cut.FindComponent<VariablesView>().Markup), TimeSpan.FromSeconds(30));
+
+        var curation = host.Services.GetRequiredService<CurationViewService>();
+        await cut.InvokeAsync(() => curation.RunAsync(action => cut.InvokeAsync(action)));
+        var finding = curation.Tests.Single(test => test.Check.Id == 107).ActiveFindings.Single(found => found.Summary.Contains("Secundary"));
+        var fix = finding.Fixes.First(candidate => candidate.ActionLabel == "Replace with \"Secondary\"");
+        Assert.Equal(CurationFixOutcome.Applied, (await cut.InvokeAsync(() => curation.ApplyFixAsync(finding.Id, fix, ""))).Outcome);
+
+        // The list shows the fixed label, not the one the window's label cache held.
+        cut.WaitForAssertion(() => Assert.Contains("Secondary", cut.FindComponent<VariablesView>().Markup));
+        Assert.DoesNotContain("Secundary", cut.FindComponent<VariablesView>().Markup);
     }
 
     [Fact]

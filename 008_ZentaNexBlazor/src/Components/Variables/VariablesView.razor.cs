@@ -291,7 +291,16 @@ public class VariablesView : ComponentBase, IAsyncDisposable
             }
             else
             {
-                row.ApplyFullColumn(current, row.LabelSet, DataFrameContext.MetadataContext);
+                // The value-label set is read anew and its cached lookup dropped, since a curation
+                // fix, its undo or the Library may have changed the set's labels.
+                var labelSet = current.GetValueLabelsIdentifier(DataFrameContext.MetadataContext) is { } setId
+                    ? (await CatalogClient.GetEntitiesByIdsAsync(org, record, [setId])).FirstOrDefault()
+                    : null;
+                row.ApplyFullColumn(current, labelSet, DataFrameContext.MetadataContext);
+                if (labelSet is not null)
+                    LabelCache.Invalidate(labelSet.Id);
+                row.ApplyLabels(labelSet is null ? null : await LabelCache.GetLabelsAsync(org, record, labelSet),
+                    row.MissingValueLabelsByNotation);
             }
             // CompleteSnapshot runs on both paths, so the column records this version whether the
             // editor or ApplyFullColumn took the update.
