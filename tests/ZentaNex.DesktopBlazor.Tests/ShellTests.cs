@@ -8,6 +8,7 @@ using Renbetra.Data.Metadata.EntityHelpers;
 using Renbetra.Data.CommandContracts.Curation;
 using ZentaNex.Blazor.Components.Import;
 using ZentaNex.Blazor.Components.MetadataForms;
+using ZentaNex.Blazor.Components.DatasetViews;
 using ZentaNex.Blazor.Components.Variables;
 using ZentaNex.Blazor.Edits;
 using ZentaNex.Blazor.Helpers;
@@ -220,6 +221,28 @@ public class ShellTests
         // The list shows the fixed label, not the one the window's label cache held.
         cut.WaitForAssertion(() => Assert.Contains("Secondary", cut.FindComponent<VariablesView>().Markup));
         Assert.DoesNotContain("Secundary", cut.FindComponent<VariablesView>().Markup);
+    }
+
+    [Fact]
+    public async Task A_variable_label_edit_shows_at_once_in_the_data_view_headings()
+    {
+        using var host = new DesktopHost();
+        var (cut, shell) = RenderShell(host);
+        await OpenThroughImportDialogAsync(cut, shell, WriteCsv(host));
+        var data = host.Services.GetRequiredService<DataFileService>();
+        async Task<string?> AgeHeading() => (await cut.FindComponent<DataFrameView>().Instance.Source!.GetColumnHeadersAsync())
+            .Single(header => header.Name == "age").Label;
+        Assert.Equal("", await AgeHeading());
+
+        await cut.InvokeAsync(() =>
+        {
+            var age = data.DataFrameContext!.Columns.Single(column => column.GetName(data.MetadataContext) == "age");
+            var label = age.Properties.Select(property => property.Value).OfType<PropertyLangStringCollection>().Single(property => property.Uri == LabelUri);
+            host.Services.GetRequiredService<EditService>().Execute(host.Services.GetRequiredService<IEditMetadataPropertyService>()
+                .EditPropertyLangStringCollection(age, label, new Dictionary<string, string> { ["en"] = "Age in years" }));
+        });
+
+        Assert.Equal("Age in years", await AgeHeading());
     }
 
     [Fact]

@@ -36,9 +36,9 @@ public sealed class EagerDataFrameViewSource : IDataFrameViewSource
     public Task<IReadOnlyList<DataFrameColumnHeader>> GetColumnHeadersAsync(
         CancellationToken cancellationToken = default)
     {
-        // Headers are built once on first call and reused, so later changes to the context's
-        // columns never show. Columns flagged as missing-value columns are left out, and a column
-        // with no label gets an empty label.
+        // Headers are built once on first call and reused; after an edit the record view makes a
+        // new source. Columns flagged as missing-value columns are left out, and a column with no
+        // label gets an empty label.
         _headers ??= _context.Columns
             .Where(column => !column.GetIsFlaggedMissingValues(_context.MetadataContext))
             .Select(column => new DataFrameColumnHeader(

@@ -83,8 +83,9 @@ public class LocalCatalogRecordView : ComponentBase, IDisposable
     public Shell? Shell { get; set; }
 
     /// <summary>
-    /// Rebuilds the view source only when the data frame context object changes, so repeated
-    /// renders reuse one source. It is cleared when no file is open.
+    /// Rebuilds the view source when the data frame context object changes or after an edit, so
+    /// the headings show changed labels while repeated renders reuse one source. It is cleared
+    /// when no file is open.
     /// </summary>
     private EagerDataFrameViewSource? DataFrameViewSource
     {
@@ -159,11 +160,14 @@ public class LocalCatalogRecordView : ComponentBase, IDisposable
     /// <summary>
     /// An edit made outside the variables view (a curation fix, its undo) reloads the view's
     /// variables from the catalogue, as a change to the frame's variables does, so its list and
-    /// profile show the changed labels.
+    /// profile show the changed labels. Any edit gives the data view a new source, so its
+    /// headings show changed variable labels.
     /// </summary>
     private void OnHistoryChanged(object? sender, EventArgs args) =>
         _ = InvokeAsync(async () =>
         {
+            dataFrameViewSourceContext = null;
+            StateHasChanged();
             if (variablesView is not null && Shell?.ActiveViewKey != "variables")
             {
                 await variablesView.RefreshCatalogAsync();
