@@ -1,3 +1,4 @@
+using Renbetra.Catalog.Domain;
 using Renbetra.Catalog.Domain.Entities;
 using Renbetra.Data.CommandContracts.Curation;
 using Renbetra.Data.Metadata.EntityHelpers;
@@ -555,8 +556,7 @@ public partial class CurationView : ComponentBase, IAsyncDisposable
                 bool description = finding.Fixes.Any(fix => fix is
                     ReplaceWordFix { Field.Kind: CurationFieldKind.RepresentationDescription }
                     or ReplaceFieldTextFix { Field.Kind: CurationFieldKind.RepresentationDescription });
-                ViewNavigation.RequestMetadataField(
-                    "https://datadocumentation.org/ns/datadoc#" + (description ? "description" : "label"));
+                ViewNavigation.RequestMetadataField(description ? PropertyUris.DescriptionUri : PropertyUris.LabelUri);
                 break;
         }
     }
