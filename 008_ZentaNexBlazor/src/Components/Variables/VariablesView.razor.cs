@@ -240,6 +240,8 @@ public class VariablesView : ComponentBase, IAsyncDisposable
         var frame = FrameId;
         var record = RecordId;
         var org = OrgId;
+        // Each value-label set's cached lookup is dropped once, however many rows share it.
+        var reloadedSets = new HashSet<Guid>();
         // A copy is iterated because the awaits below can let a new window replace lastWindow.
         foreach (var row in lastWindow.ToArray())
         {
@@ -297,7 +299,7 @@ public class VariablesView : ComponentBase, IAsyncDisposable
                     ? (await CatalogClient.GetEntitiesByIdsAsync(org, record, [setId])).FirstOrDefault()
                     : null;
                 row.ApplyFullColumn(current, labelSet, DataFrameContext.MetadataContext);
-                if (labelSet is not null)
+                if (labelSet is not null && reloadedSets.Add(labelSet.Id))
                     LabelCache.Invalidate(labelSet.Id);
                 row.ApplyLabels(labelSet is null ? null : await LabelCache.GetLabelsAsync(org, record, labelSet),
                     row.MissingValueLabelsByNotation);
