@@ -185,11 +185,9 @@ public class ShellTests
         Assert.Equal("Kept as is", Assert.Single(labels.DismissedFindings).Note);
     }
 
-    [Fact]
-    public async Task A_value_label_fixed_in_curation_shows_at_once_in_the_variables_list()
+    /// <summary>Opens the CSV with sex labelled Primary and Secundary, saved and reopened so its frequencies are counted.</summary>
+    private static async Task<EntityResponse> OpenWithLabelledSexAsync(DesktopHost host, IRenderedComponent<ContainerFragment> cut, Shell shell)
     {
-        using var host = new DesktopHost();
-        var (cut, shell) = RenderShell(host);
         await OpenThroughImportDialogAsync(cut, shell, WriteCsv(host));
         var data = host.Services.GetRequiredService<DataFileService>();
         var progress = host.Services.GetRequiredService<ProgressService>();
@@ -209,6 +207,15 @@ public class ShellTests
         Assert.Equal(DocumentSaveOutcome.Saved, await cut.InvokeAsync(shell.Save).WaitAsync(TimeSpan.FromSeconds(60)));
         await cut.InvokeAsync(() => shell.OpenFile(parquet)).WaitAsync(TimeSpan.FromSeconds(120));
         cut.WaitForState(() => !progress.IsWorkingBackgroundJob, TimeSpan.FromSeconds(60));
+        return set;
+    }
+
+    [Fact]
+    public async Task A_value_label_fixed_in_curation_shows_at_once_in_the_variables_list()
+    {
+        using var host = new DesktopHost();
+        var (cut, shell) = RenderShell(host);
+        await OpenWithLabelledSexAsync(host, cut, shell);
         await cut.InvokeAsync(() => shell.SetActiveViewAsync("curation"));
         cut.WaitForAssertion(() => Assert.Contains("Secundary", cut.FindComponent<VariablesView>().Markup), TimeSpan.FromSeconds(30));
 
@@ -220,6 +227,23 @@ public class ShellTests
 
         // The list shows the fixed label, not the one the window's label cache held.
         cut.WaitForAssertion(() => Assert.Contains("Secondary", cut.FindComponent<VariablesView>().Markup));
+        Assert.DoesNotContain("Secundary", cut.FindComponent<VariablesView>().Markup);
+    }
+
+    [Fact]
+    public async Task A_value_label_edited_in_the_library_over_the_variables_view_shows_at_once_in_its_list()
+    {
+        using var host = new DesktopHost();
+        var (cut, shell) = RenderShell(host);
+        var set = await OpenWithLabelledSexAsync(host, cut, shell);
+        Assert.Equal("variables", shell.ActiveViewKey);
+        cut.WaitForAssertion(() => Assert.Contains("Secundary", cut.FindComponent<VariablesView>().Markup), TimeSpan.FromSeconds(30));
+
+        _ = cut.InvokeAsync(() => shell.OpenLibraryAsync("valueLabelSets", set.Id));
+        cut.WaitForAssertion(() => cut.FindComponent<LibraryView>().FindAll("input").Single(input => input.GetAttribute("value") == "Secundary"));
+        await cut.FindComponent<LibraryView>().FindAll("input").Single(input => input.GetAttribute("value") == "Secundary").ChangeAsync(new() { Value = "Woman" });
+
+        cut.WaitForAssertion(() => Assert.Contains("Woman", cut.FindComponent<VariablesView>().Markup));
         Assert.DoesNotContain("Secundary", cut.FindComponent<VariablesView>().Markup);
     }
 

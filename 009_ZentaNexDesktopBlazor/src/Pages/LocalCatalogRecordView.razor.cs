@@ -158,17 +158,18 @@ public class LocalCatalogRecordView : ComponentBase, IDisposable
     }
 
     /// <summary>
-    /// An edit made outside the variables view (a curation fix, its undo) reloads the view's
-    /// variables from the catalogue, as a change to the frame's variables does, so its list and
-    /// profile show the changed labels. Any edit gives the data view a new source, so its
-    /// headings show changed variable labels.
+    /// An edit made outside the variables view's own editor (a curation fix, its undo, an edit in
+    /// the Library, which may be open over the variables view) reloads the view's variables from
+    /// the catalogue, as a change to the frame's variables does, so its list and profile show the
+    /// changed labels. Any edit gives the data view a new source, so its headings show changed
+    /// variable labels.
     /// </summary>
     private void OnHistoryChanged(object? sender, EventArgs args) =>
         _ = InvokeAsync(async () =>
         {
             dataFrameViewSourceContext = null;
             StateHasChanged();
-            if (variablesView is not null && Shell?.ActiveViewKey != "variables")
+            if (variablesView is not null && (Shell?.ActiveViewKey != "variables" || Shell.IsLibraryDialogOpen))
             {
                 await variablesView.RefreshCatalogAsync();
             }

@@ -462,7 +462,7 @@ namespace ZentaNex.DesktopBlazor.Pages
         /// One library at a time, held modal: a second request while one is open is
         /// ignored rather than stacking dialogs.
         /// </summary>
-        private bool isLibraryDialogOpen;
+        public bool IsLibraryDialogOpen { get; private set; }
 
         /// <summary>
         /// Opens one library, held modal. <paramref name="sectionToken"/> selects
@@ -470,7 +470,7 @@ namespace ZentaNex.DesktopBlazor.Pages
         /// </summary>
         public async Task OpenLibraryAsync(string? sectionToken, Guid? valueLabelSetId = null)
         {
-            if (DialogService is null || isLibraryDialogOpen)
+            if (DialogService is null || IsLibraryDialogOpen)
             {
                 return;
             }
@@ -486,7 +486,7 @@ namespace ZentaNex.DesktopBlazor.Pages
 
             // The flag is cleared in finally, so a dialog that throws does not block later
             // libraries.
-            isLibraryDialogOpen = true;
+            IsLibraryDialogOpen = true;
             try
             {
                 var options = new DialogOptions
@@ -509,7 +509,7 @@ namespace ZentaNex.DesktopBlazor.Pages
             }
             finally
             {
-                isLibraryDialogOpen = false;
+                IsLibraryDialogOpen = false;
             }
         }
 
