@@ -56,6 +56,7 @@ public static class MetadataExportFormats
             PremisSerialization.Turtle => "premis.ttl",
             _ => "premis.xml",
         },
+        PdfExportOptions => "pdf",
         _ => "xml",
     };
 
