@@ -304,6 +304,7 @@ namespace Ixvoria.Renbetra.ViewModel.Navigator
 
             // Ordered by item type so that results of the same type appear together.
             var ritems = from x in client.GetRepositoryItemDescriptions(coll)
+                        where x != null
                         orderby x.ItemType
                         select x;
 
