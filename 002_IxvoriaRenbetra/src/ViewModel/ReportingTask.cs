@@ -105,7 +105,7 @@ namespace Ixvoria.Renbetra.ViewModel
             }
 
             // Runs on the UI scheduler so the notification is raised on the UI thread. Status
-            // itself is left as "Running"; only the change notification fires, and a fault is
+            // is set to the finished task's state, and a fault is
             // logged rather than rethrown.
             Task.ContinueWith(t =>
             {
@@ -114,7 +114,7 @@ namespace Ixvoria.Renbetra.ViewModel
                     Logger.Instance.Log.Warn(String.Format("Error from reporting task {0}. {1}", Name, t.Exception.Message));
                 }
 
-                OnPropertyChanged("Status");
+                Status = t.Status.ToString();
                 return;
 
             }, Bootstrapper.Current.UiTaskScheduler);
