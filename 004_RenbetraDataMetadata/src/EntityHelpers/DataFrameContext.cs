@@ -33,7 +33,7 @@ public record DataFrameContext(
     private readonly Renbetra.Data.Metadata.Vocabularies.VocabularyRegistry _vocabularies = BundledOnly.Value;
 
     public EntityResponse? Frame { get => _frame; init => _frame = value; }
-    public IReadOnlyList<EntityResponse> Columns { get => _columns; init => _columns = value; }
+    public IReadOnlyList<EntityResponse> Columns { get => _columns; init { _columns = value; _columnsByName = null; } }
     public IReadOnlyList<EntityResponse> ValueLabels { get => _valueLabels; init => _valueLabels = value; }
     public MetadataContext MetadataContext { get => _metadataContext; init => _metadataContext = value; }
 
@@ -75,8 +75,8 @@ public record DataFrameContext(
 
     private Dictionary<string, EntityResponse>? _columnsByName;
     /// <summary>
-    /// The name index is built once on first call and cached; Columns changed later through init on
-    /// a copy is not reflected if the cache was already filled.
+    /// The name index is built once on first call and cached; setting Columns through init on a copy
+    /// clears the cache so the copy builds its own index.
     /// </summary>
     public EntityResponse? GetColumnByName(string name)
     {
