@@ -164,6 +164,11 @@ public static class ValueLabelEntityResponseExtensions
         // canonical one. This lets items stored under an alias still be found.
         var equivalentUris = context.GetEquivalentProperties(Namespaces.NormalizeUrl(uri));
 
+        if (entity == null)
+        {
+            yield break;
+        }
+
         foreach (var property in entity.Properties.Select(property => property.Value))
         {
             // A property may hold one inline entity or a collection, so both forms are flattened
