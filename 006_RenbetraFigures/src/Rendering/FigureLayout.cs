@@ -238,9 +238,10 @@ public static class FigureLayout
             // If rejoining the wrapped lines does not reproduce the trimmed label, something was
             // truncated, and the plan falls through to rotation. A label with inner runs of spaces
             // also fails this test.
-            if (string.Join(" ", lines) != labels[i].Trim())
+            if (string.Join(" ", lines) != labels[i].Trim()
+                || lines.Any(l => TextWidth(l, small) > slot))
             {
-                fits = false;   // wrapping would truncate a word: rotate instead
+                fits = false;   // wrapping would truncate or overflow a word: rotate instead
                 break;
             }
 
