@@ -1,4 +1,5 @@
 using Bunit;
+using Bunit.Rendering;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Extensions.DependencyInjection;
 using Renbetra.Catalog.Domain.Entities;
@@ -6,6 +7,8 @@ using Renbetra.Figures;
 using ZentaNex.Blazor.Components.Controls;
 using ZentaNex.Blazor.Components.Workbook;
 using ZentaNex.Blazor.Edits;
+using ZentaNex.Blazor.Services;
+using ZentaNex.DesktopBlazor.Services;
 
 namespace ZentaNex.Blazor.Tests;
 
@@ -17,25 +20,8 @@ public class AnalysisTests
     public async Task A_figure_built_from_chosen_columns_is_computed_and_drawn()
     {
         using var host = new BlazorHost();
-        var (cut, shell) = await ShellViewTests.OpenSurveyAsync(host);
-        await cut.InvokeAsync(() => shell.SetActiveViewAsync("analysis"));
-        await cut.Find(".ana-empty-actions .ana-btn-primary").ClickAsync(new());
-        var builder = cut.WaitForComponent<FigureBuilder>();
-
-        // A scatter of the file's two numeric columns, picked from its columns.
-        cut.WaitForAssertion(() => Assert.NotEmpty(builder.FindAll(".fb-add-btn")));
-        // The builder re-renders as it computes, so each button is found and clicked in one step.
-        Task ClickAsync(string selector, string text) =>
-            cut.InvokeAsync(() => builder.FindAll(selector).First(element => element.TextContent.Contains(text)).ClickAsync(new()));
-        await ClickAsync(".fb-mode-trigger", "");
-        await ClickAsync(".fb-mode-row", "Relationship");
-        await ClickAsync(".fb-tile", "Points");
-        _ = cut.InvokeAsync(() => builder.Find(".fb-add-btn").ClickAsync(new()));
-        var picker = cut.WaitForComponent<EntityReferencePickerDialog>();
-        picker.WaitForAssertion(() => Assert.Equal(2, picker.FindAll(".metaform-refpicker-row").Count));
-        await picker.FindAll(".metaform-refpicker-row")[0].ClickAsync(new());
-        await picker.FindAll(".metaform-refpicker-row")[1].ClickAsync(new());
-        await picker.FindAll("fluent-button").First(button => button.TextContent.Contains("Done")).ClickAsync(new());
+        var (cut, builder, done) = await PickScatterAsync(host);
+        await done;
 
         // The scatter is computed from the file's three rows and drawn with its axes.
         cut.WaitForAssertion(() =>
@@ -98,5 +84,61 @@ public class AnalysisTests
         // The dashboard script is handed the grid element that is on the page.
         var grid = (ElementReference)dashboard.Invocations["initDashboard"].Last().Arguments[0]!;
         Assert.Equal(editor.Find(".wb-grid").GetAttribute("blazor:elementReference"), grid.Id);
+    }
+
+    [Fact]
+    public async Task The_spinner_stops_when_a_running_figure_loses_a_variable_it_needs()
+    {
+        using var host = new BlazorHost();
+        var computed = new TaskCompletionSource();
+        host.Services.AddScoped<IFigureDataService>(services =>
+            new HeldFigureData(ActivatorUtilities.CreateInstance<LocalFigureDataService>(services), computed.Task));
+        var (cut, builder, _) = await PickScatterAsync(host);
+
+        // While the scatter computes, one of its two variables is taken away; the late result is dropped.
+        cut.WaitForAssertion(() => Assert.NotEmpty(builder.FindAll(".fb-preview-toolbar fluent-spinner")));
+        await cut.InvokeAsync(() => builder.Find(".fb-chip-x").ClickAsync(new()));
+        computed.SetResult();
+        cut.WaitForAssertion(() => Assert.Contains("Pick variables to build this figure.", builder.Find(".fb-paper").TextContent));
+        Assert.Empty(builder.FindAll(".fb-preview-toolbar fluent-spinner"));
+    }
+
+    /// <summary>Opens the survey's figure builder and picks a scatter of the file's two numeric columns; the
+    /// returned click on Done ends once the figure is computed.</summary>
+    private static async Task<(IRenderedComponent<ContainerFragment> Cut, IRenderedComponent<FigureBuilder> Builder, Task Done)> PickScatterAsync(BlazorHost host)
+    {
+        var (cut, shell) = await ShellViewTests.OpenSurveyAsync(host);
+        await cut.InvokeAsync(() => shell.SetActiveViewAsync("analysis"));
+        await cut.Find(".ana-empty-actions .ana-btn-primary").ClickAsync(new());
+        var builder = cut.WaitForComponent<FigureBuilder>();
+        cut.WaitForAssertion(() => Assert.NotEmpty(builder.FindAll(".fb-add-btn")));
+        // The builder re-renders as it computes, so each button is found and clicked in one step.
+        Task ClickAsync(string selector, string text) =>
+            cut.InvokeAsync(() => builder.FindAll(selector).First(element => element.TextContent.Contains(text)).ClickAsync(new()));
+        await ClickAsync(".fb-mode-trigger", "");
+        await ClickAsync(".fb-mode-row", "Relationship");
+        await ClickAsync(".fb-tile", "Points");
+        _ = cut.InvokeAsync(() => builder.Find(".fb-add-btn").ClickAsync(new()));
+        var picker = cut.WaitForComponent<EntityReferencePickerDialog>();
+        picker.WaitForAssertion(() => Assert.Equal(2, picker.FindAll(".metaform-refpicker-row").Count));
+        await picker.FindAll(".metaform-refpicker-row")[0].ClickAsync(new());
+        await picker.FindAll(".metaform-refpicker-row")[1].ClickAsync(new());
+        return (cut, builder, picker.FindAll("fluent-button").First(button => button.TextContent.Contains("Done")).ClickAsync(new()));
+    }
+
+    /// <summary>The program's figure data, whose computations finish once the test lets them.</summary>
+    private sealed class HeldFigureData(IFigureDataService data, Task computed) : IFigureDataService
+    {
+        public Task<FigureDataSourceInfo> LoadDataSourceAsync(Guid orgId, Guid recordId, Guid fileEntityId, CancellationToken cancellationToken = default) =>
+            data.LoadDataSourceAsync(orgId, recordId, fileEntityId, cancellationToken);
+
+        public async Task<FigureComputeResult> ComputeAsync(Guid orgId, Guid recordId, Guid fileId, FigureComputeRequest request, CancellationToken cancellationToken = default)
+        {
+            await computed;
+            return await data.ComputeAsync(orgId, recordId, fileId, request, cancellationToken);
+        }
+
+        public Task<string> LoadGeoJsonTextAsync(Guid orgId, Guid recordId, Guid fileEntityId, CancellationToken cancellationToken = default) =>
+            data.LoadGeoJsonTextAsync(orgId, recordId, fileEntityId, cancellationToken);
     }
 }

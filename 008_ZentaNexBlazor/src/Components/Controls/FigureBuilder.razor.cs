@@ -847,6 +847,7 @@ public partial class FigureBuilder : ComponentBase, IAsyncDisposable
         {
             _lastResult = null;
             _svg = null;
+            _computing = false;
             return;
         }
 
@@ -857,6 +858,7 @@ public partial class FigureBuilder : ComponentBase, IAsyncDisposable
         {
             _lastResult = null;
             _svg = RenderCurrent(FigureComputeResult.Failed(_def.Type, "Pick variables to build this figure."));
+            _computing = false;
             return;
         }
 
@@ -964,7 +966,10 @@ public partial class FigureBuilder : ComponentBase, IAsyncDisposable
                 // The map is destroyed before the module is disposed, since destroyMap is a
                 // function of that module.
                 if (_leafletActive)
-                    await _exportModule.InvokeVoidAsync("destroyMap", MapElementId);
+                {
+                    try { await _exportModule.InvokeVoidAsync("destroyMap", MapElementId); }
+                    catch (JSException) { /* the element may already be gone */ }
+                }
                 await _exportModule.DisposeAsync();
             }
             catch (JSDisconnectedException) { }
