@@ -2,8 +2,11 @@ using Bunit;
 using GeoJSON.Text.Feature;
 using GeoJSON.Text.Geometry;
 using Microsoft.AspNetCore.Components;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.FluentUI.AspNetCore.Components;
 using ZentaNex.Blazor.Components.Controls;
+using ZentaNex.Blazor.Services;
+using ZentaNex.DesktopBlazor.Services;
 
 namespace ZentaNex.Blazor.Tests;
 
@@ -62,5 +65,43 @@ public class GeoEditorTests
         Assert.Equal(2, features!.Count);
         var position = Assert.IsType<Point>(features[1].Geometry).Coordinates;
         Assert.Equal((46.94797, 7.44745), (position.Latitude, position.Longitude));
+    }
+
+    [Fact]
+    public async Task A_search_box_cleared_while_the_gazetteer_loads_keeps_the_recent_places()
+    {
+        using var host = new BlazorHost();
+        var loaded = new TaskCompletionSource();
+        host.Services.AddScoped<IGazetteerTsvSource>(_ => new SlowGazetteer(loaded.Task));
+        var cut = host.Render(builder =>
+        {
+            builder.OpenComponent<FluentProviders>(0);
+            builder.CloseComponent();
+            builder.OpenComponent<GeoControl>(1);
+            builder.AddComponentParameter(2, nameof(GeoControl.Multiple), true);
+            builder.CloseComponent();
+        });
+        _ = cut.Find(".metaform-ref-add").ClickAsync(new());
+        var dialog = cut.WaitForComponent<GeoEditorDialog>();
+        await dialog.FindAll(".metaform-geoeditor-mode").Single(button => button.TextContent.Trim() == "Place").ClickAsync(new());
+        var search = dialog.FindComponents<FluentTextInput>().Single(input => input.Instance.TextInputType == TextInputType.Search);
+
+        // "Bern" waits for the gazetteer to load; the box is cleared meanwhile, and the late answer is dropped.
+        var bern = cut.InvokeAsync(() => search.Instance.ValueChanged.InvokeAsync("Bern"));
+        await cut.InvokeAsync(() => search.Instance.ValueChanged.InvokeAsync(""));
+        loaded.SetResult();
+        await bern;
+        Assert.Contains("No recent places", dialog.Markup);
+        Assert.Empty(dialog.FindAll(".metaform-geoeditor-result"));
+    }
+
+    /// <summary>The bundled gazetteer, handed over once the test lets it load.</summary>
+    private sealed class SlowGazetteer(Task loaded) : IGazetteerTsvSource
+    {
+        public async Task<string> ReadTsvAsync()
+        {
+            await loaded;
+            return await new EmbeddedGazetteerTsvSource().ReadTsvAsync();
+        }
     }
 }

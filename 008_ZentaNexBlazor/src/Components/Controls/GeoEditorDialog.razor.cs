@@ -46,6 +46,7 @@ public class GeoEditorDialog : ComponentBase, IAsyncDisposable
     private string _query = string.Empty;
     private List<GazetteerPlace> _results = new();
     private bool _searching;
+    private int _searchVersion;
     private bool _isRecentView;
     private string _geoJsonStatus = "Paste a GeoJSON geometry, feature, or feature collection.";
     private bool _geoJsonOk;
@@ -340,11 +341,14 @@ public class GeoEditorDialog : ComponentBase, IAsyncDisposable
     {
         // A blank or whitespace-only query shows recent places instead of asking the gazetteer to
         // search.
+        var version = ++_searchVersion;
         if (string.IsNullOrWhiteSpace(_query))
         {
             var recent = await Gazetteer.GetRecentAsync();
+            if (version != _searchVersion) return;
             _results = recent.ToList();
             _isRecentView = true;
+            _searching = false;
             StateHasChanged();
             return;
         }
@@ -355,6 +359,7 @@ public class GeoEditorDialog : ComponentBase, IAsyncDisposable
         StateHasChanged();
         // Asks for at most 8 results.
         var result = await Gazetteer.SearchAsync(_query, 8);
+        if (version != _searchVersion) return;
         _results = result.ToList();
         _isRecentView = false;
         _searching = false;
