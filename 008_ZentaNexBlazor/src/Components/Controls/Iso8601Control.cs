@@ -384,16 +384,16 @@ public class Iso8601Control : FluentInputBase<Iso8601TemporalExpression?>
     {
         // Value is set locally before notifying, so the summary on the next render reflects the
         // choice.
-        Value = expression;
-        await ValueChanged.InvokeAsync(expression);
+        CurrentValue = expression;
+        await Task.CompletedTask;
     }
 
     private async Task Clear()
     {
         // Clearing sends null to the parent and closes the popover. The typed texts are reset on
         // the next open by InitFromValue.
-        Value = null;
-        await ValueChanged.InvokeAsync(null);
+        CurrentValue = null;
+        await Task.CompletedTask;
         ClosePopover();
     }
 
