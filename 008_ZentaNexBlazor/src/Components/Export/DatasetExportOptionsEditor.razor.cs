@@ -464,10 +464,13 @@ public class DatasetExportOptionsEditor : ComponentBase
         builder.OpenRegion(sequence);
         builder.OpenElement(0, "span");
         builder.AddAttribute(1, "class", "dlg-opt-label-row");
-        AddLabel(builder, 2, text);
+        // Clicks on the caption row do not activate the surrounding label, so the Use default
+        // button is only run when it is clicked itself.
+        builder.AddEventPreventDefaultAttribute(2, "onclick", true);
+        AddLabel(builder, 3, text);
         // The marker is added as a fragment and not rendered inline, so its frames stay inside
-        // this region at sequence 3.
-        builder.AddContent(3, Marker(property));
+        // this region at sequence 4.
+        builder.AddContent(4, Marker(property));
         builder.CloseElement();
         builder.CloseRegion();
     }
