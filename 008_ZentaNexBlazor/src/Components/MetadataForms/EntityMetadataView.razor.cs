@@ -28,7 +28,7 @@ public class EntityMetadataView : ComponentBase
             MetapropertyBase metapropertyBase = property.Value;
             // The label comes from the first profile's English entry only; with no profiles, no
             // label dictionary, or no "en" key, the term renders as an empty string.
-            string text = MetadataContext.GetMetapropertyInfo(Entity.ShapeUri, metapropertyBase.Uri).ProfileDetails.FirstOrDefault()?.Label?["en"] ?? "";
+            string text = MetadataContext.GetMetapropertyInfo(Entity.ShapeUri, metapropertyBase.Uri).ProfileDetails.FirstOrDefault()?.Label is { } labels && labels.TryGetValue("en", out var label) ? label ?? "" : "";
             __builder.OpenElement(1, "dt");
             __builder.AddContent(2, text);
             __builder.CloseElement();
