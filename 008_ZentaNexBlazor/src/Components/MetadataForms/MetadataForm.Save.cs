@@ -98,7 +98,8 @@ namespace ZentaNex.Blazor.Components.MetadataForms
                             var latest = await recovery.ReadLatestAsync(Entity);
                             var theirs = latest?.Properties.FirstOrDefault(property => property.Value.Uri == uri);
                             // If the server no longer has the field, no conflict is recorded.
-                            if (!_disposed && Entity.Id == entityId && theirs is not null)
+                            if (!_disposed && Entity.Id == entityId && theirs is not null
+                                && CurrentGeneration(uri) == generation)
                                 _conflicts[uri] = ConflictWith(theirs);
                         }
                         catch (Exception conflictReadError)
