@@ -316,7 +316,12 @@ public partial class MetadataForm : ComponentBase, IDisposable
                     ApplyIncomingProperty(incoming);
                 }
 
-                await recovery.RemoveDraftPropertyAsync(Entity.Id, uri);
+                await recovery.RemoveDraftPropertyAsync(entityId, uri);
+
+                if (_disposed || Entity.Id != entityId)
+                {
+                    return;
+                }
             }
 
             // State is cleared only after every draft property is removed. If any step throws, the
