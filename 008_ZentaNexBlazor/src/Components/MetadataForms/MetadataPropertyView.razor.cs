@@ -53,8 +53,8 @@ public class MetadataPropertyView : ComponentBase
         {
             case PropertyLangString value:
                 __builder.AddContent(0, value.Value);
-                // Value and language are added back to back with no separator.
-                __builder.AddContent(1, value.Language);
+                // A non-empty language follows the value in parentheses, as in the collection form.
+                __builder.AddContent(1, string.IsNullOrEmpty(value.Language) ? string.Empty : $" ({value.Language})");
                 return;
             case PropertyLangStringCollection collection:
                 // A null collection is treated as empty, so the loop renders nothing instead of
