@@ -41,8 +41,8 @@ public class VariableEditor : ComponentBase
         __builder.AddAttribute(3, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder2) =>
         {
             __builder2.OpenComponent<FluentCard>(4);
-            // Passed as the string "false", not a bool, so the component must accept that form.
-            __builder2.AddComponentParameter(5, "AreaRestricted", "false");
+            // Passed as a bool so it matches the component's parameter type.
+            __builder2.AddComponentParameter(5, "AreaRestricted", false);
             __builder2.AddAttribute(6, "ChildContent", (Microsoft.AspNetCore.Components.RenderFragment)((Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder3) =>
             {
                 __builder3.OpenComponent<FluentStack>(7);
