@@ -703,6 +703,12 @@ public class ExploreRail : ComponentBase, IAsyncDisposable
             _svg = Render(lens, def, FigureComputeResult.Failed(def.Type,
                 "This figure needs more variables than are selected."));
             _computing = false;
+
+            if (!_disposed)
+            {
+                await InvokeAsync(StateHasChanged);
+            }
+
             return;
         }
 
