@@ -263,6 +263,8 @@ public class VariableRow : ComponentBase
             builder.AddAttribute(98, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, HandleEdit));
             // Stops the edit click from also triggering the row's open handler.
             builder.AddEventStopPropagationAttribute(99, "onclick", true);
+            // Enter or Space on the focused edit button must not reach the row's keydown handler.
+            builder.AddEventStopPropagationAttribute(107, "onkeydown", true);
             builder.OpenComponent<FluentIcon<Icons.Regular.Size16.Edit>>(100);
             builder.AddComponentParameter(101, "Value", new Icons.Regular.Size16.Edit());
             builder.AddComponentParameter(102, "Color", Color.Neutral);
