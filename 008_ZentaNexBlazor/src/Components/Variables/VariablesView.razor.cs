@@ -1041,7 +1041,15 @@ public class VariablesView : ComponentBase, IAsyncDisposable
         // Adding a variable opens the rail, and the full column is loaded because the rail works
         // on it.
         _exploreOpen = true;
-        await EnsureFullColumnAsync(row);
+        try
+        {
+            await EnsureFullColumnAsync(row);
+        }
+        catch (Exception)
+        {
+            if (!liveDisposed)
+                liveError = "The variable could not be loaded. Please retry.";
+        }
         if (!liveDisposed)
             StateHasChanged();
     }
