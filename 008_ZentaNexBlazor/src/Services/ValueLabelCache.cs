@@ -149,7 +149,10 @@ public sealed class ValueLabelCache(
         }
 
         var task = LoadSetUsageAsync(organizationId, catalogRecordId, dataFrameId, cancellationToken);
-        _usageByFrame[dataFrameId] = task;
+        if (!task.IsFaulted && !task.IsCanceled)
+        {
+            _usageByFrame[dataFrameId] = task;
+        }
         return task;
     }
 
@@ -162,14 +165,15 @@ public sealed class ValueLabelCache(
         try
         {
             var usage = new Dictionary<Guid, int>();
+            var seen = new HashSet<Guid>();
             // Two passes: an unfiltered search and then a flag-columns-only one. A column returned
-            // by both passes is counted twice for its set.
+            // by both passes is counted once for its set.
             foreach (var flagColumnsOnly in new[] { false, true })
             {
                 await foreach (var column in PageColumnsAsync(
                     organizationId, catalogRecordId, dataFrameId, flagColumnsOnly, cancellationToken))
                 {
-                    if (column.ValueLabelsSetId is { } setId)
+                    if (column.ValueLabelsSetId is { } setId && seen.Add(column.Id))
                     {
                         usage[setId] = usage.GetValueOrDefault(setId) + 1;
                     }
@@ -470,7 +474,10 @@ public sealed class ValueLabelCache(
         }
 
         var task = LoadColumnSetsAsync(organizationId, catalogRecordId, dataFrameId, cancellationToken);
-        _columnSetsByFrame[dataFrameId] = task;
+        if (!task.IsFaulted && !task.IsCanceled)
+        {
+            _columnSetsByFrame[dataFrameId] = task;
+        }
         return task;
     }
 
@@ -493,7 +500,10 @@ public sealed class ValueLabelCache(
         }
 
         var task = LoadFlagColumnSetsAsync(organizationId, catalogRecordId, dataFrameId, cancellationToken);
-        _flagSetsByFrame[dataFrameId] = task;
+        if (!task.IsFaulted && !task.IsCanceled)
+        {
+            _flagSetsByFrame[dataFrameId] = task;
+        }
         return task;
     }
 
