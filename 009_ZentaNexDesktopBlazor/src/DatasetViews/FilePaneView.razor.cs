@@ -241,6 +241,8 @@ public class FilePaneView : ComponentBase, IDisposable
             // The size and write time are stored with the hash, so IsCurrentFor can later tell
             // whether the file has changed since.
             FileInfo file = new FileInfo(path);
+            long length = file.Length;
+            DateTime lastWriteTimeUtc = file.LastWriteTimeUtc;
             string sha256 = await Task.Run(async () =>
             {
                 using FileStream stream = File.OpenRead(path);
@@ -251,7 +253,7 @@ public class FilePaneView : ComponentBase, IDisposable
                 return Convert.ToHexStringLower(hash);
             }, token);
 
-            DataFileService.ParquetChecksum = new FileChecksum(sha256, file.Length, file.LastWriteTimeUtc);
+            DataFileService.ParquetChecksum = new FileChecksum(sha256, length, lastWriteTimeUtc);
         }
         catch (OperationCanceledException)
         {
