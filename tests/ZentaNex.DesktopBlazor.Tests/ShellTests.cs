@@ -286,6 +286,20 @@ public class ShellTests
     }
 
     [Fact]
+    public async Task The_required_fields_view_stays_open_when_the_file_settings_change()
+    {
+        using var host = new DesktopHost();
+        var (cut, shell) = RenderShell(host);
+        await OpenThroughImportDialogAsync(cut, shell, WriteCsv(host));
+        await cut.InvokeAsync(() => shell.SetActiveViewAsync("metadata"));
+
+        await cut.Find(".metaform-progress-select").ClickAsync(new());
+        await cut.InvokeAsync(() => host.Services.GetRequiredService<DataFileService>().ReapplyMetadataProfiles());
+
+        Assert.Equal(MetadataForm.RequiredFieldsTopic, cut.FindComponent<LocalCatalogRecordMetadataEditor>().Instance.SelectedTopic);
+    }
+
+    [Fact]
     public async Task File_settings_languages_and_profiles_are_saved_with_the_file()
     {
         using var host = new DesktopHost();

@@ -122,7 +122,7 @@ namespace ZentaNex.DesktopBlazor.DatasetViews
                 //The file view has nothing to count, so it is taken as failing
                 //nothing.
                 bool selectedTopicFailsNothing = selectedTopic == FileTopic
-                    || (selectedTopic == "Required fields" && !topics.Any(topic => topic.RequiredCount > 0));
+                    || (selectedTopic == "Required fields" && topics.Any(topic => topic.RequiredCount > 0));
                 // Any selection that is neither the file view nor a listed topic is replaced, so a
                 // topic removed by the new settings never stays selected with no form to show.
                 if (!selectedTopicFailsNothing && !topics.Any(topic => topic.Topic == selectedTopic))
