@@ -20,6 +20,8 @@ public sealed class GeoJsonFileStore
 
     private readonly Dictionary<Guid, GeoJsonFileEntry> files = new();
     private string? loadedFrom;
+    private int loadGeneration;
+    private string? loadingFrom;
 
     private static readonly JsonSerializerOptions SerializerOptions = new() { WriteIndented = false };
 
@@ -44,11 +46,23 @@ public sealed class GeoJsonFileStore
         }
 
         // Cleared before reading so a failed load never leaves another file's entries in place.
+        // A load of the same file while one is reading shares its generation, so both callers get
+        // the entries; a load of another file, or Reset, makes the earlier load stale.
+        if (loadingFrom != parquetFileName)
+        {
+            loadingFrom = parquetFileName;
+            loadGeneration++;
+        }
+        var generation = loadGeneration;
         files.Clear();
         IsReadOnly = false;
         try
         {
             var json = await Task.Run(() => RenbetraParquetMetadata.ReadValueAsync(parquetFileName, MetadataKey));
+            if (generation != loadGeneration)
+            {
+                return;
+            }
             if (!string.IsNullOrWhiteSpace(json))
             {
                 var loaded = JsonSerializer.Deserialize<Dictionary<Guid, GeoJsonFileEntry>>(json, SerializerOptions)
@@ -68,6 +82,10 @@ public sealed class GeoJsonFileStore
         }
         catch (Exception ex)
         {
+            if (generation != loadGeneration)
+            {
+                return;
+            }
             // Fail closed on a malformed value.
             files.Clear();
             // Read-only stops Add, so a save cannot replace boundaries that failed to load with a
@@ -134,6 +152,8 @@ public sealed class GeoJsonFileStore
     /// </summary>
     public void Reset()
     {
+        loadGeneration++;
+        loadingFrom = null;
         files.Clear();
         loadedFrom = null;
         IsLoaded = false;
