@@ -131,7 +131,7 @@ public class LocalEntityStore
     {
         // This is checked before the write, so only a replaced Id pays for the list scan. A new
         // entity is appended without one.
-        var existed = _byId.ContainsKey(entity.Id);
+        var existed = _byId.TryGetValue(entity.Id, out var previous);
         _byId[entity.Id] = entity;
 
         // A ShapeUri seen for the first time gets its own list. A null ShapeUri would throw here,
@@ -144,9 +144,13 @@ public class LocalEntityStore
 
         if (existed)
         {
-            // Removal runs only on the list for the new ShapeUri. If an update changes an entity's
-            // ShapeUri, the old entry stays in the old URI's list, so GetByShapeUri can still
-            // return the stale version there.
+            // Removal runs on the list for the previous ShapeUri as well as the new one, so an
+            // update that changes an entity's ShapeUri leaves no stale entry in the old URI's list.
+            if (previous.ShapeUri != null && _byShapeUri.TryGetValue(previous.ShapeUri, out var oldList))
+            {
+                oldList.RemoveAll(e => e.Id == entity.Id);
+            }
+
             list.RemoveAll(e => e.Id == entity.Id);
         }
 
