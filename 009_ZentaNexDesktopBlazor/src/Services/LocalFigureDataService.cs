@@ -130,6 +130,11 @@ public sealed class LocalFigureDataService : IFigureDataService, IDisposable
             Task<FigureComputeResult?> compute;
             lock (this.gate)
             {
+                if (saveFinished.Task != gate)
+                {
+                    cancellation.Dispose();
+                    continue;
+                }
                 // The task is registered under the gate lock. That way a save taking its snapshot
                 // either sees this computation and cancels it, or closed the gate before this
                 // computation read it.
