@@ -88,6 +88,7 @@ internal static class ArrowParquet
         int[] rowGroups = Enumerable.Range(0, reader.NumRowGroups).ToArray();
         int[] columns = Enumerable.Range(0, reader.Schema.FieldsList.Count).ToArray();
         IArrowReader batchReader = reader.GetRecordBatchReader(rowGroups, columns);
+        using var batchReaderResource = batchReader as IDisposable;
         using var writer = CreateWriter(targetFileName, schema, rowGroupSize,
             useParallelEncoding);
         while (await batchReader.ReadNextRecordBatchAsync(cancellationToken) is { } batch)
