@@ -805,7 +805,7 @@ public sealed class CsvColumnPlan
         CsvColumnEvidence evidence = Evidence;
         // Automatic detection needs every value to parse; an explicit choice
         // takes any style that reads some of the values.
-        CsvNumericEvidence? style = ChooseStyle(!explicitChoice, out _) ?? (explicitChoice ? ChooseStyle(false, out _) : null);
+        CsvNumericEvidence? style = ChooseStyle(true, out _) ?? (explicitChoice ? ChooseStyle(false, out _) : null);
         if (style is null)
         {
             if (explicitChoice)
