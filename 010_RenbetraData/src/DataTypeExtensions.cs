@@ -63,6 +63,11 @@ public static class DataTypeExtensions
     /// </summary>
     public static Type? ToType(this DataType dataType, bool nullable)
     {
+        if (nullable)
+        {
+            var baseType = dataType.ToType(false);
+            return baseType != null && baseType.IsValueType ? typeof(Nullable<>).MakeGenericType(baseType) : baseType;
+        }
         if (dataType == DataType.Double) return typeof(double);
         else if (dataType == DataType.Int8) return typeof(sbyte);
         else if (dataType == DataType.Int16) return typeof(Int16);
