@@ -395,7 +395,8 @@ internal sealed class FeatherExportProjection : IDisposable
 
         public void Dispose()
         {
-            // The reader is disposed before the properties it was created with.
+            // The batch reader is disposed first, then the reader, then the properties it was created with.
+            (batchReader as IDisposable)?.Dispose();
             reader.Dispose();
             arrowProperties.Dispose();
             readerProperties.Dispose();

@@ -199,6 +199,7 @@ internal sealed class ParquetExportArrowStream : IArrowArrayStream
     public void Dispose()
     {
         this.feather?.Dispose();
+        (this.batches as IDisposable)?.Dispose();
         this.reader.Dispose();
         this.arrowProperties.Dispose();
         this.properties.Dispose();
