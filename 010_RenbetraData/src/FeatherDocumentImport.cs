@@ -105,9 +105,9 @@ internal sealed class FeatherDocumentImport
         foreach (int index in selection)
         {
             if (companions.TryGetValue(index, out List<int>? attached))
-                ordered.AddRange(attached);
+                ordered.AddRange(attached.Where(c => !ordered.Contains(c)));
         }
-        // A companion already in the selection is added again, so the result can hold duplicates.
+        // A companion already in the selection is not added again, so the result holds no new duplicates.
         if (selection.SequenceEqual(selection.Order()))
             ordered.Sort();
         return [.. ordered];
@@ -311,9 +311,12 @@ internal sealed class FeatherDocumentImport
     /// </summary>
     internal async Task ReadCategoriesAsync(DataFrameEntity frame, string language, int maximumBytes, CancellationToken token)
     {
-        // Columns are picked by their type in the file schema, matching the index codes written by
-        // MapFields.
-        DataColumn[] categories = [.. frame.Columns.Where(c => schema.GetFieldByIndex(c.OriginalIndex).DataType is Apache.Arrow.Types.DictionaryType)];
+        // String dictionary columns are picked by their type in the file schema, matching the index
+        // codes written by MapFields.
+        DataColumn[] categories = [.. frame.Columns.Where(c => schema.GetFieldByIndex(c.OriginalIndex).DataType is Apache.Arrow.Types.DictionaryType
+        {
+            ValueType: Apache.Arrow.Types.StringType or Apache.Arrow.Types.LargeStringType
+        })];
         if (categories.Length == 0)
             return;
         using Apache.Arrow.Ipc.IArrowArrayStream stream = GetStream([.. categories.Select(c => c.OriginalIndex)], 1);

@@ -204,6 +204,26 @@ public sealed class DataJobsTests : IDisposable
         Assert.Equal(reread.ValueLabels.Count, twice.DataFrames[0].ValueLabels.Count);
     }
 
+    [Fact]
+    public async Task FeatherWithMissingValueCompanionsImportsEveryColumnOnce()
+    {
+        (string parquet, DataFrameEntity frame) = await SurveyAsParquetAsync();
+        // Read back from SPSS, each variable has a companion, which Feather records beside it.
+        using (SasquatchExportSession spss = await SasquatchExportSession.PrepareAsync(parquet, frame,
+            new DatasetExportSettings { Target = DatasetExportTarget.Sav }))
+            await spss.WriteAsync(PathOf("out.sav"));
+        DataFrameEntity reread = (await ImportAsync(new SasquatchDatasetImporter(
+            SasquatchImportOptions.FromDesktopPath(PathOf("out.sav"))!), PathOf("spss.parquet"))).DataFrames[0];
+        using (SasquatchExportSession feather = await SasquatchExportSession.PrepareAsync(PathOf("spss.parquet"), reread,
+            new DatasetExportSettings { Target = DatasetExportTarget.Feather, Compression = DatasetExportCompression.Zstandard }))
+            await feather.WriteAsync(PathOf("out.feather"));
+
+        // The default selection holds owners and companions alike.
+        DatasetEntity back = await ImportAsync(new SasquatchDatasetImporter(
+            SasquatchImportOptions.FromDesktopPath(PathOf("out.feather"))!), PathOf("back.parquet"));
+        Assert.Equal(reread.Columns.Select(column => column.Name), back.DataFrames[0].Columns.Select(column => column.Name));
+    }
+
     [Theory]
     [InlineData(DatasetExportTarget.Csv, "csv")]
     [InlineData(DatasetExportTarget.Excel, "xlsx")]
