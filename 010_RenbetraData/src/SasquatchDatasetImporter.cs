@@ -869,7 +869,7 @@ public sealed class SasquatchDatasetImporter : DatasetImporter
                 label.NotationType = DataType.String;
                 // SAS special missing values use "." as notation, or "." followed by the
                 // normalized tag letter.
-                label.Notation = value.Kind == SasLogicalValueKind.SpecialMissing ? "."
+                label.Notation = value.Kind != SasLogicalValueKind.SpecialMissing ? "."
                     : "." + (char)value.NormalizedMissingTag!.Value;
                 MarkMissingLabel(label, MissingValueCode.FromString(label.Notation));
                 break;
