@@ -26,8 +26,14 @@ internal sealed class TimestampColumnBuilder : SequentialColumnBuilder<DateTime>
         long ticks = DateTime.SpecifyKind(value, DateTimeKind.Unspecified).Ticks -
             DateTime.UnixEpoch.Ticks;
         // DateTime ticks are 100 ns: nanoseconds multiply by 100 and can overflow for dates far
-        // from 1970, any other unit is written as ticks / 10, i.e. microseconds.
-        inner.Set(rowIndex, unit == TimeUnit.Nanosecond ? checked(ticks * 100) : ticks / 10);
+        // from 1970, any other unit divides the ticks down to that unit.
+        inner.Set(rowIndex, unit switch
+        {
+            TimeUnit.Nanosecond => checked(ticks * 100),
+            TimeUnit.Second => ticks / TimeSpan.TicksPerSecond,
+            TimeUnit.Millisecond => ticks / TimeSpan.TicksPerMillisecond,
+            _ => ticks / 10
+        });
     }
     internal override long EstimatedByteCount => inner.EstimatedByteCount;
 
@@ -68,9 +74,15 @@ internal sealed class DurationColumnBuilder : SequentialColumnBuilder<TimeSpan>
     internal override void Set(int rowIndex, TimeSpan value)
     {
         RequireNext(rowIndex);
-        // The same tick scaling as timestamps: only Nanosecond multiplies, and Second or
-        // Millisecond still receive microsecond counts.
-        inner.Set(rowIndex, unit == TimeUnit.Nanosecond ? checked(value.Ticks * 100) : value.Ticks / 10);
+        // The same tick scaling as timestamps: only Nanosecond multiplies, and other units
+        // divide the ticks down to that unit.
+        inner.Set(rowIndex, unit switch
+        {
+            TimeUnit.Nanosecond => checked(value.Ticks * 100),
+            TimeUnit.Second => value.Ticks / TimeSpan.TicksPerSecond,
+            TimeUnit.Millisecond => value.Ticks / TimeSpan.TicksPerMillisecond,
+            _ => value.Ticks / 10
+        });
     }
     internal override long EstimatedByteCount => inner.EstimatedByteCount;
 
