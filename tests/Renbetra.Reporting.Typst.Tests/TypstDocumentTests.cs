@@ -129,6 +129,18 @@ public class TypstDocumentTests : IDisposable
             Assert.Contains(name, text);
     }
 
+    [Fact]
+    public async Task AKindThatDoesNotFitTheItemDocumentsTheItemItself()
+    {
+        var options = Options();
+        options.Kind = TypstDocumentKind.Specification;
+        string path = Path.Combine(directory, "document.pdf");
+
+        await new TypstDocumentGenerator().CreateDocumentAsync(new DocumentRequest { Item = sex, Options = options }, path);
+
+        Assert.Contains("Sex of respondent", TextOf(path));
+    }
+
     [Theory]
     [InlineData("codebook")]
     [InlineData("validation")]

@@ -60,27 +60,26 @@ internal sealed class BuiltInDocumentationBuilder : IDocumentationBuilder, IOutp
         TypstDocumentKind kind = ResolveKind(item, options.Kind);
         switch (kind)
         {
-            case TypstDocumentKind.Specification:
+            case TypstDocumentKind.Specification when item is Instrument specInstrument:
                 {
                     IReadOnlyList<string> languages = TypstDocumentGenerator.GetLanguages(options);
-                    // The cast assumes the item is an Instrument. An explicitly requested kind
-                    // skips the type check in ResolveKind, so a mismatched item throws
-                    // InvalidCastException here.
-                    SurveySpecificationTypstRenderer.Write(output, (Instrument)item, languages, theme, options);
+                    // An explicitly requested kind skips the type check in ResolveKind, so this
+                    // case only applies when the item is an Instrument.
+                    SurveySpecificationTypstRenderer.Write(output, specInstrument, languages, theme, options);
                     break;
                 }
-            case TypstDocumentKind.PaperForm:
+            case TypstDocumentKind.PaperForm when item is Instrument formInstrument:
                 {
                     IReadOnlyList<string> languages = TypstDocumentGenerator.GetLanguages(options);
-                    PaperFormTypstRenderer.Write(output, (Instrument)item, languages, theme, options);
+                    PaperFormTypstRenderer.Write(output, formInstrument, languages, theme, options);
                     break;
                 }
-            case TypstDocumentKind.DataDictionary:
-                DataDictionaryTypstRenderer.Write(output, (PhysicalInstance)item, theme, options);
+            case TypstDocumentKind.DataDictionary when item is PhysicalInstance physicalInstance:
+                DataDictionaryTypstRenderer.Write(output, physicalInstance, theme, options);
                 break;
             default:
-                // ItemRecord, and any other kind not listed above, falls through to the generic
-                // item renderer.
+                // ItemRecord, any other kind not listed above, and a kind that does not match the
+                // item's type fall through to the generic item renderer.
                 await ItemDocumentTypstRenderer.WriteAsync(output, item, theme, options, context.RenderContext)
                     .ConfigureAwait(false);
                 break;
