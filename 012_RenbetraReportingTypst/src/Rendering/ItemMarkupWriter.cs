@@ -1030,11 +1030,12 @@ public class ItemMarkupWriter
             SectionTitle(ReportingStrings.DefiningConcept);
             ReferenceItem(study.DefiningConcept);
         }
-        // The universe is checked for a display label before it is populated, so a universe whose
-        // label appears only after population is skipped.
+        // The universe is populated before it is checked for a display label, so a universe whose
+        // label appears only after population is still shown.
+        if (study.StudyUniverse != null)
+            await Context.EnsurePopulatedAsync(study.StudyUniverse).ConfigureAwait(false);
         if (study.StudyUniverse != null && !string.IsNullOrWhiteSpace(study.StudyUniverse.DisplayLabel))
         {
-            await Context.EnsurePopulatedAsync(study.StudyUniverse).ConfigureAwait(false);
             SectionTitle(ReportingStrings.Sample);
             BodyText(study.StudyUniverse.DisplayLabel);
             await DescriptiveInformationAsync(study.StudyUniverse).ConfigureAwait(false);
