@@ -310,8 +310,9 @@ internal static class TypstRichText
             // Closest keeps the rows of nested tables out of this table.
             var rows = table.QuerySelectorAll("tr").Where(r => r.Closest("table") == table).Select(r => r.Children.Where(c => c.LocalName is "td" or "th").ToArray()).Where(r => r.Length > 0).ToArray();
             if (rows.Length == 0) return "";
+            var caption = table.Children.FirstOrDefault(c => c.LocalName == "caption");
             if (mode != RichTextMode.Block || complexTables.Contains(table))
-                return string.Join(Break, rows.Select(row => string.Join(" | ", row.Select(cell => new Renderer(mode == RichTextMode.Plain ? RichTextMode.Plain : RichTextMode.Inline, fill, html, complexTables).Children(cell).Trim())))) + Break;
+                return (caption is null ? "" : Group(Children(caption))) + string.Join(Break, rows.Select(row => string.Join(" | ", row.Select(cell => new Renderer(mode == RichTextMode.Plain ? RichTextMode.Plain : RichTextMode.Inline, fill, html, complexTables).Children(cell).Trim())))) + Break;
             // Shorter rows are padded with empty cells up to the widest row.
             var columns = rows.Max(r => r.Length);
             var items = new StringBuilder();
@@ -328,7 +329,6 @@ internal static class TypstRichText
                 }
                 if (isHeader) items.Append("), ");
             }
-            var caption = table.Children.FirstOrDefault(c => c.LocalName == "caption");
             return (caption is null ? "" : Group(Children(caption))) + $"#table(columns: {columns}, {items})" + "\n";
         }
     }
