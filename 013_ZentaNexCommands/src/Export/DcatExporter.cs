@@ -806,8 +806,10 @@ public sealed class DcatExporter : IMetadataExporter
 
         // The only catalogue triple kept from a member is its dcat:dataset link. The subject
         // already matches the parent catalogue because the catalogue IRI was passed down.
+        RdfTerm catalogRecord = RdfTerm.Iri(ExportIdentifiers.Fragment(catalog.Value, "record"));
         var triples = source.Triples
-            .Where(triple => triple.Subject != catalog || triple.Predicate == Dcat + "dataset")
+            .Where(triple => (triple.Subject != catalog || triple.Predicate == Dcat + "dataset")
+                && triple.Subject != catalogRecord)
             .ToList();
 
         RdfTerm RemapBlank(RdfTerm term) => term.Kind == RdfTermKind.Blank
