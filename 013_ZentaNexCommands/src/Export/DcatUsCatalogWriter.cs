@@ -712,7 +712,7 @@ public sealed class DcatUsCatalogWriter
         // For example, the IRI ending "/frequency/ANNUAL" gives "ANNUAL", which maps to "annual".
         // The lookup ignores case.
         var notation = term.Notation
-            ?? (fromVocabulary && term.Uri is not null ? term.Uri[(EuFrequency.Length + 1)..] : null);
+            ?? (term.Uri?.StartsWith(EuFrequency + "/", StringComparison.Ordinal) == true ? term.Uri[(EuFrequency.Length + 1)..] : null);
 
         if (fromVocabulary && notation is not null && Frequencies.TryGetValue(notation, out var mapped))
             return mapped;
@@ -808,7 +808,7 @@ public sealed class DcatUsCatalogWriter
             || term.Uri?.StartsWith(EuAccessRight + "/", StringComparison.Ordinal) == true;
 
         var notation = term.Notation
-            ?? (fromVocabulary && term.Uri is not null ? term.Uri[(EuAccessRight.Length + 1)..] : null);
+            ?? (term.Uri?.StartsWith(EuAccessRight + "/", StringComparison.Ordinal) == true ? term.Uri[(EuAccessRight.Length + 1)..] : null);
 
         if (fromVocabulary && notation is not null && AccessRights.TryGetValue(notation, out var mapped))
             return mapped;
