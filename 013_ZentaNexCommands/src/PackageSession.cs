@@ -219,12 +219,13 @@ public sealed class PackageSession : IDisposable
             // The staging folder sits beside the destination with a suffix, so "out/pkg" is staged
             // as "out/pkg.partial". Both share a parent, so the final Directory.Move stays within
             // one folder.
-            var staging = outputRoot + StagingSuffix;
+            var root = Path.TrimEndingDirectorySeparator(outputRoot);
+            var staging = root + StagingSuffix;
             // The zip goes beside the package folder, not inside it, so zipping the folder never
             // includes the archive itself.
             var zipPath = plan.ZipName is null
                 ? null
-                : Path.Combine(Path.GetDirectoryName(Path.GetFullPath(outputRoot))!, plan.ZipName);
+                : Path.Combine(Path.GetDirectoryName(Path.GetFullPath(root))!, plan.ZipName);
 
             var writer = new PackageWriter(
                 this, plan, entries, options, sessions, dataSettings, language,

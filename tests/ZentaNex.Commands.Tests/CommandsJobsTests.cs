@@ -239,6 +239,24 @@ public sealed class CommandsJobsTests : IDisposable
     }
 
     [Fact]
+    public async Task APackageFolderGivenWithATrailingSeparatorIsWrittenAndZippedBesideIt()
+    {
+        Survey survey = await SurveyAsync();
+        var options = new PackageOptions { Container = PackageContainer.Folder, Zip = true, Parts = [PackagePart.CsvData, PackagePart.Readme] };
+        var dataSettings = new Dictionary<PackagePart, DatasetExportSettings>();
+        PackagePlan plan = PackageLayout.Plan(options, "survey-package", "survey", dataSettings, false);
+        using var session = new PackageSession(survey.Context, survey.Frame, survey.Parquet,
+            new PdfExportOptions(string.Empty, PaperSize.A4), new ConcurrentDictionary<string, SummaryStatistics>(),
+            new ExportFileFactsCache(), () => false);
+
+        PackageResult result = await session.BuildAsync(plan, options, dataSettings, "en",
+            PathOf("survey-package") + Path.DirectorySeparatorChar, null, CancellationToken.None);
+
+        Assert.True(File.Exists(PathOf("survey-package/data/survey.csv")));
+        Assert.Equal(folder, Path.GetDirectoryName(Assert.IsType<DatasetExportFile>(result.ZipFile).FileName));
+    }
+
+    [Fact]
     public async Task StatisticsAreComputedForTheColumnsOfAParquetFile()
     {
         Survey survey = await SurveyAsync();
