@@ -351,11 +351,11 @@ System.Collections.ObjectModel.ObservableCollection<QualityStatement> qualitySta
         {
             if (VersionableBase.DisableChangeTracking)
                 return;
-            // Changes to name, label and description are reported under the DataCollectionDate
-            // property name.
-            this.WatchProperty(ItemName, "DataCollectionDate");
-            this.WatchProperty(Label, "DataCollectionDate");
-            this.WatchProperty(Description, "DataCollectionDate");
+            // Changes to name, label and description are reported under their own
+            // property names.
+            this.WatchProperty(ItemName, "ItemName");
+            this.WatchProperty(Label, "Label");
+            this.WatchProperty(Description, "Description");
             this.WatchCollection(DataCollectorOrganizations, "DataCollectorOrganizations");
             this.WatchProperty(DataCollectionDate, "DataCollectionDate");
             this.WatchProperty(this.DataCollectionFrequency, "DataCollectionFrequency");
