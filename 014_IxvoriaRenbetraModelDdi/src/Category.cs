@@ -59,6 +59,7 @@ namespace Ixvoria.Renbetra.Model.Ddi
 
         generationCommand = value;
         RaisePropertyChanged("GenerationCommand");
+        PropagateChildChanges(GenerationCommand, "GenerationCommand");
       }
     }
 
@@ -129,7 +130,7 @@ namespace Ixvoria.Renbetra.Model.Ddi
       }
 
       // The generation command is watched through the instance present when tracking starts; the
-      // setter does not re-register a watch for a new collection.
+      // setter watches a new collection.
       PropagateChildChanges(GenerationCommand, "GenerationCommand");
       WatchProperty(GenerationDescription, "GenerationDescription");
       base.WatchProperties();

@@ -115,6 +115,9 @@ public class GenerationInstructionCoding : DescribableBase
             }
             this.command = value;
             this.RaisePropertyChanged(nameof(this.Command));
+            // A newly assigned Command is watched at once, because WatchProperties only
+            // watches the value present when it runs.
+            this.PropagateChildChanges(this.Command, nameof(this.Command));
         }
     }
 
