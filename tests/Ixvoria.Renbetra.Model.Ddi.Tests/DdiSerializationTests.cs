@@ -142,6 +142,7 @@ public class DdiSerializationTests : IDisposable
     {
         var instance = new DdiInstance();
         instance.StudyUnits.Add(BuildStudy());
+        instance.StudyUnits[0].Coverage.TopicalCoverage.Subjects.Add(new CodeValue("Health"));
         var file = Path.Combine(directory, "codebook.xml");
         var document = new Ddi2Serializer().GetDdi2(instance);
         Assert.Equal(XName.Get("codeBook", "ddi:codebook:2_5"), document.Root.Name);
@@ -151,6 +152,7 @@ public class DdiSerializationTests : IDisposable
 
         var study = read.StudyUnits.Single();
         Assert.Equal("Health survey", study.DublinCoreMetadata.Title["en"]);
+        Assert.Equal("Health", Assert.Single(study.Coverage.TopicalCoverage.Subjects).Value);
         var variables = study.PhysicalInstances.Single().DataRelationships.Single().LogicalRecords.Single().VariablesInRecord;
         Assert.Equal(new[] { "sex", "age" }, variables.Select(v => v.ItemName["en"]));
         Assert.Equal("Sex of respondent", variables[0].Label["en"]);

@@ -200,7 +200,7 @@ namespace Ixvoria.Renbetra.Model.Serialization
                             ),
                         from subject in study.Coverage.TopicalCoverage.Subjects
                         select
-                            new XElement(NamespaceDdiCodebook25 + "subject",
+                            new XElement(NamespaceDdiCodebook25 + "topcClas",
                                 subject.Value
                             )
                     ) : null,
