@@ -258,7 +258,7 @@ namespace Ixvoria.Renbetra.Model.Ddi
                     OnPropertyChanged("DublinCoreMetadata");
                     // Each new metadata object gets a handler that re-raises its changes as
                     // "Citation"; the handler is never detached from the object being replaced.
-                    if (!DisableChangeTracking)
+                    if (!DisableChangeTracking && dublinCoreMetadata != null)
                     {
                         DublinCoreMetadata.PropertyChanged += delegate (object s, PropertyChangedEventArgs e)
                         {
