@@ -35,6 +35,7 @@ namespace Ixvoria.Renbetra.Model.Ddi
                 }
 
                 this.controlOperation = value;
+                this.WatchProperty(value, "ControlOperation");
                 this.RaisePropertyChanged("ControlOperation");
             }
         }
@@ -55,6 +56,7 @@ namespace Ixvoria.Renbetra.Model.Ddi
                 }
 
                 this.cleaningOperation = value;
+                this.WatchProperty(value, "CleaningOperation");
                 this.RaisePropertyChanged("CleaningOperation");
             }
         }
