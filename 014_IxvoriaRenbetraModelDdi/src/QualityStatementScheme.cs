@@ -180,9 +180,10 @@ namespace Ixvoria.Renbetra.Model.Ddi
             if (DisableChangeTracking)
                 return;
 
-            // QualityStandards is not watched, so changes to that list raise no notification from
+            // All three lists are watched, so changes to any of them raise a notification from
             // this scheme.
             this.WatchCollection(QualityStatements, "QualityStatements");
+            this.WatchCollection(QualityStandards, "QualityStandards");
             this.WatchCollection(QualityStatementGroups, "QualityStatementGroups");
 
 
