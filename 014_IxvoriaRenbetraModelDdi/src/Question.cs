@@ -358,15 +358,14 @@ namespace Ixvoria.Renbetra.Model.Ddi
 
                     if (@c != null)
                     {
-                        // A code domain needs a code list or a classification.
-                        if (@c.Codes == null && @c.Classification == null)
+                        // A code domain needs a code list or a classification, and not both.
+                        if ((@c.Codes == null) == (@c.Classification == null))
                         {
                             return false;
                         }
 
-                        // A code list is also required, so a domain with only a classification
-                        // still fails here; a populated code list with zero codes fails as well.
-                        if (@c.Codes == null || (@c.Codes.Codes.Count == 0 && @c.Codes.IsPopulated))
+                        // A populated code list with zero codes fails.
+                        if (@c.Codes != null && @c.Codes.Codes.Count == 0 && @c.Codes.IsPopulated)
                         {
                             return false;
                         }
