@@ -45,7 +45,7 @@ namespace Ixvoria.Renbetra.Model.Ddi
                     if (!DisableChangeTracking)
                         PhysicalStructure.PropertyChanged += (s, e) => 
                         {
-                            if (e.PropertyName == "Format")
+                            if (e.PropertyName == "Format" && PhysicalStructure != null)
                                 Label.Current = PhysicalStructure.Format.Value;
                         };
                 }
