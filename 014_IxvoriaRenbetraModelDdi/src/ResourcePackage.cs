@@ -251,9 +251,12 @@ namespace Ixvoria.Renbetra.Model.Ddi
 
             // The Dublin Core metadata is passed this package so that it can report the items it
             // references as children of this package.
-            foreach (var o in DublinCoreMetadata.GetChildren(this))
+            if (DublinCoreMetadata is not null)
             {
-                children.Add(o);
+                foreach (var o in DublinCoreMetadata.GetChildren(this))
+                {
+                    children.Add(o);
+                }
             }
 
             return children;
@@ -286,7 +289,7 @@ namespace Ixvoria.Renbetra.Model.Ddi
                     replaced += fi.ReplaceChild(toReplace, child);
                 }
 
-                replaced += DublinCoreMetadata.ReplaceChild(toReplace, child);
+                replaced += DublinCoreMetadata?.ReplaceChild(toReplace, child) ?? 0;
             }
             else if (child.ItemType == DdiItemType.ConceptScheme)
             {
@@ -1209,7 +1212,7 @@ namespace Ixvoria.Renbetra.Model.Ddi
                 removed += fi.RemoveChild(child);
             }
 
-            removed += DublinCoreMetadata.RemoveChild(child);
+            removed += DublinCoreMetadata?.RemoveChild(child) ?? 0;
 
             return removed;
         }
