@@ -63,6 +63,7 @@ public class DdiModelTests
         Assert.Equal("S_1_1", Assert.Single(root.AttributeSet.ReportedAttributes).Id);
         XNamespace md = "http://www.SDMX.org/resources/SDMXML/schemas/v2_1/metadata";
         Assert.Equal(new[] { "S_1", "S_1_1" }, xml.Descendants(md + "ReportedAttribute").Select(e => (string)e.Attribute("id")));
+        Assert.Equal(md + "Report", xml.Descendants(md + "AttributeSet").First().Parent.Name);
     }
 
     private static CodeList Codes(params (string Value, string Label)[] codes)

@@ -58,9 +58,8 @@ namespace Ixvoria.Renbetra.Model.Ddi.Sdmx.Serialization
 
                 if (genericMetadata.MetadataSet.Report is not null)
                 {
-                    // This builds the report element, but the attribute set is added to
-                    // metadataSet rather than to report. The attribute set therefore comes before
-                    // the report element among MetadataSet's children.
+                    // This builds the report element, and the attribute set is added to
+                    // report after the target element.
                     XElement report = new XElement(Sdmx21Namespaces.Metadata + "Report");
                     if (!string.IsNullOrWhiteSpace(genericMetadata.MetadataSet.Report.Id))
                         report.Add(new XAttribute("id", genericMetadata.MetadataSet.Report.Id));
@@ -80,7 +79,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Sdmx.Serialization
                     report.Add(target);
                     if (genericMetadata.MetadataSet.Report.AttributeSet is not null)
                     {
-                        metadataSet.Add(GetAttributeSet(genericMetadata.MetadataSet.Report.AttributeSet));
+                        report.Add(GetAttributeSet(genericMetadata.MetadataSet.Report.AttributeSet));
                     }
                     metadataSet.Add(report);
                 }
