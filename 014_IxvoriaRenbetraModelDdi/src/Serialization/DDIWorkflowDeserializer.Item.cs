@@ -174,10 +174,13 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
                 if (valueNode != null)
                 {
                     item.LocatorVariableValue.Value = valueNode.InnerText;
-                    var comparisonType = valueNode.Attributes["type"].InnerText;
+                    var comparisonType = valueNode.Attributes["type"]?.InnerText;
                     // The comparison type comes from the value's type attribute and is converted
                     // to the ComparisonType enum by name.
-                    item.LocatorVariableValue.EqualityType = Extensions.ToEnum<ComparisonType>(comparisonType);
+                    if (comparisonType != null)
+                    {
+                        item.LocatorVariableValue.EqualityType = Extensions.ToEnum<ComparisonType>(comparisonType);
+                    }
                 }
             }
 
@@ -723,7 +726,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
                 {
                     DateTime sda;
                     // Check exact date first, then fall back on a looser parse.
-                    if (DateTime.TryParseExact(simpleDate.InnerText, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal, out sda))
+                    if (DateTime.TryParseExact(simpleDate.InnerText, "yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal | System.Globalization.DateTimeStyles.AdjustToUniversal, out sda))
                     {
                         return sda;
                     }
