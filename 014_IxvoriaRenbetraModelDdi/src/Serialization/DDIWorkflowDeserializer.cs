@@ -677,13 +677,14 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
                         else
                         {
                             int found = 0;
+                            string matchedId = null;
                             foreach (KeyValuePair<Tuple<string, string>, Guid> kv in newIdMapping)
                             {
                                 if (kv.Key.Item2 == sourceId)
                                 {
                                     found++;
-                                    sourceId = kv.Value.ToString();
-                                    result.AddWarning("Reference to an unknown object, or ambiguous parent maintainable. Making an assumption based on items in Document. Use Scheme, Module, or URN elements in the reference: " + sourceId, referenceNode);
+                                    matchedId = kv.Value.ToString();
+                                    result.AddWarning("Reference to an unknown object, or ambiguous parent maintainable. Making an assumption based on items in Document. Use Scheme, Module, or URN elements in the reference: " + matchedId, referenceNode);
                                 }
                             }
 
@@ -695,6 +696,8 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
                                 result.AddError("Reference to an unknown object, or ambiguous parent maintainable. Use Scheme, Module, or URN elements in the reference: " + sourceId, referenceNode);
                                 continue;
                             }
+
+                            sourceId = matchedId;
                         }
                     }
 
