@@ -77,7 +77,7 @@ public partial class DDIWorkflowSerializer : DDIWorkflowBase
         foreach (XmlNode node in doc.SelectNodes("//*[@isReference]/r:ID", NsManager)!)
         {
             var parent = node.ParentNode;
-            var insertAfter = node;
+            var insertAfter = parent!["IdentifyingAgency", NamespaceReusable] ?? node;
 
             if (parent!["IdentifyingAgency", NamespaceReusable] == null)
             {
@@ -86,7 +86,7 @@ public partial class DDIWorkflowSerializer : DDIWorkflowBase
                 elem.AppendChild(txt);
                 parent.InsertAfter(elem, insertAfter);
                 // Advancing insertAfter keeps Version after a newly added IdentifyingAgency; when
-                // the agency element already exists, Version goes right after ID.
+                // the agency element already exists, Version goes right after it.
                 insertAfter = elem;
                 refAgenciesSet++;
             }
@@ -488,7 +488,8 @@ public partial class DDIWorkflowSerializer : DDIWorkflowBase
                 // A construct is new only when no scheme already in the package or its data
                 // collections holds one with the same CompositeId; this compares ids, not object
                 // references.
-                if (currentConstructs.SelectMany(ccs => ccs.ControlConstructs, (ccs, cc) => new { ccs, cc }).Where(a => a.cc.CompositeId == cc.CompositeId).Select(a => a.cc).FirstOrDefault() == null)
+                if (currentConstructs.SelectMany(ccs => ccs.ControlConstructs, (ccs, cc) => new { ccs, cc }).Where(a => a.cc.CompositeId == cc.CompositeId).Select(a => a.cc).FirstOrDefault() == null
+                    && !newConstructs.ControlConstructs.Any(n => n.CompositeId == cc.CompositeId))
                 {
                     newConstructs.ControlConstructs.Add(cc);
                 }
