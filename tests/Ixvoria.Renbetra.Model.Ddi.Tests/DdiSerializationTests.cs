@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Xml.Linq;
 using Ixvoria.Renbetra.Model;
 using Ixvoria.Renbetra.Model.Ddi;
@@ -218,5 +219,44 @@ public class DdiSerializationTests : IDisposable
         var error = Assert.Single(validator.Errors);
         Assert.Contains("Version", error.Message);
         Assert.Contains(validator.ResultMessages, m => m.Type == MessageType.Error && m.Text.StartsWith("Error: at "));
+    }
+
+    [Fact]
+    public void Codebook25KeepsTheValueRangeAndDecimalStatisticsUnderACommaCulture()
+    {
+        var study = BuildStudy();
+        var physicalInstance = study.PhysicalInstances[0];
+        var age = physicalInstance.DataRelationships[0].LogicalRecords[0].VariablesInRecord[1];
+        age.NumericRepresentation.NumericType = "Decimal";
+        age.NumericRepresentation.DecimalPositions = 1;
+        var statistic = new VariableStatistic { VariableReference = age };
+        foreach (var (type, value) in new[] { (SummaryStatisticType.Minimum, 18), (SummaryStatisticType.Maximum, 90), (SummaryStatisticType.Mean, 42.5) })
+        {
+            statistic.SummaryStatistics.Add(new SummaryStatistic { SummaryStatisticType = type.ToString(), Value = value });
+        }
+
+        physicalInstance.Statistics.Add(statistic);
+        var instance = new DdiInstance();
+        instance.StudyUnits.Add(study);
+        var file = Path.Combine(directory, "statistics.xml");
+        new Ddi2Serializer().GetDdi2(instance).Save(file);
+
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            var read = new Ddi2Deserializer(file, "int.example", "en").Import().StudyUnits.Single().PhysicalInstances.Single();
+
+            var readAge = read.DataRelationships.Single().LogicalRecords.Single().VariablesInRecord[1];
+            Assert.Equal(18m, readAge.NumericRepresentation.Low);
+            Assert.Equal(90m, readAge.NumericRepresentation.High);
+            Assert.Equal(1, readAge.NumericRepresentation.DecimalPositions);
+            var readStatistics = read.Statistics.Single(s => s.VariableReference == readAge).SummaryStatistics;
+            Assert.Equal(42.5, readStatistics.Single(s => s.SummaryStatisticType.Value == SummaryStatisticType.Mean.ToString()).Value);
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 }

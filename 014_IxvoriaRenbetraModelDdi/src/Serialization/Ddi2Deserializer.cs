@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 using System.Xml.Linq;
 using Ixvoria.Renbetra.Model.Utility;
@@ -137,6 +138,7 @@ public class Ddi2Deserializer(string fileName, string agencyId, string language)
         if (primaryStudyUnit is null)
         {
             primaryStudyUnit = new StudyUnit();
+            ddiInstance.StudyUnits.Add(primaryStudyUnit);
         }
 
         // This runs after docDscr has possibly replaced the instance title, so the instrument is
@@ -1123,7 +1125,7 @@ public class Ddi2Deserializer(string fileName, string agencyId, string language)
             else
             {
                 // Copy the variable into the dictionary
-                variablesByDDI2Id.Add(varDdi2Id, variable);
+                variablesByDDI2Id.TryAdd(varDdi2Id, variable);
             }
         }
 
@@ -1299,7 +1301,7 @@ public class Ddi2Deserializer(string fileName, string agencyId, string language)
 
                     // Non-numeric values are dropped. A numeric value with an unrecognised type is
                     // still added, but its type stays unset.
-                    if (double.TryParse(Ddi2XmlHelpers.GetString(sumStatElement), out double sumStatNumber))
+                    if (double.TryParse(Ddi2XmlHelpers.GetString(sumStatElement), NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double sumStatNumber))
                     {
                         SummaryStatistic stat = new();
                         statistics.SummaryStatistics.Add(stat);
@@ -1437,8 +1439,8 @@ public class Ddi2Deserializer(string fileName, string agencyId, string language)
 
                 IEnumerable<XElement> categoryElements = varElement.Elements("catgry");
                 // Variables with categories get a code representation. Variables without
-                // categories get a fresh numeric representation, which replaces one built from
-                // valrng and discards its bounds and decimal positions.
+                // categories keep the numeric representation built from valrng, or get a fresh
+                // one when there is none.
                 if (categoryElements is not null && categoryElements.Count() > 0)
                 {
                     CodeList codeList = new();
@@ -1492,7 +1494,7 @@ public class Ddi2Deserializer(string fileName, string agencyId, string language)
 
                             // Each catStat fills either the weighted or the unweighted frequency.
                             // When several of the same kind occur, the last parsable one wins.
-                            if (double.TryParse(statText, out double categoryStatFrequency) && categoryStatistics is not null)
+                            if (double.TryParse(statText, NumberStyles.Float | NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out double categoryStatFrequency) && categoryStatistics is not null)
                             {
                                 if (isWeighted)
                                 {
@@ -1508,7 +1510,7 @@ public class Ddi2Deserializer(string fileName, string agencyId, string language)
                 }
                 else
                 {
-                    variable.NumericRepresentation = new();
+                    variable.NumericRepresentation ??= new();
                 }
 
                 XElement? invalrng = varElement.Element("invalrng");
