@@ -259,4 +259,18 @@ public class DdiSerializationTests : IDisposable
             CultureInfo.CurrentCulture = culture;
         }
     }
+
+    [Fact]
+    public void Ddi33FragmentReadsATextWithAnEmptyLanguage()
+    {
+        var study = BuildStudy();
+        var fragment = new Ddi33Serializer().SerializeAsFragment(study);
+        var label = fragment.Descendants(XName.Get("Label", "ddi:reusable:3_3")).First(e => e.Value.Contains("Age in years"));
+        label.Descendants().Single().SetAttributeValue(XNamespace.Xml + "lang", "");
+
+        var read = new Ddi33Deserializer().LoadFragments(new XDocument(fragment));
+
+        var age = read.Items.OfType<Variable>().Single(v => v.ItemName["en"] == "age");
+        Assert.Equal("Age in years", age.Label[""]);
+    }
 }

@@ -326,6 +326,11 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
             }
 
             var parts = rawCulture.Split(bcp47TagSeparator, StringSplitOptions.RemoveEmptyEntries);
+            if (parts.Length == 0)
+            {
+                return rawCulture;
+            }
+
             bool seenPrivateUse = false;
 
             // A one-letter first subtag marks a singleton such as "x" or "i". The subtag right
