@@ -1,4 +1,5 @@
 using System.Globalization;
+using System.Xml;
 using System.Xml.Linq;
 using Ixvoria.Renbetra.Model;
 using Ixvoria.Renbetra.Model.Ddi;
@@ -272,5 +273,23 @@ public class DdiSerializationTests : IDisposable
 
         var age = read.Items.OfType<Variable>().Single(v => v.ItemName["en"] == "age");
         Assert.Equal("Age in years", age.Label[""]);
+    }
+
+    [Fact]
+    public async Task StreamingFragmentReaderReportsADamagedFileInsteadOfWaiting()
+    {
+        var file = WriteStudy(DdiFileFormat.Ddi33Fragment);
+        var text = File.ReadAllText(file);
+        File.WriteAllText(file, text[..(text.Length / 2)]);
+        using var reader = new StreamingFragmentReader(file);
+
+        async Task ReadAll()
+        {
+            await foreach (var item in reader.GetItemStreamAsync(true))
+            {
+            }
+        }
+
+        await Assert.ThrowsAsync<XmlException>(() => ReadAll().WaitAsync(TimeSpan.FromSeconds(30)));
     }
 }

@@ -287,6 +287,8 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
 
             // Elements are converted concurrently, so items can come out of the channel in a
             // different order from the file.
+            try
+            {
             await Parallel.ForEachAsync(
                 elementsChannel.Reader.ReadAllAsync(cancellationToken),
                 parallelOptions,
@@ -338,6 +340,12 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
                         await versionableChannel.Writer.WriteAsync(p, token);
                     }
             });
+            }
+            catch (Exception ex)
+            {
+                versionableChannel.Writer.Complete(ex);
+                throw;
+            }
 
             // Completing the output channel ends the consumer's ReadAllAsync loop. This runs only
             // after every element has been converted and written.
@@ -382,6 +390,8 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
                 }
             }
 
+            try
+            {
             xmlReader.Read();
             while (!xmlReader.EOF)
             {
@@ -423,6 +433,12 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
                     xmlReader.Read();
                     continue;
                 }
+            }
+            }
+            catch (Exception ex)
+            {
+                elementsChannel.Writer.Complete(ex);
+                throw;
             }
 
             // Completing the element channel lets Parallel.ForEachAsync finish once the remaining
