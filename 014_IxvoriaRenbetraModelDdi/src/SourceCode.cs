@@ -55,11 +55,10 @@ namespace Ixvoria.Renbetra.Model.Ddi
         }
 
         /// <summary>
-        /// The initializer reads Pseudocode while static fields are being set up. Static fields
-        /// initialize in textual order, so at this point Pseudocode is still null and
-        /// CurrentLanguage starts out null.
+        /// The initializer uses the literal pseudocode name. Static fields initialize in textual
+        /// order, so at this point Pseudocode is still null and cannot be read here.
         /// </summary>
-        private static string CurrentLanguageField = Pseudocode;
+        private static string CurrentLanguageField = "Pseudocode";
 
         public static string CurrentLanguage
         {
