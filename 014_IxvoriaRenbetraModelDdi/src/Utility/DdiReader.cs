@@ -235,8 +235,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Utility
 
         /// <summary>
         /// Every read item is registered with the repository in one call with default commit
-        /// options. Despite the name, topLevelItems then lists all registered items, not just the
-        /// top-level ones.
+        /// options. topLevelItems then lists only the top-level items identified by the reader.
         /// </summary>
         public bool Import(RepositoryClientBase client, out Collection<TypedIdTriple> topLevelItems, out Collection<ResultMessage> messages)
         {
@@ -250,7 +249,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Utility
             client.RegisterItems(fragmentInstance.Items, new CommitOptions());
 
             topLevelItems = new Collection<TypedIdTriple>();
-            foreach (var item in fragmentInstance.Items)
+            foreach (var item in fragmentInstance.TopLevelItems)
             {
                 topLevelItems.Add(new TypedIdTriple(item.CompositeId, item.ItemType));
             }
