@@ -13,8 +13,15 @@ namespace Ixvoria.Renbetra.Model.Ddi.Utility
     {
         public override void WriteJson(JsonWriter writer, object value, JsonSerializer serializer)
         {
-            // Writing passes the dictionary as a single raw value; only reading is customised.
-            writer.WriteValue(value);
+            // Writing emits each entry as a property named by the key's string form.
+            var dictionary = (Dictionary<IdentifierTriple, string>)value;
+            writer.WriteStartObject();
+            foreach (var kvp in dictionary)
+            {
+                writer.WritePropertyName(kvp.Key.ToString());
+                writer.WriteValue(kvp.Value);
+            }
+            writer.WriteEndObject();
         }
 
         public override object ReadJson(JsonReader reader, Type objectType, object existingValue, JsonSerializer serializer)
