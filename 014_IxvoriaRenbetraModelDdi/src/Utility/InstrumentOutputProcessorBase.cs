@@ -156,7 +156,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Utility
             // in the dimension, and the response codes in the response domain. 
 
             var dimension = choiceGrid.Dimensions.FirstOrDefault();
-            if (dimension == null || dimension.CodeDomain == null) return;
+            if (dimension == null || dimension.CodeDomain == null || dimension.CodeDomain.Codes == null) return;
 
             // Only the first response domain is used; if it is not a coded domain, the grid
             // produces no output.
@@ -172,7 +172,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Utility
             if (responseCodeDomain.MultipleChoiceType == MultipleChoiceType.SelectOne)
             {
 
-                // The dimension's Codes is not null-checked here, unlike in the question grid
+                // The dimension's Codes is null-checked above, as in the question grid
                 // path.
                 foreach (var gridRowCode in dimension.CodeDomain.Codes.Codes)
                 {
