@@ -54,7 +54,7 @@ public static class NamingHelper
             strResName = d.DisplayLabel;
         }
 
-        if (item is IDublinCoreDescribable d1)
+        if (item is IDublinCoreDescribable d1 && !String.IsNullOrWhiteSpace(d1.DublinCoreMetadata.Title.Current))
         {
             strResName = d1.DublinCoreMetadata.Title.Current;
         }
