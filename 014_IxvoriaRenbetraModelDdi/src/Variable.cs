@@ -583,9 +583,9 @@ namespace Ixvoria.Renbetra.Model.Ddi {
                 return _isWeight;
             }
             set {
-                // The early return compares against the local field, not against the numeric
-                // domain's flag.
-                if (_isWeight == value) { return; }
+                // The early return needs both the local field and the numeric domain's flag to
+                // already match.
+                if (_isWeight == value && this.IsWeight == value) { return; }
 
                 // If we have a numeric representation, try to set
                 // the value here as well. 
