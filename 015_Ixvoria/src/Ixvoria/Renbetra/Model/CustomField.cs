@@ -130,7 +130,7 @@ namespace Ixvoria.Renbetra.Model
                         return this.RelatedItemIdValue != null;
 
                     case CustomFieldType.MultipleRelationship:
-                        return this.MultipleRelatedItemIdsValue != null && this.MultipleRelatedItemIdsValue.Count > 0;
+                        return this.MultipleRelatedItemIdsValue != null && this.MultipleRelatedItemIdsValue.Any(x => x != null);
 
                     case CustomFieldType.MultipleDescribedRelationship:
                         // Padding leaves null ids in place, so at least one real id is needed; a
@@ -800,14 +800,14 @@ namespace Ixvoria.Renbetra.Model
 
                 case CustomFieldType.MultipleRelationship:
                     if (this.MultipleRelatedItemIdsValue == null
-                        || this.MultipleRelatedItemIdsValue.Count <= 0)
+                        || !this.MultipleRelatedItemIdsValue.Any(x => x != null))
                     {
                         return null;
                     }
 
                     return String.Join(
                         ", ",
-                        this.MultipleRelatedItemIdsValue.Select(x => x.ToString()));
+                        this.MultipleRelatedItemIdsValue.Where(x => x != null).Select(x => x.ToString()));
 
                 case CustomFieldType.MultipleDescribedRelationship:
                     if (this.MultipleRelatedItemIdsValue == null)
