@@ -141,6 +141,7 @@ namespace Ixvoria.Renbetra.Model.DifferenceDetection
                     {
                         this.Result.Diffs.Add(difference);
                     }
+                    continue;
                 }
                 else if (
                          typeProperty.PropertyType.FullName.Contains("ObservableCollection") 
@@ -386,11 +387,19 @@ namespace Ixvoria.Renbetra.Model.DifferenceDetection
                             // Item exists, but may be different?
                             IVersionable newItem = query.First();
 
-                            // The nested call returns the shared Result, which holds every diff
-                            // collected so far, not just those for this pair. Copying it into this
-                            // list and adding the list back at the caller can repeat earlier
-                            // entries.
-                            DifferenceResult differenceResult = DetectDifferences(item, newItem, itemName, false);
+                            // The nested call collects into a fresh Result, so only the diffs for
+                            // this pair are copied into this list and added back at the caller.
+                            DifferenceResult savedResult = resultField;
+                            resultField = new DifferenceResult();
+                            DifferenceResult differenceResult;
+                            try
+                            {
+                                differenceResult = DetectDifferences(item, newItem, itemName, false);
+                            }
+                            finally
+                            {
+                                resultField = savedResult;
+                            }
                             foreach (var diff in differenceResult.Diffs)
                             {
                                 collectionDifferences.Add(diff);
