@@ -89,6 +89,7 @@ namespace Ixvoria.Renbetra.Model.Repository
                     return;
                 }
 
+                Password = string.IsNullOrEmpty(value) ? value : value.FromBase64();
                 RaisePropertyChanged("PasswordEnc");
             }
         }
