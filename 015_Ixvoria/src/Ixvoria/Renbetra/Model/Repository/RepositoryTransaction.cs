@@ -231,7 +231,7 @@ namespace Ixvoria.Renbetra.Model.Repository
         /// The reason for cancelling the transaction.
         /// </summary>
         [DataMember]
-        public MultilingualString VersionRationale { get; } = new MultilingualString();
+        public MultilingualString VersionRationale { get; set; } = new MultilingualString();
     }
 
     /// <summary>
