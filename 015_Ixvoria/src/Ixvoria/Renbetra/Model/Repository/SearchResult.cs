@@ -48,6 +48,13 @@ namespace Ixvoria.Renbetra.Model.Repository
         MultilingualString description = new MultilingualString();
         ObservableCollection<CustomField> customFieldsField = new ObservableCollection<CustomField>();
 
+        [OnDeserializing]
+        private void OnDeserializing(StreamingContext context)
+        {
+            userIDsField = new UserIdCollection();
+            customFieldsField = new ObservableCollection<CustomField>();
+        }
+
         /// <summary>
         /// User IDs allow a human friendly name to be assigned to objects, which is more helpful for users of the DDI
         /// Web Service than the ItemId.  The object references within an object refer to the ItemId.
