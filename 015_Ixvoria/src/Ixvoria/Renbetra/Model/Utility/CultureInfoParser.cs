@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System;
@@ -13,7 +14,7 @@ namespace Ixvoria.Renbetra.Model.Utility
         /// Cache of parsed cultures, keyed by the string that succeeded and shared by all callers.
         /// Entries are never removed.
         /// </summary>
-        static Dictionary<string, CultureInfo> foundMappings = new Dictionary<string, CultureInfo>();
+        static ConcurrentDictionary<string, CultureInfo> foundMappings = new ConcurrentDictionary<string, CultureInfo>();
 
         /// <summary>
         /// Built once, on first use. Several cultures share a three-letter name; the first one
