@@ -34,9 +34,9 @@ namespace Ixvoria.Renbetra.Model.Utility
         public static int FindIndex<T>(this ObservableCollection<T> ts, int startIndex, int count, Predicate<T> match)
         {
             if (startIndex < 0) startIndex = 0;
-            if (count > ts.Count) count = ts.Count;
+            if (count > ts.Count - startIndex) count = ts.Count - startIndex;
 
-            for (int i = startIndex; i < count; i++)
+            for (int i = startIndex; i < startIndex + count; i++)
             {
                 if (match(ts[i]))
                 {
