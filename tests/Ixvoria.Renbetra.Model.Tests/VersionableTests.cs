@@ -19,6 +19,9 @@ public class VersionableTests
         root.Accept(new GraphDirtyMarker(false));
         Assert.False(root.IsDirty || child.IsDirty || grandchild.IsDirty);
 
+        // Publishing is bookkeeping: it neither marks the item dirty nor gets undone by it.
+        grandchild.IsPublished = true;
+        Assert.True(grandchild.IsPublished && !grandchild.IsDirty);
         grandchild.Version = 2;
         Assert.False(grandchild.IsDirty);
         grandchild.MimeType = "text/plain";

@@ -449,11 +449,11 @@ namespace Ixvoria.Renbetra.Model
 
         void VersionableBase_PropertyChanged(object sender, System.ComponentModel.PropertyChangedEventArgs e)
         {
-            // Bookkeeping properties (version details, ids, population and the dirty flag itself)
+            // Bookkeeping properties (version details, ids, population, publication and the dirty flag itself)
             // leave the item clean. Any other property change marks it dirty.
             if (e.PropertyName != "IsDirty" && e.PropertyName != "Version" && e.PropertyName != "CompositeId"
                 && e.PropertyName != "VersionResponsibility" && e.PropertyName != "VersionDate"
-                && e.PropertyName != "AgencyId" && e.PropertyName != "IsPopulated")
+                && e.PropertyName != "AgencyId" && e.PropertyName != "IsPopulated" && e.PropertyName != "IsPublished")
             {
                 IsDirty = true;
             }
