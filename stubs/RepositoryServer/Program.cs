@@ -98,10 +98,7 @@ public static class Server
         Map(app, "POST", "Query/RepositorySearch", async c =>
         {
             var r = await Body<SearchRequest>(c);
-            // The request's conversion leaves out the ordering and ranking, which the search uses.
             var facet = (SearchFacet)r;
-            facet.ResultOrdering = r.ResultOrdering;
-            facet.RankResults = r.RankResults;
             return Locked(store, () => store.Search(facet));
         });
         Map(app, "POST", "Query/GetRelationshipBySubject", async c => { var r = await Body<GraphSearchRequest>(c); return Locked(store, () => store.Related((GraphSearchFacet)r, true)); });

@@ -89,7 +89,9 @@ namespace Renbetra.Repository.Api.Requests.V1
                 }
             }
             facet.MaxResults = request.MaxResults;
+            facet.RankResults = request.RankResults;
             facet.ResultOffset = request.ResultOffset;
+            facet.ResultOrdering = request.ResultOrdering;
             // Passed through as nullable, so a missing cursor stays distinct from any real ID.
             facet.NextResult = request.NextResult;
             facet.SearchDepricatedItems = request.SearchDepricatedItems;
