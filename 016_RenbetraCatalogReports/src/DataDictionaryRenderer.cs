@@ -538,7 +538,7 @@ public static class DataDictionaryRenderer
 
             if (isCoded)
             {
-                variable.Frequencies = BuildFrequencies(df, ctx, column, stats);
+                variable.Frequencies = BuildFrequencies(df, ctx, column, stats, lang);
             }
             else if (stats is not null)
             {
@@ -575,7 +575,7 @@ public static class DataDictionaryRenderer
 
                 // Computed for every uncoded variable that has statistics, whether or not it has a
                 // histogram. RenderVariable shows the rows only for uncoded variables.
-                variable.MissingFrequencies = BuildMissingFrequencies(df, ctx, column, stats);
+                variable.MissingFrequencies = BuildMissingFrequencies(df, ctx, column, stats, lang);
             }
 
             variables.Add(variable);
@@ -587,9 +587,9 @@ public static class DataDictionaryRenderer
     // ── Frequencies ────────────────────────────────────────────────────
 
     private static List<TypstWriter.FrequencyRow> BuildFrequencies(
-        DataFrameContext df, MetadataContext ctx, EntityResponse column, SummaryStatistics stats)
+        DataFrameContext df, MetadataContext ctx, EntityResponse column, SummaryStatistics stats, string lang)
     {
-        var labels = ValueLabelLookup(df, ctx, column, "en");
+        var labels = ValueLabelLookup(df, ctx, column, lang);
         var valid = stats.ValidCategoryStatistics ?? [];
         var invalid = stats.InvalidCategoryStatistics ?? [];
 
@@ -621,12 +621,12 @@ public static class DataDictionaryRenderer
     /// Missing codes of a variable without categories, as rows of their own, each measured
     /// against all valid and missing cases.
     private static List<TypstWriter.FrequencyRow> BuildMissingFrequencies(
-        DataFrameContext df, MetadataContext ctx, EntityResponse column, SummaryStatistics stats)
+        DataFrameContext df, MetadataContext ctx, EntityResponse column, SummaryStatistics stats, string lang)
     {
         var invalid = stats.InvalidCategoryStatistics ?? [];
         if (invalid.Count == 0) return [];
 
-        var labels = ValueLabelLookup(df, ctx, column, "en");
+        var labels = ValueLabelLookup(df, ctx, column, lang);
 
         // Missing codes here are measured against all cases, valid plus missing, not only against
         // the other missing codes. For example, 90 valid cases and missing codes of 6 and 4 give a

@@ -62,6 +62,17 @@ public sealed class CatalogReportsTests : IDisposable
     }
 
     [Fact]
+    public async Task DataDictionaryTakesTheValueLabelsOfItsLanguage()
+    {
+        var (context, statistics) = SmallDataset();
+        var options = new PdfExportOptions(Path.Combine(folder, "dictionary.html"), PaperSize.A4) { Language = "de" };
+
+        await CatalogDocumentRenderer.GenerateHtmlAsync(context, options, CancellationToken.None, statistics);
+
+        Assert.Matches(@"Mann\s+30", Normalize(Regex.Replace(File.ReadAllText(options.TargetFileName), "<[^>]+>", " ")));
+    }
+
+    [Fact]
     public async Task MetadataRecordReportHoldsTheRecordAndItsFiles()
     {
         var context = new MetadataContext();
@@ -125,6 +136,7 @@ public sealed class CatalogReportsTests : IDisposable
             Name = "sex",
             Values = [ValueLabel("1", "Male"), ValueLabel("2", "Female"), ValueLabel("9", "Refused")],
         };
+        labels.Values[0].Label["de"] = "Mann";
         var sex = new DataColumn("sex") { Label = English("Sex of respondent"), DataType = DataType.Int32, ValueLabelsIdentifier = labels.Uuid };
         var age = new DataColumn("age") { Label = English("Age in years"), DataType = DataType.Double };
         var frame = new DataFrameEntity { Label = English("Household survey"), RecordCount = 55, Columns = [sex, age], ValueLabels = [labels] };
