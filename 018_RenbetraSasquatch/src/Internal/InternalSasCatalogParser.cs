@@ -909,10 +909,10 @@ internal static class InternalSasCatalogParser
                             $"Catalog format '{formatName}' value entry {valueIndex + 1} "
                             + "does not contain the complete 16-byte fixed character-key slot at offset 22.");
                     }
-                    // The whole remaining tail is decoded and trailing zero and space bytes are
+                    // Only the 16-byte slot is decoded and trailing zero and space bytes are
                     // trimmed, while 16 is reported as the slot length.
                     return new DecodedCatalogKey(
-                        DecodeCharacterStorage(available, header.TextEncoding),
+                        DecodeCharacterStorage(available[..16], header.TextEncoding),
                         characterKeyStorageOffset,
                         16);
 
@@ -925,10 +925,10 @@ internal static class InternalSasCatalogParser
                             + $"an extended character key of {keyLength} bytes, but only {available.Length} bytes "
                             + $"remain at offset {characterKeyStorageOffset}.");
                     }
-                    // All remaining bytes are decoded, not just keyLength; keyLength is only
+                    // Only keyLength bytes are decoded; keyLength is also
                     // recorded as the storage length.
                     return new DecodedCatalogKey(
-                        DecodeCharacterStorage(available, header.TextEncoding),
+                        DecodeCharacterStorage(available[..keyLength], header.TextEncoding),
                         characterKeyStorageOffset,
                         keyLength);
 
