@@ -37,6 +37,10 @@ namespace Renbetra.Sasquatch.Internal
             // Dimensions are stored innermost first and reversed here, so index 0 is the outermost
             // level.
             int count = BinaryPrimitives.ReadUInt16LittleEndian(body[2..]);
+            if (count == 0 || count > _stack.Length)
+            {
+                throw new InvalidDataException("Lotus style database has an invalid dimension count.");
+            }
             _dimensions = new long[count];
             for (int index = 0; index < count; index++)
             {
