@@ -215,11 +215,11 @@ namespace Renbetra.Sasquatch.Internal.ParquetWire
       unchecked {
         if((AadPrefix != null) && __isset.aad_prefix)
         {
-          hashcode = (hashcode * 397) + (AadPrefix.GetHashCode());
+          hashcode = (hashcode * 397) + (TCollections.GetHashCode(AadPrefix));
         }
         if((AadFileUnique != null) && __isset.aad_file_unique)
         {
-          hashcode = (hashcode * 397) + (AadFileUnique.GetHashCode());
+          hashcode = (hashcode * 397) + (TCollections.GetHashCode(AadFileUnique));
         }
         if(__isset.supply_aad_prefix)
         {
