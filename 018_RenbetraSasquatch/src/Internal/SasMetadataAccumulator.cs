@@ -376,10 +376,12 @@ internal sealed class SasMetadataAccumulator
         // bytes with zero padding; every other signature is the low four bytes followed by
         // FF FF FF FF.
         ulong upper = raw >> 32;
-        // Big-endian words read back with the signature in the upper half and zeros below, so the
-        // upper half is the signature.
+        // Big-endian words read back with the signature in one half and zeros in the other, so the
+        // nonzero half is the signature.
         if (byteOrder is SasByteOrder.BigEndian && upper is 0xF7F7F7F7UL or 0xF6F6F6F6UL)
             return checked((uint)upper);
+        if (byteOrder is SasByteOrder.BigEndian && raw is 0xF7F7F7F7UL or 0xF6F6F6F6UL)
+            return (uint)raw;
         // Little-endian words keep the signature in the low half with zero padding above, so the
         // whole word equals the four-byte value.
         if (byteOrder is SasByteOrder.LittleEndian && raw is 0xF7F7F7F7UL or 0xF6F6F6F6UL)
