@@ -96,19 +96,23 @@ internal static class SasRdcCodec
             throw new InvalidDataException("A SASYZCR2 back-reference precedes the decoded row.");
         }
 
-        // A replay may not extend past its own starting point, so the source
-        // and target ranges never overlap.
+        RequireOutput(destination, output, count);
+        // A replay may extend past its own starting point, in which case the source
+        // and target ranges overlap and the bytes are replayed one at a time.
         if (count > distance)
         {
-            throw new InvalidDataException("A SASYZCR2 back-reference overlaps its destination.");
+            for (var i = 0; i < count; ++i)
+            {
+                destination[output + i] = destination[output - distance + i];
+            }
         }
-
-        RequireOutput(destination, output, count);
-        // Because count never exceeds distance, a plain span copy is enough and no byte-by-byte
-        // replay is needed.
-        var source = destination.Slice(output - distance, count);
-        var target = destination.Slice(output, count);
-        source.CopyTo(target);
+        else
+        {
+            // When count does not exceed distance, a plain span copy is enough.
+            var source = destination.Slice(output - distance, count);
+            var target = destination.Slice(output, count);
+            source.CopyTo(target);
+        }
 
         output += count;
     }
