@@ -55,7 +55,7 @@ internal static class SpssNumericCodec {
     /// VAX stores the value as four little-endian 16-bit words with the most significant word
     /// first, so bytes are swapped within each pair.
     /// </summary>
-    private static ulong VaxWord(ReadOnlySpan<byte> s) => ((ulong)s[5] << 56) | ((ulong)s[4] << 48) | ((ulong)s[7] << 40) | ((ulong)s[6] << 32) | ((ulong)s[1] << 24) | ((ulong)s[0] << 16) | ((ulong)s[3] << 8) | s[2];
+    private static ulong VaxWord(ReadOnlySpan<byte> s) => ((ulong)s[1] << 56) | ((ulong)s[0] << 48) | ((ulong)s[3] << 40) | ((ulong)s[2] << 32) | ((ulong)s[5] << 24) | ((ulong)s[4] << 16) | ((ulong)s[7] << 8) | s[6];
 
     /// <summary>
     /// Lower-range sentinels are the two lowest representable words, the lowest also being
@@ -139,8 +139,8 @@ internal static class SpssNumericCodec {
             encoded = (bits & 0x8000_0000_0000_0000UL) | ((ulong)exponent << shift) | ((bits & 0x000F_FFFF_FFFF_FFFFUL) << (shift - 52));
         }
         // Bytes are written in the same swapped word order that VaxWord reads.
-        destination[5] = (byte)(encoded >> 56); destination[4] = (byte)(encoded >> 48); destination[7] = (byte)(encoded >> 40); destination[6] = (byte)(encoded >> 32);
-        destination[1] = (byte)(encoded >> 24); destination[0] = (byte)(encoded >> 16); destination[3] = (byte)(encoded >> 8); destination[2] = (byte)encoded;
+        destination[1] = (byte)(encoded >> 56); destination[0] = (byte)(encoded >> 48); destination[3] = (byte)(encoded >> 40); destination[2] = (byte)(encoded >> 32);
+        destination[5] = (byte)(encoded >> 24); destination[4] = (byte)(encoded >> 16); destination[7] = (byte)(encoded >> 8); destination[6] = (byte)encoded;
     }
 
     /// <summary>
