@@ -22,6 +22,21 @@ public class SpssStataTests
     }
 
     [Fact]
+    public async Task PorRangeAndValueMissingConvertsToSav()
+    {
+        var (metadata, batch) = TestData.Table();
+        string por = TestData.TempFile(".por"), sav = TestData.TempFile(".sav");
+        // POR stores the range record before the discrete one, which together are SAV code -3.
+        await SpssWriter.WriteAsync(por, metadata, batch, new SpssWriterOptions { Format = SpssFileFormat.Por, UnsupportedMetadata = SpssUnsupportedMetadataPolicy.Omit,
+            Definition = new SpssWriteDefinition { Columns = [new SpssWriteColumn { MissingValues = SpssMissingValues.Range(2, 3, -3) }, new SpssWriteColumn()] } });
+        await using (var reader = await SpssReader.OpenAsync(por))
+            await SpssWriter.WriteAsync(sav, reader.GetMetadata(), reader.GetRecordBatchStream(), new SpssWriterOptions { UnsupportedMetadata = SpssUnsupportedMetadataPolicy.Omit });
+        await using var converted = await SpssReader.OpenAsync(sav);
+        var missing = converted.GetMetadata().Columns[0].Spss!.MissingValues;
+        Assert.Equal((2.0, 3.0, -3.0), (missing.Lower!.Number, missing.Upper!.Number, missing.DiscreteValues.Single().Number));
+    }
+
+    [Fact]
     public async Task PasswordProtectedSavOpensOnlyWithItsPassword()
     {
         var (metadata, batch) = TestData.Table();

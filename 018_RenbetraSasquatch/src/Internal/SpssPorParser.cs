@@ -123,10 +123,11 @@ internal static class SpssPorParser
                     if (current is null) throw new InvalidDataException("POR missing definition precedes its variable.");
                     var value = await fields.ValueAsync(current, token).ConfigureAwait(false);
                     SpssMissingValues existing = current.Missing;
-                    // Each discrete missing value adds one to the code and keeps any range already
-                    // recorded.
+                    // Each discrete missing value adds one to a count code, or turns a range code
+                    // into range plus one discrete value, and keeps any range already recorded.
                     if (tag == '8')
-                        current.Missing = new SpssMissingValues(existing.RawCode + 1,
+                        current.Missing = new SpssMissingValues(
+                            existing.RawCode < 0 ? existing.RawCode - 1 : existing.RawCode + 1,
                             existing.DiscreteValues.Append(value), existing.Lower, existing.Upper,
                             existing.LowerUnbounded, existing.UpperUnbounded);
                     else if (existing.HasRange)
