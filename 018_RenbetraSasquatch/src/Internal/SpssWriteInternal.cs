@@ -113,7 +113,7 @@ namespace Renbetra.Sasquatch.Internal
             _originalMissingStrings = IsCharacter
                                        ? Missing.DiscreteValues.Select(value => value.Text is { } text
                                                                            ? SpssWritePlan.Utf8.GetBytes(text.TrimEnd(' '))
-                                                                           : value.RawData.ToArray()).ToArray()
+                                                                           : SpssColumn.Trim(value.RawData.Span, 32).ToArray()).ToArray()
                                        : Array.Empty<byte[]>();
             var rawLabels = hint?.ValueLabels ?? sourceFormat?.ValueLabels ?? Array.Empty<SpssValueLabel>();
             // Labels are charged at a flat 64 bytes each against the plan budget before any are
