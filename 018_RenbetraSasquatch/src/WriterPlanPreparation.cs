@@ -557,6 +557,7 @@ internal static class WriterPlanPreparation
                         {
                             if (characters is not null)
                                 ArrayPool<char>.Shared.Return(characters);
+                            characters = null;
                             resources.RequireWorking(
                                 WriterResourceOptions.PooledBytes(
                                     Math.Max(chars, 256), 2));
