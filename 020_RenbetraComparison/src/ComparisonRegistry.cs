@@ -124,7 +124,7 @@ public static class ComparisonRegistry
                         ((OrganizationScheme)i).OrganizationGroups)),
 
             [DdiItemType.OtherMaterialScheme] = Scheme(i =>
-                Members(((Ixvoria.Renbetra.Model.VersionableBase)(OtherMaterialScheme)i).OtherMaterials, ((OtherMaterialScheme)i).OtherMaterialGroups)),
+                Members(((OtherMaterialScheme)i).OtherMaterialsInScheme, ((OtherMaterialScheme)i).OtherMaterialGroups)),
 
             [DdiItemType.PhysicalStructureScheme] = Scheme(i =>
                 Members(((PhysicalStructureScheme)i).PhysicalStructures)),

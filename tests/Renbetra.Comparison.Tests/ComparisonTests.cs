@@ -148,6 +148,24 @@ public class ComparisonTests
     }
 
     [Fact]
+    public void ComparingTwoOtherMaterialSchemeVersionsFindsAnAddedMaterial()
+    {
+        OtherMaterialScheme Scheme(long version, int materials)
+        {
+            var scheme = Versioned(new OtherMaterialScheme(), Id(600), version);
+            for (var n = 1; n <= materials; n++)
+            {
+                scheme.OtherMaterialsInScheme.Add(Versioned(new OtherMaterial(), Id(600 + n), 1));
+            }
+            return scheme;
+        }
+
+        var result = new ItemComparer().Compare(Scheme(1, 1), Scheme(2, 2));
+
+        Assert.Equal(ChangeKind.Added, Node(result, 602).Kind);
+    }
+
+    [Fact]
     public void ItemsOfDifferentTypesAreNotCompared()
     {
         Assert.Throws<InvalidOperationException>(() => new ItemComparer().Compare(CodeList(1), Survey(1)));
