@@ -66,7 +66,7 @@ namespace Renbetra.Comparison
 			var ifElse = activity as CustomIfElseActivity;
 			if (ifElse != null)
 			{
-				ProcessIfElse(parent, ifElse, path, wrapperIds);
+				ProcessIfElse(parent, ifElse, displayLogic, path, wrapperIds);
 				return;
 			}
 
@@ -104,7 +104,7 @@ namespace Renbetra.Comparison
 			AddNode(parent, activity, GetLeafType(activity), displayLogic, wrapperIds);
 		}
 
-		private void ProcessIfElse(InstrumentComparisonNode parent, CustomIfElseActivity ifElse, HashSet<Guid> path, List<Guid> wrapperIds)
+		private void ProcessIfElse(InstrumentComparisonNode parent, CustomIfElseActivity ifElse, Condition displayLogic, HashSet<Guid> path, List<Guid> wrapperIds)
 		{
 			// An if with exactly one branch is collapsed: its contents are attached to the parent
 			// and the branch condition is carried as display logic, not shown as a Condition node.
@@ -139,7 +139,7 @@ namespace Renbetra.Comparison
 
 			// Multi-branch ifs become a Condition node with one Branch node per branch, keyed by
 			// the branch's sequence identifier.
-			var node = AddNode(parent, ifElse, "Condition", null, wrapperIds);
+			var node = AddNode(parent, ifElse, "Condition", displayLogic, wrapperIds);
 			path.Add(ifElse.Identifier);
 			foreach (var branch in ifElse.Branches)
 			{
