@@ -333,7 +333,7 @@ namespace Ixvoria.Renbetra.Model.Ddi
                         {
                             return false;
                         }
-                        // Bug #13 - Invalid if the item's Code List has no codes.
+                        // Invalid if the item's Code List has no codes.
                         if (code.Codes != null && code.Codes.Codes.Count == 0 && code.Codes.IsPopulated)
                         {
                             return false;
@@ -346,7 +346,7 @@ namespace Ixvoria.Renbetra.Model.Ddi
         }
 
         /// <summary>
-        /// Gets whether this Measurement item has multiple ResponseDomains, which is the case when the user wants a mixed representation type. Bug #31.
+        /// Gets whether this Measurement item has multiple ResponseDomains, which is the case when the user wants a mixed representation type.
         /// </summary>
         public bool HasMultipleResponseDomains
         {
@@ -371,7 +371,7 @@ namespace Ixvoria.Renbetra.Model.Ddi
 
         void ResponseDomains_CollectionChanged(object sender, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
         {
-            // I'm not sure why this is required, but for some added/removed Response Domains, IsValid won't change accordingly. Bug #31
+            // I'm not sure why this is required, but for some added/removed Response Domains, IsValid won't change accordingly.
             OnPropertyChanged(nameof(ResponseDomains));
             // IsValid and HasMultipleResponseDomains depend only on the domain collection, so they
             // are re-announced on every add or remove.
