@@ -94,7 +94,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
             item.IsPopulated = true;
         }
 
-        // ── Phase 5B: QualityStatement ──
+        // ── QualityStatement ──
 
         internal override void Populate(XElement element, QualityStatement item)
         {
@@ -187,7 +187,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
             item.IsPopulated = true;
         }
 
-        // ── Phase 5C: QualityStandard ──
+        // ── QualityStandard ──
 
         internal override void Populate(XElement element, QualityStandard item)
         {
@@ -261,7 +261,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
             return item;
         }
 
-        // ── Phase 5D: StatisticalClassification ──
+        // ── StatisticalClassification ──
 
         internal StatisticalClassification GetStatisticalClassification(IdentifierTriple triple)
         {
@@ -524,7 +524,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
             return date;
         }
 
-        // ── Phase 5E: ClassificationSeries ──
+        // ── ClassificationSeries ──
 
         private ClassificationSeries GetClassificationSeries(IdentifierTriple triple)
         {
@@ -622,7 +622,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
 
             item.IsPopulated = true;
         }
-        // ── Phase 5F: ClassificationLevel ──
+        // ── ClassificationLevel ──
 
         private ClassificationLevel GetClassificationLevel(IdentifierTriple triple)
         {
@@ -689,7 +689,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
             item.IsPopulated = true;
         }
 
-        // ── Phase 5G: ClassificationItem ──
+        // ── ClassificationItem ──
 
         private ClassificationItem GetClassificationItem(IdentifierTriple triple)
         {
@@ -814,7 +814,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
 
             item.IsPopulated = true;
         }
-        // ── Phase 5H: ClassificationIndex ──
+        // ── ClassificationIndex ──
 
         private ClassificationIndex GetClassificationIndex(IdentifierTriple triple)
         {
@@ -929,7 +929,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
             item.IsPopulated = true;
         }
 
-        // ── Phase 5I: ClassificationFamily ──
+        // ── ClassificationFamily ──
 
         private ClassificationFamily GetClassificationFamily(IdentifierTriple triple)
         {
@@ -1004,7 +1004,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
 
             item.IsPopulated = true;
         }
-        // ── Phase 5J: ClassificationCorrespondenceTable ──
+        // ── ClassificationCorrespondenceTable ──
 
         private ClassificationCorrespondenceTable GetClassificationCorrespondenceTable(IdentifierTriple triple)
         {
@@ -1392,7 +1392,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
             item.IsPopulated = true;
         }
 
-        // ── Phase 6: OtherMaterial Groups/Schemes ──
+        // ── OtherMaterial Groups/Schemes ──
 
         private OtherMaterialGroup GetOtherMaterialGroup(IdentifierTriple triple)
         {
@@ -1580,7 +1580,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
             item.IsPopulated = true;
         }
 
-        // ── Phase 5L: MeasurementGroup / MeasurementScheme / Measurement ──
+        // ── MeasurementGroup / MeasurementScheme / Measurement ──
 
         private MeasurementGroup GetMeasurementGroup(IdentifierTriple triple)
         {
@@ -1883,7 +1883,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
             item.IsPopulated = true;
         }
 
-        // ── Phase 7: MeasurementActivity ──
+        // ── MeasurementActivity ──
 
         private MeasurementActivity GetMeasurementActivity(IdentifierTriple triple)
         {
@@ -1983,7 +1983,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
             item.IsPopulated = true;
         }
 
-        // ── Phase 5: InformationClassification ──
+        // ── InformationClassification ──
 
         public new InformationClassification GetInformationClassification(XElement element)
         {
@@ -2045,7 +2045,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
             item.IsPopulated = true;
         }
 
-        // ── Phase 5: ControlConstructScheme ──
+        // ── ControlConstructScheme ──
 
         internal override void Populate(XElement element, ControlConstructScheme item)
         {
@@ -2180,7 +2180,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
             }
         }
 
-        // ── Phase 6E: DataCollection — add MeasurementSchemes ──
+        // ── DataCollection — add MeasurementSchemes ──
 
         internal override void Populate(XElement element, DataCollection item)
         {
