@@ -3,7 +3,7 @@ using System;
 namespace Renbetra.Sasquatch;
 
 /// <summary>
-/// Numeric storage evidence from bounded #18 inspection. This is data-witness only: no extensions,
+/// Numeric storage evidence from bounded inspection. This is data-witness only: no extensions,
 /// SPSS annotations or writeback intent authorize changing an integer-looking numeric to Int64.
 /// Inspection verifies every sampled finite/non-missing value is integral; IBM user-missing codes
 /// may be non-integral and remain user-missing evidence. An inferred extreme is the maximum finite
