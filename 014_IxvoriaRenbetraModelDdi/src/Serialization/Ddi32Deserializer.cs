@@ -2867,25 +2867,25 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
                     // isFormal is true.
                     if (context == "Nickname")
                     {
-                        PopulateInternationalString((XElement)orgName, item.Nickname);
+                        PopulateInternationalString(orgName, item.Nickname);
                     }
                     else if (context == "Abbreviation")
                     {
                     }
                     else if (isFormal || context == "LegalName")
                     {
-                        PopulateInternationalString((XElement)orgName, item.LegalName);
+                        PopulateInternationalString(orgName, item.LegalName);
                     }
                     else
                     {
-                        PopulateInternationalString((XElement)orgName, item.ItemName);
+                        PopulateInternationalString(orgName, item.ItemName);
                     }
 
                     // This runs for every name, whatever its context. Abbreviations from several
                     // names all merge into the same item.Abbreviation.
                     if (abbr != null)
                     {
-                        PopulateInternationalString((XElement)abbr, item.Abbreviation);
+                        PopulateInternationalString(abbr, item.Abbreviation);
                     }
                 }
 
@@ -3173,7 +3173,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
             {
                 var instantMessage = new InstantMessaging();
                 instantMessage.Address = (string)im.Element(NamespaceArchive + "IMIdentification");
-                instantMessage.Type = GetCodeValueType((XElement)im.Element(NamespaceArchive + "TypeOfInstantMessaging"));
+                instantMessage.Type = GetCodeValueType(im.Element(NamespaceArchive + "TypeOfInstantMessaging"));
                 loc.IMs.Add(instantMessage);
             }
 
@@ -3388,7 +3388,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
             {
                 if (e.Name == NamespaceArchive + "OrganizationReference")  
                 {
-                    var id =  GetReference((XElement)e);
+                    var id =  GetReference(e);
                     // References whose identifier cannot be read are skipped.
                     if (id != null)
                         item.Organizations.Add(GetOrganization(id));
@@ -3397,29 +3397,29 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
                 {
                     // An inline definition is populated only if no earlier definition of the same
                     // identifier already populated the cached item.
-                    var org =  GetOrganization((XElement)e);
+                    var org =  GetOrganization(e);
                     item.Organizations.Add(org);
                 }
                 else if (e.Name == NamespaceArchive + "IndividualReference") 
                 {
-                    var id =  GetReference((XElement)e);
+                    var id =  GetReference(e);
                     if (id != null)
                         item.Individuals.Add(GetIndividual(id));
                 }
                 else if (e.Name == NamespaceArchive + "Individual")
                 {
-                    var individual =  GetIndividual((XElement)e);
+                    var individual =  GetIndividual(e);
                     item.Individuals.Add(individual);
                 }
                 else if (e.Name == NamespaceArchive + "OrganizationGroupReference")
                 {
-                    var id =  GetReference((XElement)e);
+                    var id =  GetReference(e);
                     if (id != null)
                         item.OrganizationGroups.Add(GetOrganizationGroup(id));
                 }
                 else if (e.Name == NamespaceArchive + "OrganizationGroup")
                 {
-                    var group =  GetOrganizationGroup((XElement)e);
+                    var group =  GetOrganizationGroup(e);
                     item.OrganizationGroups.Add(group);
                 }
             }
