@@ -67,7 +67,7 @@ namespace Ixvoria.Renbetra.Model
             }
             set
             {
-                if (object.Equals((object)materialType, (object)value))
+                if (object.Equals(materialType, value))
                     return;
                 materialType = value;
                 this.RaisePropertyChanged("MaterialType");
@@ -144,7 +144,7 @@ namespace Ixvoria.Renbetra.Model
             }
             set
             {
-                if (object.Equals((object)DublinCoreMetadataField, (object)value))
+                if (object.Equals(DublinCoreMetadataField, value))
                     return;
                 DublinCoreMetadataField = value;
                 // Handlers are attached to the new DublinCore object, but none are detached from

@@ -48,7 +48,7 @@ namespace Ixvoria.Renbetra.Model
             {
                 // object.Equals falls back to reference equality for CodeValue here, so assigning
                 // an equal-looking new CodeValue still counts as a change.
-                if (object.Equals((object)KeyField, (object)value))
+                if (object.Equals(KeyField, value))
                     return;
                 KeyField = value;
                 // Only replacing the whole Key raises an event. Edits to the existing CodeValue's
@@ -72,7 +72,7 @@ namespace Ixvoria.Renbetra.Model
             }
             set
             {
-                if (object.Equals((object)ValueField, (object)value))
+                if (object.Equals(ValueField, value))
                     return;
                 ValueField = value;
                 // The Value property behaves the same way: only assigning a different CodeValue
