@@ -91,9 +91,7 @@ public class NanoTime
 
         // Whole ticks only; nanoseconds below 100 are dropped.
         long numTicks = nanoTime._timeOfDayNanos / 100;//ticks: 100 ns
-        var tmp = new DateTime(year, month, day, 0, 0, 0, DateTimeKind.Utc);
-        tmp = tmp.AddTicks(numTicks);
-        return tmp;
+        return new DateTime(year, month, day, 0, 0, 0, DateTimeKind.Utc).AddTicks(numTicks);
     }
 
 

@@ -256,8 +256,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
             // and not the wrapper tag.
             var reader = withoutNamespaces.CreateReader();
             reader.MoveToContent();
-            var innerXml = reader.ReadInnerXml();
-            return innerXml;
+            return reader.ReadInnerXml();
         }
 
         /// <summary>

@@ -6783,8 +6783,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
                             {
                                 foreach (var att in child.Elements(NamespaceDataCollection + "GridAttachment"))
                                 {
-                                    var tmp = GetQuestionGridAttachment(att);
-                                    obj2.GridAttachments.Add(tmp);
+                                    obj2.GridAttachments.Add(GetQuestionGridAttachment(att));
                                 }
 
                                 // Every domain read from the grid child is merged into the list,
@@ -7949,8 +7948,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
             if (versionString == null)
                 return 0;
 
-            var version = ParseVersionString(versionString);
-            return version;
+            return ParseVersionString(versionString);
         }
 
         private string? GetItemAgency(XElement element)

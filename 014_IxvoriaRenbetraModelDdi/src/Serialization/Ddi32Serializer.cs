@@ -7049,8 +7049,7 @@ public partial class Ddi32Serializer : Ddi32Base
         // invariant culture always writes a period as the decimal separator; for example 2.50
         // becomes "2.5" and 3.0 becomes "3". Values too large or small for fixed notation are
         // still written in plain digits rather than exponent form.
-        var text = value.ToString("0.########################", CultureInfo.InvariantCulture);
-        return text;
+        return value.ToString("0.########################", CultureInfo.InvariantCulture);
     }
 
 

@@ -398,8 +398,7 @@ namespace Ixvoria.Renbetra.Model.Utility
         /// </summary>
         public static string ToBase64(this string str)
         {
-            var b64 = Convert.ToBase64String(Encoding.Unicode.GetBytes(str));
-            return b64;
+            return Convert.ToBase64String(Encoding.Unicode.GetBytes(str));
         }
 
         /// <summary>
@@ -408,8 +407,7 @@ namespace Ixvoria.Renbetra.Model.Utility
         public static string FromBase64(this string str)
         {
             var bytes = Convert.FromBase64String(str);
-            var txt = Encoding.Unicode.GetString(bytes);
-            return txt;
+            return Encoding.Unicode.GetString(bytes);
         }
 
         public static IEnumerable<IEnumerable<T>> CartesianProduct<T>(this IEnumerable<IEnumerable<T>> sequences)
