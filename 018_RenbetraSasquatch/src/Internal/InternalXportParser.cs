@@ -146,7 +146,7 @@ public static async ValueTask<InternalXportLibrary> ParseAsync(
         libraryDiagnostics.AddRange(members[index].Diagnostics);
     }
 
-    metadataProgress?.Invoke(source.Length / 80, source.Length);
+    metadataProgress?.Invoke(source.Length / PhysicalRecordLength, source.Length);
 
     return new InternalXportLibrary(
         source,
@@ -572,7 +572,7 @@ private static async ValueTask<MemberPrefix> ParseMemberPrefixAsync(
 
     InternalXportHeaderRecord descriptorHeader = await ReadHeaderAsync(
         source,
-        checked(startOffset + 80),
+        checked(startOffset + PhysicalRecordLength),
         cancellationToken).ConfigureAwait(false);
 
     RequireHeaderName(
@@ -720,7 +720,7 @@ private static async ValueTask<MemberPrefix> ParseMemberPrefixAsync(
     // The data starts right after the observation header and may be empty. Whether the header fits
     // the input is already checked by ReadHeaderAsync, so this test only guards the offset
     // arithmetic.
-    long dataOffset = checked(cursor + 80);
+    long dataOffset = checked(cursor + PhysicalRecordLength);
 
     if (dataOffset > source.Length)
     {
@@ -1240,7 +1240,7 @@ private static async ValueTask<LongMetadataResult> ReadLongMetadataAsync(
     int count = checked((int)declaredDefinitionCount.Value);
     var definitions = new InternalXportLabelDefinition[count];
 
-    long cursor = checked(headerOffset + 80);
+    long cursor = checked(headerOffset + PhysicalRecordLength);
     long payloadBytes = 0;
 
     // LABELV8 definitions have three 2-byte words (variable, name length, label length). LABELV9
@@ -1510,7 +1510,7 @@ private static async ValueTask<LibraryRealHeaders> ReadLibraryRealHeadersAsync(
         // The library real headers are the two records after the LIBRARY header, at bytes 80..239,
         // which is why the input must be at least 240 bytes.
         await source.ReadExactlyAsync(
-            80,
+            PhysicalRecordLength,
             buffer.AsMemory(0, 160),
             cancellationToken).ConfigureAwait(false);
 

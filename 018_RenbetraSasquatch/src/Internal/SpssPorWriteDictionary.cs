@@ -24,7 +24,7 @@ internal static class SpssPorWriteDictionary
             fields.Tag('4');fields.Integer(plan.Columns.Length);
             // This declared precision must match SpssPorWriteNumber.Precision, because every
             // number below is rounded to that many base-30 digits.
-            fields.Tag('5');fields.Integer(12);
+            fields.Tag('5');fields.Integer(SpssPorWriteNumber.Precision);
             // No tag '6' is written when the weight index matches no planned column.
             SpssWriteColumnPlan? weight=plan.Columns.FirstOrDefault(column=>
                 column.Metadata.SourceIndex==plan.Definition.WeightVariableIndex);
@@ -129,7 +129,7 @@ internal static class SpssPorWriteDictionary
             // The integer encoder has no sign, so lengths, counts and format parts must be zero or
             // more.
             ArgumentOutOfRangeException.ThrowIfNegative(value);
-            Span<byte> scratch=stackalloc byte[24];
+            Span<byte> scratch=stackalloc byte[SpssPorWriteNumber.MaximumLength];
             Bytes(scratch[..SpssPorWriteNumber.Integer((uint)value,scratch)]);
         }
         internal void Number(double value)
@@ -148,7 +148,7 @@ internal static class SpssPorWriteDictionary
 internal static class SpssPorWriteNumber
 {
     internal const int MaximumLength=24;
-    private const int Precision=12;
+    internal const int Precision=12;
     internal static int Integer(ulong value,Span<byte> output)
     {
         // Digits come out least significant first and are reversed afterwards. For example, 30 is
