@@ -187,26 +187,26 @@ namespace Ixvoria.Renbetra.Model.Ddi
             {
                 throw new ArgumentNullException("child");
             }
-            int num = base.RemoveChild(child);
+            int removed = base.RemoveChild(child);
             // Walks backwards so that RemoveAt does not shift the entries still to be checked;
             // every matching entry is removed, not only the first.
-            for (int num2 = SourceDatasets.Count - 1; num2 >= 0; num2--)
+            for (int index = SourceDatasets.Count - 1; index >= 0; index--)
             {
-                if (SourceDatasets[num2]?.Dataset?.CompositeId == child)
+                if (SourceDatasets[index]?.Dataset?.CompositeId == child)
                 {
-                    SourceDatasets.RemoveAt(num2);
-                    num++;
+                    SourceDatasets.RemoveAt(index);
+                    removed++;
                 }
             }
             // Removal also covers RecordLayouts and Statistics, which AddChild never fills and
             // ChildTypesAccepted does not list.
-            num += IdentifiableBase.RemoveChildHelper(child, DataRelationships, VariableGroups, RecordLayouts, Statistics, InformationClassifications);
-            num += DublinCoreMetadata.RemoveChild(child);
+            removed += IdentifiableBase.RemoveChildHelper(child, DataRelationships, VariableGroups, RecordLayouts, Statistics, InformationClassifications);
+            removed += DublinCoreMetadata.RemoveChild(child);
             if (Coverage != null)
             {
-                num += Coverage.RemoveChild(child);
+                removed += Coverage.RemoveChild(child);
             }
-            return num;
+            return removed;
         }
 
         /// <inheritdoc />

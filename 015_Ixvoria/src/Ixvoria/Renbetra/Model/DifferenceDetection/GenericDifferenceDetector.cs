@@ -235,7 +235,7 @@ namespace Ixvoria.Renbetra.Model.DifferenceDetection
             return this.Result;
         }
 
-        private void GetCustomFieldCollectionDifferences(string v, ObservableCollection<CustomField> customFields1, ObservableCollection<CustomField> customFields2, string itemName)
+        private void GetCustomFieldCollectionDifferences(string propertyName, ObservableCollection<CustomField> oldCustomFields, ObservableCollection<CustomField> newCustomFields, string itemName)
         {
         }
 

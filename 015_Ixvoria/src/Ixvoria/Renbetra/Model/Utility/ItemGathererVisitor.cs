@@ -204,17 +204,9 @@ namespace Ixvoria.Renbetra.Model.Utility
             // Check item name, label and description.
             if (item is IDescribable)
             {
-                var item2 = (IDescribable)item;
+                var describable = (IDescribable)item;
 
-                var highlight1 = findMatch(item2.ItemName);
-
-                if (!string.IsNullOrWhiteSpace(highlight1))
-                {
-                    highlight = highlight1;
-                    return true;
-                }
-
-                 highlight1 = findMatch(item2.Label);
+                var highlight1 = findMatch(describable.ItemName);
 
                 if (!string.IsNullOrWhiteSpace(highlight1))
                 {
@@ -222,7 +214,15 @@ namespace Ixvoria.Renbetra.Model.Utility
                     return true;
                 }
 
-                 highlight1 = findMatch(item2.Description);
+                 highlight1 = findMatch(describable.Label);
+
+                if (!string.IsNullOrWhiteSpace(highlight1))
+                {
+                    highlight = highlight1;
+                    return true;
+                }
+
+                 highlight1 = findMatch(describable.Description);
 
                 if (!string.IsNullOrWhiteSpace(highlight1))
                 {
@@ -235,9 +235,9 @@ namespace Ixvoria.Renbetra.Model.Utility
 
             if (item is ISummaryText)
             {
-                var item2 = (ISummaryText)item;
+                var summaryText = (ISummaryText)item;
 
-                var highlight2 = findMatch(item2.Summary);
+                var highlight2 = findMatch(summaryText.Summary);
 
                 if (!string.IsNullOrWhiteSpace(highlight2))
                 {
