@@ -659,7 +659,7 @@ public class StatisticsComputer
                     FromEpochMicroseconds(reader.GetInt64(reader.GetOrdinal($"r_{index}_low"))) is not { } bulkLow ||
                     FromEpochMicroseconds(reader.GetInt64(reader.GetOrdinal($"r_{index}_high"))) is not { } bulkHigh)
                     continue;
-                bool hasTimeOfDay = Convert.ToInt32(reader.GetValue(reader.GetOrdinal($"r_{index}_grain"))) > 0;
+                bool wholeDays = Convert.ToInt32(reader.GetValue(reader.GetOrdinal($"r_{index}_grain"))) > 0;
                 // The bulk grain sets the smallest step the bins may use.
                 var localStep = Convert.ToInt32(reader.GetValue(reader.GetOrdinal($"r_{index}_bulk_grain"))) switch
                 {
@@ -670,15 +670,15 @@ public class StatisticsComputer
                     4 => TemporalStep.OfMonths(6),
                     _ => TemporalStep.OfMonths(12)
                 };
-                stats.TemporalMinimum = TemporalSummary.Format(minimum, hasTimeOfDay);
-                stats.TemporalMaximum = TemporalSummary.Format(maximum, hasTimeOfDay);
+                stats.TemporalMinimum = TemporalSummary.Format(minimum, wholeDays);
+                stats.TemporalMaximum = TemporalSummary.Format(maximum, wholeDays);
                 ChangedColumns.Add(targets[index].Column.Name);
 
                 // ChooseBins may return null, and the column then keeps its range but gets no
                 // histogram.
                 var bins = TemporalSummary.ChooseBins(minimum, maximum, bulkLow, bulkHigh, localStep);
                 if (bins is not null)
-                    computed.Add((index, stats, bins, hasTimeOfDay));
+                    computed.Add((index, stats, bins, wholeDays));
             }
         }
         if (computed.Count == 0)
@@ -723,7 +723,7 @@ public class StatisticsComputer
             await using var reader = await command.ExecuteReaderAsync(operationCancellation);
             if (!await reader.ReadAsync(operationCancellation))
                 return;
-            foreach (var (index, stats, bins, hasTimeOfDay) in computed)
+            foreach (var (index, stats, bins, wholeDays) in computed)
             {
                 var counts = new double[bins.Count];
                 for (int bin = 0; bin < bins.Count; bin++)
@@ -733,7 +733,7 @@ public class StatisticsComputer
                 long above = Convert.ToInt64(reader.GetValue(reader.GetOrdinal($"h_{index}_{bins.Count}")));
                 stats.Histogram = counts.ToList();
                 stats.HistogramStart = TemporalSummary.Format(bins.Start,
-                    hasTimeOfDay || bins.Start.TimeOfDay == TimeSpan.Zero);
+                    wholeDays || bins.Start.TimeOfDay == TimeSpan.Zero);
                 stats.HistogramStep = bins.Step.ToString();
                 stats.HistogramBelow = below > 0 ? below : null;
                 stats.HistogramAbove = above > 0 ? above : null;
