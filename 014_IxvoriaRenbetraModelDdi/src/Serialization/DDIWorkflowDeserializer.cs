@@ -121,7 +121,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
                 string id = parsed.Item2;
                 string version = parsed.Item3;
 
-                string childAgencyId = parsed.Item4;
+                string childId = parsed.Item4;
                 string childVersion = parsed.Item5;
 
                 XmlNode parent = referenceNode.ParentNode;
@@ -133,7 +133,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
                 }
 
                 // Not a Reusable structure
-                if (childAgencyId == null)
+                if (childId == null)
                 {
                     ClearReferenceNode(parent);
                     parent.AppendChild(s.GetSimpleElement("r", "ID", id, doc));
@@ -157,7 +157,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
                     scheme.AppendChild(s.GetSimpleElement("r", "Version", version, doc));
 
                     parent.AppendChild(scheme);
-                    parent.AppendChild(s.GetSimpleElement("r", "ID", childAgencyId, doc));
+                    parent.AppendChild(s.GetSimpleElement("r", "ID", childId, doc));
                     parent.AppendChild(s.GetSimpleElement("r", "IdentifyingAgency", agencyId, doc));
                     parent.AppendChild(s.GetSimpleElement("r", "Version", childVersion, doc));
                 }
@@ -831,14 +831,14 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
         }
 
         /// <summary>
-        /// Splits on ':' and accepts only four or five parts. Part 2 is the id, and part 3, plus
+        /// Splits on ':' and accepts only four or five parts. Part 2 is the agency, and part 3, plus
         /// part 4 when there are five parts, must each split on '.' into exactly five pieces.
-        /// Pieces 1 and 2 are read from each of those. For example, "a:b:X:p.q.r.s.t" gives id X, q
-        /// and r, with no child values.
+        /// Pieces 1 and 2 are read from each of those. For example, "a:b:X:p.q.r.s.t" gives agency X,
+        /// id q and version r, with no child values.
         /// </summary>
         private Tuple<string, string, string, string, string> ParseUrn(string urn, HarmonizationResult result, XmlNode node)
         {
-            string childAgencyId = null;
+            string childId = null;
             string childVersion = null;
 
             string agencyId = null;
@@ -848,7 +848,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
             string[] urnParts = urn.Split(':');
             if (urnParts.Length == 4 || urnParts.Length == 5)
             {
-                id = urnParts[2];
+                agencyId = urnParts[2];
 
                 string[] versioningParts = urnParts[3].Split('.');
                 if (versioningParts.Length != 5)
@@ -858,7 +858,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
                 }
                 else
                 {
-                    agencyId = versioningParts[1];
+                    id = versioningParts[1];
                     version = versioningParts[2];
 
                     if (urnParts.Length == 5)
@@ -870,7 +870,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
                             return null;
                         }
 
-                        childAgencyId = versioningParts[1];
+                        childId = versioningParts[1];
                         childVersion = versioningParts[2];
                     }
                 }
@@ -883,7 +883,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
                 return null;
             }
 
-            return new Tuple<string, string, string, string, string>(id, agencyId, version, childAgencyId, childVersion);
+            return new Tuple<string, string, string, string, string>(agencyId, id, version, childId, childVersion);
         }
 
         /// <summary>
