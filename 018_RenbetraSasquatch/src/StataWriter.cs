@@ -9,12 +9,12 @@ using Renbetra.Sasquatch.Internal;
 namespace Renbetra.Sasquatch;
 
 /// <summary>
-/// Writes an Arrow Table as a native little-endian Stata DTA 117 or DTA 118 file.
+/// Writes an Arrow Table as a native little-endian Stata DTA 118 or DTA 119 file.
 /// </summary>
 public static class StataWriter
 {
     /// <summary>
-    /// Writes an Arrow Table to a Stata DTA 117 or DTA 118 file.
+    /// Writes an Arrow Table to a Stata DTA 118 or DTA 119 file.
     /// </summary>
     public static ValueTask<StataWriteResult> WriteAsync(string path, DataFrameDescription metadata, RecordBatch batch, StataWriterOptions? options = null, IProgress<StataProgress>? progress = null, CancellationToken cancellationToken = default)
     {
@@ -237,7 +237,7 @@ public static class StataWriter
                                             throw new InvalidDataException("Text strL including its terminator exceeds MaximumValueBytes.");
                                        // Release 118 keeps the variable number in 2 bytes and
                                        // leaves 6 bytes for the observation, so the cap is 2^48-1.
-                                       // Release 117 uses 3 and 5 bytes, so the cap is 2^40-1. The
+                                       // Release 119 uses 3 and 5 bytes, so the cap is 2^40-1. The
                                        // observation written is rows + 1, so rows must stay below
                                        // the cap.
                                        ulong maximum = plan.Release == 118 ? 281474976710655UL : 1099511627775UL;
