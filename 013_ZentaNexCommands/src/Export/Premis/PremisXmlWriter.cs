@@ -228,8 +228,8 @@ public static class PremisXmlWriter
 
 	private static XElement Term(string name, PremisTerm term)
 	{
-		// A null Scheme, SchemeUri or Uri omits that attribute, because XAttribute rejects a null
-		// value only at construction of the name, not here; the label becomes the element text.
+		// Scheme, SchemeUri and Uri are never null: every term comes from PremisVocabulary with a
+		// constant scheme. The label becomes the element text.
 		return new XElement(Premis + name,
 			new XAttribute("authority", term.Scheme),
 			new XAttribute("authorityURI", term.SchemeUri),
