@@ -380,20 +380,19 @@ public class Iso8601Control : FluentInputBase<Iso8601TemporalExpression?>
         await Commit(new Iso8601TemporalExpression(startPp, endPp));
     }
 
-    private async Task Commit(Iso8601TemporalExpression expression)
+    private Task Commit(Iso8601TemporalExpression expression)
     {
         // Value is set locally before notifying, so the summary on the next render reflects the
         // choice.
         CurrentValue = expression;
-        await Task.CompletedTask;
+        return Task.CompletedTask;
     }
 
-    private async Task Clear()
+    private void Clear()
     {
         // Clearing sends null to the parent and closes the popover. The typed texts are reset on
         // the next open by InitFromValue.
         CurrentValue = null;
-        await Task.CompletedTask;
         ClosePopover();
     }
 
