@@ -705,14 +705,14 @@ public sealed class DcatUsCatalogWriter
     /// </summary>
     public static string? Frequency(TermRecord term)
     {
-        var fromVocabulary = term.SchemeUri == EuFrequency
-            || term.Uri?.StartsWith(EuFrequency + "/", StringComparison.Ordinal) == true;
+        var uriInVocabulary = term.Uri?.StartsWith(EuFrequency + "/", StringComparison.Ordinal) == true;
+        var fromVocabulary = term.SchemeUri == EuFrequency || uriInVocabulary;
 
         // When no notation is recorded, it is taken from the IRI tail after the vocabulary base.
         // For example, the IRI ending "/frequency/ANNUAL" gives "ANNUAL", which maps to "annual".
         // The lookup ignores case.
         var notation = term.Notation
-            ?? (term.Uri?.StartsWith(EuFrequency + "/", StringComparison.Ordinal) == true ? term.Uri[(EuFrequency.Length + 1)..] : null);
+            ?? (uriInVocabulary ? term.Uri![(EuFrequency.Length + 1)..] : null);
 
         if (fromVocabulary && notation is not null && Frequencies.TryGetValue(notation, out var mapped))
             return mapped;
@@ -804,11 +804,11 @@ public sealed class DcatUsCatalogWriter
 
     private static string AccessRight(TermRecord term)
     {
-        var fromVocabulary = term.SchemeUri == EuAccessRight
-            || term.Uri?.StartsWith(EuAccessRight + "/", StringComparison.Ordinal) == true;
+        var uriInVocabulary = term.Uri?.StartsWith(EuAccessRight + "/", StringComparison.Ordinal) == true;
+        var fromVocabulary = term.SchemeUri == EuAccessRight || uriInVocabulary;
 
         var notation = term.Notation
-            ?? (term.Uri?.StartsWith(EuAccessRight + "/", StringComparison.Ordinal) == true ? term.Uri[(EuAccessRight.Length + 1)..] : null);
+            ?? (uriInVocabulary ? term.Uri![(EuAccessRight.Length + 1)..] : null);
 
         if (fromVocabulary && notation is not null && AccessRights.TryGetValue(notation, out var mapped))
             return mapped;
