@@ -121,6 +121,8 @@ public class DdiSerializationTests : IDisposable
         logical.CodeLists.Add(codeList);
         logical.CategorySchemes.Add(categories);
         study.LogicalProducts.Add(logical);
+        var fileIdentification = new DataFileIdentification { Uri = new Uri("file:///data/health.csv") };
+        study.PhysicalInstances[0].FileIdentifications.Add(fileIdentification);
         var instance = new DdiInstance();
         instance.StudyUnits.Add(study);
         var file = Path.Combine(directory, "study31.xml");
@@ -130,6 +132,7 @@ public class DdiSerializationTests : IDisposable
 
         Assert.Equal(study.Identifier, read.Identifier);
         Assert.Equal("Health survey", read.DublinCoreMetadata.Title["en"]);
+        Assert.Equal(fileIdentification.Identifier, read.PhysicalInstances.Single().FileIdentifications.Single().Identifier);
         var readLogical = read.LogicalProducts.Single();
         var readVariables = readLogical.VariableSchemes.Single().Variables;
         Assert.Equal(new[] { "sex", "age" }, readVariables.Select(v => v.ItemName["en"]));

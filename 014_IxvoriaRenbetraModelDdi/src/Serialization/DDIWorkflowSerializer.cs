@@ -2435,10 +2435,7 @@ public partial class DDIWorkflowSerializer : DDIWorkflowBase
     {
 
         XmlElement dfi_node = doc.CreateElement("pi", "DataFileIdentification", NamespacePhysicalInstance);
-        // The id attribute is always written as the empty Guid, whatever the identifier of the
-        // item passed in, so every DataFileIdentification element produced here carries the same
-        // id.
-        dfi_node.SetAttribute("id", Guid.Empty.ToString());
+        dfi_node.SetAttribute("id", item.Identifier.ToString());
 
         foreach (var key in item.HumanReadableLocation.KeysWithValues)
         {
