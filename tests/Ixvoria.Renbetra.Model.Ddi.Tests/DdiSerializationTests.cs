@@ -143,6 +143,26 @@ public class DdiSerializationTests : IDisposable
     }
 
     [Fact]
+    public void Ddi31KeepsTheCountryOfAnOrganizationLocation()
+    {
+        var organization = new Organization();
+        organization.Locations.Add(new Location { Country = new Country { CountryName = "Norway", Iso2LetterCountryCode = "NO" } });
+        var scheme = new OrganizationScheme();
+        scheme.Organizations.Add(organization);
+        var package = new ResourcePackage();
+        package.OrganizationSchemes.Add(scheme);
+        var instance = new DdiInstance();
+        instance.ResourcePackages.Add(package);
+        var file = Path.Combine(directory, "organizations31.xml");
+        new DDIWorkflowSerializer { UseConciseBoundedDescription = false }.Serialize(instance).Save(file);
+
+        var read = new DDIWorkflowDeserializer().LoadDdiFile(file).ResourcePackages.Single().OrganizationSchemes.Single();
+
+        var country = read.Organizations.Single().Locations.Single().Country;
+        Assert.Equal(("Norway", "NO"), (country.CountryName, country.Iso2LetterCountryCode));
+    }
+
+    [Fact]
     public void Codebook25WritesAndReadsTheStudy()
     {
         var instance = new DdiInstance();

@@ -6226,6 +6226,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
 						country.Iso2LetterCountryCode = xmlAttribute.Value;
 					}
 				}
+				location.Country = country;
 			}
 			foreach (XmlNode xmlNode3 in node.SelectNodes("./a:Telephone", this.NsManager))
 			{

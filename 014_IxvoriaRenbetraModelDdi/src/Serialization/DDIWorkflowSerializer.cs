@@ -5070,6 +5070,7 @@ public partial class DDIWorkflowSerializer : DDIWorkflowBase
             XmlAttribute codeAttr = doc.CreateAttribute("code");
             codeAttr.Value = location.Country.Iso2LetterCountryCode;
             country.Attributes.Append(codeAttr);
+            element.AppendChild(country);
         }
 
         foreach (Telephone telephone in location.TelephoneNumbers)
