@@ -22,6 +22,24 @@ public class SpssStataTests
     }
 
     [Fact]
+    public async Task CompressedSavWithoutSystemMissingWordKeepsSystemMissing()
+    {
+        var batch = new Apache.Arrow.RecordBatch.Builder()
+            .Append("x", true, column => column.Double(values => values.Append(1).AppendNull()))
+            .Build();
+        var metadata = DataFrameDescription.Create("t", null, 2, [DataFrameColumnDescription.Create(0, "x", Apache.Arrow.Types.DoubleType.Default)]);
+        using var plain = new MemoryStream();
+        await SpssWriter.WriteAsync(plain, metadata, batch, new SpssWriterOptions { Compression = SpssCompression.Bytecode });
+        // Renumbering the subtype 4 extension leaves the file with no declared system-missing word.
+        byte[] bytes = plain.ToArray();
+        bytes[bytes.AsSpan().IndexOf(new byte[] { 7, 0, 0, 0, 4, 0, 0, 0, 8, 0, 0, 0, 3, 0, 0, 0 }) + 4] = 99;
+        string path = TestData.TempFile(".sav");
+        await File.WriteAllBytesAsync(path, bytes);
+        await using var reader = await SpssReader.OpenAsync(path);
+        Assert.Equal(["1", null], (await TestData.ReadAllAsync(reader.GetRecordBatchStream()))["x"]);
+    }
+
+    [Fact]
     public async Task PorRangeAndValueMissingConvertsToSav()
     {
         var (metadata, batch) = TestData.Table();

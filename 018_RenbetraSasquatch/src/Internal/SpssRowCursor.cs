@@ -255,7 +255,7 @@ internal sealed class SpssRowCursor : IDisposable
     }
     private void WriteSystemMissing(Span<byte> target) {
         if (_data.SystemMissingWord is { } word) BinaryPrimitives.WriteUInt64LittleEndian(target, word);
-        else if (_floating == SpssFloatingPointFormat.Ibm370) BinaryPrimitives.WriteUInt64LittleEndian(target, 0xFFEFFFFFFFFFFFFFUL);
+        else if (_floating == SpssFloatingPointFormat.IeeeLittleEndian) BinaryPrimitives.WriteUInt64LittleEndian(target, 0xFFEFFFFFFFFFFFFFUL);
         else if (_floating == SpssFloatingPointFormat.IeeeBigEndian) BinaryPrimitives.WriteUInt64BigEndian(target, 0xFFEFFFFFFFFFFFFFUL);
         else target.Fill(255);
     }
