@@ -183,6 +183,10 @@ public sealed class CommandsJobsTests : IDisposable
         Assert.StartsWith("ID,Language,Name,Label,Type", variables);
         Assert.Contains(",en,sex," + SexLabel + ",", variables);
         Assert.Equal(2, csv.Count);
+        Assert.Equal(csv.Select(file => file.FileName), DataDictionarySummary.Describe(survey.Context,
+            DataDictionaryFormat.Csv, PathOf("dictionary.csv"), null, false, false).Files);
+        Assert.Equal([workbook.FileName], DataDictionarySummary.Describe(survey.Context,
+            DataDictionaryFormat.Excel, PathOf("dictionary.xlsx"), null, false, false).Files);
     }
 
     [Theory]

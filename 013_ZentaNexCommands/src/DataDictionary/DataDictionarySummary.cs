@@ -21,9 +21,9 @@ public static class DataDictionarySummary
         var languages = context.Frame.GetLanguages(context.MetadataContext) is { Count: > 0 } tags
             ? tags : (IReadOnlyList<string>)["en"];
         var isTabular = format is DataDictionaryFormat.Csv or DataDictionaryFormat.Excel;
-        // Excel output is described by the files a CSV tabular export would write; every other
+        // CSV output is described by the files a CSV tabular export would write; every other
         // format writes just the given file name.
-        var targets = format == DataDictionaryFormat.Excel
+        var targets = format == DataDictionaryFormat.Csv
             ? ExportDataDictionaryAsTabular.TargetFiles(targetFileName, TabularFormat.Csv)
             : [targetFileName];
         // Statistics only apply to CSV and Excel, so both flags stay false for other formats; a
