@@ -95,6 +95,11 @@ public sealed class CatalogReportsTests : IDisposable
         Assert.Contains("Survey Unit", text);
         Assert.Contains("OPEN", text);
         Assert.Matches(@"household\.csv\s+text.csv", text);
+
+        // Without a target file the PDF comes back as the returned string.
+        var returned = Path.Combine(folder, "returned.pdf");
+        await File.WriteAllBytesAsync(returned, System.Text.Encoding.Latin1.GetBytes(await TypstRunner.RunTypstAsync(source)));
+        Assert.Equal(PdfText(options.TargetFileName), PdfText(returned));
     }
 
     [Fact]

@@ -122,8 +122,10 @@ public class TypstRunner
             if (!staged.Exists || staged.Length == 0)
                 throw new InvalidOperationException("Typst compilation did not produce an output file.");
 
+            // A PDF is read as Latin-1, one character per byte, so Encoding.Latin1.GetBytes gives
+            // the document back whole; HTML is UTF-8 text.
             if (target is null)
-                return await File.ReadAllTextAsync(staging, Encoding.UTF8, cancellationToken);
+                return await File.ReadAllTextAsync(staging, isHtml ? Encoding.UTF8 : Encoding.Latin1, cancellationToken);
 
             cancellationToken.ThrowIfCancellationRequested();
             File.Move(staging, target, overwrite: true);
