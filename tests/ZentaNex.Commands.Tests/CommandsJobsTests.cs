@@ -160,6 +160,10 @@ public sealed class CommandsJobsTests : IDisposable
     }
 
     [Fact]
+    public void HealthDcatDeclaresADateTimeVariableAsADateTimeAndATimeSpanAsADuration() =>
+        Assert.Equal(["dateTime", "duration"], new[] { DataType.DateTime, DataType.TimeSpan }.Select(type => CsvwDatatypes.For(type)));
+
+    [Fact]
     public async Task DataDictionaryIsWrittenAsExcelAndAsCsv()
     {
         Survey survey = await SurveyAsync();

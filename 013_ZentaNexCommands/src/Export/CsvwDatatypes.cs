@@ -36,9 +36,8 @@ public static class CsvwDatatypes
     /// <summary>The CSVW datatype base for a <see cref="DataType"/> (used for the ORDERED external-code axis column).</summary>
     public static string For( DataType dataType )
     {
-        // DateTime and Time data types both map to the duration datatype here rather than dateTime
-        // or time, so values in this column are described as durations.
-        if ( dataType == DataType.DateTime || dataType == DataType.TimeSpan )
+        // A TimeSpan holds a duration, which XsdType has no name for.
+        if ( dataType == DataType.TimeSpan )
             return "duration";
         // XsdType is expected to return a name with the "xsd:" prefix; the prefix is cut off
         // because the w3c.json context resolves bare names. A result shorter than four characters
