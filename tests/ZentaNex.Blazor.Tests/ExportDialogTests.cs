@@ -3,6 +3,7 @@ using Renbetra.Data;
 using Renbetra.Data.CommandContracts.Options;
 using Renbetra.Data.Export;
 using ZentaNex.Blazor.Components.Export;
+using ZentaNex.Blazor.Components.Package;
 using ZentaNex.Blazor.Interaction;
 using Microsoft.Extensions.DependencyInjection;
 using ZentaNex.DesktopBlazor.Services;
@@ -96,5 +97,22 @@ public class ExportDialogTests
         using var document = System.Text.Json.JsonDocument.Parse(await File.ReadAllTextAsync(Assert.Single(written)));
         var fields = document.RootElement.GetProperty("resources")[0].GetProperty("schema").GetProperty("fields");
         Assert.Equal(["id", "age", "town"], fields.EnumerateArray().Select(field => field.GetProperty("name").GetString()));
+    }
+
+    [Fact]
+    public void A_package_note_blocks_for_an_error_and_asks_a_change_for_an_empty_field()
+    {
+        var content = new PackageContent
+        {
+            SourceFileName = "survey.parquet", Stem = "survey", OutputFolder = "out", Language = "en",
+            Options = new PackageOptions { Parts = [PackagePart.DataCite] }, Columns = [], RowCount = 3, ParquetLength = 0,
+            HasValueLabels = false, Check = null!, Build = null!
+        };
+        var check = new PackagePartCheck(PackagePart.DataCite, null,
+            [new ExportIssue(ExportIssueLevel.Required, "A title is required."), new ExportIssue(ExportIssueLevel.Recommended, "A licence is recommended.")], null);
+
+        var notes = PackageReadiness.Notes(new Dictionary<PackagePart, PackagePartCheck> { [PackagePart.DataCite] = check }, content, null);
+
+        Assert.Equal([NoteSeverity.Block, NoteSeverity.Change], notes.Select(note => note.Severity));
     }
 }

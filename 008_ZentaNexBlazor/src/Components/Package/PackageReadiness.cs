@@ -165,8 +165,8 @@ public static class PackageReadiness
             {
                 var severity = issue.Level switch
                 {
-                    ExportIssueLevel.Recommended => NoteSeverity.Block,
-                    ExportIssueLevel.Required => NoteSeverity.Change,
+                    ExportIssueLevel.Required => NoteSeverity.Block,
+                    ExportIssueLevel.Recommended => NoteSeverity.Change,
                     _ => NoteSeverity.Note,
                 };
 
