@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using DuckDB.NET.Data;
@@ -98,6 +99,21 @@ public sealed class FigureTests(SurveyFile file) : IClassFixture<SurveyFile>
         // A path counts only when it draws something.
         int Count(string s) => Regex.Matches(s, mark == "path" ? "<path d=\"M" : "<" + mark + "[ >]").Count;
         Assert.True(Count(svg) - Count(empty) >= minMarks, $"{type}: {Count(svg) - Count(empty)} <{mark}> marks from the data");
+    }
+
+    [Fact]
+    public async Task MarksKeepToThePlotAndToTheirScales()
+    {
+        string Draw(string type, FigureComputeResult data) => FigureRenderer.Render(new FigureRenderInput
+        {
+            Definition = new FigureDefinition { Type = type, Mode = FigureTypes.Types[type].Modes[0], GeoJoinProperty = "name" },
+            Data = data,
+            Geometry = type == "symbol" ? GeoJsonParser.Parse(Boundaries, "name") : null,
+        });
+
+        // Symbol radii follow each value's share of the largest, whatever the data's magnitude.
+        string symbols = Draw("symbol", await new FigureComputeService().ComputeAsync(file.Path, Request("symbol", "value=income;feature=region")));
+        Assert.Equal(10.5, Regex.Matches(symbols, "<circle [^>]*r=\"([^\"]+)\"").Max(m => double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture)));
     }
 
     [Fact]

@@ -1991,7 +1991,7 @@ public sealed partial class FigureRenderer
             // minimum tracks the value. For example, with sizeMax = 1000, a value of 1000 gives 8
             // + 2.5 = 10.5 and a value of 250 gives 4 + 2.5 = 6.5. Negative values are clamped to
             // the minimum.
-            double Pm(double x) => Math.Sqrt(Math.Max(0, x) / sizeMax) * sizeMax * 0.008 + 2.5;
+            double Pm(double x) => Math.Sqrt(Math.Max(0, x) / sizeMax) * 8 + 2.5;
             foreach (var feat in geometry.Features)
             {
                 if (!valueByKey.TryGetValue(feat.Key.Trim(), out var v) || !double.IsFinite(v.Value)) continue;
