@@ -114,6 +114,11 @@ public sealed class FigureTests(SurveyFile file) : IClassFixture<SurveyFile>
         // Symbol radii follow each value's share of the largest, whatever the data's magnitude.
         string symbols = Draw("symbol", await new FigureComputeService().ComputeAsync(file.Path, Request("symbol", "value=income;feature=region")));
         Assert.Equal(10.5, Regex.Matches(symbols, "<circle [^>]*r=\"([^\"]+)\"").Max(m => double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture)));
+
+        // The last ridge stands on the bottom of the plot, where the grid lines end.
+        string ridges = Draw("ridgeline", await new FigureComputeService().ComputeAsync(file.Path, Request("ridgeline", "value=income;cat=region")));
+        string bottom = Regex.Match(ridges, "<line [^>]*y2=\"([^\"]+)\" stroke=\"#d6dfe9\"").Groups[1].Value;
+        Assert.Equal(bottom, Regex.Matches(ridges, "<path d=\"M[^ ]+ ([^ ]+) [^\"]+\" fill=\"[^\"]+\" fill-opacity=\"0.62\"")[^1].Groups[1].Value);
     }
 
     [Fact]

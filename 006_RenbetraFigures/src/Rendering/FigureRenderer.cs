@@ -1056,7 +1056,7 @@ public sealed partial class FigureRenderer
             var g = d.Groups[k];
             // This is row k's baseline. Rows go top to bottom in group order, so later ridges are
             // painted over earlier ones.
-            double base_ = ctx.Y0 + 18 + k * rowH;
+            double base_ = ctx.Y0 + 18 + (k + 1) * rowH;
             string col = Svg.Pal[k % 8];
 
             int len = Math.Min(g.KdeX.Count, g.KdeY.Count);
