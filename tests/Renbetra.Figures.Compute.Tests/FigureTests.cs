@@ -119,6 +119,10 @@ public sealed class FigureTests(SurveyFile file) : IClassFixture<SurveyFile>
         string ridges = Draw("ridgeline", await new FigureComputeService().ComputeAsync(file.Path, Request("ridgeline", "value=income;cat=region")));
         string bottom = Regex.Match(ridges, "<line [^>]*y2=\"([^\"]+)\" stroke=\"#d6dfe9\"").Groups[1].Value;
         Assert.Equal(bottom, Regex.Matches(ridges, "<path d=\"M[^ ]+ ([^ ]+) [^\"]+\" fill=\"[^\"]+\" fill-opacity=\"0.62\"")[^1].Groups[1].Value);
+
+        // A flow that takes most of the ring bends its ribbon end the long way round.
+        var chord = new FigureComputeResult { Type = "chord", Network = new NetworkResult { Nodes = ["A", "B"], Matrix = [[0, 9], [1, 0]] } };
+        Assert.Matches("<path d=\"M[^\"]* 0 1 1 [^\"]*\" fill=\"[^\"]+\" fill-opacity=\"0.42\"", Draw("chord", chord));
     }
 
     [Fact]

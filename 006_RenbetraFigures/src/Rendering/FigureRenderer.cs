@@ -2708,9 +2708,10 @@ public sealed partial class FigureRenderer
         (double x2, double y2) = Polar(ir, ib);
         (double x3, double y3) = Polar(ir, ja);
         (double x4, double y4) = Polar(ir, jb);
+        int largeI = ib - ia > Math.PI ? 1 : 0, largeJ = jb - ja > Math.PI ? 1 : 0;
         // The ribbon runs along i's slice, curves through the centre to j's slice, runs along it,
         // and curves back. It takes i's colour.
-        sb.Append($"<path d=\"M{N(x1)} {N(y1)} A{N(ir)} {N(ir)} 0 0 1 {N(x2)} {N(y2)} Q {N(cx)} {N(cy)} {N(x3)} {N(y3)} A{N(ir)} {N(ir)} 0 0 1 {N(x4)} {N(y4)} Q {N(cx)} {N(cy)} {N(x1)} {N(y1)} Z\" fill=\"{Pal[i % Pal.Length]}\" fill-opacity=\"0.42\"/>");
+        sb.Append($"<path d=\"M{N(x1)} {N(y1)} A{N(ir)} {N(ir)} 0 {largeI} 1 {N(x2)} {N(y2)} Q {N(cx)} {N(cy)} {N(x3)} {N(y3)} A{N(ir)} {N(ir)} 0 {largeJ} 1 {N(x4)} {N(y4)} Q {N(cx)} {N(cy)} {N(x1)} {N(y1)} Z\" fill=\"{Pal[i % Pal.Length]}\" fill-opacity=\"0.42\"/>");
       }
     }
     for (int i = 0; i < n; i++)
