@@ -123,6 +123,13 @@ public sealed class FigureTests(SurveyFile file) : IClassFixture<SurveyFile>
         // A flow that takes most of the ring bends its ribbon end the long way round.
         var chord = new FigureComputeResult { Type = "chord", Network = new NetworkResult { Nodes = ["A", "B"], Matrix = [[0, 9], [1, 0]] } };
         Assert.Matches("<path d=\"M[^\"]* 0 1 1 [^\"]*\" fill=\"[^\"]+\" fill-opacity=\"0.42\"", Draw("chord", chord));
+
+        // A group whose interval runs off to infinity leaves the axis to the finite ones.
+        var summary = new SummaryResult { MeasureLabel = "income" };
+        summary.Groups.Add(new SummaryGroup { Label = "A", N = 2, Mean = 5, CiLo = double.NegativeInfinity, CiHi = double.PositiveInfinity });
+        summary.Groups.Add(new SummaryGroup { Label = "B", N = 9, Mean = 7, CiLo = 6, CiHi = 8 });
+        string ci = Draw("ci", new FigureComputeResult { Type = "ci", Summary = summary });
+        Assert.Equal(2, Regex.Matches(ci, "<circle cx=\"([^\"]+)\" cy=\"[^\"]+\" r=\"5\"").Select(m => m.Groups[1].Value).Distinct().Count());
     }
 
     [Fact]

@@ -3907,12 +3907,12 @@ public sealed partial class FigureRenderer
         double lo = double.PositiveInfinity, hi = double.NegativeInfinity;
         foreach (SummaryGroup g in groups)
         {
-            if (g.CiLo < lo)
+            if (g.CiLo < lo && double.IsFinite(g.CiLo))
             {
                 lo = g.CiLo;
             }
 
-            if (g.CiHi > hi)
+            if (g.CiHi > hi && double.IsFinite(g.CiHi))
             {
                 hi = g.CiHi;
             }
