@@ -101,6 +101,27 @@ public class DdiSerializationTests : IDisposable
     }
 
     [Fact]
+    public void RecordLayoutsKeepTheRegionOfACultureWithoutItsOwnLocaleId()
+    {
+        // "en-DE" has no locale id of its own, so its region is found from its name.
+        var study = BuildStudy();
+        var layout = new RecordLayout();
+        layout.DataItems.Add(new DataItem { Variable = study.PhysicalInstances[0].DataRelationships[0].LogicalRecords[0].VariablesInRecord[1], CultureOfData = new CultureInfo("en-DE"), StorageFormat = "text" });
+        var physicalProduct = new PhysicalProduct();
+        physicalProduct.RecordLayoutSchemes.Add(new RecordLayoutScheme());
+        physicalProduct.RecordLayoutSchemes[0].RecordLayouts.Add(layout);
+        study.PhysicalProducts.Add(physicalProduct);
+
+        var read = new Ddi32Deserializer().LoadFragments(new XDocument(new Ddi32Serializer().SerializeAsFragment(layout)));
+        var instance = new DdiInstance();
+        instance.StudyUnits.Add(study);
+        var ddi31 = new DDIWorkflowSerializer { UseConciseBoundedDescription = false }.Serialize(instance);
+
+        Assert.Equal("en-DE", read.Items.OfType<RecordLayout>().Single().DataItems.Single().CultureOfData.Name);
+        Assert.Equal("DE", ddi31.GetElementsByTagName("LocaleOfData", "*").Cast<XmlElement>().Single().InnerText);
+    }
+
+    [Fact]
     public void Ddi31WritesAndReadsTheStudy()
     {
         // DDI 3.1 keeps variables, code schemes and categories in a logical product.

@@ -2702,12 +2702,12 @@ public partial class DDIWorkflowSerializer : DDIWorkflowBase
             {
                 // Only the two-letter language code is kept, so "de-CH" gives "de".
                 physicalLocationType.AppendChild(GetSimpleElement("p", "LanguageOfData", d.CultureOfData.TwoLetterISOLanguageName, doc));
-                // Neutral cultures such as "de" have no region, so LocaleOfData is written only
-                // for specific cultures. For "de-CH" the region is built from the LCID and "CH" is
-                // written.
-                if (!d.CultureOfData.IsNeutralCulture)
+                // Neutral cultures such as "de" and the invariant culture have no region, so
+                // LocaleOfData is written only for specific cultures. For "de-CH" the region is
+                // built from the name and "CH" is written.
+                if (!d.CultureOfData.IsNeutralCulture && d.CultureOfData.Name != "")
                 {
-                    var regionInfo = new RegionInfo(d.CultureOfData.LCID);
+                    var regionInfo = new RegionInfo(d.CultureOfData.Name);
                     physicalLocationType.AppendChild(GetSimpleElement("p", "LocaleOfData", regionInfo.TwoLetterISORegionName, doc));
                 }
             }

@@ -2262,11 +2262,11 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
         if (dataItem.CultureOfData is not null)
         {
           physicalLocation.Add(new XElement(NamespacePhysicalDataProduct + "LanguageOfData", dataItem.CultureOfData.TwoLetterISOLanguageName));
-          // A neutral culture has no region, so only a specific culture also gives a LocaleOfData
-          // region code.
-          if (!dataItem.CultureOfData.IsNeutralCulture)
+          // A neutral culture or the invariant one has no region, so only a specific culture also
+          // gives a LocaleOfData region code, taken from its name.
+          if (!dataItem.CultureOfData.IsNeutralCulture && dataItem.CultureOfData.Name != "")
           {
-            RegionInfo region = new RegionInfo(dataItem.CultureOfData.LCID);
+            RegionInfo region = new RegionInfo(dataItem.CultureOfData.Name);
             physicalLocation.Add(new XElement(NamespacePhysicalDataProduct + "LocaleOfData", region.TwoLetterISORegionName));
           }
         }
