@@ -89,6 +89,18 @@ public class DdiSerializationTests : IDisposable
     }
 
     [Fact]
+    public void Ddi33FragmentKeepsTheSizeOfOtherMaterialAboveTwoGigabytes()
+    {
+        var scheme = new OtherMaterialScheme();
+        scheme.OtherMaterialsInScheme.Add(new OtherMaterial { SizeInBytes = 3_000_000_000 });
+        var fragment = new Ddi33Serializer().SerializeAsFragment(scheme);
+
+        var read = new Ddi33Deserializer().LoadFragments(new XDocument(fragment));
+
+        Assert.Equal(3_000_000_000, read.Items.OfType<OtherMaterial>().Single().SizeInBytes);
+    }
+
+    [Fact]
     public void Ddi32FragmentRoundTripsTheStudy()
     {
         var study = BuildStudy();

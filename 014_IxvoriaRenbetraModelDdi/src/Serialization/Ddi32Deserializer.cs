@@ -8125,9 +8125,8 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
             }
 
             item.MimeType = (string)element.Element(NamespaceReusable + "MIMEType");
-            // Read through int? before widening, so a size above Int32.MaxValue fails to parse
-            // here rather than fitting the long property; a missing element leaves null.
-            item.SizeInBytes = (long?)(int?)element.Element(NamespaceReusable + "SizeInBytes");
+            // A missing element leaves null.
+            item.SizeInBytes = (long?)element.Element(NamespaceReusable + "SizeInBytes");
 
             // Set last, so a failure partway through leaves the item marked unpopulated.
             item.IsPopulated = true; // done!
