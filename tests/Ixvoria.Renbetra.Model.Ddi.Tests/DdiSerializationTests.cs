@@ -113,6 +113,20 @@ public class DdiSerializationTests : IDisposable
     }
 
     [Fact]
+    public void Ddi32FragmentWritesThePhysicalInstanceVariableGroupsOnceWithoutChangingTheItem()
+    {
+        var study = BuildStudy();
+        var physicalInstance = study.PhysicalInstances[0];
+        physicalInstance.VariableGroups.Add(new VariableGroup());
+        new Ddi32Serializer().SerializeAsFragment(study);
+
+        var read = new Ddi32Deserializer().LoadFragments(new XDocument(new Ddi32Serializer().SerializeAsFragment(study)));
+
+        Assert.Empty(physicalInstance.CustomFields);
+        Assert.Single(read.Items.OfType<PhysicalInstance>().Single().VariableGroups);
+    }
+
+    [Fact]
     public void RecordLayoutsKeepTheRegionOfACultureWithoutItsOwnLocaleId()
     {
         // "en-DE" has no locale id of its own, so its region is found from its name.

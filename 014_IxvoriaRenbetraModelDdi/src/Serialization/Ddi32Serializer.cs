@@ -2470,8 +2470,8 @@ public partial class Ddi32Serializer : Ddi32Base
             {
                 // In 3.2 each variable group reference travels as a structured-reference custom
                 // field with a fixed defined type id, because 3.2 has no VariableGroupReference
-                // here. It must be added before AddCustomFields runs below, or it would not be
-                // written.
+                // here. It is written as AddCustomFields writes a custom field, without joining
+                // the item's own.
                 var cf = new CustomField
                 {
                     RelationshipTargetType = DdiItemType.VariableGroup,
@@ -2482,13 +2482,7 @@ public partial class Ddi32Serializer : Ddi32Base
 
                 cf.Title["en"] = "VariableGroup";
 
-                var isDirty = item.IsDirty;
-                item.CustomFields.Add(cf);
-                // Adding the generated custom field marks the item dirty; the flag is saved and
-                // restored so that serializing never changes the item's dirty state. The field is
-                // still added to item.CustomFields on every call, so serializing the same item
-                // twice under 3.2 adds it again.
-                item.IsDirty = isDirty;
+                xEle.Add(GetUserAttributeType(new UserAttribute { Key = "extension:CustomField", Value = CustomFieldJson.Serialize(cf) }));
             }
         }
 
