@@ -24,7 +24,7 @@ public static class MeasureTaxonomy
         }
 
         // Time counts as Date here. A temporal physical type only decides when the logical type
-        // is missing or Unknown.
+        // is missing or None.
         if (logical is LogicalType.Time or LogicalType.Date or LogicalType.DateTime ||
             (logical is null or LogicalType.None && IsTemporalDataType(dataType)))
         {
