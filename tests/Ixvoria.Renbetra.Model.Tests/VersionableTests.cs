@@ -71,6 +71,23 @@ public class VersionableTests
         Assert.Equal(3, diffs.Count);
     }
 
+    [Fact]
+    public void AChangedUserIdIsReportedWhenAnItemHoldsTwoOfOneType()
+    {
+        var first = new OtherMaterial();
+        first.UserIds.Add(new UserId("DOI", "10.1/a"));
+        first.UserIds.Add(new UserId("DOI", "10.1/b"));
+        var second = new OtherMaterial { CompositeId = new IdentifierTriple(first.Identifier, 2, first.AgencyId) };
+        second.UserIds.Add(new UserId("DOI", "10.1/a"));
+        second.UserIds.Add(new UserId("DOI", "10.1/c"));
+
+        var diffs = new GenericDifferenceDetector().DetectDifferences(first, second).Diffs;
+
+        var changed = Assert.Single(diffs, x => x.PropertyName.StartsWith("UserIDs"));
+        Assert.Equal(DifferenceType.Changed, changed.DifferenceType);
+        Assert.Equal("10.1/c", changed.NewValue);
+    }
+
     /// <summary>
     /// A versionable that the base AddChild does not accept.
     /// </summary>

@@ -240,14 +240,18 @@ namespace Ixvoria.Renbetra.Model.DifferenceDetection
         }
 
         /// <summary>
-        /// Matches user identifiers by their Type. ToDictionary throws ArgumentException if one
-        /// collection holds two identifiers of the same Type, and a null collection makes it throw
-        /// as well.
+        /// Matches user identifiers by their Type. The second, third... identifier of one Type is
+        /// keyed "Type (2)", "Type (3)"..., so they are matched by their position within the Type.
+        /// A null collection makes it throw.
         /// </summary>
         private void GetUserIdCollectionDifferences(string propertyName, UserIdCollection oldUserIds, UserIdCollection newUserIds, string itemName)
         {
-            Dictionary<string, UserId> oldUniqueIds = oldUserIds.ToDictionary(uid => uid.Type);
-            Dictionary<string, UserId> newUniqueIds = newUserIds.ToDictionary(uid => uid.Type);
+            Dictionary<string, UserId> oldUniqueIds = oldUserIds.GroupBy(uid => uid.Type)
+                .SelectMany(g => g.Select((uid, n) => KeyValuePair.Create(n == 0 ? g.Key : $"{g.Key} ({n + 1})", uid)))
+                .ToDictionary();
+            Dictionary<string, UserId> newUniqueIds = newUserIds.GroupBy(uid => uid.Type)
+                .SelectMany(g => g.Select((uid, n) => KeyValuePair.Create(n == 0 ? g.Key : $"{g.Key} ({n + 1})", uid)))
+                .ToDictionary();
 
             foreach (KeyValuePair<string, UserId> oldUniqueIdPair in oldUniqueIds)
             {
