@@ -210,6 +210,22 @@ public class DdiSerializationTests : IDisposable
     }
 
     [Fact]
+    public void Ddi31ReadsAFileIdentificationWithoutUri()
+    {
+        var instance = new DdiInstance();
+        instance.StudyUnits.Add(BuildStudy());
+        var document = new DDIWorkflowSerializer { UseConciseBoundedDescription = false }.Serialize(instance);
+        var uri = document.GetElementsByTagName("URI", "ddi:physicalinstance:3_1")[0];
+        uri.ParentNode.RemoveChild(uri);
+        var file = Path.Combine(directory, "nouri31.xml");
+        document.Save(file);
+
+        var read = new DDIWorkflowDeserializer().LoadDdiFile(file).StudyUnits.Single();
+
+        Assert.Null(read.PhysicalInstances.Single().FileIdentifications.Single().Uri);
+    }
+
+    [Fact]
     public void Codebook25WritesAndReadsTheStudy()
     {
         var instance = new DdiInstance();

@@ -6638,7 +6638,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
 			}
 			// A file identification with an empty identifier and the "urn:x:empty" URI counts as a
 			// placeholder and yields null, so callers only add non-null results.
-			if (dataFileIdentification.Identifier == Guid.Empty && dataFileIdentification.Uri.ToString() == "urn:x:empty")
+			if (dataFileIdentification.Identifier == Guid.Empty && dataFileIdentification.Uri?.ToString() == "urn:x:empty")
 			{
 				return null;
 			}
