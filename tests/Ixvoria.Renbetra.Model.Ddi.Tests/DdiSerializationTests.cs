@@ -226,6 +226,27 @@ public class DdiSerializationTests : IDisposable
     }
 
     [Fact]
+    public void Ddi31ReadsTitlesHoldingCdataOrComments()
+    {
+        var instance = new DdiInstance();
+        instance.StudyUnits.Add(BuildStudy());
+        var document = new DDIWorkflowSerializer { UseConciseBoundedDescription = false }.Serialize(instance);
+        var titles = document.GetElementsByTagName("Title", "ddi:reusable:3_1");
+        titles[0].InnerXml = "<div class=\"multi-audience\"><!-- public --><div class=\"audience-public\"><![CDATA[Survey]]></div></div>";
+        titles[1].InnerXml = "<![CDATA[Health & survey]]>";
+        titles[2].InnerXml = "<!-- file -->health.csv";
+        var file = Path.Combine(directory, "cdata31.xml");
+        document.Save(file);
+
+        var readInstance = new DDIWorkflowDeserializer().LoadDdiFile(file);
+        var read = readInstance.StudyUnits.Single();
+
+        Assert.Equal("Survey", readInstance.DublinCoreMetadata.Title.GetString("en", "public", false));
+        Assert.Equal("Health & survey", read.DublinCoreMetadata.Title["en"]);
+        Assert.Contains("health.csv", read.PhysicalInstances.Single().DublinCoreMetadata.Title["en"]);
+    }
+
+    [Fact]
     public void Codebook25WritesAndReadsTheStudy()
     {
         var instance = new DdiInstance();

@@ -7136,15 +7136,15 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
         /// </summary>
         public static void PopulateCultureAndAudiences(XmlNode node, MultilingualString multilingualString, string culture)
         {
-            // Only the first child is checked, so text followed by elements is still treated as
-            // plain text and taken through InnerText.
-            if (node.FirstChild is XmlText)
+            // Only the first child is checked, so text or CDATA followed by elements is still
+            // treated as plain text and taken through InnerText.
+            if (node.FirstChild is XmlText or XmlCDataSection)
             {
                 multilingualString[culture] = node.InnerText;
             }
             else if (node.HasChildNodes)
             {
-                XmlAttribute? attr = node.FirstChild!.Attributes!["class"];
+                XmlAttribute? attr = node.FirstChild!.Attributes?["class"];
                 // Only the first child element decides whether the content is split by audience.
                 if (attr != null && attr.Value == "multi-audience")
                 {
@@ -7152,7 +7152,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
                     {
                         // Children without a class attribute are skipped and add nothing to the
                         // string.
-                        attr = n.Attributes!["class"];
+                        attr = n.Attributes?["class"];
                         if (attr != null)
                         {
                             // The audience key is the class value with "audience-" removed, so
@@ -7181,7 +7181,7 @@ namespace Ixvoria.Renbetra.Model.Ddi.Serialization
             {
                 return string.Empty;
             }
-            if (node.FirstChild is XmlText)
+            if (node.FirstChild is XmlText or XmlCDataSection)
             {
                 return node.InnerText;
             }
