@@ -247,6 +247,23 @@ public class DdiSerializationTests : IDisposable
     }
 
     [Fact]
+    public void Ddi31PostProcessingWritesSchemeReferencesWithSourceIds()
+    {
+        var file = Path.Combine(directory, "sourceids31.xml");
+        File.WriteAllText(file, """
+            <ddi:DDIInstance id="instance" agency="int.example" version="1.0.0" xmlns:ddi="ddi:instance:3_1" xmlns:r="ddi:reusable:3_1" xmlns:l="ddi:logicalproduct:3_1">
+              <l:VariableScheme id="variables" agency="int.example" version="1.0.0"><l:Variable id="age" /></l:VariableScheme>
+              <l:VariableReference isReference="true"><r:ID>age</r:ID></l:VariableReference>
+            </ddi:DDIInstance>
+            """);
+
+        new DDIWorkflowSerializer().PostProcessReferences(file);
+
+        var scheme = XDocument.Load(file).Descendants(XName.Get("Scheme", "ddi:reusable:3_1")).Single();
+        Assert.Equal("variables", scheme.Element(XName.Get("ID", "ddi:reusable:3_1")).Value);
+    }
+
+    [Fact]
     public void Codebook25WritesAndReadsTheStudy()
     {
         var instance = new DdiInstance();

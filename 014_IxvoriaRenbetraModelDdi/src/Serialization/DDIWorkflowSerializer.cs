@@ -1074,15 +1074,17 @@ public partial class DDIWorkflowSerializer : DDIWorkflowBase
                             {
                                 // Attributes are read with the indexer and dereferenced directly,
                                 // so a parent whose name contains "Scheme" must carry agency, id
-                                // and version attributes, and its id must parse as a Guid for the
-                                // constructor below.
+                                // and version attributes. The id is written as it stands, so a
+                                // source id that is not a Guid is kept.
                                 var agency = parentNode.Attributes!["agency"].Value;
                                 var schemeId = parentNode.Attributes!["id"].Value;
                                 var schemeVersion = DDIWorkflowDeserializer.ParseVersionString(parentNode.Attributes!["version"].Value);
 
                                 // The Scheme reference goes before r:ID, so in the reference the
                                 // scheme comes first and the item identifier follows it.
-                                referenceNode.InsertBefore(GetReferenceType("r", "Scheme", new Guid(schemeId), schemeVersion, agency, doc, false), id);
+                                var schemeReference = GetReferenceType("r", "Scheme", Guid.Empty, schemeVersion, agency, doc, false);
+                                schemeReference["ID", NamespaceReusable]!.InnerText = schemeId;
+                                referenceNode.InsertBefore(schemeReference, id);
                             }
                         }
                     }
