@@ -40,6 +40,30 @@ public class SpssStataTests
     }
 
     [Fact]
+    public async Task SavWithUnsupportedEncodingFallsBack()
+    {
+        var (metadata, batch) = TestData.Table();
+        using var plain = new MemoryStream();
+        await SpssWriter.WriteAsync(plain, metadata, batch);
+        // Code page 65000 (UTF-7) is a valid number that .NET no longer supports.
+        byte[] bytes = plain.ToArray();
+        BitConverter.GetBytes(65000).CopyTo(bytes, bytes.AsSpan().IndexOf(new byte[] { 7, 0, 0, 0, 3, 0, 0, 0, 4, 0, 0, 0, 8, 0, 0, 0 }) + 44);
+        string path = TestData.TempFile(".sav");
+        await File.WriteAllBytesAsync(path, bytes);
+        await using (var reader = await SpssReader.OpenAsync(path))
+        {
+            Assert.Equal("encoding extension", reader.GetMetadata().Spss!.EncodingSource);
+            TestData.AssertTable(await TestData.ReadAllAsync(reader.GetRecordBatchStream()));
+        }
+        // The declared name utf-7 is unsupported too, so neither source gives the encoding.
+        "utf-7"u8.CopyTo(bytes.AsSpan(bytes.AsSpan().IndexOf("utf-8"u8)));
+        await File.WriteAllBytesAsync(path, bytes);
+        await using var declared = await SpssReader.OpenAsync(path);
+        Assert.Equal("Latin-1 fallback", declared.GetMetadata().Spss!.EncodingSource);
+        TestData.AssertTable(await TestData.ReadAllAsync(declared.GetRecordBatchStream()));
+    }
+
+    [Fact]
     public async Task PorRangeAndValueMissingConvertsToSav()
     {
         var (metadata, batch) = TestData.Table();

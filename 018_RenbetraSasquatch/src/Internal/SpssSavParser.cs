@@ -324,7 +324,7 @@ internal static class SpssSavParser
         {
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             try { declared = Encoding.GetEncoding(declaredEncoding); }
-            catch (ArgumentException)
+            catch (Exception e) when (e is ArgumentException or NotSupportedException)
             { data.Diagnostics.Add("UnknownEncoding", $"Unrecognized declared encoding '{declaredEncoding}'."); }
         }
         // Codes 2 and 3 give no machine encoding, and code 2 is treated as ASCII only for the
@@ -369,7 +369,7 @@ internal static class SpssSavParser
     {
         Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         try { return Encoding.GetEncoding(code); }
-        catch (ArgumentException) { return null; }
+        catch (Exception e) when (e is ArgumentException or NotSupportedException) { return null; }
     }
 
     internal static SpssValue Value(SpssDataset data, SpssColumn column, byte[] raw)
