@@ -246,12 +246,11 @@ namespace Ixvoria.Renbetra.Model.DifferenceDetection
         /// </summary>
         private void GetUserIdCollectionDifferences(string propertyName, UserIdCollection oldUserIds, UserIdCollection newUserIds, string itemName)
         {
-            Dictionary<string, UserId> oldUniqueIds = oldUserIds.GroupBy(uid => uid.Type)
+            static Dictionary<string, UserId> ByTypeAndPosition(UserIdCollection userIds) => userIds.GroupBy(uid => uid.Type)
                 .SelectMany(g => g.Select((uid, n) => KeyValuePair.Create(n == 0 ? g.Key : $"{g.Key} ({n + 1})", uid)))
                 .ToDictionary();
-            Dictionary<string, UserId> newUniqueIds = newUserIds.GroupBy(uid => uid.Type)
-                .SelectMany(g => g.Select((uid, n) => KeyValuePair.Create(n == 0 ? g.Key : $"{g.Key} ({n + 1})", uid)))
-                .ToDictionary();
+            Dictionary<string, UserId> oldUniqueIds = ByTypeAndPosition(oldUserIds);
+            Dictionary<string, UserId> newUniqueIds = ByTypeAndPosition(newUserIds);
 
             foreach (KeyValuePair<string, UserId> oldUniqueIdPair in oldUniqueIds)
             {
